@@ -10,7 +10,7 @@ using System.Text.Json.Serialization;
 namespace Zenrolix;
 
 [ScriptPath("res://Scripts/Compass.cs")]
-public class Compass : Control
+public partial class Compass : Control
 {
     public override void _Draw()
     {

@@ -11,7 +11,7 @@ using System.Text.Json.Serialization;
 namespace Zenrolix;
 
 [ScriptPath("res://Scripts/HostScreen.cs")]
-public class HostScreen : Control
+public partial class HostScreen : Control
 {
     public override void _Ready()
     {

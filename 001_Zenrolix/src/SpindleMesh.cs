@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using Zenrolix.Rules.VoidSurvival;
+using static Zenrolix.Rules.VoidSurvival;
 
 namespace Zenrolix;
 

@@ -278,6 +278,9 @@ public partial class SurvivalScene : Node3D
         }
     }
 
+    /// <summary>One bar slot as the keep shows it.</summary>
+    void PaintBarSlot(int slot, Label label) => label.Text = SlotLabel(_bar[slot]);
+
     /// <summary>What each build piece is called: triangle, square, then the
     /// stations in build order.</summary>
     static string PieceName(int piece) => piece switch

@@ -184,9 +184,9 @@ public partial class SurvivalScene : Node3D
                 }
                 else if (e is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Right } && KeepOpen)
                 {
-                    // Right click empties the slot by writing Tool.None, not by removing it, so
-                    // the bar always keeps five entries.
-                    Bar[slot] = (int)Tool.None;
+                    // Right click empties the slot rather than removing it, so the bar always
+                    // keeps five entries.
+                    ClearSlot(slot);
                     PaintBar();
                     PaintSheets();
                     container.AcceptEvent();

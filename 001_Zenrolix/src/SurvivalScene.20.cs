@@ -479,6 +479,20 @@ public partial class SurvivalScene : Node3D
         _bossNode.TreeExiting += () => { foreach (var p in parts) p.QueueFree(); };
     }
 
+    // The other bosses' meshes glow in the colour of their light; a mesh that already has its
+    // own material (the keyhole's holes and rays) keeps it.
+    static void TintEclipse(Node3D eclipse) => TintGlow(eclipse, new Color(1f, .85f, .6f));
+    static void TintKeyhole(Node3D keyhole) => TintGlow(keyhole, new Color(1f, .8f, .45f));
+    static void TintMoth(Node3D moth) => TintGlow(moth, new Color(.85f, .4f, 1f));
+    static void TintChoir(Node3D choir) => TintGlow(choir, new Color(1f, .85f, .5f));
+
+    static void TintGlow(Node3D rig, Color c)
+    {
+        var glow = new StandardMaterial3D { AlbedoColor = c, Roughness = .15f, EmissionEnabled = true, Emission = c, EmissionEnergyMultiplier = .9f };
+        foreach (MeshInstance3D mesh in rig.FindChildren("*", "MeshInstance3D", true, false))
+            mesh.MaterialOverride ??= glow;
+    }
+
     /// <summary>
     /// The warden's rings and iris in their own glow; the rings themselves are
     /// hidden and a turning tesseract stands in for them.

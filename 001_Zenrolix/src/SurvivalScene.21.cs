@@ -279,7 +279,7 @@ public partial class SurvivalScene : Node3D
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter,
         };
         MenuChrome.ApplyButton(back);
-        back.Pressed += () => GetTree().ChangeSceneToFile(ScenePaths.MainMenu);
+        back.Pressed += () => GetTree().ChangeSceneToFile("res://Scenes/MainMenu.tscn");
         column.AddChild(back);
         var tween = CreateTween();
         // The fade of the background runs first; the tween is sequential, so each caption then

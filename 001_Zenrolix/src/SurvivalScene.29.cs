@@ -282,6 +282,13 @@ namespace Zenrolix
             },
         };
 
+        // The drawn map's canvas size, the vessel's point at its centre, and pixels per metre.
+        private struct MapFrame
+        {
+            public Godot.Vector2 size, vessel;
+            public float scale;
+        }
+
         private Godot.Vector2 ToMap(float x, float z, ref MapFrame frame)
         {
             return frame.size * 0.5f + (new Godot.Vector2(x, z) - frame.vessel) * frame.scale;

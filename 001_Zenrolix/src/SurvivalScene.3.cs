@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Godot;
 using Zenrolix.Rules;
-using Zenrolix.Rules.VoidSurvival;
+using static Zenrolix.Rules.VoidSurvival;
 using R = Zenrolix.Rules;
 
 namespace Zenrolix;

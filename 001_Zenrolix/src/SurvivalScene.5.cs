@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using Zenrolix.Rules;
-using Zenrolix.Rules.VoidSurvival;
+using static Zenrolix.Rules.VoidSurvival;
 
 namespace Zenrolix;
 

@@ -6,7 +6,7 @@ using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.IO;
 using Zenrolix.Rules;
-using Zenrolix.Rules.VoidSurvival;
+using static Zenrolix.Rules.VoidSurvival;
 
 namespace Zenrolix;
 

@@ -342,7 +342,7 @@ public partial class SurvivalScene : Node3D
         + "    float rim = pow(1.0 - clamp(dot(NORMAL, VIEW), 0.0, 1.0), 2.5);\r\n"
         + "    ALBEDO = tint * rim * 1.6;\r\n"
         + "}";
-    int _seenWaves;
+    int _seenWaves = -1;
     Ness.Mood _seenMood;
     const float HeartHeight = 3.4f;
     const float PillarTop = 2.8500001f;

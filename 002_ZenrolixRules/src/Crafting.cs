@@ -158,14 +158,14 @@ public static class Crafting
     public static readonly IReadOnlyDictionary<Station, Recipe> Stations =
         new Dictionary<Station, Recipe>
         {
-            [Station.Workbench] = new Recipe(
+            [Station.Bench] = new Recipe(
                 Name: "workbench",
                 Does: "where tools and equipment are made",
                 Why: "mend, the portal gun and other gear can only be made standing at one",
                 Needs: Station.None,
                 NeedsTool: Tool.None,
                 (Supply.Ether, 3), (Supply.Ash, 1)),
-            [Station.VoidAnchor] = new Recipe(
+            [Station.Mooring] = new Recipe(
                 Name: "void anchor",
                 Does: "drop it (U) and the vessel holds still against the current; U again weighs it",
                 Why: "the current carries you off. drop the anchor to stay by an island while you go ashore",
@@ -260,59 +260,59 @@ public static class Crafting
                 Name: "the vow",
                 Does: $"two linked rings of gold thrown along your look: the first shade they meet takes {VowDamage}, then they leap to two more within {VowLeap:0} m and come home to your hand. no loosh",
                 Why: "late waves come in numbers and keep their distance; the vow finds three at once",
-                Needs: Station.Workbench,
+                Needs: Station.Bench,
                 NeedsTool: Tool.Blade,
                 (Supply.Scale, 1), (Supply.Prism, 2), (Supply.Glass, 2)),
             [Tool.Bow] = new Recipe(
                 Name: "ether bow",
                 Does: $"arrows of light at range: {BowDamage} a hit, 1 loosh per {ShotsPerLoosh} arrows",
                 Why: "the lance only reaches what is close. bosses, island locks and far pylons need the bow",
-                Needs: Station.Workbench,
+                Needs: Station.Bench,
                 NeedsTool: Tool.None,
                 (Supply.Glass, 2), (Supply.Ether, 2), (Supply.Filament, 1)),
             [Tool.Mend] = new Recipe(
                 Name: "mend",
                 Does: "repairs the section you look at (1 ether); plates a whole one (2 glass, triple life)",
                 Why: "sluggle gnaws the hull; mend keeps the deck under your feet",
-                Needs: Station.Workbench,
+                Needs: Station.Bench,
                 NeedsTool: Tool.None,
                 (Supply.Glass, 1), (Supply.Ether, 2)),
             [Tool.Portal] = new Recipe(
                 Name: "portal gun",
                 Does: "click a pale panel for the first door, another for the second; walk through",
                 Why: "inside debris, glows sit on ledges you cannot walk to. the portal gun reaches them",
-                Needs: Station.Workbench,
+                Needs: Station.Bench,
                 NeedsTool: Tool.None,
                 (Supply.Glass, 4), (Supply.Ether, 2), (Supply.Echo, 1)),
             [Tool.Wings] = new Recipe(
                 Name: "starsilk wings",
                 Does: "worn by both of you: jump again in the air (Space twice), and hold Space to glide down slowly",
                 Why: "ledges, islands' edges, and the gaps between them; and a fall off the deck caught",
-                Needs: Station.Workbench,
+                Needs: Station.Bench,
                 NeedsTool: Tool.None,
                 (Supply.Silk, 2), (Supply.Glass, 2), (Supply.Echo, 1)),
             [Tool.Cage] = new Recipe(
                 Name: "tesseract cage",
                 Does: $"a small hypercube thrown along your look: every shade within {CageReach:0} m of where it lands is held still for {CageHold:0} s, no moving, no biting. {CageEvery:0} s to fold back",
                 Why: "the late waves come wide and many; the cage holds them while you strike",
-                Needs: Station.Workbench,
+                Needs: Station.Bench,
                 NeedsTool: Tool.Portal,
                 (Supply.Prism, 2), (Supply.Echo, 2), (Supply.Glass, 2)),
-            [Tool.VowII] = new Recipe(
+            [Tool.VowTwo] = new Recipe(
                 Name: "the eternal vow (vow II)",
                 Does: $"the rings remade with the eclipse's light: {VowTwoDamage} a shade, leaping through four within {VowTwoLeap:0} m of each other",
                 Why: "the last waves come thick and wide; the eternal vow keeps up with them",
-                Needs: Station.Workbench,
+                Needs: Station.Bench,
                 NeedsTool: Tool.Vow,
                 (Supply.Scale, 1), (Supply.Prism, 3), (Supply.Echo, 2)),
-            [Tool.BowII] = new Recipe(
+            [Tool.BowTwo] = new Recipe(
                 Name: "prism bow (bow II)",
                 Does: $"arrows edged with prism: {BowTwoDamage} a hit, and quicker to draw",
                 Why: "the bosses wear long lives; the prism bow brings them down in fewer arrows",
-                Needs: Station.Workbench,
+                Needs: Station.Bench,
                 NeedsTool: Tool.Bow,
                 (Supply.Prism, 2), (Supply.Glass, 2), (Supply.Echo, 1)),
-            [Tool.LanceII] = new Recipe(
+            [Tool.LanceTwo] = new Recipe(
                 Name: "lance II",
                 Does: $"{LanceTwoDamage} a thrust, faster",
                 Why: "brings sluggle down in fewer fights, for its scales",
@@ -323,36 +323,36 @@ public static class Crafting
                 Name: "ward blade",
                 Does: $"a sweep of light: every shade within {BladeReach:0} m in front takes {BladeDamage}. costs nothing to swing",
                 Why: "the lance costs loosh and hits one at a time. when they swarm you, the blade cuts them all",
-                Needs: Station.Workbench,
+                Needs: Station.Bench,
                 NeedsTool: Tool.None,
                 (Supply.Glass, 3), (Supply.Ether, 2)),
-            [Tool.BladeII] = new Recipe(
+            [Tool.BladeTwo] = new Recipe(
                 Name: "ward blade II, the prism edge",
                 Does: $"a wider sweep ({BladeTwoReach:0} m, both sides) for {BladeTwoDamage}",
                 Why: "wraiths and mirror shades come in numbers late in the story. the prism edge clears them",
-                Needs: Station.Workbench,
+                Needs: Station.Bench,
                 NeedsTool: Tool.Blade,
                 (Supply.Prism, 3), (Supply.Glass, 2)),
             [Tool.Halo] = new Recipe(
                 Name: "halo",
                 Does: "armour: a ring of light over both your heads that halves every bite and blast",
                 Why: "the divide hits hard. the halo is how you live through it",
-                Needs: Station.Workbench,
+                Needs: Station.Bench,
                 NeedsTool: Tool.None,
                 (Supply.Core, 1), (Supply.Glass, 3), (Supply.Ether, 2)),
-            [Tool.HaloII] = new Recipe(
+            [Tool.HaloTwo] = new Recipe(
                 Name: "halo II, the crown",
                 Does: "armour: only a third of every bite and blast gets through",
                 Why: "the divide and the late waves hit hardest; the crown is how both of you stand through them",
-                Needs: Station.Workbench,
+                Needs: Station.Bench,
                 NeedsTool: Tool.Halo,
                 (Supply.Scale, 2), (Supply.Prism, 2), (Supply.Echo, 1)),
-            [Tool.LanceIII] = new Recipe(
+            [Tool.LanceThree] = new Recipe(
                 Name: "lance III, the ascended lance",
                 Does: $"{LanceThreeDamage} a thrust, and it runs through every shade within its reach on the line",
                 Why: "the strongest weapon in the void, for the last fight",
                 Needs: Station.Resonator,
-                NeedsTool: Tool.LanceII,
+                NeedsTool: Tool.LanceTwo,
                 (Supply.Core, 1), (Supply.Scale, 2), (Supply.Echo, 2)),
         };
 }

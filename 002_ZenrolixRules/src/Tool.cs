@@ -5,6 +5,8 @@ namespace Zenrolix.Rules;
 /// </summary>
 public enum Tool : byte
 {
+    /// <summary>No tool: a recipe that needs none, an empty slot. No tool is saved as this byte.</summary>
+    None = 255,
     // The base tools.
     Tether = 0,
     Tear = 1,

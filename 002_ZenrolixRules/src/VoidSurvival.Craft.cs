@@ -89,12 +89,12 @@ public sealed partial class VoidSurvival
     public void SetSilk(int silk) => Silk = Math.Max(0, silk);
 
     /// <summary>The bow's current pull: 0 none, 1 ether, 2 juniper. Held is the whole requirement.</summary>
-    public int BowLevel => _tools.Contains(Tool.JuniperBow) ? 2 : _tools.Contains(Tool.EtherBow) ? 1 : 0;
+    public int BowLevel => _tools.Contains(Tool.BowTwo) ? 2 : _tools.Contains(Tool.Bow) ? 1 : 0;
 
     /// <summary>The vow's current keeping: 0 none, 1 ashwood, 2 yew. Held is the whole requirement.</summary>
-    public int VowLevel => _tools.Contains(Tool.YewVow) ? 2 : _tools.Contains(Tool.AshVow) ? 1 : 0;
+    public int VowLevel => _tools.Contains(Tool.VowTwo) ? 2 : _tools.Contains(Tool.Vow) ? 1 : 0;
 
-    public int BladeLevel => _tools.Contains(Tool.WardBlade) ? 2 : _tools.Contains(Tool.EtherBlade) ? 1 : 0;
+    public int BladeLevel => _tools.Contains(Tool.BladeTwo) ? 2 : _tools.Contains(Tool.Blade) ? 1 : 0;
 
     /// <summary>Cut at what the player is turned toward. Any failure comes back as a note.</summary>
     public int Sweep(Body body, float lookX, float lookZ, out string note)
@@ -125,7 +125,7 @@ public sealed partial class VoidSurvival
     }
 
     /// <summary>Best lance held: 0 bare, 1 ether, 2 ash, 3 yew.</summary>
-    public int LanceLevel => _tools.Contains(Tool.YewLance) ? 3 : _tools.Contains(Tool.AshLance) ? 2 : _tools.Contains(Tool.EtherLance) ? 1 : 0;
+    public int LanceLevel => _tools.Contains(Tool.LanceThree) ? 3 : _tools.Contains(Tool.LanceTwo) ? 2 : _tools.Contains(Tool.Lance) ? 1 : 0;
 
     /// <summary>The way down toll: seven with an anchor, twelve without.</summary>
     public int DiveToll => HasStation(Station.Anchor) ? 7 : 12;
@@ -512,7 +512,7 @@ public sealed partial class VoidSurvival
     {
         damage = 0;
         why = "";
-        if (!_tools.Contains(Tool.EtherBow))
+        if (!_tools.Contains(Tool.Bow))
         {
             why = "make the ether bow at the workbench";
             return false;
@@ -539,7 +539,7 @@ public sealed partial class VoidSurvival
     public bool TryMendAt(float aimX, float aimZ, out string why)
     {
         why = "";
-        if (!_tools.Contains(Tool.SurvivorMend))
+        if (!_tools.Contains(Tool.Mend))
         {
             why = "learn mend first";
             return false;
@@ -745,7 +745,7 @@ public sealed partial class VoidSurvival
         }
 
         // The first lance is always known, wherever the save was cut from.
-        _tools.Add(Tool.EtherLance);
+        _tools.Add(Tool.Lance);
         Shades.Read(r);
         Debris.Read(r);
     }

@@ -101,7 +101,7 @@ public sealed partial class VoidSurvival
     private readonly List<bool> _tileCore = new List<bool>();
     private readonly List<bool> _tilePlated = new List<bool>();
     private readonly List<Station> _tileStation = new List<Station>();
-    private readonly HashSet<Tool> _tools = new HashSet<Tool> { Tool.FirstRipper, Tool.AshTongs, Tool.OreTongs, Tool.EtherLance };
+    private readonly HashSet<Tool> _tools = new HashSet<Tool> { Tool.Tear, Tool.Tether, Tool.Build, Tool.Lance };
     private readonly List<Vert> _verts = new List<Vert>();
     private readonly Dictionary<Vert, int> _index = new Dictionary<Vert, int>();
     private readonly List<Tile> _tiles = new List<Tile>();

@@ -16,7 +16,7 @@ internal static class Main
         {
             // The resolver is set on the engine's core assembly so its native imports resolve
             // through the handle the engine passed in, before any native call is made.
-            var dllImportResolver = new GodotDllImportResolver(godotDllHandle).OnResolveDllImport;
+            DllImportResolver dllImportResolver = new GodotDllImportResolver(godotDllHandle).OnResolveDllImport;
             var coreApiAssembly = typeof(GodotObject).Assembly;
             NativeLibrary.SetDllImportResolver(coreApiAssembly, dllImportResolver);
 
