@@ -105,7 +105,7 @@ public partial class SurvivalScene : Node3D
     int SlotOf(Tool tool) => Array.IndexOf(_bar, tool);
 
     /// <summary>Worn tools are never put on the bar.</summary>
-    static bool Worn(Tool tool) => tool is Tool.Halo or Tool.VaultWings or Tool.StarsilkWings;
+    static bool Worn(Tool tool) => tool is Tool.Halo or Tool.HaloTwo or Tool.Wings;
 
     void LoadBar()
     {
@@ -179,7 +179,7 @@ public partial class SurvivalScene : Node3D
                 if (Worn(tool))
                 {
                     _barSeen.Add(tool);
-                    Note(tool == Tool.StarsilkWings ? "starsilk wings open on both your backs. Space in the air" : $"the {ToolName(tool)} settles over both your heads");
+                    Note(tool == Tool.Wings ? "starsilk wings open on both your backs. Space in the air" : $"the {ToolName(tool)} settles over both your heads");
                     continue;
                 }
                 // The tool is marked seen before placing, so a full bar announces it only once
@@ -311,15 +311,15 @@ public partial class SurvivalScene : Node3D
     /// <summary>The name a tool shows on the bar.</summary>
     static string ToolName(Tool tool) => tool switch
     {
-        Tool.Hook => "tether",
+        Tool.Tether => "tether",
         Tool.Tear => "tear",
         Tool.Build => "build",
         Tool.Lance => "lance",
         Tool.Mend => "mend",
-        Tool.Gun => "portal gun",
+        Tool.Portal => "portal gun",
         Tool.Halo => "halo",
-        Tool.StarsilkWings => "starsilk wings",
-        Tool.Shield => "ward blade",
+        Tool.Wings => "starsilk wings",
+        Tool.Blade => "ward blade",
         Tool.Bow => "ether bow",
         Tool.Vow => "the vow",
         Tool.Cage => "tesseract cage",
@@ -329,7 +329,7 @@ public partial class SurvivalScene : Node3D
     /// <summary>What holding a tool does.</summary>
     static string ToolDoes(Tool tool) => tool switch
     {
-        Tool.Hook => "throw the hook (click) onto motes, loosh and debris afloat, and hold to draw them to you. it drags back across the aether and snags what it passes. a held line lets go when you do",
+        Tool.Tether => "throw the hook (click) onto motes, loosh and debris afloat, and hold to draw them to you. it drags back across the aether and snags what it passes. a held line lets go when you do",
         Tool.Tear => "hold on a humming piece near you to open a window into it. E dives in",
         Tool.Build => "grow the deck with triangles and squares, and set stations on it. right click: next piece",
         _ => Crafting.Tools.TryGetValue(tool, out var recipe) ? recipe.Does : "",
@@ -365,7 +365,7 @@ public partial class SurvivalScene : Node3D
 
     void SelectHook()
     {
-        int slot = SlotOf(Tool.Hook);
+        int slot = SlotOf(Tool.Tether);
         if (slot >= 0) Select(slot);
     }
 
@@ -375,7 +375,7 @@ public partial class SurvivalScene : Node3D
         if (slot < 0) { Note("the build tool is not on the bar. B opens the keep"); return; }
         // If build is already held, this goes back to the hook's slot, or slot 0 when the hook is
         // not on the bar (IndexOf gives -1).
-        Select(_slot == slot ? Math.Max(0, SlotOf(Tool.Hook)) : slot);
+        Select(_slot == slot ? Math.Max(0, SlotOf(Tool.Tether)) : slot);
         // The piece is named only when build actually ended up selected, because Select refuses an
         // unmade tool.
         if (_slot == slot) Note(PieceName(_piece));

@@ -105,7 +105,7 @@ public partial class SurvivalScene : Node3D
             int made = _sim.StationCount(kind);
             // The forge is limited to one: once any is built its card reads "built" and the button
             // stays disabled, while other stations keep counting up.
-            bool limited = kind == Station.Forge && made > 0;
+            bool limited = kind == Station.Beacon && made > 0;
             bool canAfford = _sim.CanAfford(recipe);
             state.Text = limited ? "built" : made > 0 ? $"{made} built" : canAfford ? "ready to build" : "";
             state.AddThemeColorOverride("font_color", canAfford && !limited ? Good : Dim);
@@ -410,7 +410,7 @@ public partial class SurvivalScene : Node3D
                 : tool == Tool.Blade && _sim.BladeLevel == 2 ? "    prism edge"
                 : tool == Tool.Bow && _sim.BowLevel == 2 ? "    prism bow"
                 : tool == Tool.Vow && _sim.VowLevel == 2 ? "    the eternal vow"
-                : tool == Tool.Halo && _sim.HasTool(Tool.Crown) ? "    the crown"
+                : tool == Tool.Halo && _sim.HasTool(Tool.HaloTwo) ? "    the crown"
                 : "";
             bool picked = _picked == tool;
             state.Text = !made ? "not made yet. Tab to craft"

@@ -42,7 +42,7 @@ public partial class SurvivalScene : Node3D
         // The arrow is skipped when the flow is near zero, because Normalized on a near-zero
         // vector has no meaningful direction.
         if (along2.LengthSquared() > 1e-4f) Arrow(me, along2.Normalized() * 70, new Color(.5f, .95f, 1f, .85f));
-        if (_sim.HasStation(Station.Balady) && _current.SailSet) // the compass is reading
+        if (_sim.HasStation(Station.Sail) && _current.SailSet) // the compass is reading
             Arrow(me, new Vector2(_current.SailX, _current.SailZ) * 55, new Color(1f, DanceBeat, .35f, .9f));
         foreach (var isle in _isles)
         {

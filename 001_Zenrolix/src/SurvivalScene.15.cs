@@ -254,8 +254,8 @@ public partial class SurvivalScene : Node3D
         VoidSurvival.StationView bench = _sim.Stations().First(v => v.Kind == Station.Bench);
         // Stand at 85% of the bench's coordinates so the bench is within reach.
         _sim.Place(bench.X * 0.85f, bench.Z * 0.85f);
-        _sim.TryLearn(Tool.PortalGun, out string portalGun, Me);
-        Expect(_sim.HasTool(Tool.PortalGun), $"portal gun not made at the bench ({portalGun})");
+        _sim.TryLearn(Tool.Portal, out string portalGun, Me);
+        Expect(_sim.HasTool(Tool.Portal), $"portal gun not made at the bench ({portalGun})");
         (Vector3, Vector3, int)[] panels = Layout.Panels;
         // Save the camera and yaw, because aiming at each panel moves them. They are restored at
         // 244.
@@ -308,8 +308,8 @@ public partial class SurvivalScene : Node3D
         tile = tiles[tiles.Count - 1];
         mx = (tile.Ax + tile.Bx + tile.Cx) / 3f;
         mz = (tile.Az + tile.Bz + tile.Cz) / 3f;
-        foreach ((Supply supply, int count) in Crafting.Stations[Station.Lance].Cost) _sim.Grant(supply, count);
-        Perform(Me, Verb.Station, cast, Vector3.Forward, true, mx, mz, (byte)Station.Lance);
+        foreach ((Supply supply, int count) in Crafting.Stations[Station.Resonator].Cost) _sim.Grant(supply, count);
+        Perform(Me, Verb.Station, cast, Vector3.Forward, true, mx, mz, (byte)Station.Resonator);
         Expect(_sim.LanceLevel == 1, "no lance");
         ApplyVisuals();
         Vector3 sluggle = _shark.ToGlobal(new Vector3(0f, 3.5f, -3.4f));

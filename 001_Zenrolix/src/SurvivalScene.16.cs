@@ -34,7 +34,7 @@ public partial class SurvivalScene : Node3D
         // what the station loop reads from index 6 on.
         _sim.TryCraft(); _sim.TryCraft(); _sim.TryCraft(); _sim.TryCraft();
         var ground = _sim.Tiles();
-        var stations = new[] { Station.Loom, Station.Hearth, Station.Anvil, Station.Dock };
+        var stations = new[] { Station.Loom, Station.Hearth, Station.Resonator, Station.Sail };
         // The bound on ground.Count stops the loop early when fewer tiles exist, so a short ground
         // list builds fewer stations instead of throwing.
         for (var i = 0; i < stations.Length && 6 + i < ground.Count; i++)
@@ -64,11 +64,11 @@ public partial class SurvivalScene : Node3D
                 // The newest tile, added by the TryCraft just above, becomes the waybench site.
                 var w = _sim.Tiles()[^1];
                 var wx = (w.Ax + w.Bx + w.Cx) / 3f; var wz = (w.Az + w.Bz + w.Cz) / 3f;
-                foreach (var line in Crafting.Stations[Station.Waybench].Cost) _sim.Grant(line.Supply, line.Amount);
+                foreach (var line in Crafting.Stations[Station.Bench].Cost) _sim.Grant(line.Supply, line.Amount);
                 _sim.Place(wx * 0.8f, wz * 0.8f);
-                _sim.TryBuildStation(_sim.Lead, Station.Waybench, wx, wz, out _);
-                // Learning Tool.Ley needs the waybench built on the line before it.
-                _sim.TryLearn(Tool.Ley, out _, _sim.Lead);
+                _sim.TryBuildStation(_sim.Lead, Station.Bench, wx, wz, out _);
+                // Learning Tool.Portal needs the waybench built on the line before it.
+                _sim.TryLearn(Tool.Portal, out _, _sim.Lead);
                 _sim.Place(1f, 0.57735026f);
                 break;
         }
@@ -83,7 +83,7 @@ public partial class SurvivalScene : Node3D
         if (_demo == "blade")
         {
             _sim.Grant(Supply.ShadeSilk, 3); _sim.Grant(Supply.Driftwood, 2);
-            _sim.TryLearn(Tool.Blink, out _);
+            _sim.TryLearn(Tool.Blade, out _);
             _yaw = 0f; _pitch = 0.05f;
         }
         if (_demo == "ending")
@@ -101,9 +101,9 @@ public partial class SurvivalScene : Node3D
             _sim.TryCraft();
             var m = _sim.Tiles()[^1];
             var x = (m.Ax + m.Bx + m.Cx) / 3f; var z = (m.Az + m.Bz + m.Cz) / 3f;
-            foreach (var line in Crafting.Stations[Station.Altar].Cost) _sim.Grant(line.Supply, line.Amount);
+            foreach (var line in Crafting.Stations[Station.Beacon].Cost) _sim.Grant(line.Supply, line.Amount);
             _sim.Place(x * 0.8f, z * 0.8f);
-            _sim.TryBuildStation(_sim.Lead, Station.Altar, x, z, out _);
+            _sim.TryBuildStation(_sim.Lead, Station.Beacon, x, z, out _);
             _sim.TakeLoosh(24);
             _passage.TryLeave(_sim);
         }
@@ -238,7 +238,7 @@ public partial class SurvivalScene : Node3D
                 _yaw = Mathf.Atan2(-gaze.X, -gaze.Z);
                 _pitch = Mathf.Atan2(gaze.Y, new Vector2(gaze.X, gaze.Z).Length());
                 // Math.Max keeps the slot at 0 if SlotOf returns a negative value.
-                _slot = Math.Max(0, SlotOf(Tool.Torch));
+                _slot = Math.Max(0, SlotOf(Tool.Tear));
             }
         }
         if (_demo == "fight")

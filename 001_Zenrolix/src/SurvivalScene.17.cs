@@ -210,7 +210,7 @@ public partial class SurvivalScene : Node3D
         if (_demo == "portal" && _diving)
         {
             // the gun held, and both doors already open
-            _bar[4] = Tool.PortalGun; _slot = 4; PaintBar();
+            _bar[4] = Tool.Portal; _slot = 4; PaintBar();
             // Opens doors on panels 0 and 1 only when none are open yet, so doors set by the
             // player are left alone.
             if (_doors[0] < 0) { _doors[0] = 0; _doors[1] = 1; ShowDoor(0); ShowDoor(1); }
@@ -262,9 +262,9 @@ public partial class SurvivalScene : Node3D
         }
         if (_demo == "vow")
         {
-            foreach (var t in new[] { Tool.Blade, Tool.Boomerang })
+            foreach (var t in new[] { Tool.Blade, Tool.Vow })
                 if (!_sim.HasTool(t)) { foreach (var (s, n) in Crafting.Tools[t].Cost) _sim.Grant(s, n); _sim.TryLearn(t, out var _, null); }
-            _bar[4] = Tool.Boomerang; _slot = 4; PaintBar();
+            _bar[4] = Tool.Vow; _slot = 4; PaintBar();
             // Summons only in the first 0.2s, so shades killed later are not brought back.
             if (_sim.Shades.All.Count == 0 && _demoClock < 0.2f)
             {
@@ -280,10 +280,10 @@ public partial class SurvivalScene : Node3D
         if (_demo == "sail" && _demoClock < 1.0f)
         {
             /// found by kind, not by position
-            var v = _sim.Stations().FirstOrDefault(v => v.Kind == Station.Wheel);
+            var v = _sim.Stations().FirstOrDefault(v => v.Kind == Station.Sail);
             // If there is no wheel, FirstOrDefault returns a default whose Kind is checked here
             // before the camera aims at it.
-            if (v.Kind == Station.Wheel) { var d = DeckPoint(v.X, 1.82f, v.Z) - _camera.GlobalPosition; _yaw = Mathf.Atan2(-d.X, -d.Z); _pitch = Mathf.Atan2(d.Y, new Vector2(d.X, d.Z).Length()); }
+            if (v.Kind == Station.Sail) { var d = DeckPoint(v.X, 1.82f, v.Z) - _camera.GlobalPosition; _yaw = Mathf.Atan2(-d.X, -d.Z); _pitch = Mathf.Atan2(d.Y, new Vector2(d.X, d.Z).Length()); }
         }
         if (_demo == "waybench" && _saga.Index == 0) { _saga.JumpTo(1); _yaw = Mathf.Pi * 0.5f; }
         if (_demo == "wings" && !_sim.HasTool(Tool.Wings) && _demoClock < 0.5f)

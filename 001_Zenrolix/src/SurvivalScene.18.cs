@@ -290,7 +290,7 @@ public partial class SurvivalScene
 
         // Only workbench and resonator steps map to a station; any other text leaves needs null
         // and skips this block.
-        Station? needs = text.Contains("workbench") ? Station.Loom
+        Station? needs = text.Contains("workbench") ? Station.Bench
             : text.Contains("resonator") ? Station.Resonator : null;
         if (needs is { } station && text.StartsWith("make"))
         {

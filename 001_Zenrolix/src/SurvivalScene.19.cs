@@ -328,9 +328,9 @@ public partial class SurvivalScene : Node3D
         PaintWaypoint();
         PaintBackView();
         // the tool that lets them see each other earns a glow to see
-        var can = _sim.HasTool(Tool.Embrace);
+        var can = _sim.HasTool(Tool.Halo);
         // Openwork enlarges the halos by 35%, so they can be seen from further away.
-        var away = _sim.HasTool(Tool.Openwork) ? 1.35f : 1f;
+        var away = _sim.HasTool(Tool.HaloTwo) ? 1.35f : 1f;
         _haloMan.Scale = Vector3.One * away;
         _haloWoman.Scale = Vector3.One * away;
         _haloMan.Visible = can && _man.Visible;
@@ -340,7 +340,7 @@ public partial class SurvivalScene : Node3D
         _haloWoman.GlobalPosition = _woman.GlobalPosition + Vector3.Up * 1.95f;
 
         // wings belong to whoever owns them, and sit on the back
-        var bird = _sim.HasTool(Tool.Skywings);
+        var bird = _sim.HasTool(Tool.Wings);
         _wingFlap = Mathf.Max(0f, _wingFlap - _frame);
         foreach (var (wings, body, shown) in new[] { (_wingsMan, _man, _man.Visible), (_wingsWoman, _woman, _woman.Visible) })
         {

@@ -18,7 +18,7 @@ public partial class SurvivalScene : Node3D
     /// </summary>
     VoidSurvival.Body Me => _sim.FindBody(_myId) ?? _sim.Lead;
 
-    bool Anchored => _current.AnchorDown && _sim.HasStation(Station.Anchor);
+    bool Anchored => _current.AnchorDown && _sim.HasStation(Station.Mooring);
 
     public override void _Ready()
     {
@@ -139,7 +139,7 @@ public partial class SurvivalScene : Node3D
         // Letting go of the left button while holding the hook ends the cast. This is checked
         // before the pressed-only filter below.
         if (@event is InputEventMouseButton released && !released.Pressed && released.ButtonIndex == MouseButton.Left
-            && HeldTool == Tool.Hook && Input.MouseMode == Input.MouseModeEnum.Captured)
+            && HeldTool == Tool.Tether && Input.MouseMode == Input.MouseModeEnum.Captured)
         {
             DropHook();
             Act(Verb.Release, 0, null);
@@ -238,7 +238,7 @@ public partial class SurvivalScene : Node3D
     private bool AtMast()
     {
         var me = Me;
-        return !_offDeck && !_diving && _sim.NearStation(Station.Mast, me.X, me.Z, 2.8f);
+        return !_offDeck && !_diving && _sim.NearStation(Station.Sail, me.X, me.Z, 2.8f);
     }
 
     private void ToggleSheet()
@@ -249,7 +249,7 @@ public partial class SurvivalScene : Node3D
             Note("you let go of the sheet. the sail holds its heading");
             return;
         }
-        if (!_sim.HasStation(Station.Mast))
+        if (!_sim.HasStation(Station.Sail))
         {
             Note("the vessel goes where the current goes. a paddle steers it a little; an ether sail (Tab) steers it");
             return;

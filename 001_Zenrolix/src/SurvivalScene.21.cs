@@ -17,7 +17,7 @@ public partial class SurvivalScene : Node3D
         // Exponential smoothing factor in 0..1; with _frame at 0.016 this is about 0.047, so each
         // frame closes roughly 5% of the gap, independent of how long the frame took.
         float ease = 1f - Mathf.Exp(-3f * _frame);
-        if (kind == Station.Sailsphere)
+        if (kind == Station.Sail)
         {
             // the disc swings to face where the pressure points
             float yaw = Mathf.Atan2(-_current.SailX, -_current.SailZ);
@@ -30,7 +30,7 @@ public partial class SurvivalScene : Node3D
             }
             return;
         }
-        if (kind != Station.Anchor) return;
+        if (kind != Station.Mooring) return;
         var weight = node.GetNodeOrNull<Node3D>("Weight");
         if (weight == null) return;
         float height = Anchored ? -3.2f : 1.1f;

@@ -67,13 +67,13 @@ public partial class SurvivalScene : Node3D
             // Only Furnace, Dance, Brambles and Sail get extras on the imported model; every other
             // imported station is returned as loaded. The light values for Furnace and Brambles
             // match the procedural fallback so both paths look alike.
-            if (kind == Station.Furnace)
+            if (kind == Station.Lantern)
                 asset.AddChild(new OmniLight3D { Position = new Vector3(0, 2.0f, 0),
                     LightColor = new Color(1f, 0.85f, 0.55f), LightEnergy = 2.2f, OmniRange = 6f });
-            else if (kind == Station.Dance)
+            else if (kind == Station.Hearth)
                 asset.AddChild(new OmniLight3D { Position = new Vector3(0, 1.1f, 0),
                     LightColor = new Color(1f, 0.45f, 0.7f), LightEnergy = 2.5f, OmniRange = 6f });
-            else if (kind == Station.Brambles)
+            else if (kind == Station.Sentinel)
                 asset.AddChild(new OmniLight3D { Position = new Vector3(0, 3.6f, 0),
                     LightColor = new Color(1f, 0.95f, 0.75f), LightEnergy = 4f, OmniRange = 14f });
             else if (kind == Station.Sail)
@@ -114,7 +114,7 @@ public partial class SurvivalScene : Node3D
         // model is missing.
         switch (kind)
         {
-            case Station.Lighthouse:
+            case Station.Beacon:
                 // Two pylons and a revolving ring.
                 var fire = Gloss(new Color(1f, 0.75f, 0.2f), 0f, 0.6f);
                 // The 1.3-high pylons are centred at 0.83, so they start at 0.18, on top of the
@@ -135,7 +135,7 @@ public partial class SurvivalScene : Node3D
                 station.AddChild(fireSpin);
                 break;
 
-            case Station.Forge:
+            case Station.Condenser:
                 var ember = new StandardMaterial3D
                 {
                     AlbedoColor = new Color(0.8f, 0.9f, 1f, 0.28f),
@@ -154,7 +154,7 @@ public partial class SurvivalScene : Node3D
                     Gloss(new Color(1f, 0.75f, 0.2f), 0f, 0.6f), new Vector3(0, 0.8f, 0)));
                 break;
 
-            case Station.Furnace:
+            case Station.Lantern:
                 // One arm from the ground, holding a turning diamond under its light.
                 var shaft = Gloss(new Color(0.2f, 0.2f, 0.25f), 0f, 0.7f);
                 station.AddChild(Part(new CylinderMesh
@@ -171,7 +171,7 @@ public partial class SurvivalScene : Node3D
                     LightColor = new Color(1f, 0.85f, 0.55f), LightEnergy = 2.2f, OmniRange = 6f });
                 break;
 
-            case Station.Spindle:
+            case Station.Loom:
                 // Open pillar: two struts and a diamond.
                 var strut = Gloss(new Color(0.75f, 0.8f, 0.95f), 0f, 0.9f);
                 foreach (var sx in new[] { -0.18f, 0.18f })
@@ -186,7 +186,7 @@ public partial class SurvivalScene : Node3D
                 station.AddChild(spindle);
                 break;
 
-            case Station.Mirror:
+            case Station.Resonator:
                 // A ring of spikes round a dark drop, with a tilted ring turning above it.
                 var still = Gloss(new Color(0.45f, 0.4f, 0.6f, 1f), 0f, 0.2f);
                 for (var i = 0; i < 4; i++)
@@ -209,7 +209,7 @@ public partial class SurvivalScene : Node3D
                 station.AddChild(mirrorSpin);
                 break;
 
-            case Station.Brambles:
+            case Station.Sentinel:
                 // A tall post with a turning cluster of four thorns at its top, lit from there.
                 var wood = Gloss(new Color(0.95f, 0.95f, 1f, 1f), 0.3f, 0.5f);
                 // The 3.2-high post centred at 1.78 spans 0.18 to 3.38, starting on the base disc;
@@ -230,7 +230,7 @@ public partial class SurvivalScene : Node3D
                     LightColor = new Color(1f, 0.95f, 0.75f), LightEnergy = 4f, OmniRange = 14f });
                 break;
 
-            case Station.Chain:
+            case Station.Mooring:
                 // A drum with its cap, a glowing chain, and a weight hanging beside it.
                 var drum = Gloss(new Color(1f, 0.75f, 0.25f, 1f), 0.2f, 0.7f);
                 station.AddChild(Part(new CylinderMesh

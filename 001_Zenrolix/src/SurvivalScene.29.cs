@@ -38,12 +38,12 @@ namespace Zenrolix
         // What each thing held asks of the hand, and with which strike while you are using it.
         private static readonly Dictionary<Tool, (string hold, string use)> Wield = new()
         {
-            {Tool.LwLance, ("hold_lance", "lance_thrust")}, {Tool.LwLancePlus, ("hold_lance", "lance_thrust")},
-            {Tool.LwLancePlusPlus, ("hold_lance", "lance_thrust")},
-            {Tool.Breathblade, ("hold_blade", "blade_swing")}, {Tool.SiaddBlade, ("hold_blade", "blade_swing")},
-            {Tool.SurveyBow, ("hold_bow", "bow_release")}, {Tool.SurveyBowPlus, ("hold_bow", "bow_release")},
-            {Tool.PortalGun, ("hold_pistol", "pistol_fire")},
-            {Tool.Vow, ("", "throw")}, {Tool.VowPlusPlus, ("", "throw")}, {Tool.YewwoodBranch, ("", "throw")},
+            {Tool.Lance, ("hold_lance", "lance_thrust")}, {Tool.LanceTwo, ("hold_lance", "lance_thrust")},
+            {Tool.LanceThree, ("hold_lance", "lance_thrust")},
+            {Tool.Blade, ("hold_blade", "blade_swing")}, {Tool.BladeTwo, ("hold_blade", "blade_swing")},
+            {Tool.Bow, ("hold_bow", "bow_release")}, {Tool.BowTwo, ("hold_bow", "bow_release")},
+            {Tool.Portal, ("hold_pistol", "pistol_fire")},
+            {Tool.Vow, ("", "throw")}, {Tool.VowTwo, ("", "throw")}, {Tool.Cage, ("", "throw")},
         };
 
         private static readonly string[] UpperBones =
@@ -62,20 +62,20 @@ namespace Zenrolix
 
         private static readonly Dictionary<Tool, HandSet> HeldBy = new()
         {
-            {Tool.LwLance, new("lance", "lance_hold", "lance_fire")},
-            {Tool.LwLancePlus, new("lance", "lance_hold", "lance_fire")},
-            {Tool.LwLancePlusPlus, new("lance", "lance_hold", "lance_fire")},
-            {Tool.Breathblade, new("blade", "blade_hold", "blade_swing")},
-            {Tool.SiaddBlade, new("blade", "blade_hold", "blade_swing")},
-            {Tool.SurveyBow, new("bow", "bow_hold", "bow_release")},
-            {Tool.SurveyBowPlus, new("bow", "bow_hold", "bow_release")},
-            {Tool.PortalGun, new("portal_gun", "pistol_hold", "pistol_fire")},
+            {Tool.Lance, new("lance", "lance_hold", "lance_fire")},
+            {Tool.LanceTwo, new("lance", "lance_hold", "lance_fire")},
+            {Tool.LanceThree, new("lance", "lance_hold", "lance_fire")},
+            {Tool.Blade, new("blade", "blade_hold", "blade_swing")},
+            {Tool.BladeTwo, new("blade", "blade_hold", "blade_swing")},
+            {Tool.Bow, new("bow", "bow_hold", "bow_release")},
+            {Tool.BowTwo, new("bow", "bow_hold", "bow_release")},
+            {Tool.Portal, new("portal_gun", "pistol_hold", "pistol_fire")},
             {Tool.Vow, new("vow", "fist_hold", "throw")},
-            {Tool.VowPlusPlus, new("vow", "fist_hold", "throw")},
-            {Tool.LwStaff, new(null, "reach", "build")},
-            {Tool.LwStaffPlus, new(null, "reach", "build")},
-            {Tool.YewwoodBranch, new(null, "idle", "throw")},
-            {Tool.Sia, new(null, "idle", "cast")},
+            {Tool.VowTwo, new("vow", "fist_hold", "throw")},
+            {Tool.Build, new(null, "reach", "build")},
+            {Tool.Mend, new(null, "reach", "build")},
+            {Tool.Cage, new(null, "idle", "throw")},
+            {Tool.Tether, new(null, "idle", "cast")},
         };
 
         private static readonly HandSet Unarmed = new(null, "idle", "punch");
@@ -170,8 +170,8 @@ namespace Zenrolix
         // --- the vessel bench: eleven stations, in build order -------------------------
         private static readonly Station[] BuildStations =
         {
-            Station.Hull, Station.Deck, Station.Railing, Station.Planter, Station.Workbench, Station.Still,
-            Station.Loom, Station.Forge, Station.Lantern, Station.Shrine, Station.Beacon,
+            Station.Mooring, Station.Sail, Station.Sentinel, Station.Hearth, Station.Bench, Station.Condenser,
+            Station.Loom, Station.Resonator, Station.Lantern, Station.Anchor, Station.Beacon,
         };
 
         private static readonly Godot.Color Ink = new(0.86f, 0.94f, 0.96f);
@@ -181,10 +181,10 @@ namespace Zenrolix
         // --- the upgrade ladder ---------------------------------------------------------
         private static readonly Zenrolix.Rules.Tool[] UpgradePath =
         {
-            Tool.SurveyBow, Tool.LwLancePlus, Tool.FatBlenderII,
-            Tool.Breathblade, Tool.SurveyBowPlus, Tool.Vow,
-            Tool.EtherLust, Tool.SiaddBlade, Tool.LwLancePlusPlus,
-            Tool.VerasPlane, Tool.VowPlusPlus,
+            Tool.Bow, Tool.LanceTwo, Tool.Halo,
+            Tool.Blade, Tool.BowTwo, Tool.Vow,
+            Tool.Wings, Tool.BladeTwo, Tool.LanceThree,
+            Tool.HaloTwo, Tool.VowTwo,
         };
 
         private static readonly string[] Landmarks = {"diner_sign", "carousel", "ring"};
@@ -196,12 +196,12 @@ namespace Zenrolix
 
         // what the bar holds at first, and what counts as equipment
         private static readonly Tool[] DefaultBar =
-            {Tool.Sia, Tool.Lampwick, Tool.LwStaff, Tool.LwLance, Tool.LwStaffPlus};
+            {Tool.Tether, Tool.Tear, Tool.Build, Tool.Lance, Tool.Mend};
 
         private static readonly Tool[] Equipment =
         {
-            Tool.Sia, Tool.Lampwick, Tool.LwStaff, Tool.LwLance, Tool.SurveyBow, Tool.Breathblade,
-            Tool.Vow, Tool.YewwoodBranch, Tool.LwStaffPlus, Tool.PortalGun, Tool.FatBlenderII, Tool.EtherLust,
+            Tool.Tether, Tool.Tear, Tool.Build, Tool.Lance, Tool.Bow, Tool.Blade,
+            Tool.Vow, Tool.Cage, Tool.Mend, Tool.Portal, Tool.Halo, Tool.Wings,
         };
 
         private static readonly Supply[] Materials =

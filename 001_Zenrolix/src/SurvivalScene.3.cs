@@ -220,7 +220,7 @@ public partial class SurvivalScene : Node3D
     /// </summary>
     void Wingbeat(bool paused)
     {
-        if (paused || _motor.Grounded || !_sim.HasTool(Tool.Runners)) return;
+        if (paused || _motor.Grounded || !_sim.HasTool(Tool.Wings)) return;
         // A fresh press spends the air jump. Holding jump glides only when no air jump is ready or
         // the press is not new.
         if (_motor.AirJumpReady && Input.IsActionJustPressed("jump"))
@@ -240,20 +240,20 @@ public partial class SurvivalScene : Node3D
             case Tool.Tether: Throw(); break;
             // Pieces 0 and 1 are the two deck shapes. From 2 up, the index points into
             // BuildStations shifted by two.
-            case Tool.Hull when _piece < 2:
+            case Tool.Build when _piece < 2:
                 Act(Verb.Place, _piece);
                 break;
-            case Tool.Hull:
+            case Tool.Build:
                 Act(Verb.Station, (int)BuildStations[_piece - 2]);
                 break;
-            case Tool.Bolt:
+            case Tool.Mend:
                 Act(Verb.Mend);
                 break;
-            case Tool.Fuse:
-                Cue(StrikeFor(Tool.Fuse));
+            case Tool.Portal:
+                Cue(StrikeFor(Tool.Portal));
                 Note(FirePortal());
                 break;
-            case Tool.Oar:
+            case Tool.Paddle:
                 // The oar, blade, vow and chisel share one cooldown, so switching tools does not
                 // reset the wait.
                 if (_bladeCooldown > 0f) break;
@@ -262,7 +262,7 @@ public partial class SurvivalScene : Node3D
                 _sound.Play("tether", 0.5f, 0.15f, DanceBeat, 0.04f);
                 Act(Verb.Paddle);
                 break;
-            case Tool.Blade:
+            case Tool.Lance:
                 if (_bladeCooldown > 0f) break;
                 _bladeCooldown = _sim.LanceLevel >= 2 ? ThrustStale : 0.42f;
                 Act(Verb.Lance);
@@ -283,7 +283,7 @@ public partial class SurvivalScene : Node3D
                 _sound.Play("tether", HeartHit, 0.15f, EmbraceReach, 0.04f);
                 Act(Verb.Vow);
                 break;
-            case Tool.Chisel:
+            case Tool.Blade:
                 if (_bladeCooldown > 0f) break;
                 _bladeCooldown = 0.45f;
                 _swingPulse = ThrustStale;
@@ -625,7 +625,7 @@ public partial class SurvivalScene : Node3D
             _current.SailSet = !_current.SailSet;
             return _current.SailSet ? "the sail fills" : "the sail is furled";
         }
-        if (!_sim.HasStation(Station.VoidAnchor))
+        if (!_sim.HasStation(Station.Mooring))
             return "the current carries the vessel. build a void anchor (Tab) to hold it still";
         _current.AnchorDown = !_current.AnchorDown;
         return _current.AnchorDown
@@ -636,7 +636,7 @@ public partial class SurvivalScene : Node3D
     /// <summary>A stroke from the deck's edge pushes the vessel the way it is swept.</summary>
     string Paddle(Body body, Vector3 dir)
     {
-        if (!_sim.HasTool(Tool.Oar)) return "make a paddle (Tab)";
+        if (!_sim.HasTool(Tool.Paddle)) return "make a paddle (Tab)";
         if (body.Adrift || body.Landed || body.Diving) return "paddle from the vessel's deck";
         if (!NearEdge(body.X, body.Z)) return "stand at the deck's edge to paddle";
         if (Anchored) return "the anchor holds the vessel. weigh it first (U)";

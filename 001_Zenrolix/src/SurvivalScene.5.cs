@@ -176,7 +176,7 @@ public partial class SurvivalScene
 	/// </summary>
 	int DemoMien()
 	{
-		var tools = new Tool?[] { Tool.Spear, Tool.Vault, Tool.Bow, Tool.Ward, Tool.Crown, null };
+		var tools = new Tool?[] { Tool.Lance, Tool.Portal, Tool.Bow, Tool.Blade, Tool.HaloTwo, null };
 		int phase = (int)(_demoClock / 4f);
 		var tool = tools[phase % tools.Length];
 		// The countup changes every BeamHeight seconds, so the demo figure repeats its strike at

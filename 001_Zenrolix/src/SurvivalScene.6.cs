@@ -119,11 +119,11 @@ public partial class SurvivalScene : Node3D
         // Each tool group checks its own unlock: lances need a lance level, blades a blade level,
         // listed tools must be owned, and any other tool in the table counts as armed.
         if (HeldTool is Rules.Tool t && HeldBy.TryGetValue(t, out var set) &&
-            (t is Rules.Tool.Lance or Rules.Tool.BreakerLance or Rules.Tool.SoulLance
+            (t is Rules.Tool.Lance or Rules.Tool.LanceTwo or Rules.Tool.LanceThree
                 ? _sim.LanceLevel > 0
-                : t is Rules.Tool.RepairBlade or Rules.Tool.StationBlade
+                : t is Rules.Tool.Blade or Rules.Tool.BladeTwo
                     ? _sim.BladeLevel > 0
-                    : t is Rules.Tool.RepairKit or Rules.Tool.Bow or Rules.Tool.DrainStaff or Rules.Tool.VowStone
+                    : t is Rules.Tool.Mend or Rules.Tool.Bow or Rules.Tool.BowTwo or Rules.Tool.Vow
                         ? _sim.HasTool(t)
                         : true))
             return set;
@@ -388,7 +388,7 @@ public partial class SurvivalScene : Node3D
     {
         _castPulse = 0.35f;
         // Planter use falls on the held set's use clip; all other tools cast.
-        _handQueued = HeldTool == Rules.Tool.Planter ? Holding().Use : "cast";
+        _handQueued = HeldTool == Rules.Tool.Portal ? Holding().Use : "cast";
         _sound.Play("tether", DanceBeat, 0.06f, 1f, 0.04f);
     }
 
@@ -560,7 +560,7 @@ public partial class SurvivalScene : Node3D
             rightPos = new Vector3(0.18f, -0.25f, -0.48f + pulse * 0.08f);
             rightRot = new Vector3(0.95f + pulse * ThrustStale, 0.10f, -0.15f);  // cranked overhead, ready to fire
         }
-        else if (Building || HeldTool == Rules.Tool.BuildKit)
+        else if (Building || HeldTool == Rules.Tool.Build)
         {
             rightPos = new Vector3(0.14f, -0.20f, -0.50f);
             rightRot = new Vector3(ThrustStale, 0.10f, -0.20f);  // out near the build organ

@@ -146,7 +146,7 @@ public partial class SurvivalScene : Node3D
         _goal.Text = "→ " + Objective() + (next.Length > 0 ? "\n" + next : "");
         _healthBar.Value = me.Health;
 
-        string lanceText = _sim.HasTool(Tool.EtherBow) ? $"   arrows {_sim.LanceCharge}" : "";
+        string lanceText = _sim.HasTool(Tool.Bow) ? $"   arrows {_sim.LanceCharge}" : "";
         _bag.Text = $"ether {_sim.Ether}   ash {_sim.Ash}   filament {_sim.FilamentHeld}{(_sim.FilamentPresent ? "+" : "")}   glass {_sim.Glass}   echoes {_sim.Echoes}   way {_sim.WayEchoes}/3{(_sim.Scales > 0 ? $"   scales {_sim.Scales}" : "")}{(_sim.Silk > 0 ? $"   starsilk {_sim.Silk}" : "")}{(_sim.Tonics > 0 ? $"   tonics {_sim.Tonics} (H)" : "")}{lanceText}";
         _story.Text = _passage.Escaped ? _passage.Beat : (_saga.Current?.Opening ?? _passage.Beat);
 
@@ -230,11 +230,11 @@ public partial class SurvivalScene : Node3D
                 ControlMap.KeyName("rig") + ") to stay";
         }
         int metres = Mathf.Max(0, Mathf.RoundToInt(gap));
-        if (_sim.HasStation(Station.Mast))
+        if (_sim.HasStation(Station.Sail))
         {
             return $"an island {metres} m off: take the sheet at the mast ({ControlMap.KeyName("sail")}) and look toward it";
         }
-        if (_sim.HasTool(Tool.DevourShoe))
+        if (_sim.HasTool(Tool.Paddle))
         {
             return $"an island {metres} m off: paddle toward it from the deck's edge, or let the current take you";
         }
@@ -247,7 +247,7 @@ public partial class SurvivalScene : Node3D
         float len = new Vector2(_sea.SpeedX, _sea.SpeedZ).Length();
         if (Anchored) return "anchored: the vessel holds still    " + ControlMap.KeyName("rig") + " weighs the anchor";
         if (_sheet) return $"you hold the sheet: the sail turns the way you look    {len:0.0} m/s";
-        if (_sim.HasStation(Station.Mast) && _current.SailSet) return $"under sail    {len:0.0} m/s";
+        if (_sim.HasStation(Station.Sail) && _current.SailSet) return $"under sail    {len:0.0} m/s";
         if (_sea.Aground) return "aground";
         return $"drifting on the current    {len:0.0} m/s";
     }
@@ -301,9 +301,9 @@ public partial class SurvivalScene : Node3D
         if (_sheet) return $"at the mast: the sail turns the way you look    {ControlMap.KeyName("sail")} let go    {ControlMap.KeyName("rig")} furl";
         if (_offDeck && !_onDock && Swimming())
             return $"WASD swim    {ControlMap.KeyName("rise")} up (at the deck or a beach: climb out)    {ControlMap.KeyName("sink")} dive";
-        if (HeldTool == Tool.DevourShoe && !_offDeck && !_diving)
+        if (HeldTool == Tool.Paddle && !_offDeck && !_diving)
             return "paddle: click at the deck's edge, and the vessel goes the way you look";
-        if (_diving && HeldTool == Tool.PortalGun)
+        if (_diving && HeldTool == Tool.Portal)
         {
             return PortalHint();
         }
@@ -320,27 +320,27 @@ public partial class SurvivalScene : Node3D
                 : "E turns the mirror you stand by    bring the light into the pink heart    one mirror is a decoy";
         }
         if (_diving)
-            return _sim.HasTool(Tool.PortalGun)
+            return _sim.HasTool(Tool.Portal)
                 ? "walk into the glows to take them    a glow up high? the portal gun reaches it    the tear takes you back"
                 : "walk into the glows to take them    a glow up high needs the portal gun (workbench)    the tear takes you back";
         string tear = TearHint();
         if (tear.Length > 0) return tear;
         return HeldTool switch
         {
-            Tool.Hook => "tether: click to throw the hook, hold while it catches something to draw it in. let go or right click to drop    F1 keys    Tab craft",
+            Tool.Tether => "tether: click to throw the hook, hold while it catches something to draw it in. let go or right click to drop    F1 keys    Tab craft",
             Tool.Tear => "tear: hold click on debris waiting beside the hull to look inside",
-            Tool.Heal => "build " + PieceName(_piece) +
+            Tool.Build => "build " + PieceName(_piece) +
                 (_piece >= 2 ? $": click a grown section    {Crafting.Describe(Crafting.Stations[BuildStations[_piece - 2]])}    right click next"
                 : ": click an open edge (1 filament)    right click next piece"),
             Tool.Lance => "lance: click to thrust. it reaches 5 m: meet them close    free to use",
-            Tool.EtherBow => $"ether bow: hold click to shoot    {_sim.LanceCharge} arrows charged, 1 loosh per 3",
-            Tool.Repair => "mend: click a worn section (1 ether), or a whole one to plate it (2 glass, triple life)",
+            Tool.Bow => $"ether bow: hold click to shoot    {_sim.LanceCharge} arrows charged, 1 loosh per 3",
+            Tool.Mend => "mend: click a worn section (1 ether), or a whole one to plate it (2 glass, triple life)",
             Tool.Blade => $"ward blade: click to sweep. it cuts every shade within {(_sim.BladeLevel == 2 ? 4f : 3f):0} m in front. costs nothing",
             Tool.Vow => _sim.VowLevel == 2
                 ? "the eternal vow: click to throw. it leaps through 4 shades within 8 m of each other. costs nothing"
                 : "the vow: click to throw the rings. they leap through 3 shades within 6 m of each other and come home. costs nothing",
             Tool.Cage => $"tesseract cage: {(_cageReady > 0 ? $"folding back    {Mathf.CeilToInt(_cageReady)} s" : "click to throw. it holds every shade within 4 m of where it lands for 3 s")}",
-            Tool.PortalGun => _diving
+            Tool.Portal => _diving
                 ? PortalHint()
                 : "portal gun: it works inside debris. click a pale panel for each door, then walk through",
             null => "an empty slot    B opens the keep to put a tool here",

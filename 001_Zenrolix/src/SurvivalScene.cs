@@ -517,7 +517,7 @@ public partial class SurvivalScene : Node3D
     /// strike at a boss or the beast. The upgraded vow hits harder and jumps further.</summary>
     string ThrowVow(VoidSurvival.Body body, Vector3 hand, Vector3 dir)
     {
-        if (!_sim.HasTool(Tool.Oath)) return "make the vow at the workbench";
+        if (!_sim.HasTool(Tool.Vow)) return "make the vow at the workbench";
         // Only vow level 2 counts as the tesseract. It raises damage from 20 to 30, jumps from 2
         // to 3, and jump distance from 6 to 8.
         bool tesseract = _sim.VowLevel == 2;
