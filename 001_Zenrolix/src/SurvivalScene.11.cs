@@ -296,12 +296,12 @@ public partial class SurvivalScene : Node3D
         foreach (var shade in _sim.Shades.All)
             _met.Add(shade.Kind switch
             {
-                ShadeKind.Stalker => "wraith",
-                ShadeKind.Rival => "mirror",
-                ShadeKind.Watcher => "gazer",
-                ShadeKind.Prophet => "seraph",
+                ShadeKind.Wraith => "wraith",
+                ShadeKind.Mirror => "mirror",
+                ShadeKind.Gazer => "gazer",
+                ShadeKind.Seraph => "seraph",
                 ShadeKind.Leech => "leech",
-                ShadeKind.Jilted => "jilted",
+                ShadeKind.Twin => "jilted",
                 _ => "shade",
             });
         var boss = _saga.Boss;
@@ -310,11 +310,11 @@ public partial class SurvivalScene : Node3D
         if (boss != null)
             _met.Add(boss.Kind switch
             {
-                BossKind.Keyhole => "warden",
-                BossKind.Heart => "choir",
-                BossKind.Winters => "eclipse",
-                BossKind.Gossamer => "moth",
-                BossKind.Oracle => "watcher",
+                BossKind.Warden => "warden",
+                BossKind.Choir => "choir",
+                BossKind.Eclipse => "eclipse",
+                BossKind.Moth => "moth",
+                BossKind.Keyhole => "watcher",
                 _ => "divide",
             });
         // A keyhole boss brought down is recorded under "watcher", the same key the oracle boss
@@ -427,16 +427,16 @@ public partial class SurvivalScene : Node3D
     /// Where each material comes from, and what it is for.
     static (string from, string use) MaterialUse(Supply kind) => kind switch
     {
-        Supply.Diamond => ("pink diamonds; the condenser; inside debris", "food (it heals you), lance charge, dive tolls, leaving"),
-        Supply.Mote => ("teal motes; the loom's upkeep", "stations, mending, the loom, tools"),
-        Supply.Silver => ("lilac motes; islands; broken debris", "stations, the condenser's loosh"),
-        Supply.Lumber => ("the glow on the deck; the loom; broken debris", "new deck sections"),
-        Supply.Scrap => ("broken debris; inside debris", "stations, tools, plating sections"),
-        Supply.Charge => ("inside debris only", "the resonator, rift anchor, portal gun, lance II, the beacon"),
-        Supply.Rift => ("inside debris, rarely", "three call the beacon: the way out"),
+        Supply.Loosh => ("pink diamonds; the condenser; inside debris", "food (it heals you), lance charge, dive tolls, leaving"),
+        Supply.Ether => ("teal motes; the loom's upkeep", "stations, mending, the loom, tools"),
+        Supply.Ash => ("lilac motes; islands; broken debris", "stations, the condenser's loosh"),
+        Supply.Filament => ("the glow on the deck; the loom; broken debris", "new deck sections"),
+        Supply.Glass => ("broken debris; inside debris", "stations, tools, plating sections"),
+        Supply.Echo => ("inside debris only", "the resonator, rift anchor, portal gun, lance II, the beacon"),
+        Supply.WayEcho => ("inside debris, rarely", "three call the beacon: the way out"),
         Supply.Core => ("the warden, brought down", "the halo and lance III"),
         Supply.Prism => ("gazers, put out (from chapter IV)", "the prism edge (ward blade II), the prism bow (bow II)"),
-        Supply.Etherglass => ("the ash moth, brought down; seraphs, put out", "the ether sail"),
+        Supply.Silk => ("the ash moth, brought down; seraphs, put out", "the ether sail"),
         _ => ("sluggle, brought down", "lance II and the beacon"),
     };
 
@@ -471,7 +471,7 @@ public partial class SurvivalScene : Node3D
             int n = _sim.Count(kind);
             // Rift is shown against three, the number that calls the beacon; for example two rifts
             // read "2/3".
-            count.Text = kind == Supply.Rift ? $"{n}/3" : n.ToString();
+            count.Text = kind == Supply.WayEcho ? $"{n}/3" : n.ToString();
             count.AddThemeColorOverride("font_color", n > 0 ? Ink : Dim);
         });
         return card;

@@ -90,7 +90,7 @@ public partial class SurvivalScene : Node3D
             at = PiecePoint(clock) + Vector3.Up * 1.4f;
             // A Lit clock still has to be drawn in; in any other state it is ready to tear and
             // dive.
-            name = clock.State == DebrisState.Lit ? "the key's clock: draw it in" : "the key's clock: tear it, dive";
+            name = clock.State == DebrisState.Drifting ? "the key's clock: draw it in" : "the key's clock: tear it, dive";
             return true;
         }
         if (step == "carry the key to the keyhole (it comes to the vessel's edge) and turn it: E beside it")
@@ -143,7 +143,7 @@ public partial class SurvivalScene : Node3D
         }
 
         // The unlock, once: a flash and a sound at the watcher.
-        if (_saga.Unlocked && !_unlockedSeen && _saga.Boss is { Kind: BossKind.Watcher })
+        if (_saga.Unlocked && !_unlockedSeen && _saga.Boss is { Kind: BossKind.Keyhole })
         {
             FlashAt(_bossNode?.GlobalPosition ?? KeyholeAt());
             _sound.Play("build", 1.0f, ThrustStale, 0.7f, 0.04f);
@@ -279,14 +279,14 @@ public partial class SurvivalScene : Node3D
         var boss = _saga.Boss;
         // Any mismatch between the saga's boss, the shown boss and the node hides the beam, so a
         // replaced boss never keeps the watcher's light.
-        if (boss == null || boss.Kind != BossKind.Watcher || _bossNode == null || _bossShown != BossKind.Watcher)
+        if (boss == null || boss.Kind != BossKind.Keyhole || _bossNode == null || _bossShown != BossKind.Keyhole)
         {
             HideBeam();
             return;
         }
         // The lids follow the boss's rise and shut when the eye contracts;
         // the pupil widens while dilated and pulses while charging.
-        float target = boss.Eye == EyeState.Contracted ? 0f : Mathf.Clamp(boss.Rise * 1.6f, 0f, 1f);
+        float target = boss.Eye == EyeState.Blink ? 0f : Mathf.Clamp(boss.Rise * 1.6f, 0f, 1f);
         // Closing moves at a fixed 6 per second, opening at DuetWindow per second.
         _lidOpen = Mathf.MoveToward(_lidOpen, target, _frame * (target < _lidOpen ? 6f : DuetWindow));
         float goal = !boss.Dilated ? 1f : boss.Charging ? 1.9f + 0.15f * Mathf.Sin(_time * 14f) : 2.1f;

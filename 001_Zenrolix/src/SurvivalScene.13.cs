@@ -295,8 +295,8 @@ public partial class SurvivalScene : Node3D
     /// elsewhere.</summary>
     private static int PrizeIndex(DebrisField.Host host) => (host.Room % Layouts.Length) switch
     {
-        5 => host.Loot.FindLastIndex(l => l.Kind == Supply.SurveyBasic),
-        6 => host.Loot.FindLastIndex(l => l.Kind == Supply.SurveyAdvanced),
+        5 => host.Loot.FindLastIndex(l => l.Kind == Supply.Prism),
+        6 => host.Loot.FindLastIndex(l => l.Kind == Supply.Silk),
         _ => -1
     };
 

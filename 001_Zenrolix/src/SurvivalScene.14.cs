@@ -352,14 +352,14 @@ public partial class SurvivalScene : Node3D
             _sim.Shades.Calm = true;
             _sim.TakeLoosh(40);
             var heldPiece = _sim.Debris.Place(DebrisShape.Anvil, true, true, 0f, 0f, 0f, 2);
-            _sim.Debris.Find(heldPiece).State = DebrisState.Rising;
+            _sim.Debris.Find(heldPiece).State = DebrisState.Parked;
             _sim.Debris.Find(heldPiece).Slot = 0;
         }
         if (_net.Current == NetSession.Mode.Client)
         {
             if (!_smokeDove && _smokeClock > HookCatchDebris)
             {
-                var dug = _sim.Debris.All.FirstOrDefault(p => p.State == DebrisState.Rising);
+                var dug = _sim.Debris.All.FirstOrDefault(p => p.State == DebrisState.Parked);
                 if (dug != null)
                 {
                     _smokeDove = true;
@@ -444,7 +444,7 @@ public partial class SurvivalScene : Node3D
 
     private void BuildOnFresh(Station kind)
     {
-        _sim.Grant(Supply.Ratline, 1);
+        _sim.Grant(Supply.Filament, 1);
         Expect(_sim.TryCraft(), "could not grow a section");
         var tiles = _sim.Tiles();
         // The new section is taken to be the last tile in the list, and its centroid is the mean

@@ -142,7 +142,7 @@ public partial class SurvivalScene : Node3D
         GD.Print("PLAYTEST embrace: ness runs to him and lifts him");
 
         // the duet
-        _sim.Shades.Summon(_sim, 1, ShadeKind.Blighted);
+        _sim.Shades.Summon(_sim, 1, ShadeKind.Twin);
         IReadOnlyList<Zenrolix.Rules.ShadeSwarm.Shade> shades = _sim.Shades.All;
         Zenrolix.Rules.ShadeSwarm.Shade blighted = shades[shades.Count - 1];
         int blightedHealth = blighted.Health;
@@ -168,7 +168,7 @@ public partial class SurvivalScene : Node3D
         }
 
         // a section and a station on it
-        _sim.Grant(Supply.Hull, 1);
+        _sim.Grant(Supply.Filament, 1);
         Expect(_sim.TryCraft(), "could not grow a section");
         List<VoidSurvival.TileShape> tiles = _sim.Tiles();
         VoidSurvival.TileShape tile = tiles[tiles.Count - 1];
@@ -217,8 +217,8 @@ public partial class SurvivalScene : Node3D
         Vector3 drift = new Vector3(pose.OriginX + 12f, pose.OriginY + 10f, pose.OriginZ + 6f);
         int debris = _sim.Debris.Place(DebrisShape.Hulk, true, true, drift.X, drift.Y, drift.Z, 1);
         cast = Hand();
-        string hooked = Perform(Me, Verb.Hook, cast, (drift - cast).Normalized());
-        Expect(_sim.Debris.Find(debris)?.State == DebrisState.Hooked, $"debris not hooked ({hooked})");
+        string hooked = Perform(Me, Verb.Tether, cast, (drift - cast).Normalized());
+        Expect(_sim.Debris.Find(debris)?.State == DebrisState.Reeling, $"debris not hooked ({hooked})");
         // At most 300 steer intervals are allowed for the debris to park.
         for (int i = 0; i < 300 && _sim.Debris.Find(debris)?.State != DebrisState.Parked; i++) StepDebris(SteerInterval);
         Expect(_sim.Debris.Find(debris)?.State == DebrisState.Parked, "debris did not park");
@@ -247,9 +247,9 @@ public partial class SurvivalScene : Node3D
         // the portal gun in the host's room
         DebrisField.Host host = _sim.Debris.HostOf(_myId);
         int glass = _sim.Glass;
-        _sim.Grant(Supply.Mirror, 1);
+        _sim.Grant(Supply.Echo, 1);
         _sim.Grant(Supply.Glass, 4);
-        _sim.Grant(Supply.Pane, 2);
+        _sim.Grant(Supply.Ether, 2);
         if (!_sim.HasStation(Station.Bench)) BuildOnFresh(Station.Bench);
         VoidSurvival.StationView bench = _sim.Stations().First(v => v.Kind == Station.Bench);
         // Stand at 85% of the bench's coordinates so the bench is within reach.
@@ -302,7 +302,7 @@ public partial class SurvivalScene : Node3D
         GD.Print($"PLAYTEST host: took {host.Loot.Count}, way echoes {_sim.WayEchoes}");
 
         // the lance station, and the lance at the sluggle
-        _sim.Grant(Supply.Hull, 1);
+        _sim.Grant(Supply.Filament, 1);
         Expect(_sim.TryCraft(), "could not grow a second section");
         tiles = _sim.Tiles();
         tile = tiles[tiles.Count - 1];
@@ -350,7 +350,7 @@ public partial class SurvivalScene : Node3D
             Vector3 shotFrom = pylon + new Vector3(0f, 0.5f, 6f);
             // Clear the cooldown so every ring's pylon can be shot in turn.
             _lanceCooldown = 0f;
-            string shot = Perform(Me, Verb.Shoot, shotFrom, (pylon - shotFrom).Normalized());
+            string shot = Perform(Me, Verb.Bow, shotFrom, (pylon - shotFrom).Normalized());
             GD.Print($"PLAYTEST pylon {ring}: {shot}");
         }
         Expect(_saga.Solved(0), "the shore shrine did not open");
@@ -367,14 +367,14 @@ public partial class SurvivalScene : Node3D
         // Shoot from 60% of the warden's coordinates toward the core, so the shot must pass its
         // shields.
         Vector3 nearCore = DeckPoint(warden.X * 0.6f, warden.Y * 0.6f, warden.Z * 0.6f);
-        string atCore = Perform(Me, Verb.Shoot, nearCore, (core - nearCore).Normalized());
+        string atCore = Perform(Me, Verb.Bow, nearCore, (core - nearCore).Normalized());
         Expect(warden.Health == warden.MaxHealth, $"the warden's core was hurt through its shields ({atCore})");
         float sx = 0f, sy = 0f, sz = 0f;
         warden.PartPoint(0, ref sx, ref sy, ref sz);
         Vector3 shield = DeckPoint(sx, sy, sz);
         // Shoot from 3 m beyond the shield, on the side away from the core.
         Vector3 nearShield = shield + (shield - core).Normalized() * 3f;
-        string atShield = Perform(Me, Verb.Shoot, nearShield, (shield - nearShield).Normalized());
+        string atShield = Perform(Me, Verb.Bow, nearShield, (shield - nearShield).Normalized());
         // The shield started at 30 or more, so any harm takes it below 30.
         Expect(warden.Parts[0] < 30, $"the shield took no harm ({atShield})");
         GD.Print($"PLAYTEST warden: {atCore} / {atShield}");

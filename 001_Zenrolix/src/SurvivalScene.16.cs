@@ -28,8 +28,8 @@ public partial class SurvivalScene : Node3D
         if (_demo.Length == 0) return;
         _sim.Shades.Calm = true;
         _sim.TakeLoosh(80);
-        _sim.Grant(Supply.ShadeSilk, 12); _sim.Grant(Supply.Driftwood, 12); _sim.Grant(Supply.Ferrock, 8);
-        _sim.Grant(Supply.ChartShard, 3); _sim.Grant(Supply.AnglersBait, 6);
+        _sim.Grant(Supply.Glass, 12); _sim.Grant(Supply.Ether, 12); _sim.Grant(Supply.Ash, 8);
+        _sim.Grant(Supply.Echo, 3); _sim.Grant(Supply.Filament, 6);
         // Each TryCraft runs against the supplies granted just above; the new tiles they add are
         // what the station loop reads from index 6 on.
         _sim.TryCraft(); _sim.TryCraft(); _sim.TryCraft(); _sim.TryCraft();
@@ -58,8 +58,8 @@ public partial class SurvivalScene : Node3D
         switch (_demo)
         {
             case "portal": case "lance": case "blade": case "wings": case "keep": case "cage": case "bow": case "vow": case "waybench":
-                _sim.Grant(Supply.ShadeSilk, 8); _sim.Grant(Supply.Driftwood, 6);
-                _sim.Grant(Supply.ChartShard, 2); _sim.Grant(Supply.AnglersBait, 1);
+                _sim.Grant(Supply.Glass, 8); _sim.Grant(Supply.Ether, 6);
+                _sim.Grant(Supply.Echo, 2); _sim.Grant(Supply.Filament, 1);
                 _sim.TryCraft();
                 // The newest tile, added by the TryCraft just above, becomes the waybench site.
                 var w = _sim.Tiles()[^1];
@@ -75,14 +75,14 @@ public partial class SurvivalScene : Node3D
         if (_demo is "portal" or "exit")
         {
             var d = _sim.Debris.Place(DebrisShape.Spire, true, true, 0f, 0f, 0f, 0);
-            _sim.Debris.Find(d).State = DebrisState.Salvaged;
+            _sim.Debris.Find(d).State = DebrisState.Parked;
             _sim.Debris.TryDive(_sim, _sim.Lead, d, out _, out _);
             _yaw = 0f; _pitch = 0.12f;
         }
         if (_demo == "lance") { _yaw = 0f; _pitch = 0.05f; }
         if (_demo == "blade")
         {
-            _sim.Grant(Supply.ShadeSilk, 3); _sim.Grant(Supply.Driftwood, 2);
+            _sim.Grant(Supply.Glass, 3); _sim.Grant(Supply.Ether, 2);
             _sim.TryLearn(Tool.Blink, out _);
             _yaw = 0f; _pitch = 0.05f;
         }
@@ -97,7 +97,7 @@ public partial class SurvivalScene : Node3D
                 for (var ring = 1; ring <= 3; ring++) _saga.LightPylon(shore, Enumerable.Range(0, 3).First(p => Saga.Rings(shore, p) == ring));
                 _saga.TakeMemory(_sim, shore, ref memory);
             }
-            _sim.Grant(Supply.AnglersBait, 1);
+            _sim.Grant(Supply.Filament, 1);
             _sim.TryCraft();
             var m = _sim.Tiles()[^1];
             var x = (m.Ax + m.Bx + m.Cx) / 3f; var z = (m.Az + m.Bz + m.Cz) / 3f;
@@ -138,7 +138,7 @@ public partial class SurvivalScene : Node3D
         }
         if (_demo == "twins")
         {
-            _sim.Shades.Summon(_sim, 1, ShadeKind.Moth);
+            _sim.Shades.Summon(_sim, 1, ShadeKind.Twin);
             var o = 0;
             foreach (var s in _sim.Shades.All)
             {
@@ -152,10 +152,10 @@ public partial class SurvivalScene : Node3D
         {
             _sim.Shades.Summon(_sim, 1, ShadeKind.Tether);
             _sim.Shades.Summon(_sim, 1, ShadeKind.Weaver);
-            _sim.Shades.Summon(_sim, 1, ShadeKind.Wisp);
-            _sim.Shades.Summon(_sim, 1, ShadeKind.Ember);
+            _sim.Shades.Summon(_sim, 1, ShadeKind.Shade);
+            _sim.Shades.Summon(_sim, 1, ShadeKind.Seraph);
             _sim.Shades.Summon(_sim, 1, ShadeKind.Glint);
-            _sim.Shades.Summon(_sim, 1, ShadeKind.Moth);
+            _sim.Shades.Summon(_sim, 1, ShadeKind.Twin);
             var o = 0;
             foreach (var s in _sim.Shades.All)
             {
@@ -163,7 +163,7 @@ public partial class SurvivalScene : Node3D
                 s.Y = 2.4f;
                 s.Z = -10.422649f;
                 o++;
-                if (s.Kind == ShadeKind.Ember) { s.X = 2.5f; s.Y = 3.6f; }
+                if (s.Kind == ShadeKind.Seraph) { s.X = 2.5f; s.Y = 3.6f; }
             }
             _sim.Shades.Calm = true;
             _yaw = 0f;
@@ -227,7 +227,7 @@ public partial class SurvivalScene : Node3D
             // host name.
             var d = _sim.Debris.Place(DebrisShape.Bollard, true, true, 0f, 0f, 0f, (byte)(_demo == "tear" ? 0 : _demo == "mirrors" ? 5 : _demo[^1] - '0'));
             var piece = _sim.Debris.Find(d);
-            piece.State = DebrisState.Salvaged;
+            piece.State = DebrisState.Parked;
             piece.Slot = 0;
             DebrisField.ParkPoint(0, _sim.HullRadius, ref piece.X, ref piece.Y, ref piece.Z);
             if (_demo != "tear") { _sim.Debris.TryDive(_sim, _sim.Lead, d, out _, out _); _yaw = 0f; _pitch = -0.05f; }
@@ -243,7 +243,7 @@ public partial class SurvivalScene : Node3D
         }
         if (_demo == "fight")
         {
-            _sim.Grant(Supply.ShadeSilk, 2); _sim.Grant(Supply.Driftwood, 2);
+            _sim.Grant(Supply.Glass, 2); _sim.Grant(Supply.Ether, 2);
             _sim.TryLearn(Tool.Lance, out _);
             _sim.Shades.Summon(_sim, 4);
             var f = 0;

@@ -33,7 +33,7 @@ public partial class SurvivalScene : Node3D
         for (int i = host.Loot.Count - 1; i >= 0; i--)
         {
             var kind = host.Loot[i].Kind;
-            if (kind != Supply.Hook && kind != Supply.Express && i != PrizeIndex(host)) return i;
+            if (kind != Supply.Key && kind != Supply.WayEcho && i != PrizeIndex(host)) return i;
         }
         return -1;
     }
@@ -247,7 +247,7 @@ public partial class SurvivalScene : Node3D
                 foreach (var (supply, wrought) in Crafting.Tools[Tool.Cage].Cost) _sim.Grant(supply, wrought);
                 _sim.TryLearn(Tool.Cage, out var _, null);
                 _sim.Shades.Calm = true;
-                _sim.Shades.Summon(_sim, 3, ShadeKind.Cur);
+                _sim.Shades.Summon(_sim, 3, ShadeKind.Shade);
                 int i = 0;
                 // The shades are spaced 1.5 apart, so the middle one (index 1) sits at X 1.0,
                 // where the camera aims.
@@ -268,7 +268,7 @@ public partial class SurvivalScene : Node3D
             // Summons only in the first 0.2s, so shades killed later are not brought back.
             if (_sim.Shades.All.Count == 0 && _demoClock < 0.2f)
             {
-                _sim.Shades.Calm = true; _sim.Shades.Summon(_sim, 3, ShadeKind.Cur);
+                _sim.Shades.Calm = true; _sim.Shades.Summon(_sim, 3, ShadeKind.Shade);
                 int i = 0; foreach (var s in _sim.Shades.All) { s.X = -3f + i * 4f; s.Y = 2.2f; s.Z = -8.422649f - i; i++; }
                 var mid = _sim.Shades.All[1];
                 var d = DeckPoint(mid.X, mid.Y, mid.Z) - _camera.GlobalPosition;

@@ -249,7 +249,7 @@ public partial class SurvivalScene
             {
                 // For a "dive inside" step only sealed, occupied pieces qualify; otherwise only
                 // drifting pieces do.
-                if (inside ? piece.State != DebrisState.Sealed || !piece.Occupied : piece.State != DebrisState.Drifting) continue;
+                if (inside ? piece.State != DebrisState.Parked || !piece.Occupied : piece.State != DebrisState.Drifting) continue;
                 Vector3 point = PiecePoint(piece);
                 float d2 = point.DistanceSquaredTo(_camera.GlobalPosition);
                 // Distances are compared squared, which keeps the same nearest piece without a

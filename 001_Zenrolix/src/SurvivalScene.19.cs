@@ -260,10 +260,10 @@ public partial class SurvivalScene : Node3D
     {
         var ash = _saga.LockAsh;
         _sim.CatchAsh(ash);
-        _sim.Grant(Supply.Echoes, 1);
+        _sim.Grant(Supply.Echo, 1);
         // The echo of the way out is granted only while the count is under 3.
         var way = _sim.WayEchoes < 3;
-        if (way) _sim.Grant(Supply.WayEchoes, 1);
+        if (way) _sim.Grant(Supply.WayEcho, 1);
         // the island wakes its own guardians
         var wraiths = 2 + _saga.Index / 2;
         _sim.Shades.Summon(_sim, wraiths, ShadeKind.Wraith);

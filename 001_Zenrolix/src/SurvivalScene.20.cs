@@ -346,9 +346,9 @@ public partial class SurvivalScene : Node3D
                 return "the keyhole opens on an eye. it rises over the deck...    get the bow ready";
             return boss.Eye switch
             {
-                EyeState.Wide => "the eye opens wide: STRIKE THE PUPIL! its ring of light on the deck follows one of you",
-                EyeState.Expose => "its light pours down: get out of the gold (or into a station's shadow), and strike the pupil",
-                EyeState.Stagger => "staggered: the eye is shut. it opens again at once",
+                EyeState.Charge => "the eye opens wide: STRIKE THE PUPIL! its ring of light on the deck follows one of you",
+                EyeState.Shine => "its light pours down: get out of the gold (or into a station's shadow), and strike the pupil",
+                EyeState.Blink => "staggered: the eye is shut. it opens again at once",
                 _ => "the pupil is a pinpoint: bolts glance off. wait for the eye to open wide",
             };
         }

@@ -50,11 +50,11 @@ public partial class SurvivalScene : Node3D
 
 	private static void DressShade(Node3D node, ShadeKind kind)
 	{
-		if (kind == ShadeKind.Wisp)
+		if (kind == ShadeKind.Shade)
 		{
 			return;
 		}
-		if (kind == ShadeKind.Wearer)
+		if (kind == ShadeKind.Twin)
 		{
 			// Colour alternates by the node's index under its parent, so neighbouring wearers tend
 			// to differ.
@@ -68,7 +68,7 @@ public partial class SurvivalScene : Node3D
 			node.AddChild(new OmniLight3D { LightColor = col, LightEnergy = DanceBeat, OmniRange = 3f });
 			return;
 		}
-		if (kind == ShadeKind.Gazer)
+		if (kind == ShadeKind.Leech)
 		{
 			// Gazer, Seraph and Lich hide the base shade's parts and add their own shape; hidden
 			// parts stay in the tree.
@@ -130,7 +130,7 @@ public partial class SurvivalScene : Node3D
 			node.AddChild(new OmniLight3D { LightColor = new Color(1f, .85f, 0.5f, 1f), LightEnergy = .9f, OmniRange = 3f });
 			return;
 		}
-		if (kind == ShadeKind.Lich)
+		if (kind == ShadeKind.Gazer)
 		{
 			foreach (Node child in node.GetChildren())
 			{
@@ -150,21 +150,21 @@ public partial class SurvivalScene : Node3D
 			node.AddChild(new OmniLight3D { LightColor = new Color(.4f, 1f, HeartHit, 1f), LightEnergy = DuetWindow, OmniRange = 4f });
 			return;
 		}
-		Color tint = kind == ShadeKind.Zombie ? new Color(1f, .15f, .45f, 1f) : new Color(.75f, .95f, 1f, 1f);
+		Color tint = kind == ShadeKind.Wraith ? new Color(1f, .15f, .45f, 1f) : new Color(.75f, .95f, 1f, 1f);
 		StandardMaterial3D mat = new()
 		{
-			AlbedoColor = new Color(tint, kind == ShadeKind.Zombie ? .7f : .45f),
+			AlbedoColor = new Color(tint, kind == ShadeKind.Wraith ? .7f : .45f),
 			Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
 			ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
 			EmissionEnabled = true,
 			Emission = tint,
-			EmissionEnergyMultiplier = kind == ShadeKind.Zombie ? 1.6f : 1f,
+			EmissionEnergyMultiplier = kind == ShadeKind.Wraith ? 1.6f : 1f,
 		};
 		foreach (Node child in node.FindChildren("*", "MeshInstance3D", true, false))
 		{
 			((MeshInstance3D)child).MaterialOverlay = mat;
 		}
-		if (kind == ShadeKind.Zombie)
+		if (kind == ShadeKind.Wraith)
 		{
 			// Zombies are drawn 1.6 times larger than other shades.
 			node.Scale = Vector3.One * 1.6f;
@@ -248,7 +248,7 @@ public partial class SurvivalScene : Node3D
 		{
 			// Each linked pair is drawn once, from the member with the lower id; a Partner of 0
 			// means no link.
-			if (shade.Kind != ShadeKind.Wearer || shade.Partner == 0 || shade.Id > shade.Partner)
+			if (shade.Kind != ShadeKind.Twin || shade.Partner == 0 || shade.Id > shade.Partner)
 			{
 				continue;
 			}
@@ -286,7 +286,7 @@ public partial class SurvivalScene : Node3D
 		int used = 0;
 		foreach (ShadeSwarm.Shade shade in _sim.Shades.All)
 		{
-			if (shade.Kind != ShadeKind.Lich || shade.Beam <= 0f)
+			if (shade.Kind != ShadeKind.Gazer || shade.Beam <= 0f)
 			{
 				continue;
 			}

@@ -120,9 +120,9 @@ public partial class SurvivalScene : Node3D
 		// never repeated.
 		if (mood != _seenMood)
 		{
-			if (mood is Zenrolix.Rules.Zenrolix.Mood.Charging or Zenrolix.Rules.Zenrolix.Mood.Sluggled)
+			if (mood is Zenrolix.Rules.Zenrolix.Mood.Hunting or Zenrolix.Rules.Zenrolix.Mood.Gnawing)
 				_sound.Play("zenrolix", 1f, 2f, 1f, 0.04f);
-			if (mood == Zenrolix.Rules.Zenrolix.Mood.Sluggled)
+			if (mood == Zenrolix.Rules.Zenrolix.Mood.Gnawing)
 				Note("sluggle closes on the hull. drive it off or wound it!");
 			else if (mood == Zenrolix.Rules.Zenrolix.Mood.Dissolved)
 				Note("sluggle comes apart");
@@ -269,10 +269,10 @@ public partial class SurvivalScene : Node3D
 	{
 		return kind switch
 		{
-			BossKind.Masks => ("the masks went quiet", "it's ours now, the song. nobody else gets to sing it"),
+			BossKind.Choir => ("the masks went quiet", "it's ours now, the song. nobody else gets to sing it"),
 			BossKind.Warden => ("the warden's gone", "then nothing stands at the door. nothing but us"),
-			BossKind.SunAndMoon => ("the sun and the moon met", "they always do, in the end. that's the whole story"),
-			BossKind.Watcher => ("it was watching us the whole time", "let it. all it ever saw was us looking out for each other"),
+			BossKind.Eclipse => ("the sun and the moon met", "they always do, in the end. that's the whole story"),
+			BossKind.Keyhole => ("it was watching us the whole time", "let it. all it ever saw was us looking out for each other"),
 			_ => ("both hearts", "both hearts. still beating, still ours"),
 		};
 	}

@@ -258,7 +258,7 @@ public partial class SurvivalScene
                 at = at.Lerp(above, Mathf.SmoothStep(0f, 1f, Mathf.Min(1f, touch * HookCatch)));
                 rate = 4f;
                 break;
-            case LoochSim.Mood.Feasting:
+            case LoochSim.Mood.Recoiling:
                 at = centre + new Vector3(Mathf.Cos(around) * 70f, 30f, Mathf.Sin(around) * 70f);
                 rate = DuetWindow;
                 break;

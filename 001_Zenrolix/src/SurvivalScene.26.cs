@@ -157,10 +157,10 @@ public partial class SurvivalScene : Node3D
         string wanted = "swim";
         switch (beast.Current)
         {
-            case Zenrolix.Rules.Zenrolix.Mood.Lunge:
+            case Zenrolix.Rules.Zenrolix.Mood.Hunting:
                 wanted = "lunge";
                 break;
-            case Zenrolix.Rules.Zenrolix.Mood.Embrace:
+            case Zenrolix.Rules.Zenrolix.Mood.Gnawing:
                 // The bands are checked in order on the time left until the next gnaw: under 1.45
                 // gnaw, 1.45 to 2.25 lunge, 2.25 to 3.0 surface, 3.0 and over swim. For example,
                 // 2.0 gives lunge.
@@ -171,7 +171,7 @@ public partial class SurvivalScene : Node3D
                 else if (beast.NextGnaw < 3.0f)
                     wanted = Clip("surface", "swim"); // a full breach
                 break;
-            case Zenrolix.Rules.Zenrolix.Mood.Recoil:
+            case Zenrolix.Rules.Zenrolix.Mood.Recoiling:
                 // Until the clock passes 39.1 the recoil keeps swimming, and that swim is sped up
                 // below.
                 if (beast.Clock > 39.1f)
@@ -187,7 +187,7 @@ public partial class SurvivalScene : Node3D
             _sharkMoves.Play(wanted, wanted == "swim" || wanted == "surface" ? 0.3 : 0.12);
         // Swimming away during the recoil plays faster.
         _sharkMoves.SpeedScale =
-            beast.Current == Zenrolix.Rules.Zenrolix.Mood.Recoil
+            beast.Current == Zenrolix.Rules.Zenrolix.Mood.Recoiling
             && _sharkMoves.CurrentAnimation == "swim" ? EmbraceReach : 1f;
     }
 

@@ -206,8 +206,8 @@ namespace Zenrolix
 
         private static readonly Supply[] Materials =
         {
-            Supply.Ore, Supply.Glass, Supply.Ash, Supply.Ether, Supply.Prism, Supply.Echo,
-            Supply.Starsilk, Supply.Scale, Supply.Core, Supply.Food, Supply.Wood,
+            Supply.WayEcho, Supply.Glass, Supply.Ash, Supply.Ether, Supply.Prism, Supply.Echo,
+            Supply.Silk, Supply.Scale, Supply.Core, Supply.Loosh, Supply.Filament,
         };
 
         private static readonly Godot.Color Good = new(0.55f, 0.95f, 0.75f);

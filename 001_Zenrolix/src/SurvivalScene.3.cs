@@ -577,7 +577,7 @@ public partial class SurvivalScene : Node3D
                 : me.Id == 1 ? "    sluggle hunts her" : "    sluggle hunts him",
             R.Zenrolix.Mood.Gnawing => "    sluggle gnaws the hull",
             R.Zenrolix.Mood.Recoiling => "    sluggle recoils",
-            R.Zenrolix.Mood.Reforming =>
+            R.Zenrolix.Mood.Dissolved =>
                 $"    sluggle re-forms in {(int)beast.Clock / 60}:{(int)beast.Clock % 60:00}",
             _ => "",
         };

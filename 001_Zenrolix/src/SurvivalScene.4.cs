@@ -78,7 +78,7 @@ public partial class SurvivalScene : Node3D
     /// sea's pose.
     Vector3 PiecePoint(DebrisField.Piece piece)
     {
-        if (piece.State == DebrisState.Diving)
+        if (piece.State == DebrisState.Parked)
         {
             var pose = _sea.PoseAt(_time);
             return new Vector3(
@@ -108,13 +108,13 @@ public partial class SurvivalScene : Node3D
                 // origin.
                 node.Position = target;          // a new one appears where the rules put it
             }
-            float rate = piece.State == DebrisState.Diving ? 8f : 6f;
+            float rate = piece.State == DebrisState.Parked ? 8f : 6f;
             // Exponential smoothing keeps motion independent of frame rate; diving pieces close
             // the gap faster than drifting ones.
             node.Position = node.Position.Lerp(target, 1f - MathF.Exp(-rate * _frame));
 
-            node.RotateY(_frame * (piece.State == DebrisState.Adrift ? 0.25f : HeartHit));
-            if (piece.State == DebrisState.Adrift)
+            node.RotateY(_frame * (piece.State == DebrisState.Drifting ? 0.25f : HeartHit));
+            if (piece.State == DebrisState.Drifting)
                 node.RotateX(_frame * 0.1f);
             else
                 node.Rotation = new Vector3(
@@ -170,31 +170,31 @@ public partial class SurvivalScene : Node3D
         var root = new Node3D();
         switch (shape)
         {
-            case DebrisShape.Heart:
+            case DebrisShape.Teapot:
                 var red = Gloss(new Color(0.85f, 0.08f, 0.1f), 0.2f);
                 root.AddChild(Part(new SphereMesh { Radius = TearCone, Height = 0.9f }, red, Vector3.Zero));
                 root.AddChild(Part(new CylinderMesh { TopRadius = 0.06f, BottomRadius = 0.14f, Height = 0.7f }, red, new Vector3(HeartHit, 0.1f, 0f), "", null, new Vector3(0f, 0f, -0.9f)));
                 root.AddChild(Part(new TorusMesh { InnerRadius = 0.18f, OuterRadius = 0.27f }, red, new Vector3(-0.58f, 0.05f, 0f), "", null, new Vector3(Mathf.Pi / 2f, 0f, 0f)));
                 root.AddChild(Part(new SphereMesh { Radius = 0.1f, Height = 0.2f }, red, new Vector3(0f, 0.5f, 0f)));
                 break;
-            case DebrisShape.Spark:
+            case DebrisShape.Duck:
                 var yellow = Gloss(new Color(1f, 0.85f, 0.1f), 0.2f);
                 root.AddChild(Part(new SphereMesh { Radius = 0.5f, Height = DanceBeat }, yellow, Vector3.Zero, "", new Vector3(DuetWindow, 1f, 1f)));
                 root.AddChild(Part(new SphereMesh { Radius = ThrustStale, Height = HeartHit }, yellow, new Vector3(0.35f, TearCone, 0f)));
                 root.AddChild(Part(new CylinderMesh { TopRadius = 0f, BottomRadius = 0.12f, Height = ThrustStale },
                     Gloss(new Color(1f, 0.45f, 0.05f), 0f), new Vector3(0.7f, 0.5f, 0f), "", null, new Vector3(0f, 0f, -Mathf.Pi / 2f)));
                 break;
-            case DebrisShape.Light:
+            case DebrisShape.Pawn:
                 var yolk = Gloss(new Color(0.15f, DanceBeat, 0.85f), 0.25f);
                 root.AddChild(Part(new CylinderMesh { TopRadius = 0.35f, BottomRadius = 0.45f, Height = 0.25f }, yolk, new Vector3(0f, -0.55f, 0f)));
                 root.AddChild(Part(new CylinderMesh { TopRadius = 0.12f, BottomRadius = 0.32f, Height = 0.7f }, yolk, new Vector3(0f, -0.1f, 0f)));
                 root.AddChild(Part(new SphereMesh { Radius = 0.26f, Height = 0.52f }, yolk, new Vector3(0f, 0.42f, 0f)));
                 break;
-            case DebrisShape.Key:
+            case DebrisShape.Door:
                 root.AddChild(Part(new BoxMesh { Size = new Vector3(0.9f, 1.9f, 0.12f) }, Gloss(new Color(TearCone, 0.28f, 0.12f), 0f), Vector3.Zero));
                 root.AddChild(Part(new SphereMesh { Radius = 0.06f, Height = 0.12f }, Gloss(new Color(1f, DanceBeat, 0.2f), 0.4f, 0.9f), new Vector3(0.32f, 0f, -0.1f)));
                 break;
-            case DebrisShape.Diary:
+            case DebrisShape.Television:
                 root.AddChild(Part(new BoxMesh { Size = new Vector3(1.1f, 0.85f, DanceBeat) }, Gloss(new Color(0.35f, 0.33f, 0.38f), 0f), Vector3.Zero));
                 root.AddChild(Part(new BoxMesh { Size = new Vector3(0.82f, HeartHit, 0.04f) }, Gloss(new Color(0.25f, TearCone, 1f), HookCatch), new Vector3(0f, 0.02f, -0.41f)));
                 break;
@@ -219,7 +219,7 @@ public partial class SurvivalScene : Node3D
         if (_tearTarget >= 0)
         {
             var held = _sim.Debris.Find(_tearTarget);
-            if (held != null && held.State == DebrisState.Diving) return held;
+            if (held != null && held.State == DebrisState.Parked) return held;
         }
 
         var origin = _camera.GlobalPosition;
@@ -228,7 +228,7 @@ public partial class SurvivalScene : Node3D
         float bestScore = float.MinValue;
         foreach (var piece in _sim.Debris.All)
         {
-            if (piece.State != DebrisState.Diving) continue;
+            if (piece.State != DebrisState.Parked) continue;
             var to = PiecePoint(piece) - origin;
             float distance = to.Length();
             if (distance > 8f) continue;

@@ -596,7 +596,7 @@ public partial class SurvivalScene
 				var piece = _sim.Debris.Find(grab.DebrisId);
 				// The simulation may hand the piece to another holder or drop it; the grab is then
 				// forgotten without releasing it again.
-				if (piece == null || piece.State != DebrisState.Hauled || piece.ReelBy != bodyId) { _grabs.Remove(bodyId); continue; }
+				if (piece == null || piece.State != DebrisState.Reeling || piece.ReelBy != bodyId) { _grabs.Remove(bodyId); continue; }
 				ShowHold(bodyId, hand, new Vector3(piece.X, piece.Y, piece.Z), false, sendTug);
 				continue;
 			}

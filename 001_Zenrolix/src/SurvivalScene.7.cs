@@ -114,7 +114,7 @@ public partial class SurvivalScene : Node3D
         }
         foreach (var piece in _sim!.Debris.All)
         {
-            if (piece.State != DebrisState.Bare) continue;
+            if (piece.State != DebrisState.Drifting) continue;
             var mark = new Vector3(piece.X, piece.Y, piece.Z);
             var dd = mark.DistanceSquaredTo(at);
             // 6.76 is 2.6 squared, so bare debris catches within 2.6 units. Debris in any other
@@ -321,13 +321,13 @@ public partial class SurvivalScene : Node3D
         (color, mesh, shrink) = kind switch
         {
             Supply.Ether => (new Color(0.7f, 0.95f, 1f), SpindleMesh.BuildDiamond(), 0.45f),
-            Supply.Honey => (new Color(1f, 0.4f, 0.72f), SpindleMesh.BuildDiamond(), 0.5f),
-            Supply.Wing => (new Color(1, 0.97f, 0.8f), new SphereMesh { Radius = 0.35f, Height = 0.7f }, 1f),
+            Supply.Loosh => (new Color(1f, 0.4f, 0.72f), SpindleMesh.BuildDiamond(), 0.5f),
+            Supply.WayEcho => (new Color(1, 0.97f, 0.8f), new SphereMesh { Radius = 0.35f, Height = 0.7f }, 1f),
             _ => (new Color(1f, 0.78f, 0.3f), new SphereMesh { Radius = 0.25f, Height = 0.5f }, 1f),
         };
         var spin = new Node3D { Name = "Spin" };
         spin.AddChild(Part(mesh, Gloss(color, 2.4f), Vector3.Zero, "", Vector3.One * shrink * scale));
-        if (kind == Supply.Wing)
+        if (kind == Supply.WayEcho)
             spin.AddChild(Part(new TorusMesh { InnerRadius = 0.5f, OuterRadius = 0.58f },
                 Gloss(color, 3f), Vector3.Zero, "", null, new Vector3(Mathf.Pi / 2f, 0f, 0f)));
         root.AddChild(spin);

@@ -415,7 +415,7 @@ public partial class SurvivalScene : Node3D
             // TryHook may leave a piece flying toward this body. Finding one means the hook took,
             // and the player keeps the line held.
             foreach (var p in _sim.Debris.All)
-                if (p.State == DebrisState.Flying && p.ReelBy == body.Id)
+                if (p.State == DebrisState.Reeling && p.ReelBy == body.Id)
                 {
                     HoldDebris(body, p.Id);
                     return hookNote + ". hold on to draw it in";
@@ -617,7 +617,7 @@ public partial class SurvivalScene : Node3D
         // check.
         int scales = _sim.WoundZenrolix(damage);
         if (scales > 0) return $"sluggle comes apart. {scales} scales";
-        if (_sim.Beast.Current == Ness.Mood.Torn)
+        if (_sim.Beast.Current == Ness.Mood.Recoiling)
             return "sluggle shrieks and flies off. a scale falls to the deck";
         // The beast is driven off at 210 encounter wounds, and the count shown never goes below
         // zero.
@@ -688,7 +688,7 @@ public partial class SurvivalScene : Node3D
         float hit = float.MaxValue;
         foreach (var p in _sim.Debris.All)
         {
-            if (p.State != DebrisState.Washed) continue;
+            if (p.State != DebrisState.Drifting) continue;
             var w = new Vector3(p.X, p.Y, p.Z) - hand;
             float t = w.Dot(dir);
             // 4.84 is 2.2 squared, so driftwood is caught within 2.2 of the line, and only from
