@@ -261,7 +261,7 @@ public partial class SurvivalScene : Node3D
     {
         null => "empty",
         Tool.Build => PieceName(_piece),
-        var t when _sim.HasTool(t) => ToolName(t),
+        Tool t when _sim.HasTool(t) => ToolName(t),
         _ => "locked",
     };
 

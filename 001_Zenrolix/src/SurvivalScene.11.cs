@@ -1,6 +1,7 @@
 using Godot;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Zenrolix.Rules;
 
 namespace Zenrolix;
@@ -201,31 +202,16 @@ public partial class SurvivalScene : Node3D
             _keepRows.AddChild(ChapterCard(i));
         var memories = Wrapped(14, new Color(0.95f, 0.72f, 0.84f));
         _keepRows.AddChild(memories);
-        _keepPaint.Add(() =>
-        {
-            var lines = new List<string>();
-            foreach (var text in _sim.Memories)
-                lines.Add("• " + text);
-            if (_sim.Wishes.Count > 0)
-            {
-                lines.Add("one more wish is owed.");
-                lines.AddRange(_sim.Wishes);
-            }
-            memories.Text = lines.Count == 0
-                ? "nothing yet. the machine makes a memory of each trouble the two of you meet up close."
-                : string.Join("\n", lines);
-        });
+        _keepPaint.Add(() => ShowMemories(memories));
         var letters = Wrapped(14, new Color(0.85f, 0.9f, 1f));
         _keepRows.AddChild(letters);
-        _keepPaint.Add(() => letters.Text = _sim.Letters.Count == 0
-            ? "none yet. winter keeps a letter for each memory it gives back."
-            : "• " + string.Join("\n• ", _sim.Letters));
+        _keepPaint.Add(() => ShowLetters(letters));
 
         var wishes = Wrapped(14, new Color(1f, 0.82f, 0.9f));
         _keepRows.AddChild(wishes);
-        _keepPaint.Add(() => wishes.Text = _sim.Lessons.Count == 0
+        _keepPaint.Add(() => wishes.Text = _saga.WishesGranted == 0
             ? "nothing yet. a memory it keeps, and a room it keeps glowing."
-            : "• " + string.Join("\n• ", _sim.Lessons));
+            : "• " + string.Join("\n• ", Saga.Wishes.Where((w, i) => _saga.Granted(i)).Select(w => $"{w.Who}: {w.Text}")));
 
         _keepRows.AddChild(Heading("what hunts you, and how to beat it"));
         foreach (var (key, name, what, beat, leaves) in Bestiary)

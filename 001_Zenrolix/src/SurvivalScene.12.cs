@@ -73,7 +73,7 @@ public partial class SurvivalScene : Node3D
         _saga.KeyholePoint(_sim, out float kx, out float _, out float kz);
         // The distance is measured on the horizontal plane only, up to 8.5.
         if (new Vector2(body.X - kx, body.Z - kz).Length() > 8.5f) return false;
-        _saga.TurnKey(_sim, body, ref note);
+        _saga.TurnKey(_sim, body, out note);
         return true;
     }
 

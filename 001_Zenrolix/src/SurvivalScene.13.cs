@@ -37,7 +37,7 @@ public partial class SurvivalScene : Node3D
         var me = At(vessel.X, vessel.Y);
         // the flow under the vessel, and the wind the hull takes
         float along = 0, across = 0;
-        EtherCurrent.Flow(vessel.X, vessel.Y, _time, ref along, ref across);
+        EtherCurrent.Flow(vessel.X, vessel.Y, _time, out along, out across);
         var along2 = new Vector2(along, across);
         // The arrow is skipped when the flow is near zero, because Normalized on a near-zero
         // vector has no meaningful direction.

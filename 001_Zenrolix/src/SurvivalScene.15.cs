@@ -30,12 +30,12 @@ public partial class SurvivalScene : Node3D
         Vector3 tileShadeAt = DeckPoint(fresh.X, fresh.Y, fresh.Z);
         // The lance's text is discarded here because only the shade count shows whether a shade 9
         // m off was reached.
-        _ = Perform(Me, Verb.Lance, cast, (tileShadeAt - cast).Normalized());
+        _ = Perform(Me, Verb.Lance, cast, (tileShadeAt - cast).Normalized(), false, 0f, 0f, 0);
         Expect(_sim.Shades.All.Count == 1,
             "the lance reached a shade 9 m off");
         fresh.X = fromWheel.X + 3f;
         tileShadeAt = DeckPoint(fresh.X, fresh.Y, fresh.Z);
-        string lanced = Perform(Me, Verb.Lance, cast, (tileShadeAt - cast).Normalized());
+        string lanced = Perform(Me, Verb.Lance, cast, (tileShadeAt - cast).Normalized(), false, 0f, 0f, 0);
         Expect(_sim.Shades.All.Count == 0, $"lance did not put out the shade ({lanced})");
         GD.Print($"PLAYTEST shade: {lanced}");
 
@@ -210,14 +210,14 @@ public partial class SurvivalScene : Node3D
         Expect(_grabs.ContainsKey(_myId), "the thrown hook caught nothing");
         GD.Print($"PLAYTEST hook: caught a mote {toMote.Length():0.0} m off");
         // Let go of the mote before the debris test hooks something else.
-        Perform(Me, Verb.Release, Hand(), Vector3.Forward);
+        Perform(Me, Verb.Release, Hand(), Vector3.Forward, false, 0f, 0f, 0);
 
         // debris hooked, parked and drawn
         EtherSea.Pose pose = _sea.PoseAt(_time);
         Vector3 drift = new Vector3(pose.OriginX + 12f, pose.OriginY + 10f, pose.OriginZ + 6f);
         int debris = _sim.Debris.Place(DebrisShape.Hulk, true, true, drift.X, drift.Y, drift.Z, 1);
         cast = Hand();
-        string hooked = Perform(Me, Verb.Hook, cast, (drift - cast).Normalized());
+        string hooked = Perform(Me, Verb.Hook, cast, (drift - cast).Normalized(), false, 0f, 0f, 0);
         Expect(_sim.Debris.Find(debris)?.State == DebrisState.Hooked, $"debris not hooked ({hooked})");
         // At most 300 steer intervals are allowed for the debris to park.
         for (int i = 0; i < 300 && _sim.Debris.Find(debris)?.State != DebrisState.Parked; i++) StepDebris(SteerInterval);
@@ -316,7 +316,7 @@ public partial class SurvivalScene : Node3D
         // Lance from 3 m off the sluggle, on the hand's side of it.
         Vector3 lanceFrom = sluggle + (Hand() - sluggle).Normalized() * 3f;
         int beastHealth = _sim.Beast.Health;
-        string struck = Perform(Me, Verb.Lance, lanceFrom, (sluggle - lanceFrom).Normalized());
+        string struck = Perform(Me, Verb.Lance, lanceFrom, (sluggle - lanceFrom).Normalized(), false, 0f, 0f, 0);
         // The lance does 25, raised by Bonded when he stands by ness.
         Expect(_sim.Beast.Health == beastHealth - Bonded(Me, 25), $"lance missed sluggle ({struck})");
         GD.Print($"PLAYTEST lance: {struck}");
@@ -350,12 +350,12 @@ public partial class SurvivalScene : Node3D
             Vector3 shotFrom = pylon + new Vector3(0f, 0.5f, 6f);
             // Clear the cooldown so every ring's pylon can be shot in turn.
             _lanceCooldown = 0f;
-            string shot = Perform(Me, Verb.Shoot, shotFrom, (pylon - shotFrom).Normalized());
+            string shot = Perform(Me, Verb.Shoot, shotFrom, (pylon - shotFrom).Normalized(), false, 0f, 0f, 0);
             GD.Print($"PLAYTEST pylon {ring}: {shot}");
         }
         Expect(_saga.Solved(0), "the shore shrine did not open");
         string memory = null;
-        Expect(_saga.TakeMemory(_sim, 0, ref memory) && _saga.Memories == 1, "no memory from the shrine");
+        Expect(_saga.TakeMemory(_sim, 0, out memory) && _saga.Memories == 1, "no memory from the shrine");
         GD.Print($"PLAYTEST shrine: {memory}");
 
         // the warden: its core is shielded, its shields are not
@@ -367,14 +367,14 @@ public partial class SurvivalScene : Node3D
         // Shoot from 60% of the warden's coordinates toward the core, so the shot must pass its
         // shields.
         Vector3 nearCore = DeckPoint(warden.X * 0.6f, warden.Y * 0.6f, warden.Z * 0.6f);
-        string atCore = Perform(Me, Verb.Shoot, nearCore, (core - nearCore).Normalized());
+        string atCore = Perform(Me, Verb.Shoot, nearCore, (core - nearCore).Normalized(), false, 0f, 0f, 0);
         Expect(warden.Health == warden.MaxHealth, $"the warden's core was hurt through its shields ({atCore})");
         float sx = 0f, sy = 0f, sz = 0f;
-        warden.PartPoint(0, ref sx, ref sy, ref sz);
+        warden.PartPoint(0, out sx, out sy, out sz);
         Vector3 shield = DeckPoint(sx, sy, sz);
         // Shoot from 3 m beyond the shield, on the side away from the core.
         Vector3 nearShield = shield + (shield - core).Normalized() * 3f;
-        string atShield = Perform(Me, Verb.Shoot, nearShield, (shield - nearShield).Normalized());
+        string atShield = Perform(Me, Verb.Shoot, nearShield, (shield - nearShield).Normalized(), false, 0f, 0f, 0);
         // The shield started at 30 or more, so any harm takes it below 30.
         Expect(warden.Parts[0] < 30, $"the shield took no harm ({atShield})");
         GD.Print($"PLAYTEST warden: {atCore} / {atShield}");

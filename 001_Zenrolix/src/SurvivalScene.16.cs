@@ -46,7 +46,7 @@ public partial class SurvivalScene : Node3D
             var z = (t.Az + t.Bz + t.Cz) / 3f;
             // The station's full cost is granted first so the build does not depend on what the
             // earlier crafts used up.
-            foreach (var line in Crafting.Stations[stations[i]].Cost) _sim.Grant(line.Supply, line.Amount);
+            foreach (var line in Crafting.Stations[stations[i]].Cost) _sim.Grant(line.Kind, line.Count);
             // The lead is moved to 70% of the way out to the centroid, near the site but off it,
             // before the build call.
             _sim.Place(x * 0.7f, z * 0.7f);
@@ -64,7 +64,7 @@ public partial class SurvivalScene : Node3D
                 // The newest tile, added by the TryCraft just above, becomes the waybench site.
                 var w = _sim.Tiles()[^1];
                 var wx = (w.Ax + w.Bx + w.Cx) / 3f; var wz = (w.Az + w.Bz + w.Cz) / 3f;
-                foreach (var line in Crafting.Stations[Station.Waybench].Cost) _sim.Grant(line.Supply, line.Amount);
+                foreach (var line in Crafting.Stations[Station.Waybench].Cost) _sim.Grant(line.Kind, line.Count);
                 _sim.Place(wx * 0.8f, wz * 0.8f);
                 _sim.TryBuildStation(_sim.Lead, Station.Waybench, wx, wz, out _);
                 // Learning Tool.Ley needs the waybench built on the line before it.
@@ -95,13 +95,13 @@ public partial class SurvivalScene : Node3D
                 // is the index among 0..2 whose ring matches; First throws if no pylon has that
                 // ring.
                 for (var ring = 1; ring <= 3; ring++) _saga.LightPylon(shore, Enumerable.Range(0, 3).First(p => Saga.Rings(shore, p) == ring));
-                _saga.TakeMemory(_sim, shore, ref memory);
+                _saga.TakeMemory(_sim, shore, out memory);
             }
             _sim.Grant(Supply.AnglersBait, 1);
             _sim.TryCraft();
             var m = _sim.Tiles()[^1];
             var x = (m.Ax + m.Bx + m.Cx) / 3f; var z = (m.Az + m.Bz + m.Cz) / 3f;
-            foreach (var line in Crafting.Stations[Station.Altar].Cost) _sim.Grant(line.Supply, line.Amount);
+            foreach (var line in Crafting.Stations[Station.Altar].Cost) _sim.Grant(line.Kind, line.Count);
             _sim.Place(x * 0.8f, z * 0.8f);
             _sim.TryBuildStation(_sim.Lead, Station.Altar, x, z, out _);
             _sim.TakeLoosh(24);
@@ -229,11 +229,11 @@ public partial class SurvivalScene : Node3D
             var piece = _sim.Debris.Find(d);
             piece.State = DebrisState.Salvaged;
             piece.Slot = 0;
-            DebrisField.ParkPoint(0, _sim.HullRadius, ref piece.X, ref piece.Y, ref piece.Z);
+            DebrisField.ParkPoint(0, _sim.HullRadius, out piece.X, out piece.Y, out piece.Z);
             if (_demo != "tear") { _sim.Debris.TryDive(_sim, _sim.Lead, d, out _, out _); _yaw = 0f; _pitch = -0.05f; }
             else {
                 float px = 0f, py = 0f, pz = 0f;
-                DebrisField.ParkPoint(0, _sim.HullRadius, ref px, ref py, ref pz);
+                DebrisField.ParkPoint(0, _sim.HullRadius, out px, out py, out pz);
                 var gaze = new Vector3(px - 1f, py - 1.9f, pz - 0.57735026f);
                 _yaw = Mathf.Atan2(-gaze.X, -gaze.Z);
                 _pitch = Mathf.Atan2(gaze.Y, new Vector2(gaze.X, gaze.Z).Length());

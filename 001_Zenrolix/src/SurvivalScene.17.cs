@@ -344,7 +344,7 @@ public partial class SurvivalScene : Node3D
         if (_demo == "keep" && _demoClock > 0.5f && !KeepOpen) ToggleKeep();
         if (_demo == "map" && _demoClock > 0.5f && !MapOpen) ToggleMap();
         if (_demo == "letters" && _demoClock > 0.5f && !KeepOpen)
-        { string relicNote = null; _saga.TakeRelic(_sim, 1, ref relicNote); _saga.TakeRelic(_sim, 2, ref relicNote); ToggleKeep(); _keepScroll.ScrollVertical = 1350; }
+        { string relicNote = null; _saga.TakeRelic(_sim, 1, out relicNote); _saga.TakeRelic(_sim, 2, out relicNote); ToggleKeep(); _keepScroll.ScrollVertical = 1350; }
         if (_demo == "bestiary" && _demoClock > 0.5f && !KeepOpen) { _met.Add("wraith"); _met.Add("gazer"); ToggleKeep(); _keepScroll.ScrollVertical = 1650; }
         if (_demo.StartsWith("settings") && _demoClock > 0.5f && !_pause.Visible)
         { OpenPause(); _pauseMain.Visible = false; _pauseSettings.Visible = true; _settingsPanel.ShowTab(_demo == "settings2" ? 1 : _demo == "settings3" ? 2 : 0); }
@@ -359,7 +359,7 @@ public partial class SurvivalScene : Node3D
             {
                 var hand = Hand();
                 var at = DeckPoint(target.X, target.Y, target.Z);
-                _lanceCooldown = 0.5f; Note(Perform(Me, Verb.Lance, hand, (at - hand).Normalized()));
+                _lanceCooldown = 0.5f; Note(Perform(Me, Verb.Lance, hand, (at - hand).Normalized(), false, 0f, 0f, 0));
             }
         }
     }

@@ -199,8 +199,8 @@ public partial class SurvivalScene : Node3D
         }
         if (pylon >= 0)
         {
-            var ash = _pylons[pylon].Ash;
-            var ring = _pylons[pylon].Ring;
+            var ash = _pylons[pylon].Item1;
+            var ring = _pylons[pylon].Item2;
             return _saga.LightPylon(ash, ring);
         }
         // Part -1 is a valid boss part. Only -2 means a miss.

@@ -142,7 +142,7 @@ public partial class SurvivalScene : Node3D
             for (int p = 0; p < _bossParts.Count && p < b.Parts.Length; p++)
             {
                 float x = 0f, y = 0f, z = 0f;
-                b.PartPoint(p, ref x, ref y, ref z);
+                b.PartPoint(p, out x, out y, out z);
                 var node = _bossParts[p];
                 node.GlobalPosition = DeckPoint(x, y, z);
                 bool alive = b.Parts[p] > 0;
@@ -206,12 +206,12 @@ public partial class SurvivalScene : Node3D
                     // frame it turns at both rates added together; its light energy is likewise
                     // set twice and the second value wins.
                     rig.RotateObjectLocal(Vector3.Forward,
-                        _frame * (b.Playing ? 1.8f : .4f) * (1f + b.Phase));
-                    rig.Scale = Vector3.One * (1f + .35f * b.PhaseArc
+                        _frame * (b.Risen ? 1.8f : .4f) * (1f + b.Rise));
+                    rig.Scale = Vector3.One * (1f + .35f * b.Rise
                         + (b.Eclipsed ? .08f * Mathf.Sin(_time * 12f) : 0f));
                 }
                 if (_bossNode.GetNodeOrNull<OmniLight3D>("BossLight") is OmniLight3D kl)
-                    kl.LightEnergy = 3f + 9f * b.Phase;
+                    kl.LightEnergy = 3f + 9f * b.Rise;
                 // The keyhole moves the longing pillar to a fixed deck point and shows it to
                 // everyone, overriding what PaintLonging set, so the call order of the two decides
                 // which one wins.

@@ -129,9 +129,9 @@ public partial class SurvivalScene : Node3D
                 fireSpin.AddChild(Part(new TorusMesh
                     { InnerRadius = 0.28f, OuterRadius = 0.38f, Rings = 18, RingSegments = 8 },
                     Gloss(new Color(0.3f, 0.95f, 0.85f), 1.4f, 0.2f),
-                    rotation: new Vector3(Mathf.Pi / 2, 0, 0)));
+                    Vector3.Zero, rotation: new Vector3(Mathf.Pi / 2, 0, 0)));
                 fireSpin.AddChild(Part(new SphereMesh { Radius = 0.12f, Height = 0.24f },
-                    Gloss(new Color(0.6f, 1f, 0.95f), 2f, 0.2f), name: "Pulse"));
+                    Gloss(new Color(0.6f, 1f, 0.95f), 2f, 0.2f), Vector3.Zero, name: "Pulse"));
                 station.AddChild(fireSpin);
                 break;
 
@@ -165,7 +165,7 @@ public partial class SurvivalScene : Node3D
                 var pendulum = new Node3D { Name = "Spin", Position = new Vector3(0, 1.95f, 0) };
                 pendulum.AddChild(Part(SpindleMesh.BuildDiamond(),
                     Gloss(new Color(1f, 0.85f, 0.45f, 1f), 2.5f, 0.2f),
-                    scale: Vector3.One * 0.55f));
+                    Vector3.Zero, scale: Vector3.One * 0.55f));
                 station.AddChild(pendulum);
                 station.AddChild(new OmniLight3D { Position = new Vector3(0, 1.95f, 0),
                     LightColor = new Color(1f, 0.85f, 0.55f), LightEnergy = 2.2f, OmniRange = 6f });
@@ -182,7 +182,7 @@ public partial class SurvivalScene : Node3D
                 var spindle = new Node3D { Name = "Spin", Position = new Vector3(0, 1.95f, 0) };
                 spindle.AddChild(Part(SpindleMesh.BuildDiamond(),
                     Gloss(new Color(0.85f, 0.45f, 1f), 1.8f, 0.2f),
-                    scale: new Vector3(0.35f, 0.7f, 0.35f)));
+                    Vector3.Zero, scale: new Vector3(0.35f, 0.7f, 0.35f)));
                 station.AddChild(spindle);
                 break;
 
@@ -205,7 +205,7 @@ public partial class SurvivalScene : Node3D
                 mirrorSpin.AddChild(Part(new TorusMesh
                     { InnerRadius = 0.36f, OuterRadius = 0.42f },
                     Gloss(new Color(0.6f, 0.3f, 1f), 2f, 0.2f),
-                    rotation: new Vector3(0.6f, 0, 0.3f)));
+                    Vector3.Zero, rotation: new Vector3(0.6f, 0, 0.3f)));
                 station.AddChild(mirrorSpin);
                 break;
 
@@ -224,7 +224,7 @@ public partial class SurvivalScene : Node3D
                     thorns.AddChild(Part(new CylinderMesh
                         { TopRadius = 0f, BottomRadius = 0.12f, Height = 0.9f, RadialSegments = 4 },
                         Gloss(new Color(1f, 0.95f, 0.6f, 1f), 3f, 0.2f),
-                        rotation: new Vector3(0, 0, i * Mathf.Pi / 2)));
+                        Vector3.Zero, rotation: new Vector3(0, 0, i * Mathf.Pi / 2)));
                 station.AddChild(thorns);
                 station.AddChild(new OmniLight3D { Position = new Vector3(0, 3.6f, 0),
                     LightColor = new Color(1f, 0.95f, 0.75f), LightEnergy = 4f, OmniRange = 14f });

@@ -353,7 +353,7 @@ public partial class SurvivalScene
         VoidSurvival.TileShape shape = default;
         // Only pieces 0 (triangle) and 1 (square) have a ghost; other piece indices show none.
         if (Building && _piece < 2 && AimDeck(out var deckX, out var deckZ) &&
-            _sim.PreviewAt(Me, _piece == 1, deckX, deckZ, ref shape))
+            _sim.PreviewAt(Me, _piece == 1, deckX, deckZ, out shape))
         {
             if (_piece == 1)
             {

@@ -104,7 +104,7 @@ public partial class SurvivalScene : Node3D
     private readonly List<(MeshInstance3D, StandardMaterial3D)> _lockCrystals = new();
     private int _isleUnder = -1;
     private readonly List<(Node3D, Vector3)> _skyFigures = new();
-    private readonly Dictionary<int, (Station, Node3D)> _stationNodes = new();
+    private readonly Dictionary<int, (Station kind, Node3D node)> _stationNodes = new();
     private readonly Dictionary<int, Node3D> _shadeNodes = new();
     private readonly List<(MeshInstance3D, Vector3, Vector3, float)> _volleys = new();
     private readonly List<MeshInstance3D> _threads = new();

@@ -113,7 +113,7 @@ public partial class SurvivalScene
 	/// The strike clip for a held tool; bare hands and tools without one punch.
 	/// </summary>
 	static string StrikeFor(Tool? tool)
-		=> tool.HasValue && Wield.TryGetValue(tool.Value, out var kit) ? kit.Strike : "punch";
+		=> tool.HasValue && Wield.TryGetValue(tool.Value, out var kit) ? kit.use : "punch";
 
 	private void Cue(string clip)
 	{
@@ -458,7 +458,7 @@ public partial class SurvivalScene
 		Tool? tool = held != 0 ? (Tool)(held - 1) : null;
 		string grip = (mien & MienTear) != 0 ? "tear_open"
 			: (mien & MienReel) != 0 ? "tether_reel"
-			: !adrift && tool.HasValue && Wield.TryGetValue(tool.Value, out var kit) ? kit.Hold : "";
+			: !adrift && tool.HasValue && Wield.TryGetValue(tool.Value, out var kit) ? kit.hold : "";
 		// The transition is requested only on a change of grip; an empty grip keeps the previous
 		// clip, which then fades out through HoldAmount.
 		if (grip.Length > 0 && grip != m.Hold) t.Set("parameters/hold_pick/transition_request", grip);

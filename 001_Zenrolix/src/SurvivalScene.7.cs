@@ -320,7 +320,7 @@ public partial class SurvivalScene : Node3D
         float shrink;
         (color, mesh, shrink) = kind switch
         {
-            Supply.Ether => (new Color(0.7f, 0.95f, 1f), SpindleMesh.BuildDiamond(), 0.45f),
+            Supply.Ether => (new Color(0.7f, 0.95f, 1f), (Mesh)SpindleMesh.BuildDiamond(), 0.45f),
             Supply.Honey => (new Color(1f, 0.4f, 0.72f), SpindleMesh.BuildDiamond(), 0.5f),
             Supply.Wing => (new Color(1, 0.97f, 0.8f), new SphereMesh { Radius = 0.35f, Height = 0.7f }, 1f),
             _ => (new Color(1f, 0.78f, 0.3f), new SphereMesh { Radius = 0.25f, Height = 0.5f }, 1f),

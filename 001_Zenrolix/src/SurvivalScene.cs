@@ -593,7 +593,7 @@ public partial class SurvivalScene : Node3D
         // A pairing needs a different body striking the same shade within DuetWindow seconds. The
         // same body striking twice only resets the timestamp.
         bool paired = _lastBlow.TryGetValue(shade, out var before)
-            && before.who != who && _time - before.at <= DuetWindow;
+            && before.Stroke != who && _time - before.Remaining <= DuetWindow;
         // The blow is recorded before the damage check, so even an unpaired hit starts a new
         // window for the partner.
         _lastBlow[shade] = (who, _time);
