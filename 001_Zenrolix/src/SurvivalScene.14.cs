@@ -351,7 +351,7 @@ public partial class SurvivalScene : Node3D
             _smokeSetUp = true;
             _sim.Shades.Calm = true;
             _sim.TakeLoosh(40);
-            var heldPiece = _sim.Debris.Place(DebrisShape.Anvil, true, true, 0f, 0f, 0f, 2);
+            var heldPiece = _sim.Debris.Place(DebrisShape.Piano, true, true, 0f, 0f, 0f, 2);
             _sim.Debris.Find(heldPiece).State = DebrisState.Parked;
             _sim.Debris.Find(heldPiece).Slot = 0;
         }

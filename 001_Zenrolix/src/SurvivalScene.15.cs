@@ -215,7 +215,7 @@ public partial class SurvivalScene : Node3D
         // debris hooked, parked and drawn
         EtherSea.Pose pose = _sea.PoseAt(_time);
         Vector3 drift = new Vector3(pose.OriginX + 12f, pose.OriginY + 10f, pose.OriginZ + 6f);
-        int debris = _sim.Debris.Place(DebrisShape.Hulk, true, true, drift.X, drift.Y, drift.Z, 1);
+        int debris = _sim.Debris.Place(DebrisShape.Television, true, true, drift.X, drift.Y, drift.Z, 1);
         cast = Hand();
         string hooked = Perform(Me, Verb.Tether, cast, (drift - cast).Normalized(), false, 0f, 0f, 0);
         Expect(_sim.Debris.Find(debris)?.State == DebrisState.Reeling, $"debris not hooked ({hooked})");

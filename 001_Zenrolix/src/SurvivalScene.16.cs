@@ -74,7 +74,7 @@ public partial class SurvivalScene : Node3D
         }
         if (_demo is "portal" or "exit")
         {
-            var d = _sim.Debris.Place(DebrisShape.Spire, true, true, 0f, 0f, 0f, 0);
+            var d = _sim.Debris.Place(DebrisShape.Door, true, true, 0f, 0f, 0f, 0);
             _sim.Debris.Find(d).State = DebrisState.Parked;
             _sim.Debris.TryDive(_sim, _sim.Lead, d, out _, out _);
             _yaw = 0f; _pitch = 0.12f;
@@ -150,11 +150,11 @@ public partial class SurvivalScene : Node3D
         }
         if (_demo == "horde")
         {
-            _sim.Shades.Summon(_sim, 1, ShadeKind.Tether);
-            _sim.Shades.Summon(_sim, 1, ShadeKind.Weaver);
+            _sim.Shades.Summon(_sim, 1, ShadeKind.Leech);
+            _sim.Shades.Summon(_sim, 1, ShadeKind.Wraith);
             _sim.Shades.Summon(_sim, 1, ShadeKind.Shade);
             _sim.Shades.Summon(_sim, 1, ShadeKind.Seraph);
-            _sim.Shades.Summon(_sim, 1, ShadeKind.Glint);
+            _sim.Shades.Summon(_sim, 1, ShadeKind.Mirror);
             _sim.Shades.Summon(_sim, 1, ShadeKind.Twin);
             var o = 0;
             foreach (var s in _sim.Shades.All)
@@ -225,7 +225,7 @@ public partial class SurvivalScene : Node3D
         {
             // The byte is 0 for "tear", 5 for "mirrors", and otherwise the trailing digit of the
             // host name.
-            var d = _sim.Debris.Place(DebrisShape.Bollard, true, true, 0f, 0f, 0f, (byte)(_demo == "tear" ? 0 : _demo == "mirrors" ? 5 : _demo[^1] - '0'));
+            var d = _sim.Debris.Place(DebrisShape.Pawn, true, true, 0f, 0f, 0f, (byte)(_demo == "tear" ? 0 : _demo == "mirrors" ? 5 : _demo[^1] - '0'));
             var piece = _sim.Debris.Find(d);
             piece.State = DebrisState.Parked;
             piece.Slot = 0;

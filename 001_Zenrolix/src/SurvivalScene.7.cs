@@ -252,7 +252,7 @@ public partial class SurvivalScene : Node3D
         {
             // without a host the room still shows three small pickups
             for (var i = 0; i < 3; i++)
-                _room.AddChild(LootNode(Supply.Gold, Layout.Loot[i], TearCone));
+                _room.AddChild(LootNode(Supply.Glass, Layout.Loot[i], TearCone));
         }
     }
 
