@@ -9,7 +9,6 @@ using System.Text.Json.Serialization;
 
 namespace Zenrolix;
 
-[ScriptPath("res://Scripts/Compass.cs")]
 public partial class Compass : Control
 {
     public override void _Draw()

@@ -5,7 +5,6 @@ namespace Zenrolix
     // SettingsScreen — the settings page (issue 15): the same panel the
     // escape-menu uses, but as a full screen reached from the main menu. No
     // world behind it.
-    [ScriptPath("res://Scripts/SettingsScreen.cs")]
     public partial class SettingsScreen : Control
     {
         public override void _Ready()

@@ -8,7 +8,6 @@ namespace Zenrolix
     // are (re)played on Effects voices; the void drone plays on its own player in
     // Ambience, started once. Missing a clip is a no-op, never a crash.
     // The volume hooks (18) are its own buses: Effects / Ambience.
-    [ScriptPath("res://Scripts/SoundBank.cs")]
     public partial class SoundBank : Node
     {
         private const string Folder = "res://Audio/placeholder/";
