@@ -10,7 +10,6 @@ using System.Text.Json.Serialization;
 
 namespace Zenrolix;
 
-[ScriptPath("res://Scripts/HostScreen.cs")]
 public partial class HostScreen : Control
 {
     public override void _Ready()

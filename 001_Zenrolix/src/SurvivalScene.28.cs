@@ -5,7 +5,6 @@ using Zenrolix.Rules;
 
 namespace Zenrolix;
 
-[ScriptPath("res://Scripts/SurvivalScene.cs")]
 public partial class SurvivalScene : Node3D
 {
     /// <summary>
