@@ -444,7 +444,7 @@ public sealed partial class VoidSurvival
             return "build a " + Crafting.Stations[recipe.Needs].Name + " first";
         }
 
-        if (!_tools.Contains(recipe.NeedsTool))
+        if (recipe.NeedsTool != Tool.None && !_tools.Contains(recipe.NeedsTool))
         {
             return "learn the " + Crafting.Tools[recipe.NeedsTool].Name + " first";
         }

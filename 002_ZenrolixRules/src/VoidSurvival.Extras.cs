@@ -683,10 +683,10 @@ public sealed partial class VoidSurvival
         }
 
         // Leave the six starting sections out while any other section is open.
-        if (outer.Count > 1)
+        if (outer.Exists(i => i >= HexSides))
         {
-            // The second count check stops removal once one section is left, so at least one
-            // section always remains.
+            // Another open section stays behind the starting six, so at least one section always
+            // remains.
             outer.RemoveAll(i => i < HexSides && outer.Count > 1);
         }
 
