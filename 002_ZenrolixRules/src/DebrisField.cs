@@ -303,7 +303,7 @@ public sealed class DebrisField
         sim.Grant(loosh ? Supply.Loosh : Supply.Ash, charge);
         int filament = 1 + (Rand() < 0.5f ? 1 : 0);
         sim.Grant(Supply.Filament, filament);
-        _events.Enqueue((piece.ReelBy, $"the {Name(piece.Shape)} breaks into {glass} glass, {charge} {(loosh ? "ether" : "ash")}, {filament} filament"));
+        _events.Enqueue((piece.ReelBy, $"the {Name(piece.Shape)} breaks into {glass} glass, {charge} {(loosh ? "loosh" : "ash")}, {filament} filament"));
     }
 
 

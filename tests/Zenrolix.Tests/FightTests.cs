@@ -66,8 +66,10 @@ public class FightTests
 
         Assert.Equal(3, sim.Shades.Cage(4f, 1f, 0f, Crafting.CageReach, Crafting.CageHold));
         var far = sim.Shades.All[^1];
+        var farX = far.X;
         sim.Advance(1f);
-        Assert.Equal((2f, 0f), (near.X, far.Caged == 0 ? 0f : 1f));
+        Assert.Equal(2f, near.X);
+        Assert.NotEqual(farX, far.X);
         sim.Advance(Crafting.CageHold);
         Assert.NotEqual(2f, near.X);
     }

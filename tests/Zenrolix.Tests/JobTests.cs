@@ -234,7 +234,7 @@ public class JobTests
     {
         var run = new Run();
         var (sim, saga) = (run.Sim, run.Saga);
-        Assert.Equal((0, 8), saga.Progress(sim, saga.Current.Steps[0]) with { Item1 = 0 });
+        Assert.Equal((6, 8), saga.Progress(sim, saga.Current.Steps[0]));
         run.Grow(2);
         run.Learn(Tool.Paddle);
         run.Build(Station.Bench);
