@@ -60,7 +60,7 @@ public partial class SurvivalScene : Node3D
     void StepDebris(float dt)
     {
         var pose = _sea.PoseAt(_time);
-        _sim.Debris.Step(_sim, (float)pose.OriginX, (float)pose.OriginY, (float)pose.OriginZ, dt);
+        _sim.Debris.Step(_sim, (float)pose.OriginX, (float)pose.OriginY, (float)pose.OriginZ, dt, _time);
         while (_sim.Debris.TryEvent(out int who, out string text)) Tell(who, text);
     }
 
