@@ -238,7 +238,7 @@ public partial class SurvivalScene : Node3D
                 _yaw = Mathf.Atan2(-gaze.X, -gaze.Z);
                 _pitch = Mathf.Atan2(gaze.Y, new Vector2(gaze.X, gaze.Z).Length());
                 // Math.Max keeps the slot at 0 if SlotOf returns a negative value.
-                _slot = Math.Max(0, SlotOf(Tool.Tear));
+                LoadBar(); _slot = Math.Max(0, SlotOf(Tool.Tear));
             }
         }
         if (_demo == "fight")
@@ -251,7 +251,7 @@ public partial class SurvivalScene : Node3D
             // further back.
             foreach (var s in _sim.Shades.All) { s.X = -2f + f * 2f; s.Y = 2.2f + (f % 2) * 0.8f; s.Z = -7f - (f % 2) * 3f; f++; }
             _yaw = 0f; _pitch = 0.08f;
-            _slot = Math.Max(0, SlotOf(Tool.Lance));
+            LoadBar(); _slot = Math.Max(0, SlotOf(Tool.Lance));
         }
     }
 }

@@ -201,7 +201,7 @@ namespace Zenrolix
         private static readonly Tool[] Equipment =
         {
             Tool.Tether, Tool.Tear, Tool.Build, Tool.Lance, Tool.Bow, Tool.Blade,
-            Tool.Vow, Tool.Cage, Tool.Mend, Tool.Portal, Tool.Halo, Tool.Wings,
+            Tool.Vow, Tool.Cage, Tool.Mend, Tool.Portal, Tool.Halo, Tool.Wings, Tool.Paddle,
         };
 
         private static readonly Supply[] Materials =
