@@ -174,6 +174,7 @@ public partial class SurvivalScene : Node3D
         if (Input.IsActionJustPressed("rig")) Act(Verb.Rig);
         if (Input.IsActionJustPressed("repair")) Act(Verb.Repair);
         if (Input.IsActionJustPressed("condense")) Act(Verb.Condense);
+        if (Input.IsActionJustPressed("chart")) Act(Verb.Chart);
         if (Input.IsActionJustPressed("leave")) Act(Verb.Leave);
         if (Input.IsActionJustPressed("shot")) TakeShot();
         if (Input.IsActionJustPressed("screen")) ToggleWindow();
