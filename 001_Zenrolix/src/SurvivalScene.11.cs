@@ -188,8 +188,6 @@ public partial class SurvivalScene : Node3D
                     // Right click empties the slot rather than removing it, so the bar always
                     // keeps five entries.
                     ClearSlot(slot);
-                    PaintBar();
-                    PaintSheets();
                     container.AcceptEvent();
                 }
             };
