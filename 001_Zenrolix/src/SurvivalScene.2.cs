@@ -107,7 +107,8 @@ public partial class SurvivalScene : Node3D
         {
             bool alt = key.Keycode == Key.Alt || key.PhysicalKeycode == Key.Alt;
             bool meta = key.Keycode == Key.Meta || key.PhysicalKeycode == Key.Meta;
-            if (alt | meta) ReleaseCursor();
+            // The key that dashes keeps the cursor.
+            if ((alt | meta) && !key.IsAction("dash")) ReleaseCursor();
             if (key.AltPressed && (key.Keycode == Key.Enter || key.PhysicalKeycode == Key.Enter))
                 ToggleWindow();
             // The physical key comes first so slot keys stay in place on any keyboard layout.

@@ -42,8 +42,9 @@ public partial class SurvivalScene : Node3D
 
     private void OpenPause()
     {
-        // Other sheets close first so only the pause takes the input.
+        // Other sheets and the map close first so only the pause takes the input.
         CloseSheets();
+        _map.Visible = false;
         _pause.Visible = true;
         _cursor.Visible = false;
         // The mouse is freed: the only way back to the system.
