@@ -541,7 +541,7 @@ public partial class SurvivalScene : Node3D
         foreach (var (supply, amount) in recipe.Cost)
         {
             int have = _sim.Count(supply);
-            // Each ingredient shows held over needed, for example "wood 3/5", in the good colour
+            // Each ingredient shows held over needed, for example "filament 3/5", in the good colour
             // once held reaches the amount and the warning colour below it.
             parts.Add($"[color=#{Hex(have >= amount ? Good : Warn)}]{Crafting.Name(supply)} {have}/{amount}[/color]");
         }

@@ -104,7 +104,7 @@ public partial class SurvivalScene : Node3D
         _craftPaint.Add(() =>
         {
             int made = _sim.StationCount(kind);
-            // The forge is limited to one: once any is built its card reads "built" and the button
+            // The beacon is limited to one: once any is built its card reads "built" and the button
             // stays disabled, while other stations keep counting up.
             bool limited = kind == Station.Beacon && made > 0;
             bool canAfford = _sim.CanAfford(recipe);
@@ -301,7 +301,7 @@ public partial class SurvivalScene : Node3D
                 BossKind.Keyhole => "watcher",
                 _ => "divide",
             });
-        // A keyhole boss brought down is recorded under "watcher", the same key the oracle boss
+        // A keyhole boss brought down is recorded under "watcher", the same key the keyhole boss
         // uses, so both open the same bestiary card.
         if (_saga.KeyholeDown > 0) _met.Add("watcher");
         if (_saga.ChoirDown > 0) _met.Add("choir");
@@ -453,7 +453,7 @@ public partial class SurvivalScene : Node3D
         _keepPaint.Add(() =>
         {
             int n = _sim.Count(kind);
-            // Rift is shown against three, the number that calls the beacon; for example two rifts
+            // Echoes of the way out are shown against three, the number that calls the beacon; for example two
             // read "2/3".
             count.Text = kind == Supply.WayEcho ? $"{n}/3" : n.ToString();
             count.AddThemeColorOverride("font_color", n > 0 ? Ink : Dim);

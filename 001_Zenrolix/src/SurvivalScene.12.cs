@@ -88,7 +88,7 @@ public partial class SurvivalScene : Node3D
             var clock = _sim.Debris.Find(_sim.Debris.KeyPiece);
             if (clock == null) return false;
             at = PiecePoint(clock) + Vector3.Up * 1.4f;
-            // A Lit clock still has to be drawn in; in any other state it is ready to tear and
+            // A Drifting clock still has to be drawn in; in any other state it is ready to tear and
             // dive.
             name = clock.State == DebrisState.Drifting ? "the key's clock: draw it in" : "the key's clock: tear it, dive";
             return true;

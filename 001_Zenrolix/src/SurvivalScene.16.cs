@@ -61,13 +61,13 @@ public partial class SurvivalScene : Node3D
                 _sim.Grant(Supply.Glass, 8); _sim.Grant(Supply.Ether, 6);
                 _sim.Grant(Supply.Echo, 2); _sim.Grant(Supply.Filament, 1);
                 _sim.TryCraft();
-                // The newest tile, added by the TryCraft just above, becomes the waybench site.
+                // The newest tile, added by the TryCraft just above, becomes the workbench site.
                 var w = _sim.Tiles()[^1];
                 var wx = (w.Ax + w.Bx + w.Cx) / 3f; var wz = (w.Az + w.Bz + w.Cz) / 3f;
                 foreach (var line in Crafting.Stations[Station.Bench].Cost) _sim.Grant(line.Kind, line.Count);
                 _sim.Place(wx * 0.8f, wz * 0.8f);
                 _sim.TryBuildStation(_sim.Lead, Station.Bench, wx, wz, out _);
-                // Learning Tool.Portal needs the waybench built on the line before it.
+                // Learning Tool.Portal needs the workbench built on the line before it.
                 _sim.TryLearn(Tool.Portal, out _, _sim.Lead);
                 _sim.Place(1f, 0.57735026f);
                 break;

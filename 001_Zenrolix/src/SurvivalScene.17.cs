@@ -281,7 +281,7 @@ public partial class SurvivalScene : Node3D
         {
             /// found by kind, not by position
             var v = _sim.Stations().FirstOrDefault(v => v.Kind == Station.Sail);
-            // If there is no wheel, FirstOrDefault returns a default whose Kind is checked here
+            // If there is no sail, FirstOrDefault returns a default whose Kind is checked here
             // before the camera aims at it.
             if (v.Kind == Station.Sail) { var d = DeckPoint(v.X, 1.82f, v.Z) - _camera.GlobalPosition; _yaw = Mathf.Atan2(-d.X, -d.Z); _pitch = Mathf.Atan2(d.Y, new Vector2(d.X, d.Z).Length()); }
         }

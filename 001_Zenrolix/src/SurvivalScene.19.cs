@@ -329,7 +329,7 @@ public partial class SurvivalScene : Node3D
         PaintBackView();
         // the tool that lets them see each other earns a glow to see
         var can = _sim.HasTool(Tool.Halo);
-        // Openwork enlarges the halos by 35%, so they can be seen from further away.
+        // The crown enlarges the halos by 35%, so they can be seen from further away.
         var away = _sim.HasTool(Tool.HaloTwo) ? 1.35f : 1f;
         _haloMan.Scale = Vector3.One * away;
         _haloWoman.Scale = Vector3.One * away;

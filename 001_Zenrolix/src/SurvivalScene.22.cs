@@ -64,8 +64,8 @@ public partial class SurvivalScene : Node3D
         if (ResourceLoader.Exists(model))
         {
             var asset = GD.Load<PackedScene>(model).Instantiate<Node3D>();
-            // Only Furnace, Dance, Brambles and Sail get extras on the imported model; every other
-            // imported station is returned as loaded. The light values for Furnace and Brambles
+            // Only Lantern, Hearth, Sentinel and Sail get extras on the imported model; every other
+            // imported station is returned as loaded. The light values for Lantern and Sentinel
             // match the procedural fallback so both paths look alike.
             if (kind == Station.Lantern)
                 asset.AddChild(new OmniLight3D { Position = new Vector3(0, 2.0f, 0),
@@ -110,7 +110,7 @@ public partial class SurvivalScene : Node3D
         station.AddChild(Part(new CylinderMesh { TopRadius = 0.55f, BottomRadius = 0.7f, Height = 0.18f, RadialSegments = 16 },
             dark, new Vector3(0, 0.09f, 0)));
 
-        // Kinds with no case here, Dance and Sail among them, get only the base disc when their
+        // Kinds with no case here, Hearth and Sail among them, get only the base disc when their
         // model is missing.
         switch (kind)
         {

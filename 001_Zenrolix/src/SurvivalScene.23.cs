@@ -56,7 +56,7 @@ public partial class SurvivalScene : Node3D
 		}
 		if (kind == ShadeKind.Twin)
 		{
-			// Colour alternates by the node's index under its parent, so neighbouring wearers tend
+			// Colour alternates by the node's index under its parent, so neighbouring twins tend
 			// to differ.
 			Color col = node.GetIndex() % 2 == 0 ? new Color(1f, 0.4f, 0.65f, 1f) : new Color(0.35f, 0.85f, 0.9f, 1f);
 			StandardMaterial3D disguise = new() { AlbedoColor = new Color(col, 0.85f), Transparency = BaseMaterial3D.TransparencyEnum.Alpha, ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded };
@@ -70,7 +70,7 @@ public partial class SurvivalScene : Node3D
 		}
 		if (kind == ShadeKind.Leech)
 		{
-			// Gazer, Seraph and Lich hide the base shade's parts and add their own shape; hidden
+			// Leech, Seraph and Gazer hide the base shade's parts and add their own shape; hidden
 			// parts stay in the tree.
 			foreach (Node child in node.GetChildren())
 			{
@@ -166,7 +166,7 @@ public partial class SurvivalScene : Node3D
 		}
 		if (kind == ShadeKind.Wraith)
 		{
-			// Zombies are drawn 1.6 times larger than other shades.
+			// Wraiths are drawn 1.6 times larger than other shades.
 			node.Scale = Vector3.One * 1.6f;
 			StandardMaterial3D maw = new() { AlbedoColor = new Color(.08f, .02f, .1f, 1f), Metallic = DanceBeat, Roughness = .1f };
 			foreach (float side in new[] { -0.2f, +0.2f })

@@ -216,7 +216,7 @@ public partial class SurvivalScene : Node3D
     }
 
     /// <summary>
-    /// In the air with the runners made, a fresh press of jump beats the
+    /// In the air with the wings made, a fresh press of jump beats the
     /// wings once; holding jump glides.
     /// </summary>
     void Wingbeat(bool paused)
@@ -255,7 +255,7 @@ public partial class SurvivalScene : Node3D
                 Note(FirePortal());
                 break;
             case Tool.Paddle:
-                // The oar, blade, vow and chisel share one cooldown, so switching tools does not
+                // The paddle, lance, vow and blade share one cooldown, so switching tools does not
                 // reset the wait.
                 if (_bladeCooldown > 0f) break;
                 _bladeCooldown = PylonHit;

@@ -74,7 +74,7 @@ public partial class SurvivalScene : Node3D
             RpcId(who, MethodName.Told, text);
     }
 
-    /// A debris piece's point, bobbing gently.  Diving pieces ride with the
+    /// A debris piece's point, bobbing gently.  Parked pieces ride with the
     /// sea's pose.
     Vector3 PiecePoint(DebrisField.Piece piece)
     {
@@ -215,7 +215,7 @@ public partial class SurvivalScene : Node3D
     /// within reach ahead of the camera.
     DebrisField.Piece TearTarget()
     {
-        // A held target is kept only while it is still Diving; otherwise a fresh one is picked.
+        // A held target is kept only while it is still Parked; otherwise a fresh one is picked.
         if (_tearTarget >= 0)
         {
             var held = _sim.Debris.Find(_tearTarget);

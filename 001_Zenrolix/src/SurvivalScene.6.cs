@@ -383,11 +383,11 @@ public partial class SurvivalScene : Node3D
         _palmLight.Position = _palmGlow.Position;
     }
 
-    // Casting snaps the hands out; a planter plays its own use clip instead of the cast.
+    // Casting snaps the hands out; the portal gun plays its own use clip instead of the cast.
     private void HandsCast()
     {
         _castPulse = 0.35f;
-        // Planter use falls on the held set's use clip; all other tools cast.
+        // Portal gun use falls on the held set's use clip; all other tools cast.
         _handQueued = HeldTool == Rules.Tool.Portal ? Holding().Use : "cast";
         _sound.Play("tether", DanceBeat, 0.06f, 1f, 0.04f);
     }

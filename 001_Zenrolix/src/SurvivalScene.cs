@@ -680,7 +680,7 @@ public partial class SurvivalScene : Node3D
         return hit;
     }
 
-    /// <summary>The nearest washed driftwood on the line.</summary>
+    /// <summary>The nearest drifting driftwood on the line.</summary>
     float DebrisAlong(Vector3 hand, Vector3 dir)
     {
         // The debris reach scales a 32 metre base, so a reach of 1.5 gives 48 metres.

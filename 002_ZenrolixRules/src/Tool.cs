@@ -5,7 +5,7 @@ namespace Zenrolix.Rules;
 /// </summary>
 public enum Tool : byte
 {
-    /// <summary>No tool: a recipe that needs none, an empty slot. No tool is saved as this byte.</summary>
+    /// <summary>No tool: what a recipe that needs no tool names.</summary>
     None = 255,
     // The base tools.
     Tether = 0,

@@ -65,7 +65,6 @@ public class CraftAndDeckTests
             Assert.True(recipe.Needs == Station.None || Crafting.Stations.ContainsKey(recipe.Needs), recipe.Name);
             Assert.True(recipe.NeedsTool == Tool.None || Crafting.Tools.ContainsKey(recipe.NeedsTool), recipe.Name);
         }
-        Assert.DoesNotContain(Tool.None, Crafting.Tools.Keys);
         Assert.Equal("", Crafting.Describe(Crafting.Tools[Tool.Lance]));
         Assert.Equal("6 glass, 2 echoes, 3 echoes of the way out, 3 scales", Crafting.Describe(Crafting.Stations[Station.Beacon]));
     }

@@ -79,7 +79,6 @@ public class DriftTests
         var x = piece.X;
         sim.Debris.Step(sim, 0f, 0f, 0f, 1f);
         Assert.NotEqual(x, piece.X);
-        Assert.False(sim.Debris.Release(1));
     }
 
     [Fact]

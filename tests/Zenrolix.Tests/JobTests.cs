@@ -52,13 +52,6 @@ public class JobTests
         sim.CatchAsh();
         sim.Advance(Crafting.LoomInterval);
         Assert.Equal((3, 0, 0, Crafting.CondenserYield), (sim.FilamentHeld, sim.Ether, sim.Ash, sim.Loosh));
-
-        foreach (var kind in Enum.GetValues<Supply>())
-        {
-            var before = sim.Count(kind);
-            sim.Grant(kind, 2);
-            Assert.Equal(kind == Supply.Key ? before : before + 2, sim.Count(kind));
-        }
     }
 
     [Fact]

@@ -136,14 +136,18 @@ public class SagaTests
         var run = new Run();
         run.Sim.Grant(Supply.Silk, 3);
         var ms = new MemoryStream();
+        long cut;
         using (var w = new BinaryWriter(ms))
         {
             run.Sim.Write(w); run.Sea.Write(w); run.Loosh.Write(w); run.Passage.Write(w);
             run.Saga.Write(w, run.Sim); run.Current.Write(w);
+            // The older save ends after the eclipse and moth counts, before the silk.
+            cut = ms.Position + 8;
+            run.Saga.WriteLater(w, run.Sim);
         }
         var back = new Run();
         back.Sim.Grant(Supply.Silk, 1);
-        back.Load(ms.ToArray());
+        back.Load(ms.ToArray()[..(int)cut]);
         Assert.Equal(1, back.Sim.Silk);
     }
 
