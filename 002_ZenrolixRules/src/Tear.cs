@@ -51,8 +51,8 @@ public sealed class Tear
 
     public bool TryCommit()
     {
-        // A commit only takes when the seam is open and not already committing.
-        if (!Open || Committing) return false;
+        // A commit only takes when the seam is open, not already committing and not resting.
+        if (!Open || Committing || Rest > 0) return false;
         Committing = true;
         return true;
     }

@@ -159,6 +159,8 @@ public class JobTests
         while (!tear.Open) tear.Step(true, 0.05f);
         Assert.True(tear.TryCommit());
         while (!tear.Full) tear.Step(true, 0.05f);
+        tear.Reset();
+        Assert.False(tear.TryCommit());
         Assert.True(sim.Debris.TryDive(sim, run.Lead, id, out var host, out note));
         Assert.Equal((30 - Crafting.DiveToll, true, 1), (sim.Loosh, run.Lead.Diving, sim.Debris.Dives));
         foreach (var loot in host.Loot) Assert.True(sim.Debris.TryTake(sim, run.Lead, loot.Id, out _));
