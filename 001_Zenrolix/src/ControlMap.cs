@@ -97,9 +97,9 @@ public static class ControlMap
         Bind("menu", Key.Escape);
         // A choice the player made wins over the shipped layout.
         ApplySaved();
-        // Build and keep cannot share a key: build goes back to N.
+        // Build and keep cannot share a key: build goes back to N, or to B when keep holds N.
         if (KeyName("build") == KeyName("keep"))
-            SetKey("build", Key.N);
+            SetKey("build", KeyName("keep") == "N" ? Key.B : Key.N);
     }
 
     /// The key an action is bound to, as its name; "none" if it is bound to nothing,

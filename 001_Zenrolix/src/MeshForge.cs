@@ -8,7 +8,8 @@ static class MeshForge
 {
     /// <summary>
     /// Flat shading: every vertex of the triangle gets the same face normal, taken from the
-    /// right-hand cross product of the edges a→b and a→c.
+    /// right-hand cross product of the edges a→b and a→c. The vertices go down as a, c, b, clockwise
+    /// seen from that normal's side, which the engine takes for the front face.
     /// </summary>
     public static void AddTri(List<Vector3> verts, List<Vector3> normals,
         Vector3 a, Vector3 b, Vector3 c)
@@ -18,7 +19,7 @@ static class MeshForge
         // normals still grow together and stay index-aligned.
         if (n.LengthSquared() < 1e-10f) return; // degenerate
         n = n.Normalized();
-        verts.Add(a); verts.Add(b); verts.Add(c);
+        verts.Add(a); verts.Add(c); verts.Add(b);
         normals.Add(n); normals.Add(n); normals.Add(n);
     }
 

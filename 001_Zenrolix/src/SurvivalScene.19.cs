@@ -235,10 +235,11 @@ public partial class SurvivalScene : Node3D
     private void FollowLock()
     {
         var best = float.MaxValue;
+        var (x, z) = (_saga.LockX, _saga.LockZ);
         foreach (var i in _isles)
         {
             // Squared distances are enough here, because they are only compared with each other.
-            var d = (i.X - _saga.LockX) * (i.X - _saga.LockX) + (i.Z - _saga.LockZ) * (i.Z - _saga.LockZ);
+            var d = (i.X - x) * (i.X - x) + (i.Z - z) * (i.Z - z);
             if (d >= best) continue;
             best = d;
             _saga.LockX = i.X;

@@ -96,8 +96,8 @@ public partial class SurvivalScene : Node3D
     void PaintBoss()
     {
         var b = _saga.Boss;
-        // A changed boss kind or no boss at all drops the whole rig, and _bossShown is reset to
-        // zero so the next boss always builds fresh.
+        // A changed boss kind or no boss at all drops the whole rig and its slam warning, and
+        // _bossShown is reset to zero so the next boss always builds fresh.
         if (b == null || b.Kind != _bossShown)
         {
             // Freeing the rig also frees its parts through the TreeExiting handler set in
@@ -106,6 +106,8 @@ public partial class SurvivalScene : Node3D
             _bossNode = null;
             _bossParts.Clear();
             _bossShown = 0;
+            if (_slamRing != null) _slamRing.Visible = false;
+            _slamWas = false;
             if (b != null) MakeBoss(b);
         }
         _bossBar.Visible = b != null;
@@ -202,9 +204,6 @@ public partial class SurvivalScene : Node3D
                 // The fractal turns and swells with the phase.
                 if (_bossNode.FindChild("Spin", true, false) is Node3D rig)
                 {
-                    // The keyhole rig turns here and again in the eclipse block below, so per
-                    // frame it turns at both rates added together; its light energy is likewise
-                    // set twice and the second value wins.
                     rig.RotateObjectLocal(Vector3.Forward,
                         _frame * (b.Risen ? 1.8f : .4f) * (1f + b.Rise));
                     rig.Scale = Vector3.One * (1f + .35f * b.Rise
@@ -221,9 +220,7 @@ public partial class SurvivalScene : Node3D
                     _longing.Visible = true;
                 }
             }
-            // Keyhole passes this test too, so its Spin scale and BossLight energy are overwritten
-            // here by the eclipse values.
-            if (b.Kind == BossKind.Eclipse || b.Kind == BossKind.Keyhole)
+            if (b.Kind == BossKind.Eclipse)
             {
                 // The gem between them burns while eclipsed.
                 if (_bossNode.FindChild("Spin", true, false) is Node3D s)

@@ -97,8 +97,8 @@ public partial class SurvivalScene : Node3D
     {
         target = Vector3.Zero;
         var best = float.MaxValue;
-        // A spark from the sea is found first, and its distance d becomes the value to beat. The
-        // rifts and debris below compare squared distances against it.
+        // A spark from the sea is found first, and its squared distance d becomes the value to
+        // beat. The rifts and debris below compare squared distances against it.
         if (_sea!.Nearest(at.X, at.Y, at.Z, HookCatch, _time, out var i, out var d) &&
             _sea.SparkAt(i, _time, out var x, out var y, out var z))
         {

@@ -538,13 +538,12 @@ public partial class SurvivalScene : Node3D
                 float a = step * Mathf.Tau / 64f;
                 float b = (step + 1) * Mathf.Tau / 64f;
                 Vector3 p00 = P(a, ring), p10 = P(b, ring), p01 = P(a, ring + 1), p11 = P(b, ring + 1);
-                Vector3 face = (p01 - p00).Cross(p10 - p00).Normalized();
-                // The first two rings step outward and up, where the cross product can point down
-                // depending on the ring order; only those are flipped, so the slopes below keep
-                // their true facing.
+                Vector3 face = (p10 - p00).Cross(p01 - p00).Normalized();
+                // Taken this way round the cross product faces out of the sand on every band, up on
+                // the bank, outward on the slopes below.
                 if (face.Y < 0f && ring < 2) face = -face;   // the bank faces up wherever its corners sit
-                // Two triangles per quad, wound p00, p01, p11 and p00, p11, p10, to match the face
-                // normal just set.
+                // Two triangles per quad, wound p00, p01, p11 and p00, p11, p10: clockwise seen
+                // from the face normal just set, the side the engine draws.
                 foreach (Vector3 vertex in new[] { p00, p01, p11, p00, p11, p10 })
                 {
                     tool.SetNormal(face);

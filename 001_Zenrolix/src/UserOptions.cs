@@ -94,6 +94,7 @@ public static class UserOptions
 		EffectsVolume = DefaultEffects;
 		AmbienceVolume = DefaultAmbience;
 		VSync = true;
+		TrueColours = false;
 		MaxFps = 0;
 		RenderScale = 1.0;
 		Choice = VideoChoice.Borderless;

@@ -4,7 +4,7 @@ using Zenrolix;
 
 namespace Zenrolix.Tests;
 
-/// <summary>The game's pure parts: movement, and the addresses players see and type.</summary>
+/// <summary>The game's pure parts: movement, the addresses players see and type, and the meshes it builds.</summary>
 public class GameTests
 {
     static readonly Vector3 Ahead = new(0f, 0f, -1f);
@@ -73,6 +73,22 @@ public class GameTests
         Assert.False(motor.TryDash(Ahead, Ahead));
         for (int i = 0; i < 30; i++) motor.Step(Vector3.Zero, false, false, 0.05f);
         Assert.True(motor.TryDash(Ahead, Ahead));
+    }
+
+    [Fact]
+    public void BuiltShapesShowTheirFrontOutside()
+    {
+        var verts = new System.Collections.Generic.List<Vector3>();
+        var normals = new System.Collections.Generic.List<Vector3>();
+        MeshForge.AddBox(verts, normals, Vector3.Zero, new Vector3(2f, 4f, 6f), 0.3f);
+        Assert.Equal(36, verts.Count);
+        for (int i = 0; i < verts.Count; i += 3)
+        {
+            Vector3 a = verts[i], b = verts[i + 1], c = verts[i + 2];
+            Assert.True(normals[i].Dot(a + b + c) > 0f);
+            // The engine draws a triangle's front where its corners run clockwise.
+            Assert.True((b - a).Cross(c - a).Dot(normals[i]) < 0f);
+        }
     }
 
     [Theory]
