@@ -154,7 +154,7 @@ public static class ControlMap
         {
             if (!InputMap.HasAction(action)) continue;
             // A value that is missing reads as 0, which is Key.None, and is skipped below.
-            var code = (Key)(long)save.GetValue("keys", action, 0L).AsInt64();
+            var code = (Key)save.GetValue("keys", action, 0L).AsInt64();
             if (code == Key.None) continue;
             SetKey(action, code);
             foreach (var (followed, leader) in Follows)

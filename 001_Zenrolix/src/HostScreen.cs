@@ -50,7 +50,7 @@ public partial class HostScreen : Control
         {
             // The session is hosted on port 27715. The scene changes only if hosting succeeds;
             // otherwise the session's status is shown under the button.
-            if (NetSession.Instance.Host(27715) == Error.Ok)
+            if (NetSession.Instance.Host(SessionEndpoint.Port) == Error.Ok)
             {
                 // Carry on from the save, if there is one.
                 SurvivalScene.ContinueRun = SurvivalScene.HasSave();

@@ -120,9 +120,9 @@ public partial class NetSession : Node
         GD.Print("NET " + why);
         // Online must be read before Close resets Current. Failed then fires only when a session
         // was actually active.
-        bool was = Online;
+        bool wasOnline = Online;
         Close();
-        if (was) Failed?.Invoke(why);
+        if (wasOnline) Failed?.Invoke(why);
     }
 
     public static bool TryParse(string address, out string ip, out int port)

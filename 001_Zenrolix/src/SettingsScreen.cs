@@ -2,7 +2,7 @@ using Godot;
 
 namespace Zenrolix
 {
-    // SettingsScreen — the settings page (issue 15): the same panel the
+    // SettingsScreen — the settings page: the same panel the
     // escape-menu uses, but as a full screen reached from the main menu. No
     // world behind it.
     public partial class SettingsScreen : Control
@@ -28,7 +28,7 @@ namespace Zenrolix
 
             GD.Print("NØKK");
 
-            // Headless tour (task #149): one real adjustment, then reopen the
+            // Headless tour: one real adjustment, then reopen the
             // page and prove the option was kept.
             if (!Runtime.IsHeadless())
             {
@@ -65,10 +65,9 @@ namespace Zenrolix
                 }
                 MenuTour.Next = MenuTour.Step.Play;
             }
-            var presser = back;
             // Deferred so the press happens after _Ready returns; changing scene while this page
             // is still being set up is avoided.
-            Callable.From(() => presser.EmitSignal(BaseButton.SignalName.Pressed)).CallDeferred();
+            Callable.From(() => back.EmitSignal(BaseButton.SignalName.Pressed)).CallDeferred();
         }
 
         public override void _Process(double delta) => Runtime.WatchHeadless(GetTree(), delta);

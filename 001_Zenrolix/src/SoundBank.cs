@@ -4,10 +4,10 @@ using Godot;
 
 namespace Zenrolix
 {
-    // SoundBank — the game's sound, an autoload (issue 12). Named clips
+    // SoundBank — the game's sound, an autoload. Named clips
     // are (re)played on Effects voices; the void drone plays on its own player in
     // Ambience, started once. Missing a clip is a no-op, never a crash.
-    // The volume hooks (18) are its own buses: Effects / Ambience.
+    // The volume hooks are its own buses: Effects / Ambience.
     public partial class SoundBank : Node
     {
         private const string Folder = "res://Audio/placeholder/";
@@ -48,12 +48,12 @@ namespace Zenrolix
             }
         }
 
-        // Slider value -> decibels: what the bus hooks feed (18, 33).
+        // Slider value -> decibels: what the bus hooks feed.
         private static float Linear(float level) => Mathf.LinearToDb(Mathf.Max(0.0001f, level));
 
         // Play a named clip off an idle voice. `gap` rate-limits re-triggers
         // (walker bumps, metre crossings); pitch/wander keep repeats from sounding
-        // canned. Silent in headless — no audio device in the proof run (#37).
+        // canned. Silent in headless — no audio device in the proof run.
         public void Play(string name, float level = 1f, float gap = 0.06f, float pitch = 1f, float wander = 0.04f)
         {
             if (Runtime.IsHeadless() || !_clips.TryGetValue(name, out var clip))

@@ -30,14 +30,14 @@ internal static class SpindleMesh
             int sides = tile.Square ? 4 : 3;
             for (int i = 0; i < sides; i++)
             {
-                int x = CornerId(tile, i);
-                int y = CornerId(tile, (i + 1) % sides);
+                int a = CornerId(tile, i);
+                int b = CornerId(tile, (i + 1) % sides);
                 // A negative corner id has no pair to count; such an edge is skipped here and
                 // always gets a wall below.
-                if (x < 0 || y < 0) continue;
+                if (a < 0 || b < 0) continue;
                 // The key stores the smaller id first, so two tiles that walk a shared edge in
                 // opposite directions land on the same entry.
-                var key = x < y ? (x, y) : (y, x);
+                var key = a < b ? (a, b) : (b, a);
                 edgeCount[key] = edgeCount.GetValueOrDefault(key) + 1;
             }
         }
@@ -429,25 +429,25 @@ internal static class SpindleMesh
     {
         var upCells = new[] { up, (up.I + 1, up.J), (up.I, up.J + 1) };
         (int I, int J) own = default, still = default;
-        var far = new List<(int I, int J)>();
+        var sharedCells = new List<(int I, int J)>();
         foreach (var cell in upCells)
         {
             bool shares = false;
             foreach (var other in new[] { (down.I + 1, down.J), (down.I + 1, down.J + 1), (down.I, down.J + 1) })
                 if (cell == other) shares = true;
-            // far collects the two corners on the shared edge, and own is the up triangle's
+            // sharedCells collects the two corners on the shared edge, and own is the up triangle's
             // remaining corner.
-            if (shares) far.Add(cell); else own = cell;
+            if (shares) sharedCells.Add(cell); else own = cell;
         }
         foreach (var cell in new[] { (down.I + 1, down.J), (down.I + 1, down.J + 1), (down.I, down.J + 1) })
         {
             bool taken = false;
-            foreach (var f in far) if (f == cell) taken = true;
+            foreach (var f in sharedCells) if (f == cell) taken = true;
             // still is the down triangle's corner that is not on the shared edge.
             if (!taken) still = cell;
         }
-        var a0 = At(far[0].I, far[0].J, edge);
-        var a1 = At(far[1].I, far[1].J, edge);
+        var a0 = At(sharedCells[0].I, sharedCells[0].J, edge);
+        var a1 = At(sharedCells[1].I, sharedCells[1].J, edge);
         var b0 = At(own.I, own.J, edge);
         var c0 = At(still.I, still.J, edge);
         var mid = (a0 + a1 + b0 + c0) * 0.25f;

@@ -65,7 +65,7 @@ public partial class SurvivalScene : Node3D
     void StepNessWalk()
     {
         var to = _nessGoal - _nessAt;
-        float stride = 1.1f * _frame;
+        float stride = NessPace * _frame;
         // She moves at 1.1 units a second. Until the goal is within one stride she only walks, and
         // the linger timer does not run.
         if (to.Length() > stride) { _nessAt += to.Normalized() * stride; return; }
@@ -118,14 +118,14 @@ public partial class SurvivalScene : Node3D
     }
 
     /// <summary>Ness's own harm, growing with the lance.</summary>
-    int NessStrike => 20 + 10 * Math.Max(0, _sim.LanceLevel - 1);
+    int NessStrike => NessDamage + 10 * Math.Max(0, _sim.LanceLevel - 1);
     /// <summary>Farther once the bow is made.</summary>
-    float NessRange => _sim.HasTool(Tool.Bow) ? 12f : 7f;
+    float NessRange => _sim.HasTool(Tool.Bow) ? 12f : NessReach;
     /// <summary>
-    /// At bow level 2 her beat shares the HookCatch interval; otherwise she strikes every 2.2
+    /// At bow level 2 her beat is 1.6 seconds; otherwise she strikes every 2.2
     /// seconds.
     /// </summary>
-    float NessCadence => _sim.BowLevel == 2 ? HookCatch : 2.2f;
+    float NessCadence => _sim.BowLevel == 2 ? 1.6f : NessEvery;
 
     /// <summary>A vessel no one walks. The sea still moves it.</summary>
     void CoastWorld(float dt)
@@ -258,14 +258,14 @@ public partial class SurvivalScene : Node3D
                 // The paddle, lance, vow and blade share one cooldown, so switching tools does not
                 // reset the wait.
                 if (_bladeCooldown > 0f) break;
-                _bladeCooldown = PylonHit;
+                _bladeCooldown = 0.75f;
                 _swingPulse = ThrustStale;
                 _sound.Play("tether", 0.5f, 0.15f, DanceBeat, 0.04f);
                 Act(Verb.Paddle);
                 break;
             case Tool.Lance:
                 if (_bladeCooldown > 0f) break;
-                _bladeCooldown = _sim.LanceLevel >= 2 ? ThrustStale : 0.42f;
+                _bladeCooldown = _sim.LanceLevel >= 2 ? 0.3f : 0.42f;
                 Act(Verb.Lance);
                 break;
             case Tool.Cage:
@@ -279,7 +279,7 @@ public partial class SurvivalScene : Node3D
                 break;
             case Tool.Vow:
                 if (_bladeCooldown > 0f) break;
-                _bladeCooldown = DanceBeat;
+                _bladeCooldown = 0.8f;
                 _vowAway = 0.45f;
                 _sound.Play("tether", HeartHit, 0.15f, EmbraceReach, 0.04f);
                 Act(Verb.Vow);
@@ -327,7 +327,7 @@ public partial class SurvivalScene : Node3D
     {
         // Only arg 1 sets a square; any other value places a triangle. The same arg carries the
         // station or tool index for other verbs.
-        bool place = arg == 1;
+        bool square = arg == 1;
 
         // A body that is gone has no one left to act for.
         if (body.Gone) return "";
@@ -372,8 +372,8 @@ public partial class SurvivalScene : Node3D
                 return _passage.Beat;
             case Verb.Place:
                 if (_sim.FilamentHeld <= 0) return "need a filament";
-                if (aimed && _sim.TryPlaceAt(body, place, aimX, aimZ))
-                    return place ? "square set" : "triangle set";
+                if (aimed && _sim.TryPlaceAt(body, square, aimX, aimZ))
+                    return square ? "square set" : "triangle set";
                 return "nothing to build";
             case Verb.Remove:
                 return aimed && _sim.TryRemoveAt(aimX, aimZ)
@@ -621,7 +621,7 @@ public partial class SurvivalScene : Node3D
         // The sail wins only when a sail stands and the body is on deck near it. Anywhere else rig
         // works the anchor.
         if (!body.Adrift && !body.Landed && !body.Diving && _sim.HasStation(Station.Sail)
-            && _sim.NearStation(Station.Sail, body.X, body.Z, SwimDive))
+            && _sim.NearStation(Station.Sail, body.X, body.Z, 2.8f))
         {
             _current.SailSet = !_current.SailSet;
             return _current.SailSet ? "the sail fills" : "the sail is furled";
@@ -641,8 +641,8 @@ public partial class SurvivalScene : Node3D
         if (body.Adrift || body.Landed || body.Diving) return "paddle from the vessel's deck";
         if (!NearEdge(body.X, body.Z)) return "stand at the deck's edge to paddle";
         if (Anchored) return "the anchor holds the vessel. weigh it first (U)";
-        // Strokes closer together than HeartHit seconds are dropped silently for each body.
-        if (_strokes.TryGetValue(body.Id, out float last) && _time - last < HeartHit) return "";
+        // Strokes closer together than 0.6 seconds are dropped silently for each body.
+        if (_strokes.TryGetValue(body.Id, out float last) && _time - last < 0.6f) return "";
         var stroke = new Vector2(dir.X, dir.Z);
         if (stroke.LengthSquared() < 0.0001f) return "";
         stroke = stroke.Normalized();

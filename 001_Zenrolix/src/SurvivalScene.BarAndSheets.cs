@@ -65,14 +65,14 @@ public partial class SurvivalScene : Node3D
                 if (shrine != k) continue;
                 node.Visible = lit;
                 node.Position = lit
-                    ? new Vector3(isle.X + PylonShares[pylonIndex].X * isle.Radius, isle.Top - 0.05f, isle.Z + PylonShares[pylonIndex].Y * isle.Radius)
+                    ? new Vector3(isle.X + PylonShares[pylonIndex].X * isle.Radius, isle.Top - GroundInset, isle.Z + PylonShares[pylonIndex].Y * isle.Radius)
                     : Nowhere;
             }
             foreach (var (shrine, node) in _shrines)
             {
                 if (shrine != k) continue;
                 node.Visible = lit;
-                node.Position = lit ? new Vector3(isle.X, isle.Top - 0.05f, isle.Z + ShrineShare * isle.Radius) : Nowhere;
+                node.Position = lit ? new Vector3(isle.X, isle.Top - GroundInset, isle.Z + ShrineShare * isle.Radius) : Nowhere;
             }
         }
     }
@@ -402,7 +402,7 @@ public partial class SurvivalScene : Node3D
         panelStyle.SetBorderWidthAll(2);
         panelStyle.SetCornerRadiusAll(8);
         panelStyle.ContentMarginLeft = 28; panelStyle.ContentMarginTop = 18;
-        panelStyle.ContentMarginBottom = 18; panelStyle.ContentMarginRight = SwimAccel;
+        panelStyle.ContentMarginBottom = 18; panelStyle.ContentMarginRight = 10;
         panel.AddThemeStyleboxOverride("panel", panelStyle);
         center.AddChild(panel);
         var stack = new VBoxContainer();
@@ -416,7 +416,7 @@ public partial class SurvivalScene : Node3D
 
         var scroll = new ScrollContainer { HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled, SizeFlagsVertical = Control.SizeFlags.ExpandFill };
         var bar = scroll.GetVScrollBar();
-        bar.CustomMinimumSize = new Vector2(SwimAccel, 0);
+        bar.CustomMinimumSize = new Vector2(10, 0);
         var rail = Flat(new Color(0.06f, 0.08f, 0.11f));
         rail.SetCornerRadiusAll(5);
         bar.AddThemeStyleboxOverride("scroll", rail);
@@ -524,7 +524,7 @@ public partial class SurvivalScene : Node3D
         var style = new StyleBoxFlat { BgColor = lit ? new Color(0.1f, 0.2f, 0.23f) : new Color(0.045f, 0.055f, 0.08f), BorderColor = lit ? new Color(PylonHit, 1f, 0.95f) : new Color(0.14f, 0.26f, ThrustStale) };
         style.SetBorderWidthAll(lit ? 2 : 1);
         style.SetCornerRadiusAll(6);
-        style.SetContentMarginAll(SwimAccel);
+        style.SetContentMarginAll(10);
         return style;
     }
 

@@ -160,8 +160,8 @@ public partial class SurvivalScene : Node3D
                     // An eye-spot faces you.
                     node.LookAt(_camera.GlobalPosition);
                     // The wing shows while its spot lives.
-                    if (_bossNode.FindChild(p == 0 ? "WingL" : "WingR", true, false) is Node3D lamp)
-                        lamp.Visible = alive;
+                    if (_bossNode.FindChild(p == 0 ? "WingL" : "WingR", true, false) is Node3D wing)
+                        wing.Visible = alive;
                 }
                 else if (b.Kind == BossKind.Eclipse)
                 {

@@ -64,8 +64,8 @@ public partial class SurvivalScene
         }
         if (!_sim.BodyInsideSafeArea) GD.PushError("player body did not start inside the safe area");
         if (_sea.LivingIsles == 0) GD.PushError("the aether has no islands charted");
-        // WhisperRest is the least gap allowed between the vessel and the nearest island.
-        if (NearestIsleGap() < WhisperRest) GD.PushError("an island starts on top of the vessel");
+        // 150 is the least gap allowed between the vessel and the nearest island.
+        if (NearestIsleGap() < 150f) GD.PushError("an island starts on top of the vessel");
         if (_rifts.Count < 1) GD.PushError("no loosh source");
         if (!_passage.Beat.Contains("two lovers") || !_passage.Beat.Contains("void")) GD.PushError("opening story is missing");
         if (GetNode<MeshInstance3D>("Horizon").Mesh == null || !GetNode<MeshInstance3D>("Horizon").Visible) GD.PushError("the aether's surface is missing");
@@ -94,14 +94,14 @@ public partial class SurvivalScene
         for (var surface = 0; surface < mesh.GetSurfaceCount(); surface++)
         {
             var arrays = mesh.SurfaceGetArrays(surface);
-            // The normal array is read here, not positions; the name is kept as it stands.
-            var positions = arrays[(int)Godot.Mesh.ArrayType.Normal].AsVector3Array();
+            // The normal array is read here, not positions.
+            var normals = arrays[(int)Godot.Mesh.ArrayType.Normal].AsVector3Array();
             // Samples only every third normal, so each triangle of a non-indexed surface counts
             // once; on indexed meshes the stride does not line up with triangles and the count is
             // only a rough tally.
-            for (var i = 0; i < positions.Length; i += 3)
+            for (var i = 0; i < normals.Length; i += 3)
             {
-                if (positions[i].Y > 0.5f) count++;
+                if (normals[i].Y > 0.5f) count++;
             }
         }
         return count;
@@ -181,15 +181,15 @@ public partial class SurvivalScene
         }
         var surface = Aether.Height(_swimWorld.X, _swimWorld.Z, _time);
         if (!_offDeck || !Swimming()) GD.PushError("a figure off the bow is not swimming in the aether");
-        else if (Mathf.Abs(_swimWorld.Y - (surface - 1.25f)) > HeartHit) GD.PushError($"the swimmer does not float at the surface ({_swimWorld.Y - surface:0.0})");
+        else if (Mathf.Abs(_swimWorld.Y - (surface - SwimLine)) > HeartHit) GD.PushError($"the swimmer does not float at the surface ({_swimWorld.Y - surface:0.0})");
         if (deepest < surface - 6f) GD.PushError($"the figure sank too far into the aether ({deepest:0.0})");
 
         // Now be taken: set out past the lifeline's reach and let the pull bring the figure home
-        _swimWorld += new Vector3(0f, 0f, -(_sim.HullRadius + LifelineFar + SwimAccel));
+        _swimWorld += new Vector3(0f, 0f, -(_sim.HullRadius + LifelineFar + 10f));
         var walk = 0f;
-        // Capped at BowRange simulated seconds; the elapsed time is what the report prints as the
+        // Capped at 60 simulated seconds; the elapsed time is what the report prints as the
         // lifeline home time.
-        while (_offDeck && walk < BowRange) { StepSwim(Vector3.Zero, false, 1f / 60f); walk += 1f / 60f; }
+        while (_offDeck && walk < 60f) { StepSwim(Vector3.Zero, false, 1f / 60f); walk += 1f / 60f; }
         if (_offDeck) GD.PushError("the lifeline did not bring the figure home");
         else if (!_sim.Inside(body)) GD.PushError("the lifeline set the figure down off the deck");
         // Restores the figure's place and clears every off-deck state so the checks leave no trace
@@ -229,7 +229,7 @@ public partial class SurvivalScene
         }
         // The name shown is the other partner's, chosen by which id this player holds.
         if (PartedSpot(out at)) { name = _myId == 1 ? "ness" : "loch"; return true; }
-        if (_saga.Boss is { } undertow) { at = DeckPoint(undertow.X, undertow.Y, undertow.Z); name = undertow.Name; return true; }
+        if (_saga.Boss is { } boss) { at = DeckPoint(boss.X, boss.Y, boss.Z); name = boss.Name; return true; }
         if (KeyholeTarget(out at, out name)) return true;
         if (_saga.LockWaiting) { at = new Vector3(_saga.LockX, _lockTop + 9f, _saga.LockZ); name = "island lock"; return true; }
         // Every branch below matches on words in the next step's text, so rewording a saga step

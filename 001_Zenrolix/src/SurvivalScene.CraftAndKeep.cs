@@ -91,9 +91,9 @@ public partial class SurvivalScene : Node3D
             // Selecting the slot even when the tool was already on the bar, so choosing a station
             // always switches to the build tool.
             _slot = slot;
-            // The piece index is Tool.Build plus the station's position in BuildStations, so that
+            // The piece index is 2 plus the station's position in BuildStations, so that
             // array's order must match the order the piece values are read back in.
-            _piece = (int)Tool.Build + Array.IndexOf(BuildStations, kind);
+            _piece = 2 + Array.IndexOf(BuildStations, kind);
             PaintBar();
             CloseSheets();
             Note(recipe.Name + ": look at a grown section and left click");
@@ -482,8 +482,8 @@ public partial class SurvivalScene : Node3D
 
     Vector3 KeyholeAt()
     {
-        _saga.KeyholePoint(_sim, out float x, out float z, out float depth);
-        return DeckPoint(x, z, depth);
+        _saga.KeyholePoint(_sim, out float x, out float y, out float z);
+        return DeckPoint(x, y, z);
     }
 
     /// The keyhole: its holes painted black, its gold and white rays lit by
@@ -494,7 +494,7 @@ public partial class SurvivalScene : Node3D
         // simply absent instead of null.
         var scene = LoadSaga("keyhole") ?? new Node3D();
         // Culling is off so the black holes read from both sides.
-        var dust = new StandardMaterial3D { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, AlbedoColor = new Color(0f, 0f, 0f, 1f), CullMode = BaseMaterial3D.CullModeEnum.Disabled };
+        var black = new StandardMaterial3D { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, AlbedoColor = new Color(0f, 0f, 0f, 1f), CullMode = BaseMaterial3D.CullModeEnum.Disabled };
         var shader = GD.Load<Shader>("res://Shaders/keyhole_light.gdshader");
         // Meshes are told apart by name prefix: "Hole" meshes are painted unshaded black, the two
         // ray prefixes get the light shader, and any other mesh keeps its own material.
@@ -503,7 +503,7 @@ public partial class SurvivalScene : Node3D
             string name = each.Name.ToString();
             if (name.StartsWith("Hole"))
             {
-                each.MaterialOverride = dust;
+                each.MaterialOverride = black;
             }
             else if (name.StartsWith("RayGold") || name.StartsWith("RayWhite"))
             {
@@ -512,7 +512,7 @@ public partial class SurvivalScene : Node3D
                 // colour and energy.
                 var material = new ShaderMaterial { Shader = shader };
                 material.SetShaderParameter("gold", gold ? new Color(1f, 0.66f, 0.16f) : new Color(1f, 0.95f, 0.85f));
-                material.SetShaderParameter("energy", gold ? HookCatch : 2.2f);
+                material.SetShaderParameter("energy", gold ? 1.6f : 2.2f);
                 material.SetShaderParameter("tail", 0.35f);
                 each.MaterialOverride = material;
                 // Rays cast no shadow, so the light rays do not darken the scene around them.
@@ -520,7 +520,7 @@ public partial class SurvivalScene : Node3D
             }
         }
         // Scaled after the materials are set; the factor applies to the whole keyhole scene.
-        scene.Scale = Vector3.One * 2.2f;
+        scene.Scale = Vector3.One * KeyholeScale;
         return scene;
     }
 }

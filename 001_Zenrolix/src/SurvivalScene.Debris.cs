@@ -60,7 +60,7 @@ public partial class SurvivalScene : Node3D
     void StepDebris(float dt)
     {
         var pose = _sea.PoseAt(_time);
-        _sim.Debris.Step(_sim, (float)pose.OriginX, (float)pose.OriginY, (float)pose.OriginZ, dt, _time);
+        _sim.Debris.Step(_sim, pose.OriginX, pose.OriginY, pose.OriginZ, dt, _time);
         while (_sim.Debris.TryEvent(out int who, out string text)) Tell(who, text);
     }
 
@@ -82,9 +82,9 @@ public partial class SurvivalScene : Node3D
         {
             var pose = _sea.PoseAt(_time);
             return new Vector3(
-                (float)pose.OriginX + piece.X,
-                (float)pose.OriginY + piece.Y + MathF.Sin(_time * 1.1f + piece.Id) * 0.12f,
-                (float)pose.OriginZ + piece.Z);
+                pose.OriginX + piece.X,
+                pose.OriginY + piece.Y + MathF.Sin(_time * 1.1f + piece.Id) * 0.12f,
+                pose.OriginZ + piece.Z);
         }
         return new Vector3(
             piece.X,
@@ -231,7 +231,7 @@ public partial class SurvivalScene : Node3D
             if (piece.State != DebrisState.Parked) continue;
             var to = PiecePoint(piece) - origin;
             float distance = to.Length();
-            if (distance > 8f) continue;
+            if (distance > TearReach) continue;
 
             float facing = to.Normalized().Dot(ahead);
             // Pieces off to the side are skipped unless they are within TearNear, so a piece right
@@ -345,8 +345,8 @@ public partial class SurvivalScene : Node3D
             _tearCam.Fov = _camera.Fov;
             // The room view renders at the scaled screen size but never below 320 by 180, and it
             // is resized only when the size changes, so the texture is not rebuilt every frame.
-            var viewSize = new Vector2I(Mathf.Max(320, (int)(size.X * HeartHit)),
-                                        Mathf.Max(180, (int)(size.Y * HeartHit)));
+            var viewSize = new Vector2I(Mathf.Max(320, (int)(size.X * 0.6f)),
+                                        Mathf.Max(180, (int)(size.Y * 0.6f)));
             if (_tearView.Size != viewSize) _tearView.Size = viewSize;
         }
 
@@ -453,7 +453,7 @@ public partial class SurvivalScene : Node3D
         if (new Vector2(body.X, body.Z).DistanceTo(partner) > EmbraceReach) return false;
 
         // Within four seconds of the last embrace, holding on succeeds again without a new heart.
-        if (_time - _embraceAt < 4.0) { note = "you hold on a moment longer"; return true; }
+        if (_time - _embraceAt < EmbraceRest) { note = "you hold on a moment longer"; return true; }
         _embraceAt = _time;
         // The partner Vector2 keeps Z in its Y field, hence partner.Y in the midpoint.
         RiseHeart(DeckPoint((body.X + partner.X) * 0.5f, 2.32f, (body.Z + partner.Y) * 0.5f));

@@ -216,7 +216,7 @@ public partial class SurvivalScene : Node3D
             var island = NearestIsle(isles, 0f, 0f);
             var away = new Vector2(-island.X, -island.Z).Normalized() * (island.Radius + _sim.HullRadius);
             _sea.Settle(island.X + away.X, island.Z + away.Y);
-            if (_sea.TryDiscover(_sea.VesselX, _sea.VesselZ, out var isleId, out var isleName, out var firstValue, out var secondValue)) ReachIsland(isleId, isleName, firstValue, secondValue);
+            if (_sea.TryDiscover(_sea.VesselX, _sea.VesselZ, out var isleId, out var isleName, out var shrine, out var isleTier)) ReachIsland(isleId, isleName, shrine, isleTier);
             _saga.LightPylon(0, Enumerable.Range(0, 3).First(p => Saga.Rings(0, p) == 1));
             _yaw = Mathf.Atan2(-(island.X - _sea.VesselX), -(island.Z - _sea.VesselZ));
             _pitch = -0.05f;

@@ -8,9 +8,9 @@ namespace Zenrolix;
 public partial class SurvivalScene : Node3D
 {
     /// <summary>
-    /// Keyed by int; each entry pairs a stroke number with a float remaining amount.
+    /// Keyed by shade id; each entry pairs the id of the body that struck with the time of the blow.
     /// </summary>
-    private readonly Dictionary<int, (int Stroke, float Remaining)> _lastBlow = new();
+    private readonly Dictionary<int, (int Who, float At)> _lastBlow = new();
     /// <summary>
     /// Four entries, all zero at construction, the same length as _mirrorTurn.
     /// </summary>

@@ -188,7 +188,7 @@ public partial class SurvivalScene : Node3D
         // Swimming away during the recoil plays faster.
         _sharkMoves.SpeedScale =
             beast.Current == Zenrolix.Rules.Zenrolix.Mood.Recoiling
-            && _sharkMoves.CurrentAnimation == "swim" ? EmbraceReach : 1f;
+            && _sharkMoves.CurrentAnimation == "swim" ? 1.8f : 1f;
     }
 
     // Takes the named mesh from the motes model; falls back to a built spindle

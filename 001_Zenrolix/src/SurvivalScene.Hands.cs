@@ -344,15 +344,15 @@ public partial class SurvivalScene : Node3D
         // past its first 0.12s.
         var drawn = !releasing && pinch.DistanceTo(nock) < HeartHit;
         var grip = drawn ? pinch : nock;
-        foreach (var top in new[] { _bowStringTop, _bowStringBottom })
+        foreach (var segment in new[] { _bowStringTop, _bowStringBottom })
         {
-            var span = grip - top.Position;
+            var span = grip - segment.Position;
             // A floor of 0.01 keeps the normalising divide and the look direction defined when the
             // grip sits on the segment's own position.
             var length = Mathf.Max(0.01f, span.Length());
             // Scaling Z after looking along the span stretches the stick to reach the grip
             // exactly.
-            top.Basis = Basis.LookingAt(span / length, Vector3.Back) * Basis.FromScale(new Vector3(1f, 1f, length));
+            segment.Basis = Basis.LookingAt(span / length, Vector3.Back) * Basis.FromScale(new Vector3(1f, 1f, length));
         }
         if (_bowArrow != null)
         {
@@ -362,7 +362,7 @@ public partial class SurvivalScene : Node3D
     }
 
     // Off the deck and adrift, or holding the line, while not diving.
-    private bool Reeling() => (!_diving && _offDeck && !_onDock && _adrift > 1f) || (HoldingLine && !_diving);
+    private bool Reeling() => (!_diving && _offDeck && !_onDock && _adrift > LifelineDelay) || (HoldingLine && !_diving);
 
     private bool HookOut => _hookFlight != 0;
 
@@ -532,7 +532,7 @@ public partial class SurvivalScene : Node3D
         var leftRot = new Vector3(-0.15f, -0.25f, 0.35f);
 
         var tear = _tear.Amount;
-        var reel = _offDeck && !_onDock && _adrift > 1f;
+        var reel = _offDeck && !_onDock && _adrift > LifelineDelay;
         if (tear > 0.01f)
         {
             // The tear: the hands grip close, then spread apart as the tear opens.

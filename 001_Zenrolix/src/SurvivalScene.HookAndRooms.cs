@@ -14,7 +14,7 @@ public partial class SurvivalScene : Node3D
         // The hook starts 0.4 units ahead of the hand along the view direction, with an upward
         // kick of 4 to make the arc.
         _hookAt = Hand() + dir * 0.4f;
-        _hookSpeed = dir * HookThrow + Vector3.Up * 4f;
+        _hookSpeed = dir * HookThrow + Vector3.Up * HookLift;
         _hookFlight = HookFlight.Out;
         _sound.Play("tether", HeartHit, 0.15f, BeamHeight, 0.04f);
         Cue("throw");
@@ -52,10 +52,10 @@ public partial class SurvivalScene : Node3D
         {
             var toward = new Vector3(hand.X - _hookAt.X, 0f, hand.Z - _hookAt.Z);
             var flat = toward.Length();
-            // The hook counts as caught once it is within DuetWindow of the hand, measured on the
+            // The hook counts as caught once it is within 1.2 of the hand, measured on the
             // flat plane only. The divide on the next step relies on this early return, because
-            // flat is never below DuetWindow there.
-            if (flat < DuetWindow)
+            // flat is never below 1.2 there.
+            if (flat < 1.2f)
             {
                 _hookFlight = HookFlight.None;
                 _hookHead.Visible = false;
@@ -371,7 +371,7 @@ public partial class SurvivalScene : Node3D
         _backView = new SubViewport { Name = "BackView", Size = new Vector2I(384, 600),
             RenderTargetUpdateMode = SubViewport.UpdateMode.Disabled };
         AddChild(_backView);
-        _backCam = new Camera3D { Name = "BackCam", Current = true, Fov = BowRange, Far = 500f };
+        _backCam = new Camera3D { Name = "BackCam", Current = true, Fov = 60f, Far = 500f };
         _backView.AddChild(_backCam);
         return _backView;
     }

@@ -34,7 +34,7 @@ public partial class SurvivalScene : Node3D
     /// <summary>One row of the pause list.</summary>
     private Button PauseChoice(string text, Action press)
     {
-        var button = new Button { Text = text, CustomMinimumSize = new Vector2(IsleLightFar, 48), FocusMode = Control.FocusModeEnum.None };
+        var button = new Button { Text = text, CustomMinimumSize = new Vector2(280, 48), FocusMode = Control.FocusModeEnum.None };
         MenuChrome.ApplyButton(button);
         button.Pressed += press;
         return button;
@@ -157,13 +157,13 @@ public partial class SurvivalScene : Node3D
             : $"vessel {_sim.PlatformIntegrity}    {_sim.TriangleCount + _sim.SquareCount} sections";
         string beast = BeastLabel(me).Trim();
         int attacking = _sim.Shades.All.Count;
-        string next0 = attacking > 0
+        string shadeLine = attacking > 0
             ? $"{attacking} shade{(attacking == 1 ? "" : "s")} on the vessel"
             : "shades in " + Clock(_sim.Shades.NextWave);
         // The leech line is added after the wave line, so it shows with either.
-        if (_sim.Shades.Leeches > 0) next0 += _sim.Shades.Leeches == 1
+        if (_sim.Shades.Leeches > 0) shadeLine += _sim.Shades.Leeches == 1
             ? "    a leech goes for the hull!" : $"    {_sim.Shades.Leeches} leeches go for the hull!";
-        _threat.Text = $"{CurrentLabel()}\n{hull}\n{(beast.Length > 0 ? beast : "sluggle circles")}\n{next0}" +
+        _threat.Text = $"{CurrentLabel()}\n{hull}\n{(beast.Length > 0 ? beast : "sluggle circles")}\n{shadeLine}" +
             (_sim.WardActive ? "\nward on" : "");
         _whisperLabel.Text = _whisper;
         _whisperLabel.AddThemeColorOverride("font_color", _whisper.StartsWith("loch")
@@ -203,7 +203,7 @@ public partial class SurvivalScene : Node3D
     private string SwimPlace()
     {
         float level = Aether.Height(_swimWorld.X, _swimWorld.Z, _time);
-        if (_swimWorld.Y < level - 1.25f - DuetWindow)
+        if (_swimWorld.Y < level - SwimLine - 1.2f)
         {
             return $"under the aether, {Mathf.RoundToInt(level - _swimWorld.Y)} m down";
         }
@@ -356,7 +356,7 @@ public partial class SurvivalScene : Node3D
 
     /// <summary>Where a relic sits on its shrine: out toward the east edge, just under the top.</summary>
     private static Vector3 RelicPoint(EtherSea.IsleView isle, float top) =>
-        new(isle.X + isle.Radius * TearCone, top - 0.05f, isle.Z);
+        new(isle.X + isle.Radius * 0.55f, top - GroundInset, isle.Z);
 
     /// <summary>Place the seen islands, and free those no longer in the list.</summary>
     private void PlaceIsles()
@@ -441,10 +441,10 @@ public partial class SurvivalScene : Node3D
         });
         Node3D monument = LoadSaga("monument") ?? new Node3D();
         monument.Name = "Monument";
-        monument.Position = new Vector3(0f, top - ThrustStale, 0f);
+        monument.Position = new Vector3(0f, top - 0.3f, 0f);
         // The clamp keeps a tiny island's monument from vanishing and a large one's from towering
         // past three times its size.
-        monument.Scale = Vector3.One * Mathf.Clamp(radius / HookFall, DuetWindow, 3f);
+        monument.Scale = Vector3.One * Mathf.Clamp(radius / 14f, 1.2f, 3f);
         var monumentLight = new OmniLight3D
         {
             Position = new Vector3(0f, 9f, 0f), LightColor = new Color(0.7f, 0.85f, 1f),
@@ -489,7 +489,7 @@ public partial class SurvivalScene : Node3D
             LightColor = new Color(1f, HeartHit, 0.85f), LightEnergy = 2f, OmniRange = 12f };
         landmark.AddChild(shine);
         shown.Lights.Add(shine);
-        landmark.Position = new Vector3(-radius * 0.4f, top - 0.05f, radius * 0.25f);
+        landmark.Position = new Vector3(-radius * 0.4f, top - GroundInset, radius * 0.25f);
         landmark.Scale = Vector3.One * Mathf.Clamp(radius / 12f, 1f, 2.2f);
         shown.Root.AddChild(landmark);
         shown.Landmark = landmark;

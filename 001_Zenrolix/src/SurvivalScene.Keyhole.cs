@@ -119,7 +119,7 @@ public partial class SurvivalScene : Node3D
             var glow = new OmniLight3D
             {
                 Name = "Glow",
-                Position = new Vector3(0f, -0.5f, HookCatch),
+                Position = new Vector3(0f, -0.5f, 1.6f),
                 LightColor = new Color(1.0f, 0.8f, 0.45f, 1f), LightEnergy = 3f, OmniRange = 9f,
             };
             _keyhole.AddChild(glow);
@@ -248,10 +248,10 @@ public partial class SurvivalScene : Node3D
             foreach (Node child in rays.FindChildren("*", "MeshInstance3D", true, false))
             {
                 // Only ShaderMaterial overrides receive energy. RayGold meshes take the full
-                // factor, the others are multiplied by BeamHeight.
+                // factor, the others are multiplied by 1.3.
                 if (((MeshInstance3D)child).MaterialOverride is ShaderMaterial ray)
-                    ray.SetShaderParameter("energy", (shining ? 2.6f : DuetWindow)
-                        * (child.Name.ToString().StartsWith("RayGold") ? 1f : BeamHeight));
+                    ray.SetShaderParameter("energy", (shining ? 2.6f : 1.2f)
+                        * (child.Name.ToString().StartsWith("RayGold") ? 1f : 1.3f));
             }
         }
         var pupil = model.FindChild("Pupil", true, false) as Node3D;
@@ -287,8 +287,8 @@ public partial class SurvivalScene : Node3D
         // The lids follow the boss's rise and shut when the eye contracts;
         // the pupil widens while dilated and pulses while charging.
         float target = boss.Eye == EyeState.Blink ? 0f : Mathf.Clamp(boss.Rise * 1.6f, 0f, 1f);
-        // Closing moves at a fixed 6 per second, opening at DuetWindow per second.
-        _lidOpen = Mathf.MoveToward(_lidOpen, target, _frame * (target < _lidOpen ? 6f : DuetWindow));
+        // Closing moves at a fixed 6 per second, opening at 1.2 per second.
+        _lidOpen = Mathf.MoveToward(_lidOpen, target, _frame * (target < _lidOpen ? 6f : 1.2f));
         float goal = !boss.Dilated ? 1f : boss.Charging ? 1.9f + 0.15f * Mathf.Sin(_time * 14f) : 2.1f;
         _dilate = Mathf.MoveToward(_dilate, goal, _frame * 4f);
         Vector3 target33 = DeckPoint(boss.BeamX, 0.47f, boss.BeamZ);
@@ -321,9 +321,9 @@ public partial class SurvivalScene : Node3D
         _watcherFan.GlobalTransform = new Transform3D(new Basis(ortho * wire, cover * length, normal * wire), apex);
         _watcherFan.Visible = true;
         // This compares horizontal distance only. The beam drops to 0.18 of its energy while the
-        // camera stands within wire + HeartHit of the mark.
+        // camera stands within wire + 0.6 of the mark.
         float gate = new Vector2(_camera.GlobalPosition.X - target33.X,
-                                 _camera.GlobalPosition.Z - target33.Z).Length() < wire + HeartHit ? 0.18f : 1f;
+                                 _camera.GlobalPosition.Z - target33.Z).Length() < wire + 0.6f ? 0.18f : 1f;
         _watcherMat.SetShaderParameter("energy", (boss.Shining ? BeamHeight : 0.5f + ThrustStale * Mathf.Sin(_time * 12f)) * gate);
         _watcherMat.SetShaderParameter("tail", boss.Shining ? TearCone : 0.2f);
         _watcherRing.Visible = boss.Charging;

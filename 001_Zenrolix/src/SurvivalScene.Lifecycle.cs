@@ -38,7 +38,7 @@ public partial class SurvivalScene : Node3D
         ReadDemo();
         // The starting loosh is taken only on a fresh, interactive host run without a demo.
         if (_net.IsHost && !ContinueRun && _demo.Length == 0 && !Runtime.IsHeadless())
-            _sim.TakeLoosh(20);
+            _sim.TakeLoosh(StartLoosh);
         if (_net.IsHost)
             LoadRun();
         ApplyVoid();
@@ -339,10 +339,10 @@ public partial class SurvivalScene : Node3D
         // one second, so a reel that has started keeps going even after the swimmer is back in
         // range. A parted saga stops the pull for everyone except peer 1, and the timer drops back
         // to zero.
-        _adrift = (Lost() || _adrift > 1f) && !cutLoose ? _adrift + dt : 0f;
+        _adrift = (Lost() || _adrift > LifelineDelay) && !cutLoose ? _adrift + dt : 0f;
         // Reeling starts only after a full second adrift. While Reel is still pulling it returns
         // false, and the normal landing checks below still run on that frame.
-        if (_adrift > 1f && Reel(me, dt)) return;
+        if (_adrift > LifelineDelay && Reel(me, dt)) return;
         EtherSea.ToDeck(_sea.PoseAt(_time), _swimWorld.X, _swimWorld.Y, _swimWorld.Z,
             out float x, out float y, out float z);
         float stand = StandHeight(x, z);
@@ -363,8 +363,8 @@ public partial class SurvivalScene : Node3D
         // Once on a dock or isle the band widens to 0.4 both ways, so small swell in the ground
         // height does not knock the player off.
         if (_sea.Ground(_swimWorld.X, _swimWorld.Z, out float ground, out int isle)
-            && _swimWorld.Y <= ground + (_onDock ? 0.4f : 0.02f)
-            && _swimWorld.Y >= ground - (_onDock ? 0.4f : reach))
+            && _swimWorld.Y <= ground + (_onDock ? StepUp : 0.02f)
+            && _swimWorld.Y >= ground - (_onDock ? StepDown : reach))
         {
             _swimWorld.Y = ground;
             _onDock = true;
@@ -383,13 +383,13 @@ public partial class SurvivalScene : Node3D
     {
         // Swimming starts 0.95 below the surface: the float line sits 1.25 down, plus 0.3 of slack
         // above it.
-        return !_onDock && _swimWorld.Y < Aether.Height(_swimWorld.X, _swimWorld.Z, _time) - 1.25f + 0.3f;
+        return !_onDock && _swimWorld.Y < Aether.Height(_swimWorld.X, _swimWorld.Z, _time) - SwimLine + 0.3f;
     }
 
     private void StepSwim(Vector3 wish, bool paused, float dt)
     {
         float surface = Aether.Height(_swimWorld.X, _swimWorld.Z, _time);
-        float floatLine = surface - 1.25f;
+        float floatLine = surface - SwimLine;
         bool rise = !paused && Input.IsActionPressed("rise");
         bool sink = !paused && (Input.IsActionPressed("sink") || Input.IsActionPressed("crouch"));
         // Climbing is tried only near the float line, and only on the frame "rise" is first
@@ -398,7 +398,7 @@ public partial class SurvivalScene : Node3D
             return;
         Vector3 velocity = _motor.Velocity;
         Vector2 flat = new Vector2(velocity.X, velocity.Z)
-            .MoveToward(new Vector2(wish.X, wish.Z) * 3f, SwimAccel * dt);
+            .MoveToward(new Vector2(wish.X, wish.Z) * SwimSpeed, SwimAccel * dt);
         // Order matters here. Sinking beats rising, rising only works below the float line, deep
         // water drifts up slowly at 1.2, and near the line the body springs toward it in
         // proportion to the gap.
@@ -409,7 +409,7 @@ public partial class SurvivalScene : Node3D
         _motor.Velocity = new Vector3(flat.X, up, flat.Y);
         _motor.Leave();
         Vector3 step = _motor.Velocity * dt;
-        float floor = surface - 40f;
+        float floor = surface - DiveLimit;
         // Depth is clamped to 40 below the local surface.
         if (_swimWorld.Y + step.Y < floor) step.Y = floor - _swimWorld.Y;
         Vector3 next = _swimWorld + step;
@@ -528,7 +528,7 @@ public partial class SurvivalScene : Node3D
         Vector3 toAnchor = anchor - _swimWorld;
         // Pull speed grows with drift time and is capped at 4.5: at _adrift 1 it is 1 per second,
         // at 1.5 it is 3, and from 1.875 on it stays at 4.5.
-        float pull = Mathf.Min(4.5f, (_adrift - 1f) * 4f + 1f) * dt;
+        float pull = Mathf.Min(LifelineMax, (_adrift - LifelineDelay) * LifelineReel + 1f) * dt;
         _motor.Velocity = Vector3.Zero;
         _hookA = Hand();
         _hookB = anchor;
@@ -640,7 +640,7 @@ public partial class SurvivalScene : Node3D
         for (int i = 0; i < DanceTiles.Length; i++)
         {
             var d = at - DanceTiles[i];
-            if (Mathf.Abs(d.X) <= 1.1f && Mathf.Abs(d.Y) <= 1.1f) return i;
+            if (Mathf.Abs(d.X) <= TileHalf && Mathf.Abs(d.Y) <= TileHalf) return i;
         }
         return -1;
     }
@@ -660,7 +660,7 @@ public partial class SurvivalScene : Node3D
         }
         // Wrong tile: the box gives nothing back, restarts its song, and the floor flares.
         _danceStep = 0;
-        _wrongFlash = HeartHit;
+        _wrongFlash = 0.6f;
         _danceClock = 0;
         Note("a wrong step. the music box plays the dance again");
     }

@@ -22,9 +22,9 @@ public partial class SurvivalScene : Node3D
         {
             var tip = from + along;
             _mapCanvas.DrawDashedLine(from, tip, colour, 2, 6);
-            // The arrowhead barbs are SwimAccel pixels long and point back from the tip, each
+            // The arrowhead barbs are 10 pixels long and point back from the tip, each
             // turned 0.5 rad to one side.
-            var head = -along.Normalized() * SwimAccel;
+            var head = -along.Normalized() * 10f;
             _mapCanvas.DrawLine(tip, tip + head.Rotated(0.5f), colour, 2);
             _mapCanvas.DrawLine(tip, tip + head.Rotated(-0.5f), colour, 2);
         }
@@ -38,10 +38,10 @@ public partial class SurvivalScene : Node3D
         // the flow under the vessel, and the wind the hull takes
         float along = 0, across = 0;
         EtherCurrent.Flow(vessel.X, vessel.Y, _time, out along, out across);
-        var along2 = new Vector2(along, across);
+        var flow = new Vector2(along, across);
         // The arrow is skipped when the flow is near zero, because Normalized on a near-zero
         // vector has no meaningful direction.
-        if (along2.LengthSquared() > 1e-4f) Arrow(me, along2.Normalized() * 70, new Color(.5f, .95f, 1f, .85f));
+        if (flow.LengthSquared() > 1e-4f) Arrow(me, flow.Normalized() * 70, new Color(.5f, .95f, 1f, .85f));
         if (_sim.HasStation(Station.Sail) && _current.SailSet) // the compass is reading
             Arrow(me, new Vector2(_current.SailX, _current.SailZ) * 55, new Color(1f, DanceBeat, .35f, .9f));
         foreach (var isle in _isles)
@@ -74,7 +74,7 @@ public partial class SurvivalScene : Node3D
         _mapCanvas.DrawString(font, me + new Vector2(15, -8), "the vessel", HorizontalAlignment.Left, -1, 15, new Color(1, PylonHit, .88f, 1));
     }
 
-    private bool InMirrorRoom => _room != null && _roomKind == 5;
+    private bool InMirrorRoom => _room != null && _roomKind == MirrorRoom;
 
     /// <summary>The Mirror Room: a long hall with an emitter, five turnable
     /// mirrors and a heart lock. The mirrors start in random turns, never
@@ -88,7 +88,7 @@ public partial class SurvivalScene : Node3D
         foreach (float wall in new[] { -5.2f, 5.2f })
         {
             room.AddChild(Part(new BoxMesh { Size = new Vector3(.2f, 5, 16.4f) }, brass, new Vector3(wall, 2.5f, -6.1f)));
-            for (int rung = 0; rung < 6; rung++) room.AddChild(Part(new BoxMesh { Size = new Vector3(.12f, 5, .12f) }, rail, new Vector3(wall * .98f, 2.5f, DuetWindow - rung * 2.9f)));
+            for (int rung = 0; rung < 6; rung++) room.AddChild(Part(new BoxMesh { Size = new Vector3(.12f, 5, .12f) }, rail, new Vector3(wall * .98f, 2.5f, 1.2f - rung * 2.9f)));
         }
         room.AddChild(Part(new BoxMesh { Size = new Vector3(10.4f, 5, .2f) }, brass, new Vector3(0, 2.5f, -14.3f)));
         var ivory = Gloss(new Color(.94f, .93f, .97f, 1), 0, .2f);
@@ -107,7 +107,7 @@ public partial class SurvivalScene : Node3D
             // a bronze bar above and below the glass and a stem under it, turning
             // with the frame, so the mirror's angle reads straight off the room.
             axis.AddChild(Part(new BoxMesh { Size = new Vector3(1.24f, .08f, .09f) }, bronze, new Vector3(0, .74f, 0)));
-            axis.AddChild(Part(new BoxMesh { Size = new Vector3(1.24f, .08f, .09f) }, bronze, new Vector3(0, ShrineShare, 0)));
+            axis.AddChild(Part(new BoxMesh { Size = new Vector3(1.24f, .08f, .09f) }, bronze, new Vector3(0, -.74f, 0)));
             axis.AddChild(Part(new CylinderMesh { TopRadius = .05f, BottomRadius = .05f, Height = DanceBeat }, bronze, new Vector3(0, -1, 0)));
             room.AddChild(axis);
             _mirrorNodes.Add(axis);
@@ -166,7 +166,7 @@ public partial class SurvivalScene : Node3D
                 if (ahead < .2f || ahead >= best) continue;
                 // Perpendicular distance from the beam line to the mirror centre. A mirror only
                 // counts if the beam passes within .4 of it.
-                if ((off - dir * ahead).Length() > .4f) continue; // the footprint
+                if ((off - dir * ahead).Length() > MirrorHit) continue; // the footprint
                 var line = MirrorLine(_mirrorTurn[m]);
                 // A mirror whose line runs almost parallel to the beam shows its edge, so the beam
                 // passes it by.
@@ -200,8 +200,8 @@ public partial class SurvivalScene : Node3D
         float steps = 30;
         if (dir.X > .01f) steps = Mathf.Min(steps, (5.1f - at.X) / dir.X);
         if (dir.X < -.01f) steps = Mathf.Min(steps, (-5.1f - at.X) / dir.X);
-        // The far wall bound comes from EmbraceReach, while the -Z end is fixed at -14.2.
-        if (dir.Y > .01f) steps = Mathf.Min(steps, (EmbraceReach - at.Y) / dir.Y);
+        // The far wall bound is 1.8, while the -Z end is fixed at -14.2.
+        if (dir.Y > .01f) steps = Mathf.Min(steps, (1.8f - at.Y) / dir.Y);
         if (dir.Y < -.01f) steps = Mathf.Min(steps, (-14.2f - at.Y) / dir.Y);
         // Clamped at zero, so a start point already past a wall gives a zero-length end segment
         // instead of a backwards one.
@@ -214,7 +214,7 @@ public partial class SurvivalScene : Node3D
     {
         if (!InMirrorRoom || _mirrorSolved) return false;
         // Only mirrors within 2.2 of _hostPos count. The nearest one wins.
-        int nearest = -1; float best = 2.2f;
+        int nearest = -1; float best = MirrorReach;
         for (int i = 0; i < MirrorSpots.Length; i++)
         {
             float distance = (MirrorSpots[i] - _hostPos).Length();
@@ -295,8 +295,8 @@ public partial class SurvivalScene : Node3D
     /// elsewhere.</summary>
     private static int PrizeIndex(DebrisField.Host host) => (host.Room % Layouts.Length) switch
     {
-        5 => host.Loot.FindLastIndex(l => l.Kind == Supply.Prism),
-        6 => host.Loot.FindLastIndex(l => l.Kind == Supply.Silk),
+        MirrorRoom => host.Loot.FindLastIndex(l => l.Kind == Supply.Prism),
+        BallRoom => host.Loot.FindLastIndex(l => l.Kind == Supply.Silk),
         _ => -1
     };
 

@@ -44,7 +44,7 @@ public partial class SurvivalScene
 		{
 			// The step is capped by the remaining gap beyond reach, so she stops exactly at arm's
 			// length rather than overshooting him.
-			_nessAt += toHim.Normalized() * Mathf.Min(4.5f * _frame, toHim.Length() - reach);
+			_nessAt += toHim.Normalized() * Mathf.Min(NessRush * _frame, toHim.Length() - reach);
 			_nessGoal = _nessAt;
 			return true;
 		}
@@ -156,7 +156,7 @@ public partial class SurvivalScene
 		// Tools are stored off by one so that zero can stand for an empty hand; PlayMoves
 		// subtracts the one again.
 		int held = tool.HasValue ? (int)tool.Value + 1 : 0;
-		bool adrift = !_diving && _offDeck && !_onDock && _adrift > 1.0f;
+		bool adrift = !_diving && _offDeck && !_onDock && _adrift > LifelineDelay;
 		int mien = held & 255;
 		if (_motor.Crouching) mien |= MienCrouch;
 		if (!_motor.Grounded) mien |= MienAir;
@@ -179,9 +179,9 @@ public partial class SurvivalScene
 		var tools = new Tool?[] { Tool.Lance, Tool.Portal, Tool.Bow, Tool.Blade, Tool.HaloTwo, null };
 		int phase = (int)(_demoClock / 4f);
 		var tool = tools[phase % tools.Length];
-		// The countup changes every BeamHeight seconds, so the demo figure repeats its strike at
+		// The countup changes every 1.3 seconds, so the demo figure repeats its strike at
 		// that beat.
-		int seq = (int)(_demoClock / BeamHeight);
+		int seq = (int)(_demoClock / 1.3f);
 		string clip = tool.HasValue ? StrikeFor(tool)
 			: (phase / tools.Length % 2) == 0 ? "build" : "craft";
 		int mien = (tool.HasValue ? (int)tool.Value + 1 : 0) | Array.IndexOf(Acts, clip) << 16 | ((seq & 255) << 24);
@@ -341,7 +341,7 @@ public partial class SurvivalScene
 		var top = new AnimationNodeOneShot { FadeInTime = 0.05, FadeOutTime = 0.2 };
 
 		graph.AddNode("legs", legs, new Vector2(400, 0));
-		graph.AddNode("hold", hold, new Vector2(PartingFar, 0));
+		graph.AddNode("hold", hold, new Vector2(600, 0));
 		graph.AddNode("act", act, new Vector2(800, 0));
 		graph.AddNode("top", top, new Vector2(1000, 0));
 		graph.ConnectNode("legs", 0, "loco");
@@ -441,14 +441,14 @@ public partial class SurvivalScene
 		bool crouched = (mien & MienCrouch) != 0;
 		bool airborne = (mien & MienAir) != 0 && !adrift;
 		string loco = adrift ? "adrift" : airborne ? "jump_air"
-			: crouched ? (speed > ThrustStale ? "crouch_walk" : "crouch_idle")
-			: speed > SwimDive ? "run" : speed > 0.35f ? "walk" : "idle";
+			: crouched ? (speed > 0.3f ? "crouch_walk" : "crouch_idle")
+			: speed > 2.8f ? "run" : speed > 0.35f ? "walk" : "idle";
 		if (loco != m.Loco) { m.Loco = loco; t.Set("parameters/loco/transition_request", loco); }
 
 		//Clip rates follow the figure's ground speed.
-		t.Set("parameters/loco_walk_speed/scale", Mathf.Clamp(speed / WalkClipSpeed, HeartHit, 2f));
-		t.Set("parameters/loco_run_speed/scale", Mathf.Clamp(speed / RunClipSpeed, PanelHalfWidth, 1.7f));
-		t.Set("parameters/loco_crouch_walk_speed/scale", Mathf.Clamp(speed / 2f, 0.5f, EmbraceReach));
+		t.Set("parameters/loco_walk_speed/scale", Mathf.Clamp(speed / WalkClipSpeed, 0.6f, 2f));
+		t.Set("parameters/loco_run_speed/scale", Mathf.Clamp(speed / RunClipSpeed, 0.65f, 1.7f));
+		t.Set("parameters/loco_crouch_walk_speed/scale", Mathf.Clamp(speed / CrouchClipSpeed, 0.5f, 1.8f));
 
 		//Takeoff and landing fire on a change of the air bit, never on its level.
 		if (airborne != m.WasAir && !adrift) Shoot(t, "legs", airborne ? "jump_start" : "jump_land");

@@ -51,7 +51,7 @@ public partial class SurvivalScene : Node3D
         {
             // Snapshots go out at most every 0.05 seconds, about twenty a second, and nothing is
             // packed while no peer has said hello.
-            if (_sendClock < 0.05f || _readyPeers.Count == 0) return;
+            if (_sendClock < SnapshotInterval || _readyPeers.Count == 0) return;
             _sendClock = 0f;
             // One packed and compressed buffer is shared by every ready peer instead of being
             // built per peer.
@@ -357,7 +357,7 @@ public partial class SurvivalScene : Node3D
         }
         if (_net.Current == NetSession.Mode.Client)
         {
-            if (!_smokeDove && _smokeClock > HookCatchDebris)
+            if (!_smokeDove && _smokeClock > 2.6f)
             {
                 var dug = _sim.Debris.All.FirstOrDefault(p => p.State == DebrisState.Parked);
                 if (dug != null)
@@ -381,7 +381,7 @@ public partial class SurvivalScene : Node3D
                         _hostLevel = spot.Y > 2f ? 1 : 0;
                         _hostPos = new Vector2(spot.X, spot.Z);
                     }
-                    else if (_hostTime > HookCatch)
+                    else if (_hostTime > 1.6f)
                     {
                         _hostLevel = 0;
                         _hostPos = new Vector2(Layout.Exit.X, Layout.Exit.Z);

@@ -6,8 +6,8 @@ public partial class SurvivalScene
 {
 	void BuildRoad(Node3D room, System.Random rng)
 	{
-		// Short local wrapper around Gloss that defaults the roughness to 0.25.
-		StandardMaterial3D M(Color color, float emission, float rough = 0.25f) => Gloss(color, emission, rough);
+		// Short local wrapper around Gloss that defaults the metal to 0.25.
+		StandardMaterial3D M(Color color, float emission, float metal = 0.25f) => Gloss(color, emission, metal);
 
 		// Two-lane tab highway with patched asphalt, dashes, and shoulder glow.
 		room.AddChild(Part(new BoxMesh { Size = new Vector3(6, 0.2f, 20) },

@@ -27,15 +27,15 @@ public partial class SurvivalScene : Node3D
         fresh.Z = fromWheel.Z;
         // DeckPoint turns the relative coordinates back into a world point, so the lance is aimed
         // straight at the shade.
-        Vector3 tileShadeAt = DeckPoint(fresh.X, fresh.Y, fresh.Z);
+        Vector3 shadeAt = DeckPoint(fresh.X, fresh.Y, fresh.Z);
         // The lance's text is discarded here because only the shade count shows whether a shade 9
         // m off was reached.
-        _ = Perform(Me, Verb.Lance, cast, (tileShadeAt - cast).Normalized(), false, 0f, 0f, 0);
+        _ = Perform(Me, Verb.Lance, cast, (shadeAt - cast).Normalized(), false, 0f, 0f, 0);
         Expect(_sim.Shades.All.Count == 1,
             "the lance reached a shade 9 m off");
         fresh.X = fromWheel.X + 3f;
-        tileShadeAt = DeckPoint(fresh.X, fresh.Y, fresh.Z);
-        string lanced = Perform(Me, Verb.Lance, cast, (tileShadeAt - cast).Normalized(), false, 0f, 0f, 0);
+        shadeAt = DeckPoint(fresh.X, fresh.Y, fresh.Z);
+        string lanced = Perform(Me, Verb.Lance, cast, (shadeAt - cast).Normalized(), false, 0f, 0f, 0);
         Expect(_sim.Shades.All.Count == 0, $"lance did not put out the shade ({lanced})");
         GD.Print($"PLAYTEST shade: {lanced}");
 
@@ -257,8 +257,8 @@ public partial class SurvivalScene : Node3D
         _sim.TryLearn(Tool.Portal, out string portalGun, Me);
         Expect(_sim.HasTool(Tool.Portal), $"portal gun not made at the bench ({portalGun})");
         (Vector3, Vector3, int)[] panels = Layout.Panels;
-        // Save the camera and yaw, because aiming at each panel moves them. They are restored at
-        // 244.
+        // Save the camera and yaw, because aiming at each panel moves them. They are restored after
+        // the portal check.
         Transform3D look = _camera.GlobalTransform;
         float yaw = _yaw;
         for (int i = 0; i < panels.Length; i++)

@@ -15,7 +15,7 @@ public partial class SurvivalScene : Node3D
         {
             // Room kind 6 puts the prize box at hook-catch height; every other kind sets it just
             // in front of the heart, 0.6 further along its Y.
-            if (host.Room % Layouts.Length == 6) return new Vector3(BoxAt.X, HookCatch, BoxAt.Y);
+            if (host.Room % Layouts.Length == BallRoom) return new Vector3(BoxAt.X, HookCatch, BoxAt.Y);
             return new Vector3(HeartAt.X, 1.0f, HeartAt.Y + 0.6f);
         }
         // The ledge spot is used only once the host holds three or more loot items, so rooms with
@@ -40,10 +40,10 @@ public partial class SurvivalScene : Node3D
     void BuildLedge(Node3D room, byte kind)
     {
         var layout = Layouts[kind % Layouts.Length];
-        // midX is a 2D midpoint despite its name: its X is the world X and its Y is the world Z,
+        // mid is a 2D midpoint: its X is the world X and its Y is the world Z,
         // as the centre below unpacks it.
-        var size = layout.LedgeMax - layout.LedgeMin; var midX = (layout.LedgeMin + layout.LedgeMax) * 0.5f;
-        var centre = new Vector3(midX.X, layout.LedgeHeight, midX.Y);
+        var size = layout.LedgeMax - layout.LedgeMin; var mid = (layout.LedgeMin + layout.LedgeMax) * 0.5f;
+        var centre = new Vector3(mid.X, layout.LedgeHeight, mid.Y);
         switch (kind % Layouts.Length)
         {
             case 0:
@@ -52,7 +52,7 @@ public partial class SurvivalScene : Node3D
                 room.AddChild(Part(new BoxMesh { Size = new Vector3(size.X, 0.3f, size.Y) },
                     Textured("marble", new Color(0.7f, 0.7f, 0.75f), 0.25f), centre - new Vector3(0, 0.15f, 0)));
                 room.AddChild(Part(new BoxMesh { Size = new Vector3(0.08f, 0.08f, size.Y) },
-                    Gloss(new Color(0.85f, 0.65f, 0.2f), 0.0f, 0.7f), new Vector3(layout.LedgeMax.X, layout.LedgeHeight + 0.9f, midX.Y)));
+                    Gloss(new Color(0.85f, 0.65f, 0.2f), 0.0f, 0.7f), new Vector3(layout.LedgeMax.X, layout.LedgeHeight + 0.9f, mid.Y)));
                 break;
             case 1:
                 room.AddChild(Part(new BoxMesh { Size = new Vector3(size.X, 0.4f, size.Y) },
@@ -95,7 +95,7 @@ public partial class SurvivalScene : Node3D
     {
         // Godot cameras look down their local -Z, so that is the aim ray.
         var from = _camera.GlobalPosition; var dir = -_camera.GlobalBasis.Z;
-        var panels = Layout.Panels; int best = -1; float at = 40f;
+        var panels = Layout.Panels; int best = -1; float at = PortalAimRange;
         for (int i = 0; i < panels.Length; i++)
         {
             var (point, outward, _) = panels[i];
@@ -109,7 +109,7 @@ public partial class SurvivalScene : Node3D
             float t = (mount - from).Dot(outward) / facing;
             // at starts at 40 as the reach limit and then shrinks to the nearest hit, so a panel
             // behind another one is never picked.
-            if (t < ThrustStale || t > at) continue;
+            if (t < 0.3f || t > at) continue;
             var off = from + dir * t - mount;
             var along = outward.Cross(Vector3.Up).Normalized();
             // The limits of 1.0 sideways and 1.35 up or down are a little wider than the 1.3 by
@@ -176,16 +176,16 @@ public partial class SurvivalScene : Node3D
             // walks underneath it on the floor.
             if (level != _hostLevel) continue;
             var mount = point + outward * 0.45f;            /// standing at the panel, not merely in the room
-            if (new Vector2(feet.X - mount.X, feet.Z - mount.Z).Length() > DanceBeat) continue;
+            if (new Vector2(feet.X - mount.X, feet.Z - mount.Z).Length() > 0.8f) continue;
             var (to, toOutward, toLevel) = Layout.Panels[_doors[1 - d]];
-            // The exit is 1.3 out, well past the 0.45 trigger point plus the DanceBeat radius, so
+            // The exit is 1.3 out, well past the 0.45 trigger point plus the 0.8 radius, so
             // the host does not land inside the exit door's trigger.
             var exit = to + toOutward * 1.3f;               /// out past the mouth
             _hostPos = new Vector2(exit.X, exit.Z);
             _hostLevel = toLevel; _hop = 0; _motor.Stop();
             // This turns the view to face away from the wall, out into the room.
             _yaw = Mathf.Atan2(-toOutward.X, -toOutward.Z);
-            _doorRest = DanceBeat;
+            _doorRest = 0.8f;
             _flashTime = 0.25f; _sound.Play("tear", 0.5f, 0.3f);
             Note(toLevel == 1 ? "up on the ledge" : "back down");
             return;
@@ -215,7 +215,7 @@ public partial class SurvivalScene : Node3D
             // player are left alone.
             if (_doors[0] < 0) { _doors[0] = 0; _doors[1] = 1; ShowDoor(0); ShowDoor(1); }
         }
-        if (_demo == "sky") { _yaw = Mathf.Atan2(-Mathf.Cos(0.4f), -Mathf.Sin(0.4f)); _pitch = ThrustStale; }
+        if (_demo == "sky") { _yaw = Mathf.Atan2(-Mathf.Cos(0.4f), -Mathf.Sin(0.4f)); _pitch = 0.3f; }
         // Steps the story up to 2000 times until a storm starts, then calms the shades so they do
         // not spoil the shot.
         if (_demo == "storm") { for (int i = 0; i < 2000 && !_saga.Storming; i++) _saga.Step(_sim, 1f); _sim.Shades.Calm = true; }
@@ -317,7 +317,7 @@ public partial class SurvivalScene : Node3D
         }
         if (_demo == "whisper")
         {
-            if (_whisperNext[0] == 0) { _whisperRest = 0; _togetherFor = 18f; }
+            if (_whisperNext[0] == 0) { _whisperRest = 0; _togetherFor = WhisperAfter; }
         }
         if (_demo == "mirrors")
         {

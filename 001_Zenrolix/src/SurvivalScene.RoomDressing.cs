@@ -124,9 +124,9 @@ namespace Zenrolix
 				// For j = 0..4 this gives z = -1.5, -4.5, -7.5, -10.5, -13.5, three metres apart
 				// down the corridor.
 				float z = -1.5f - j * 3f;
-				// Doors whose z lies within DuetWindow of -SwimAccel are skipped. The label still
+				// Doors whose z lies within 1.2 of -10 are skipped. The label still
 				// uses j, so the room numbers keep a gap where a door was dropped.
-				if (Mathf.Abs(z + SwimAccel) < DuetWindow) continue;
+				if (Mathf.Abs(z + 10f) < 1.2f) continue;
 				// Panels at x 2.62 sit flush inside the right wall, whose inner face is at 2.65.
 				var panel = Part(new BoxMesh { Size = new Vector3(0.08f, 2.1f, 1.0f) }, Gloss(colors[rng.Next(colors.Length)], 0.1f, 0.2f), new Vector3(2.62f, 1.05f, z));
 				room.AddChild(panel);

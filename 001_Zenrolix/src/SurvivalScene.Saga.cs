@@ -175,11 +175,11 @@ public partial class SurvivalScene : Node3D
             }
         for (var i = 0; i < _pylons.Count; i++)
         {
-            var mut = _pylons[i].Item3.GlobalPosition + Vector3.Up * 2.2f;
-            var along = (mut - hand).Dot(dir);
+            var pylonTop = _pylons[i].Item3.GlobalPosition + Vector3.Up * 2.2f;
+            var along = (pylonTop - hand).Dot(dir);
             if (along < 0.5f || along > range || along >= best) continue;
             // 0.5625 is 0.75 squared.
-            if ((mut - hand).LengthSquared() - along * along > 0.5625f) continue; // within three quarters of a metre
+            if ((pylonTop - hand).LengthSquared() - along * along > 0.5625f) continue; // within three quarters of a metre
             best = along;
             pylon = i;
             part = -2;
@@ -254,7 +254,7 @@ public partial class SurvivalScene : Node3D
         var a = i * Mathf.Tau / 5f + _time * 0.15f;
         // Each crystal bobs ±0.4 m around 9 m above the island top, offset by its index so they do
         // not move in step.
-        return new Vector3(_saga.LockX + Mathf.Cos(a) * 9f, _lockTop + 9f + Mathf.Sin(_time + i) * 0.4f, _saga.LockZ + Mathf.Sin(a) * 9f);
+        return new Vector3(_saga.LockX + Mathf.Cos(a) * LockRing, _lockTop + 9f + Mathf.Sin(_time + i) * 0.4f, _saga.LockZ + Mathf.Sin(a) * LockRing);
     }
 
     private void OpenIsland()
@@ -329,23 +329,23 @@ public partial class SurvivalScene : Node3D
         PaintWaypoint();
         PaintBackView();
         // the tool that lets them see each other earns a glow to see
-        var can = _sim.HasTool(Tool.Halo);
+        var haloOn = _sim.HasTool(Tool.Halo);
         // The crown enlarges the halos by 35%, so they can be seen from further away.
-        var away = _sim.HasTool(Tool.HaloTwo) ? 1.35f : 1f;
-        _haloMan.Scale = Vector3.One * away;
-        _haloWoman.Scale = Vector3.One * away;
-        _haloMan.Visible = can && _man.Visible;
+        var haloScale = _sim.HasTool(Tool.HaloTwo) ? 1.35f : 1f;
+        _haloMan.Scale = Vector3.One * haloScale;
+        _haloWoman.Scale = Vector3.One * haloScale;
+        _haloMan.Visible = haloOn && _man.Visible;
         // The woman's halo shows only when there is a second body.
-        _haloWoman.Visible = can && _woman.Visible && _sim.Bodies.Count > 1;
+        _haloWoman.Visible = haloOn && _woman.Visible && _sim.Bodies.Count > 1;
         _haloMan.GlobalPosition = _man.GlobalPosition + Vector3.Up * 2.05f;
         _haloWoman.GlobalPosition = _woman.GlobalPosition + Vector3.Up * 1.95f;
 
         // wings belong to whoever owns them, and sit on the back
-        var bird = _sim.HasTool(Tool.Wings);
+        var winged = _sim.HasTool(Tool.Wings);
         _wingFlap = Mathf.Max(0f, _wingFlap - _frame);
         foreach (var (wings, body, shown) in new[] { (_wingsMan, _man, _man.Visible), (_wingsWoman, _woman, _woman.Visible) })
         {
-            wings.Visible = bird && shown;
+            wings.Visible = winged && shown;
             if (!wings.Visible) continue;
             // The wings are placed 1.4 m up and 0.18 m back in the body's own frame, so they turn
             // with it.
@@ -395,8 +395,8 @@ public partial class SurvivalScene : Node3D
     private void StepParting()
     {
         // tear them apart once the parting is due and nobody is diving
-        var windAway = _sim.Bodies.Any(b => b.Diving);
-        if (_saga.PartingDue(_sim) && _isles.Count > 0 && !windAway)
+        var anyDiving = _sim.Bodies.Any(b => b.Diving);
+        if (_saga.PartingDue(_sim) && _isles.Count > 0 && !anyDiving)
         {
             // This picks the island whose distance from the vessel is closest to PartingFar, not
             // the farthest one. Keep holds it so it is not dropped while they are apart.
@@ -471,17 +471,17 @@ public partial class SurvivalScene : Node3D
             theirs = _woman.GlobalPosition + Vector3.Up * 1.35f;
         }
         // Together means the hands are within 6 m.
-        return mine.DistanceTo(theirs) <= 6f;
+        return mine.DistanceTo(theirs) <= BondReach;
     }
 
     private int Bonded(VoidSurvival.Body body, int damage) =>
-        Together(body) ? Mathf.RoundToInt(damage * 1.25f) : damage;
+        Together(body) ? Mathf.RoundToInt(damage * BondDamage) : damage;
 
     private void StepBond(float dt)
     {
         _bondClock += dt;
         // Every 3 s, each body that is together heals 1.
-        if (_bondClock < 3f) return;
+        if (_bondClock < BondEvery) return;
         _bondClock = 0f;
         foreach (var body in _sim.Bodies)
             if (Together(body))
@@ -527,10 +527,10 @@ public partial class SurvivalScene : Node3D
                 ("sky_tesseract",     5.4f, 0.05f, 90f,   new Vector3(-0.06f, 0.04f, 0.05f)),
             })
             {
-                var road = $"res://Models/sky/{which}.glb";
+                var path = $"res://Models/sky/{which}.glb";
                 // Missing models are skipped, so the sky may hold fewer figures than listed.
-                if (!ResourceLoader.Exists(road)) continue;
-                var figure = GD.Load<PackedScene>(road).Instantiate<Node3D>();
+                if (!ResourceLoader.Exists(path)) continue;
+                var figure = GD.Load<PackedScene>(path).Instantiate<Node3D>();
                 // Bearing is in radians around the map edge, and height scales with the figure's
                 // own size.
                 figure.Position = new Vector3(Mathf.Cos(bearing) * MapReach, height * scale, Mathf.Sin(bearing) * MapReach);

@@ -12,9 +12,9 @@ public partial class SurvivalScene : Node3D
 		// When a model scene is set it is used as-is and the built shape below is skipped.
 		if (_shadeModel != null)
 		{
-			Node3D docile = _shadeModel.Instantiate<Node3D>();
-			_shadeRoot.AddChild(docile);
-			return docile;
+			Node3D shade = _shadeModel.Instantiate<Node3D>();
+			_shadeRoot.AddChild(shade);
+			return shade;
 		}
 		Node3D node = new() { Name = "Shade" };
 		MeshInstance3D bodyMesh = new() { Mesh = new SphereMesh { Radius = 0.42f, Height = 0.84f, RadialSegments = 10, Rings = 6 } };

@@ -303,7 +303,7 @@ namespace Zenrolix
         {
             Godot.Vector2 to = from + along;
             _mapCanvas.DrawDashedLine(from, to, c, 2f, 6f, true);
-            Godot.Vector2 b = -along.Normalized() * SwimAccel;
+            Godot.Vector2 b = -along.Normalized() * 10f;
             _mapCanvas.DrawLine(to, to + b.Rotated(0.5f), c, 2f);
             _mapCanvas.DrawLine(to, to + b.Rotated(-0.5f), c, 2f);
         }

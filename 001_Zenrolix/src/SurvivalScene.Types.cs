@@ -26,6 +26,6 @@ public partial class SurvivalScene : Node3D
 		public Vector2 LedgeMin, LedgeMax;
 		public float LedgeHeight;
 		public Vector3 LedgeLoot;
-		public (Vector3 a, Vector3 b, int col)[] Panels;
+		public (Vector3 point, Vector3 outward, int level)[] Panels;
 	}
 }

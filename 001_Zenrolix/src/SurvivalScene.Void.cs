@@ -295,15 +295,15 @@ public partial class SurvivalScene : Node3D
 		_togetherFor = Together(Me) && quiet ? _togetherFor + _frame : 0f;
 		// It takes 18 unbroken seconds together, no rest time left, and an empty queue. An
 		// exchange in progress is never interrupted.
-		if (_togetherFor >= 18f && _whisperRest <= 0f && _whisperLines.Count == 0)
+		if (_togetherFor >= WhisperAfter && _whisperRest <= 0f && _whisperLines.Count == 0)
 		{
 			// Chapters past the end of the table keep drawing from the last one.
 			int ch = Mathf.Clamp(_saga.Index, 0, Whispers.Length - 1);
-			var line = Whispers[ch];
+			var exchanges = Whispers[ch];
 			int next = _whisperNext[ch];
 			// Each exchange is said once per chapter. When a chapter runs out, the rest and
 			// counter still reset but nothing more is said.
-			if (next < line.Length) { _whisperNext[ch] = next + 1; Say(line[next]); }
+			if (next < exchanges.Length) { _whisperNext[ch] = next + 1; Say(exchanges[next]); }
 			_whisperRest = WhisperRest;
 			_togetherFor = 0f;
 		}

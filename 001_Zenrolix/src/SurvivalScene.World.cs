@@ -97,12 +97,12 @@ public partial class SurvivalScene
         {
             // Indices 6 and 7 are the bow and stern lights; SyncHull relies on this layout to
             // place them.
-            bool vertical = i >= 6;
+            bool bowOrStern = i >= 6;
             var omni = new OmniLight3D
             {
                 Name = i switch { 6 => "BowLight", 7 => "SternLight", _ => $"Rim{i}" },
                 LightColor = new Color(DanceBeat, 0.95f, 1f, 1f),
-                LightEnergy = vertical ? 3.2f : 2.15f, OmniRange = vertical ? HookFall : 8.5f, ShadowEnabled = false,
+                LightEnergy = bowOrStern ? 3.2f : 2.15f, OmniRange = bowOrStern ? HookFall : 8.5f, ShadowEnabled = false,
             };
             _spindle.AddChild(omni);
             _rim[i] = omni;
@@ -283,7 +283,7 @@ public partial class SurvivalScene
         // origin.
         if (!placed) { placed = true; prev = next; return; }
 
-        Vector3 premove = next - prev;
+        Vector3 moved = next - prev;
         prev = next;
         // With something to face it eases round toward it; a body barely moving keeps its
         // last bearing.
@@ -305,8 +305,8 @@ public partial class SurvivalScene
         }
         // Movement under 0.02 units per frame keeps the last bearing, so a resting body does not
         // jitter as tiny deltas swing the direction.
-        if (premove.LengthSquared() < 0.0004f) return;
-        var dir = premove.Normalized();
+        if (moved.LengthSquared() < 0.0004f) return;
+        var dir = moved.Normalized();
         // LookAt needs an up vector not parallel to the look direction; near-vertical movement
         // switches to Right so the basis stays well defined.
         var up = Mathf.Abs(dir.Dot(Vector3.Up)) > 0.95f ? Vector3.Right : Vector3.Up;

@@ -371,11 +371,11 @@ public partial class SurvivalScene : Node3D
             return false;
         // The pull passes no body, and the final flag is set for the partner, so the haul is not
         // credited to a body here.
-        var w = Tether.Pull(_sim, _sea, _loosh, h.X, h.Y, h.Z, ex - h.X, ey - h.Y, ez - h.Z, _time, null, true);
-        if (!w.Any) return false;
-        (_partnerA, _partnerB, _partnerHookTime) = (h, new Vector3(w.X, w.Y, w.Z), 0.4f);
+        var haul = Tether.Pull(_sim, _sea, _loosh, h.X, h.Y, h.Z, ex - h.X, ey - h.Y, ez - h.Z, _time, null, true);
+        if (!haul.Any) return false;
+        (_partnerA, _partnerB, _partnerHookTime) = (h, new Vector3(haul.X, haul.Y, haul.Z), 0.4f);
         // Any pull counts as drawing, but only ether makes this return true.
-        return w.Ether > 0;
+        return haul.Ether > 0;
     }
 
     /// <summary>Casts the tether along the aim and takes the nearest thing on it.</summary>
@@ -384,15 +384,15 @@ public partial class SurvivalScene : Node3D
         // Taking hold lets go of whatever was on for you.
         LetGo(body);
         // Take the nearest thing: a washed piece, the ether, or the loosh.
-        float lift = DebrisAlong(hand, dir);
-        float near = float.MaxValue;
+        float debrisAt = DebrisAlong(hand, dir);
+        float etherAt = float.MaxValue;
         if (_sea.TryAim(hand.X, hand.Y, hand.Z, dir.X, dir.Y, dir.Z, _time, out _, out float sucked))
-            near = sucked;
+            etherAt = sucked;
         float loosh = LooshAlong(hand, dir);
         // Both ether and loosh are pulled through Tether.Pull, so only the nearer of the two
         // matters once debris is ruled out.
-        float exact = Mathf.Min(near, loosh);
-        float better = Mathf.Min(lift, exact);
+        float pullAt = Mathf.Min(etherAt, loosh);
+        float better = Mathf.Min(debrisAt, pullAt);
         // No target returns float.MaxValue, so this equality means every search came back empty.
         if (better == float.MaxValue)
         {
@@ -407,7 +407,7 @@ public partial class SurvivalScene : Node3D
         }
         // Exact float equality works because better was copied from one of these values by Min. On
         // a tie with ether or loosh, the washed piece is taken.
-        if (better == lift)
+        if (better == debrisAt)
         {
             // A washed piece: hook it, and hold on if it is being reeled to this body.
             _sim.Debris.TryHook(_sim, body, hand.X, hand.Y, hand.Z, dir.X, dir.Y, dir.Z, out float far, out string hookNote);
@@ -497,11 +497,11 @@ public partial class SurvivalScene : Node3D
         {
             var q = ToDeckSpace(hand);
             var d = ToDeckDir(dir);
-            _sim.Shades.TryStrike(q.X, q.Y, q.Z, d.X, d.Y, d.Z, BowRange, out float battR, out int struck, damage);
-            // battR is where the rules placed the hit, so the bolt ends on the struck shade rather
+            _sim.Shades.TryStrike(q.X, q.Y, q.Z, d.X, d.Y, d.Z, BowRange, out float along, out int struck, damage);
+            // along is where the rules placed the hit, so the bolt ends on the struck shade rather
             // than the scene's estimate.
-            ShowBolt(body.Id, hand, hand + dir * battR);
-            var note = Duet(body.Id, struck, hand + dir * battR);
+            ShowBolt(body.Id, hand, hand + dir * along);
+            var note = Duet(body.Id, struck, hand + dir * along);
             return note.Length > 0 ? note : _sim.Shades.LastStrike;
         }
         if (better == bossAt)
@@ -522,20 +522,20 @@ public partial class SurvivalScene : Node3D
         // to 3, and jump distance from 6 to 8.
         bool tesseract = _sim.VowLevel == 2;
         int damage = Bonded(body, tesseract ? 30 : 20);
-        // The vow's reach reuses HaulSpeed, so 16 metres.
-        float range = HaulSpeed;
+        // The vow's reach is 16 metres.
+        float range = 16f;
         // Streaks start 1.5 along the aim so they do not draw through the hand.
         var deckEnd = hand + dir * 1.5f;
-        float at = ShadeAlong(hand, dir, range);
+        float shadeAt = ShadeAlong(hand, dir, range);
         float beastAt = BeastAlong(hand, dir, range, out var beastSpot);
         float bossAt = SagaAlong(hand, dir, range, out var bossKind, out int bossSlot, out var bossSpot);
-        float better = Mathf.Min(at, Mathf.Min(beastAt, bossAt));
+        float better = Mathf.Min(shadeAt, Mathf.Min(beastAt, bossAt));
         if (better == float.MaxValue)
         {
             Streak(deckEnd, hand + dir * range, true);
             return "";
         }
-        if (better == at)
+        if (better == shadeAt)
         {
             var q = ToDeckSpace(hand);
             var d = ToDeckDir(dir);
@@ -593,7 +593,7 @@ public partial class SurvivalScene : Node3D
         // A pairing needs a different body striking the same shade within DuetWindow seconds. The
         // same body striking twice only resets the timestamp.
         bool paired = _lastBlow.TryGetValue(shade, out var before)
-            && before.Stroke != who && _time - before.Remaining <= DuetWindow;
+            && before.Who != who && _time - before.At <= DuetWindow;
         // The blow is recorded before the damage check, so even an unpaired hit starts a new
         // window for the partner.
         _lastBlow[shade] = (who, _time);
@@ -621,7 +621,7 @@ public partial class SurvivalScene : Node3D
             return "sluggle shrieks and flies off. a scale falls to the deck";
         // The beast is driven off at 210 encounter wounds, and the count shown never goes below
         // zero.
-        int left = Mathf.Max(0, 210 - _sim.Beast.EncounterWounds);
+        int left = Mathf.Max(0, Ness.EncounterWound - _sim.Beast.EncounterWounds);
         return $"hit sluggle    {left} more drives it off";
     }
 
