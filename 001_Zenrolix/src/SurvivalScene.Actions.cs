@@ -259,8 +259,8 @@ public partial class SurvivalScene : Node3D
                 // reset the wait.
                 if (_bladeCooldown > 0f) break;
                 _bladeCooldown = 0.75f;
-                _swingPulse = ThrustStale;
-                _sound.Play("tether", 0.5f, 0.15f, DanceBeat, 0.04f);
+                _swingPulse = 0.3f;
+                _sound.Play("tether", 0.5f, 0.15f, 0.8f, 0.04f);
                 Act(Verb.Paddle);
                 break;
             case Tool.Lance:
@@ -270,25 +270,25 @@ public partial class SurvivalScene : Node3D
                 break;
             case Tool.Cage:
                 // The cage has its own 8-second refold timer.
-                if (_cageReady <= 0f)
+                if (_cageCooldown <= 0f)
                 {
-                    _cageReady = 8f;
+                    _cageCooldown = 8f;
                     Act(Verb.Cage);
                 }
-                else Note($"the cage is still folding back ({Mathf.CeilToInt(_cageReady)} s)");
+                else Note($"the cage is still folding back ({Mathf.CeilToInt(_cageCooldown)} s)");
                 break;
             case Tool.Vow:
                 if (_bladeCooldown > 0f) break;
                 _bladeCooldown = 0.8f;
                 _vowAway = 0.45f;
-                _sound.Play("tether", HeartHit, 0.15f, EmbraceReach, 0.04f);
+                _sound.Play("tether", 0.6f, 0.15f, 1.8f, 0.04f);
                 Act(Verb.Vow);
                 break;
             case Tool.Blade:
                 if (_bladeCooldown > 0f) break;
                 _bladeCooldown = 0.45f;
-                _swingPulse = ThrustStale;
-                _sound.Play("tether", HeartHit, 0.15f, 1.4f, 0.04f);
+                _swingPulse = 0.3f;
+                _sound.Play("tether", 0.6f, 0.15f, 1.4f, 0.04f);
                 Act(Verb.Sweep);
                 break;
             default: HandsUse(); break;
@@ -463,9 +463,9 @@ public partial class SurvivalScene : Node3D
         // This is the ray-plane distance to the deck plane, raised 0.42 units along the deck's up
         // axis.
         float reach = up.Dot(floor - eye) / facing;
-        // Hits closer than 0.15 or farther than HookFall are not aimed. A negative reach, from a
+        // Hits closer than 0.15 or farther than 14 are not aimed. A negative reach, from a
         // plane behind the eye, is rejected too.
-        if (reach < 0.15f || reach > HookFall) return false;
+        if (reach < 0.15f || reach > 14f) return false;
         var hit = eye + look * reach;
         var local = _spindle.GlobalBasis.Inverse() * (hit - _spindle.GlobalPosition);
         x = local.X;
@@ -527,7 +527,7 @@ public partial class SurvivalScene : Node3D
             {
                 // Each bead is offset by a quarter of the cycle, so the beads stay spaced apart as
                 // they loop along the tether.
-                float along = Mathf.PosMod(_time * PanelHalfWidth + i * 0.25f, 1f);
+                float along = Mathf.PosMod(_time * 0.65f + i * 0.25f, 1f);
                 _beads[i].Visible = true;
                 _beads[i].GlobalPosition = _hookB.Lerp(_hookA, along);
             }
@@ -546,9 +546,9 @@ public partial class SurvivalScene : Node3D
         // A destroyed platform counts as zero integrity, so every glow drops to its dim floor.
         float integrity = whole ? _sim.PlatformIntegrity / 100f : 0f;
         _upMat.AlbedoColor = whole ? _upAlbedo : new Color(0.09f, 0.1f, 0.12f, 1f);
-        _upMat.Emission = whole ? new Color(TearCone, HeartHit, PylonHit, 1f) : new Color(0.04f, 0.05f, 0.06f, 1f);
+        _upMat.Emission = whole ? new Color(0.55f, 0.6f, 0.75f, 1f) : new Color(0.04f, 0.05f, 0.06f, 1f);
         _coreMat.EmissionEnergyMultiplier = whole ? 1.4f + 0.7f * integrity : 0.15f;
-        float glow = (0.25f + (float)UserOptions.LatticeGlow) * (whole ? 0.45f + TearCone * integrity : 0.08f);
+        float glow = (0.25f + (float)UserOptions.LatticeGlow) * (whole ? 0.45f + 0.55f * integrity : 0.08f);
         _upMat.EmissionEnergyMultiplier = glow;
         _wornMat.EmissionEnergyMultiplier = glow * 0.45f;
         FlashFigures();
@@ -560,7 +560,7 @@ public partial class SurvivalScene : Node3D
         _camera.GlobalPosition = Feet() + Vector3.Up * (1.58f + _motor.EyeOffset);
         _camera.Rotation = new Vector3(_pitch, _yaw, 0f);
         GetNode<OmniLight3D>("KeyLight").GlobalPosition =
-            _camera.GlobalPosition + _camera.GlobalBasis * new Vector3(HeartHit, 0.35f, -1.4f);
+            _camera.GlobalPosition + _camera.GlobalBasis * new Vector3(0.6f, 0.35f, -1.4f);
         GetNode<OmniLight3D>("FillLight").GlobalPosition =
             _camera.GlobalPosition + _camera.GlobalBasis * new Vector3(-0.8f, 0.2f, -0.4f);
         GetNode<OmniLight3D>("SpireLight").Position =

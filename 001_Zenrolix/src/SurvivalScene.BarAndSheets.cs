@@ -19,19 +19,19 @@ public partial class SurvivalScene : Node3D
         var parchment = new StandardMaterial3D
         {
             AlbedoColor = new Color(0.98f, 0.94f, 0.86f),
-            Roughness = HeartHit,
+            Roughness = 0.6f,
             EmissionEnabled = true,
-            Emission = new Color(1f, 0.92f, DanceBeat),
+            Emission = new Color(1f, 0.92f, 0.8f),
             EmissionEnergyMultiplier = 0.25f,
         };
         var glyph = new StandardMaterial3D
         {
-            AlbedoColor = new Color(PylonHit, 0.05f, 0.15f),
+            AlbedoColor = new Color(0.75f, 0.05f, 0.15f),
             Roughness = 0.2f,
             Metallic = 0.1f,
             ClearcoatEnabled = true,
         };
-        var letter = new Node3D { Name = "Letter", Position = new Vector3(0, 1.15f, TearCone), Rotation = new Vector3(-0.35f, 0, 0.12f) };
+        var letter = new Node3D { Name = "Letter", Position = new Vector3(0, 1.15f, 0.55f), Rotation = new Vector3(-0.35f, 0, 0.12f) };
         letter.AddChild(new MeshInstance3D { Mesh = new BoxMesh { Size = new Vector3(0.62f, 0.4f, 0.02f) }, MaterialOverride = parchment });
         foreach (var marking in new Node3D[]
         {
@@ -398,7 +398,7 @@ public partial class SurvivalScene : Node3D
         center.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         root.AddChild(center);
         var panel = new PanelContainer();
-        var panelStyle = new StyleBoxFlat { BgColor = new Color(0.02f, 0.022f, 0.04f, 0.98f), BorderColor = new Color(0.28f, TearCone, 0.62f, 0.95f) };
+        var panelStyle = new StyleBoxFlat { BgColor = new Color(0.02f, 0.022f, 0.04f, 0.98f), BorderColor = new Color(0.28f, 0.55f, 0.62f, 0.95f) };
         panelStyle.SetBorderWidthAll(2);
         panelStyle.SetCornerRadiusAll(8);
         panelStyle.ContentMarginLeft = 28; panelStyle.ContentMarginTop = 18;
@@ -408,11 +408,11 @@ public partial class SurvivalScene : Node3D
         var stack = new VBoxContainer();
         stack.AddThemeConstantOverride("separation", 10);
         panel.AddChild(stack);
-        var head = Text(22, new Color(DanceBeat, 0.92f, 0.94f));
+        var head = Text(22, new Color(0.8f, 0.92f, 0.94f));
         head.Text = title;
         head.HorizontalAlignment = HorizontalAlignment.Center;
         stack.AddChild(head);
-        stack.AddChild(new ColorRect { Color = new Color(0.28f, TearCone, 0.62f, 0.5f), CustomMinimumSize = new Vector2(0, 1), MouseFilter = Control.MouseFilterEnum.Ignore });
+        stack.AddChild(new ColorRect { Color = new Color(0.28f, 0.55f, 0.62f, 0.5f), CustomMinimumSize = new Vector2(0, 1), MouseFilter = Control.MouseFilterEnum.Ignore });
 
         var scroll = new ScrollContainer { HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled, SizeFlagsVertical = Control.SizeFlags.ExpandFill };
         var bar = scroll.GetVScrollBar();
@@ -421,7 +421,7 @@ public partial class SurvivalScene : Node3D
         rail.SetCornerRadiusAll(5);
         bar.AddThemeStyleboxOverride("scroll", rail);
         bar.AddThemeStyleboxOverride("scroll_focus", rail);
-        foreach (var (name, color) in new[] { ("grabber", new Color(ThrustStale, HeartHit, 0.66f)), ("grabber_highlight", new Color(0.45f, DanceBeat, 0.85f)), ("grabber_pressed", new Color(HeartHit, 0.95f, 0.95f)) })
+        foreach (var (name, color) in new[] { ("grabber", new Color(0.3f, 0.6f, 0.66f)), ("grabber_highlight", new Color(0.45f, 0.8f, 0.85f)), ("grabber_pressed", new Color(0.6f, 0.95f, 0.95f)) })
         {
             var grip = Flat(color);
             grip.SetCornerRadiusAll(5);
@@ -521,7 +521,7 @@ public partial class SurvivalScene : Node3D
     /// <summary>A card's frame, brighter when lit.</summary>
     static StyleBoxFlat CardStyle(bool lit)
     {
-        var style = new StyleBoxFlat { BgColor = lit ? new Color(0.1f, 0.2f, 0.23f) : new Color(0.045f, 0.055f, 0.08f), BorderColor = lit ? new Color(PylonHit, 1f, 0.95f) : new Color(0.14f, 0.26f, ThrustStale) };
+        var style = new StyleBoxFlat { BgColor = lit ? new Color(0.1f, 0.2f, 0.23f) : new Color(0.045f, 0.055f, 0.08f), BorderColor = lit ? new Color(0.75f, 1f, 0.95f) : new Color(0.14f, 0.26f, 0.3f) };
         style.SetBorderWidthAll(lit ? 2 : 1);
         style.SetCornerRadiusAll(6);
         style.SetContentMarginAll(10);

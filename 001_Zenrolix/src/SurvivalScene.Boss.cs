@@ -394,16 +394,16 @@ public partial class SurvivalScene : Node3D
             }) ?? new Node3D();
         _bossNode = rig;
         _bossNode.Name = boss.Kind.ToString();
-        // The warden and the other loaded rigs scale by shared constants, while the keyhole uses a
+        // The warden and the other loaded rigs scale by 1.3 and 1.6, while the keyhole uses a
         // fixed 2.2.
-        rig.Scale = Vector3.One * (boss.Kind == BossKind.Warden ? BeamHeight
-            : boss.Kind == BossKind.Keyhole ? 2.2f : HookCatch);
+        rig.Scale = Vector3.One * (boss.Kind == BossKind.Warden ? 1.3f
+            : boss.Kind == BossKind.Keyhole ? 2.2f : 1.6f);
         var glow = new OmniLight3D
         {
             Name = "BossLight",
             LightColor = boss.Kind switch { BossKind.Warden => new Color(.6f, .9f, 1f), BossKind.Choir => new Color(1f, .85f, .5f), BossKind.Eclipse => new Color(1f, .85f, .6f), BossKind.Moth => new Color(.85f, .4f, 1f), BossKind.Keyhole => new Color(1f, .8f, .45f), _ => new Color(1f, .5f, .8f) },
             LightEnergy = 4f, OmniRange = 18f,
-            Position = boss.Kind == BossKind.Keyhole ? new Vector3(0f, 0f, DuetWindow) : Vector3.Zero,
+            Position = boss.Kind == BossKind.Keyhole ? new Vector3(0f, 0f, 1.2f) : Vector3.Zero,
         };
         rig.AddChild(glow);
         if (boss.Kind == BossKind.Keyhole)

@@ -181,7 +181,7 @@ public partial class SurvivalScene
         }
         var surface = Aether.Height(_swimWorld.X, _swimWorld.Z, _time);
         if (!_offDeck || !Swimming()) GD.PushError("a figure off the bow is not swimming in the aether");
-        else if (Mathf.Abs(_swimWorld.Y - (surface - SwimLine)) > HeartHit) GD.PushError($"the swimmer does not float at the surface ({_swimWorld.Y - surface:0.0})");
+        else if (Mathf.Abs(_swimWorld.Y - (surface - SwimLine)) > 0.6f) GD.PushError($"the swimmer does not float at the surface ({_swimWorld.Y - surface:0.0})");
         if (deepest < surface - 6f) GD.PushError($"the figure sank too far into the aether ({deepest:0.0})");
 
         // Now be taken: set out past the lifeline's reach and let the pull bring the figure home
@@ -223,8 +223,8 @@ public partial class SurvivalScene
         if (OtherFallen(out Zenrolix.Rules.VoidSurvival.Body fallen))
         {
             // Body id 1 maps to the man node and any other id to the woman; the marker is lifted
-            // by HeartHit so it sits above the fallen figure rather than at its feet.
-            at = (fallen.Id == 1 ? _man : _woman).GlobalPosition + Vector3.Up * HeartHit;
+            // by 0.6 so it sits above the fallen figure rather than at its feet.
+            at = (fallen.Id == 1 ? _man : _woman).GlobalPosition + Vector3.Up * 0.6f;
             name = NameOf(fallen.Id); return true;
         }
         // The name shown is the other partner's, chosen by which id this player holds.
@@ -239,7 +239,7 @@ public partial class SurvivalScene
 
         if (text.Contains("filament") && _sim.FilamentPresent)
         {
-            at = _filament.GlobalPosition + Vector3.Up * HeartHit; name = "filament"; return true;
+            at = _filament.GlobalPosition + Vector3.Up * 0.6f; name = "filament"; return true;
         }
         if (text.Contains("drifting objects") || text.Contains("dive inside"))
         {
@@ -254,7 +254,7 @@ public partial class SurvivalScene
                 float d2 = point.DistanceSquaredTo(_camera.GlobalPosition);
                 // Distances are compared squared, which keeps the same nearest piece without a
                 // square root.
-                if (d2 < best) { best = d2; at = point + Vector3.Up * DuetWindow; name = inside ? DebrisField.Name(piece.Shape) + ": dive" : DebrisField.Name(piece.Shape); }
+                if (d2 < best) { best = d2; at = point + Vector3.Up * 1.2f; name = inside ? DebrisField.Name(piece.Shape) + ": dive" : DebrisField.Name(piece.Shape); }
             }
             // Any qualifying piece lowers best below float.MaxValue, so that value doubles as the
             // "found one" flag.
@@ -266,7 +266,7 @@ public partial class SurvivalScene
                 foreach (var piece in _sim.Debris.All)
                 {
                     if (piece.State != DebrisState.Drifting || !piece.Sealed) continue;
-                    at = PiecePoint(piece) + Vector3.Up * DuetWindow; name = DebrisField.Name(piece.Shape) + ": draw it in";
+                    at = PiecePoint(piece) + Vector3.Up * 1.2f; name = DebrisField.Name(piece.Shape) + ": draw it in";
                     return true;
                 }
             }
@@ -379,7 +379,7 @@ public partial class SurvivalScene
             node.Name = $"Shrine{s}";
             // Held off-scene until first seen
             node.Position = Nowhere;
-            var glow = new OmniLight3D { Name = "Glow", Position = new Vector3(0f, HookCatch, 0f), LightColor = new Color(1f, 0.55f, 0.8f, 1f), LightEnergy = 0f, OmniRange = 7f };
+            var glow = new OmniLight3D { Name = "Glow", Position = new Vector3(0f, 1.6f, 0f), LightColor = new Color(1f, 0.55f, 0.8f, 1f), LightEnergy = 0f, OmniRange = 7f };
             node.AddChild(glow);
             _sagaRoot.AddChild(node);
             _shrines.Add((s, node));

@@ -88,7 +88,7 @@ public partial class SurvivalScene : Node3D
         }
         return new Vector3(
             piece.X,
-            piece.Y + MathF.Sin(_time * 0.7f + piece.Id) * ThrustStale,
+            piece.Y + MathF.Sin(_time * 0.7f + piece.Id) * 0.3f,
             piece.Z);
     }
 
@@ -113,7 +113,7 @@ public partial class SurvivalScene : Node3D
             // the gap faster than drifting ones.
             node.Position = node.Position.Lerp(target, 1f - MathF.Exp(-rate * _frame));
 
-            node.RotateY(_frame * (piece.State == DebrisState.Drifting ? 0.25f : HeartHit));
+            node.RotateY(_frame * (piece.State == DebrisState.Drifting ? 0.25f : 0.6f));
             if (piece.State == DebrisState.Drifting)
                 node.RotateX(_frame * 0.1f);
             else
@@ -152,7 +152,7 @@ public partial class SurvivalScene : Node3D
                 Mesh = new SphereMesh { Radius = 1.25f, Height = 2.5f, RadialSegments = 14, Rings = 8 },
                 MaterialOverride = new StandardMaterial3D
                 {
-                    AlbedoColor = new Color(TearCone, 0.85f, 1f, 0.09f),
+                    AlbedoColor = new Color(0.55f, 0.85f, 1f, 0.09f),
                     Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
                     ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
                     CullMode = BaseMaterial3D.CullModeEnum.Front,
@@ -172,38 +172,38 @@ public partial class SurvivalScene : Node3D
         {
             case DebrisShape.Teapot:
                 var red = Gloss(new Color(0.85f, 0.08f, 0.1f), 0.2f);
-                root.AddChild(Part(new SphereMesh { Radius = TearCone, Height = 0.9f }, red, Vector3.Zero));
-                root.AddChild(Part(new CylinderMesh { TopRadius = 0.06f, BottomRadius = 0.14f, Height = 0.7f }, red, new Vector3(HeartHit, 0.1f, 0f), "", null, new Vector3(0f, 0f, -0.9f)));
+                root.AddChild(Part(new SphereMesh { Radius = 0.55f, Height = 0.9f }, red, Vector3.Zero));
+                root.AddChild(Part(new CylinderMesh { TopRadius = 0.06f, BottomRadius = 0.14f, Height = 0.7f }, red, new Vector3(0.6f, 0.1f, 0f), "", null, new Vector3(0f, 0f, -0.9f)));
                 root.AddChild(Part(new TorusMesh { InnerRadius = 0.18f, OuterRadius = 0.27f }, red, new Vector3(-0.58f, 0.05f, 0f), "", null, new Vector3(Mathf.Pi / 2f, 0f, 0f)));
                 root.AddChild(Part(new SphereMesh { Radius = 0.1f, Height = 0.2f }, red, new Vector3(0f, 0.5f, 0f)));
                 break;
             case DebrisShape.Duck:
                 var yellow = Gloss(new Color(1f, 0.85f, 0.1f), 0.2f);
-                root.AddChild(Part(new SphereMesh { Radius = 0.5f, Height = DanceBeat }, yellow, Vector3.Zero, "", new Vector3(DuetWindow, 1f, 1f)));
-                root.AddChild(Part(new SphereMesh { Radius = ThrustStale, Height = HeartHit }, yellow, new Vector3(0.35f, TearCone, 0f)));
-                root.AddChild(Part(new CylinderMesh { TopRadius = 0f, BottomRadius = 0.12f, Height = ThrustStale },
+                root.AddChild(Part(new SphereMesh { Radius = 0.5f, Height = 0.8f }, yellow, Vector3.Zero, "", new Vector3(1.2f, 1f, 1f)));
+                root.AddChild(Part(new SphereMesh { Radius = 0.3f, Height = 0.6f }, yellow, new Vector3(0.35f, 0.55f, 0f)));
+                root.AddChild(Part(new CylinderMesh { TopRadius = 0f, BottomRadius = 0.12f, Height = 0.3f },
                     Gloss(new Color(1f, 0.45f, 0.05f), 0f), new Vector3(0.7f, 0.5f, 0f), "", null, new Vector3(0f, 0f, -Mathf.Pi / 2f)));
                 break;
             case DebrisShape.Pawn:
-                var yolk = Gloss(new Color(0.15f, DanceBeat, 0.85f), 0.25f);
+                var yolk = Gloss(new Color(0.15f, 0.8f, 0.85f), 0.25f);
                 root.AddChild(Part(new CylinderMesh { TopRadius = 0.35f, BottomRadius = 0.45f, Height = 0.25f }, yolk, new Vector3(0f, -0.55f, 0f)));
                 root.AddChild(Part(new CylinderMesh { TopRadius = 0.12f, BottomRadius = 0.32f, Height = 0.7f }, yolk, new Vector3(0f, -0.1f, 0f)));
                 root.AddChild(Part(new SphereMesh { Radius = 0.26f, Height = 0.52f }, yolk, new Vector3(0f, 0.42f, 0f)));
                 break;
             case DebrisShape.Door:
-                root.AddChild(Part(new BoxMesh { Size = new Vector3(0.9f, 1.9f, 0.12f) }, Gloss(new Color(TearCone, 0.28f, 0.12f), 0f), Vector3.Zero));
-                root.AddChild(Part(new SphereMesh { Radius = 0.06f, Height = 0.12f }, Gloss(new Color(1f, DanceBeat, 0.2f), 0.4f, 0.9f), new Vector3(0.32f, 0f, -0.1f)));
+                root.AddChild(Part(new BoxMesh { Size = new Vector3(0.9f, 1.9f, 0.12f) }, Gloss(new Color(0.55f, 0.28f, 0.12f), 0f), Vector3.Zero));
+                root.AddChild(Part(new SphereMesh { Radius = 0.06f, Height = 0.12f }, Gloss(new Color(1f, 0.8f, 0.2f), 0.4f, 0.9f), new Vector3(0.32f, 0f, -0.1f)));
                 break;
             case DebrisShape.Television:
-                root.AddChild(Part(new BoxMesh { Size = new Vector3(1.1f, 0.85f, DanceBeat) }, Gloss(new Color(0.35f, 0.33f, 0.38f), 0f), Vector3.Zero));
-                root.AddChild(Part(new BoxMesh { Size = new Vector3(0.82f, HeartHit, 0.04f) }, Gloss(new Color(0.25f, TearCone, 1f), HookCatch), new Vector3(0f, 0.02f, -0.41f)));
+                root.AddChild(Part(new BoxMesh { Size = new Vector3(1.1f, 0.85f, 0.8f) }, Gloss(new Color(0.35f, 0.33f, 0.38f), 0f), Vector3.Zero));
+                root.AddChild(Part(new BoxMesh { Size = new Vector3(0.82f, 0.6f, 0.04f) }, Gloss(new Color(0.25f, 0.55f, 1f), 1.6f), new Vector3(0f, 0.02f, -0.41f)));
                 break;
             default:
                 var pink = Gloss(new Color(1f, 0.45f, 0.7f), 0.2f);
-                root.AddChild(Part(new BoxMesh { Size = new Vector3(DanceBeat, 0.1f, DanceBeat) }, pink, Vector3.Zero));
-                root.AddChild(Part(new BoxMesh { Size = new Vector3(DanceBeat, 0.9f, 0.1f) }, pink, new Vector3(0f, 0.5f, 0.35f)));
+                root.AddChild(Part(new BoxMesh { Size = new Vector3(0.8f, 0.1f, 0.8f) }, pink, Vector3.Zero));
+                root.AddChild(Part(new BoxMesh { Size = new Vector3(0.8f, 0.9f, 0.1f) }, pink, new Vector3(0f, 0.5f, 0.35f)));
                 foreach (var (px, pz) in new[] { (-0.35f, -0.35f), (0.35f, -0.35f), (-0.35f, 0.35f), (0.35f, 0.35f) })
-                    root.AddChild(Part(new CylinderMesh { TopRadius = 0.04f, BottomRadius = 0.04f, Height = HeartHit }, pink, new Vector3(px, -0.33f, pz)));
+                    root.AddChild(Part(new CylinderMesh { TopRadius = 0.04f, BottomRadius = 0.04f, Height = 0.6f }, pink, new Vector3(px, -0.33f, pz)));
                 break;
         }
         return root;

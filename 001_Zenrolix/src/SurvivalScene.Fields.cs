@@ -22,7 +22,7 @@ public partial class SurvivalScene : Node3D
     private readonly Passage _passage = new();
     private readonly PlayerMotor _motor = new();
     private readonly List<LooshField.Rift> _rifts = new();
-    private readonly List<Node3D> _portals = new();
+    private readonly List<Node3D> _riftNodes = new();
     private readonly List<StandardMaterial3D> _tileGlow = new();
     private readonly List<EtherSea.SparkView> _sparks = new();
     private readonly List<EtherSea.SparkView> _openSparks = new();

@@ -87,7 +87,7 @@ public partial class SurvivalScene : Node3D
             return orb;
         }
         _carry = Orb("Carry", new Color(0.85f, 1f, 0.95f));
-        _partnerCarry = Orb("PartnerCarry", new Color(1f, 0.85f, TearCone));
+        _partnerCarry = Orb("PartnerCarry", new Color(1f, 0.85f, 0.55f));
     }
 
     // Paint the carried orbs while their holds last; ours bobs at the hook's end.
@@ -147,17 +147,17 @@ public partial class SurvivalScene : Node3D
         _handCam.AddChild(_handRig);
         // Gear light rides the camera for the same reason the hands do: a key fixed in
         // the world would leave the gear dark.
-        _handCam.AddChild(new DirectionalLight3D { Name = "GearKey", LightEnergy = HookCatch, LightColor = new Color(1f, 0.95f, 1f), Rotation = new Vector3(-0.7f, 0.5f, 0f) });
-        _handCam.AddChild(new OmniLight3D { Name = "GearFill", LightEnergy = DuetWindow, LightColor = new Color(HeartHit, 0.85f, 1f), OmniRange = 4f, Position = new Vector3(-0.6f, ThrustStale, 0.2f) });
+        _handCam.AddChild(new DirectionalLight3D { Name = "GearKey", LightEnergy = 1.6f, LightColor = new Color(1f, 0.95f, 1f), Rotation = new Vector3(-0.7f, 0.5f, 0f) });
+        _handCam.AddChild(new OmniLight3D { Name = "GearFill", LightEnergy = 1.2f, LightColor = new Color(0.6f, 0.85f, 1f), OmniRange = 4f, Position = new Vector3(-0.6f, 0.3f, 0.2f) });
         _handView.AddChild(new WorldEnvironment { Environment = new Godot.Environment
         {
             BackgroundMode = Godot.Environment.BGMode.ClearColor,
             AmbientLightSource = Godot.Environment.AmbientSource.Color,
-            AmbientLightColor = new Color(TearCone, 0.5f, 0.7f), AmbientLightEnergy = DanceBeat,
+            AmbientLightColor = new Color(0.55f, 0.5f, 0.7f), AmbientLightEnergy = 0.8f,
             Sky = new Sky { SkyMaterial = new ProceduralSkyMaterial
             {
-                SkyTopColor = new Color(0.25f, 0.12f, TearCone),
-                SkyHorizonColor = new Color(1f, HeartHit, 0.85f),
+                SkyTopColor = new Color(0.25f, 0.12f, 0.55f),
+                SkyHorizonColor = new Color(1f, 0.6f, 0.85f),
                 GroundHorizonColor = new Color(0.45f, 0.85f, 0.95f),
                 GroundBottomColor = new Color(0.05f, 0.03f, 0.12f)
             } },
@@ -247,7 +247,7 @@ public partial class SurvivalScene : Node3D
         }
         if (_gear.TryGetValue("lance", out var lance) &&
             lance.FindChild("Tip", true, false) is Node3D tip)
-            tip.AddChild(new OmniLight3D { Name = "Point", LightColor = new Color(1f, TearCone, 1f), LightEnergy = 0.4f, OmniRange = 1.5f });
+            tip.AddChild(new OmniLight3D { Name = "Point", LightColor = new Color(1f, 0.55f, 1f), LightEnergy = 0.4f, OmniRange = 1.5f });
         if (_gear.TryGetValue("bow", out var bow))
         {
             _bowStringTop = bow.FindChild("StringTop", true, false) as Node3D;
@@ -295,7 +295,7 @@ public partial class SurvivalScene : Node3D
             point.LightEnergy = 0.4f + (_firePulse / 0.18f) * 3f;
         if (_gear.TryGetValue("staff", out var staff) &&
             staff.FindChild("SpinOrb", true, false) is Node3D orb)
-            orb.Rotation = new Vector3(0f, _time * HookCatch, 0f);
+            orb.Rotation = new Vector3(0f, _time * 1.6f, 0f);
         // The vow rings drop from view partway through a throw.
         _vowAway = Mathf.Max(0f, _vowAway - _frame);
         if (_vowRings != null)
@@ -303,13 +303,13 @@ public partial class SurvivalScene : Node3D
             // The rings hide only while the countdown is between 0 and 0.23, so they vanish
             // partway through a throw and return before it ends.
             _vowRings.Visible = _vowAway <= 0f || _vowAway > 0.23f;
-            _vowRings.Rotation = new Vector3(0f, _time * DanceBeat, 0f);
+            _vowRings.Rotation = new Vector3(0f, _time * 0.8f, 0f);
         }
         if (shown == "bow")
             PoseBowString();
         // The gait: the rig bobs as the body runs - bigger run, bigger bob - damped so the
         // rig catches up rather than rides.
-        var stride = Mathf.Clamp(_motor.Speed / RunClipSpeed, 0f, HookCatch) * (_motor.Grounded ? 1f : 0.15f);
+        var stride = Mathf.Clamp(_motor.Speed / RunClipSpeed, 0f, 1.6f) * (_motor.Grounded ? 1f : 0.15f);
         _handPhase += _frame * (2.2f + _motor.Speed * 1.25f);
         var bobTarget = new Vector3(Mathf.Sin(_handPhase) * 0.011f, -Mathf.Abs(Mathf.Cos(_handPhase)) * 0.013f, 0f) * stride;
         // Frame-rate independent smoothing: the fraction closed per frame is 1 - e^(-12·dt), about
@@ -318,12 +318,12 @@ public partial class SurvivalScene : Node3D
         // The pull: the commit draws the hands back toward the body, and the emerge eases
         // them back in.
         var pull = _tear.Committing ? Mathf.Clamp((tear - 0.66f) / (1f - 0.66f), 0f, 1f) : 0f;
-        _emerge = Mathf.Max(0f, _emerge - _frame * EmbraceReach);
+        _emerge = Mathf.Max(0f, _emerge - _frame * 1.8f);
         // Squaring makes the emerge ease in fast and settle slowly as it counts down.
         var e = _emerge * _emerge;
         // Z uses pull squared, so the draw-back starts gently and reaches 0.7 at a full commit.
-        _handRig.Position = _handBob + new Vector3(0f, pull * 0.04f - e * ThrustStale, -pull * pull * 0.7f + e * 0.12f);
-        _handRig.Rotation = new Vector3(-e * 0.5f, 0f, _handBob.X * HeartHit);
+        _handRig.Position = _handBob + new Vector3(0f, pull * 0.04f - e * 0.3f, -pull * pull * 0.7f + e * 0.12f);
+        _handRig.Rotation = new Vector3(-e * 0.5f, 0f, _handBob.X * 0.6f);
     }
 
     // The bow's string lands on the grip: the top and bottom segments span from their
@@ -342,7 +342,7 @@ public partial class SurvivalScene : Node3D
         var pinch = bow.ToLocal(_pinchR.GlobalPosition);
         // The arrow counts as drawn only when the pinch is near the nock and the release clip is
         // past its first 0.12s.
-        var drawn = !releasing && pinch.DistanceTo(nock) < HeartHit;
+        var drawn = !releasing && pinch.DistanceTo(nock) < 0.6f;
         var grip = drawn ? pinch : nock;
         foreach (var segment in new[] { _bowStringTop, _bowStringBottom })
         {
@@ -373,7 +373,7 @@ public partial class SurvivalScene : Node3D
         _palmGlow = new MeshInstance3D
         {
             Mesh = new SphereMesh { Radius = 0.035f, Height = 0.07f, RadialSegments = 10, Rings = 6 },
-            MaterialOverride = new StandardMaterial3D { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, AlbedoColor = new Color(1f, TearCone, 1f) },
+            MaterialOverride = new StandardMaterial3D { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, AlbedoColor = new Color(1f, 0.55f, 1f) },
             Visible = false
         };
         _palmLight = new OmniLight3D { LightColor = new Color(1f, 0.5f, 0.95f), LightEnergy = 0f, OmniRange = 2.5f };
@@ -389,7 +389,7 @@ public partial class SurvivalScene : Node3D
         _castPulse = 0.35f;
         // Portal gun use falls on the held set's use clip; all other tools cast.
         _handQueued = HeldTool == Rules.Tool.Portal ? Holding().Use : "cast";
-        _sound.Play("tether", DanceBeat, 0.06f, 1f, 0.04f);
+        _sound.Play("tether", 0.8f, 0.06f, 1f, 0.04f);
     }
 
     // A fire press: the lance and bow play their use clip.
@@ -484,7 +484,7 @@ public partial class SurvivalScene : Node3D
         var palm = HeldTool == Rules.Tool.Lance && _sim.LanceLevel > 0 &&
             !_gear.ContainsKey("lance") && tear <= 0.01f && !Reeling();
         _palmGlow.Visible = palm;
-        _palmLight.LightEnergy = palm ? HeartHit + 2.5f * (_firePulse / 0.18f) : 0f;
+        _palmLight.LightEnergy = palm ? 0.6f + 2.5f * (_firePulse / 0.18f) : 0f;
         if (palm)
             _palmGlow.Scale = Vector3.One * (1f + Mathf.Sin(_time * 7f) * 0.15f + _firePulse * 4f);
     }
@@ -522,7 +522,7 @@ public partial class SurvivalScene : Node3D
         var dt = _frame;
         _castPulse = Mathf.Max(0f, _castPulse - dt);
         _firePulse = Mathf.Max(0f, _firePulse - dt);
-        _handPhase += dt * (DuetWindow + _motor.Speed * 1.4f);
+        _handPhase += dt * (1.2f + _motor.Speed * 1.4f);
         var bobX = Mathf.Sin(_handPhase) * (0.006f + _motor.Speed * 0.003f);
         var bobY = Mathf.Cos(_handPhase * 2f) * (0.004f + _motor.Speed * 0.002f);
 
@@ -558,19 +558,19 @@ public partial class SurvivalScene : Node3D
         {
             var pulse = _firePulse / 0.18f;
             rightPos = new Vector3(0.18f, -0.25f, -0.48f + pulse * 0.08f);
-            rightRot = new Vector3(0.95f + pulse * ThrustStale, 0.10f, -0.15f);  // cranked overhead, ready to fire
+            rightRot = new Vector3(0.95f + pulse * 0.3f, 0.10f, -0.15f);  // cranked overhead, ready to fire
         }
         else if (Building || HeldTool == Rules.Tool.Build)
         {
             rightPos = new Vector3(0.14f, -0.20f, -0.50f);
-            rightRot = new Vector3(ThrustStale, 0.10f, -0.20f);  // out near the build organ
+            rightRot = new Vector3(0.3f, 0.10f, -0.20f);  // out near the build organ
         }
         if (_castPulse > 0f)
         {
             // Thrust out then ease back.
             var t = 1f - _castPulse / 0.35f;
             // Push rises 0..1 over the first 35% of the cast, then falls back over the rest.
-            var push = t < 0.35f ? t / 0.35f : 1f - (t - 0.35f) / PanelHalfWidth;
+            var push = t < 0.35f ? t / 0.35f : 1f - (t - 0.35f) / 0.65f;
             rightPos = rightPos.Lerp(new Vector3(0.10f, -0.10f, -0.62f), push);
             rightRot = rightRot.Lerp(new Vector3(1.35f, 0f, 0f), push);
         }
@@ -579,7 +579,7 @@ public partial class SurvivalScene : Node3D
         Ease(_handL, leftPos, leftRot, dt);
         var lanceHeld = HeldTool == Rules.Tool.Lance && _sim.LanceLevel > 0 && tear <= 0.01f && !reel;
         _palmGlow.Visible = lanceHeld;
-        _palmLight.LightEnergy = lanceHeld ? HeartHit + 2.5f * (_firePulse / 0.18f) : 0f;
+        _palmLight.LightEnergy = lanceHeld ? 0.6f + 2.5f * (_firePulse / 0.18f) : 0f;
         if (lanceHeld)
             _palmGlow.Scale = Vector3.One * (1f + Mathf.Sin(_time * 7f) * 0.15f + _firePulse * 4f);
     }

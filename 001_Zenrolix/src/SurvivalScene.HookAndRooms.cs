@@ -16,7 +16,7 @@ public partial class SurvivalScene : Node3D
         _hookAt = Hand() + dir * 0.4f;
         _hookSpeed = dir * HookThrow + Vector3.Up * HookLift;
         _hookFlight = HookFlight.Out;
-        _sound.Play("tether", HeartHit, 0.15f, BeamHeight, 0.04f);
+        _sound.Play("tether", 0.6f, 0.15f, 1.3f, 0.04f);
         Cue("throw");
     }
 
@@ -136,7 +136,7 @@ public partial class SurvivalScene : Node3D
             Metallic = 0.8f,
             Roughness = 0.2f,
             EmissionEnabled = true,
-            Emission = new Color(1, 0.7f, ThrustStale),
+            Emission = new Color(1, 0.7f, 0.3f),
             EmissionEnergyMultiplier = 0.8f,
         };
         _hookHead = new Node3D { Name = "HookHead", Visible = false };
@@ -252,7 +252,7 @@ public partial class SurvivalScene : Node3D
         {
             // without a host the room still shows three small pickups
             for (var i = 0; i < 3; i++)
-                _room.AddChild(LootNode(Supply.Glass, Layout.Loot[i], TearCone));
+                _room.AddChild(LootNode(Supply.Glass, Layout.Loot[i], 0.55f));
         }
     }
 
@@ -345,8 +345,8 @@ public partial class SurvivalScene : Node3D
             Mesh = new TorusMesh { InnerRadius = 0.9f, OuterRadius = 1.02f, Rings = 24, RingSegments = 6 },
             Position = at,
             Rotation = new Vector3(Mathf.Pi / 2f, 0f, 0f),
-            Scale = new Vector3(PylonHit, 1, 1.25f),
-            MaterialOverride = Gloss(new Color(TearCone, 0.95f, 1f), 3f),
+            Scale = new Vector3(0.75f, 1, 1.25f),
+            MaterialOverride = Gloss(new Color(0.55f, 0.95f, 1f), 3f),
         });
         room.AddChild(new MeshInstance3D
         {
@@ -430,7 +430,7 @@ public partial class SurvivalScene : Node3D
         var post = new Node3D();
         post.AddChild(Part(new BoxMesh { Size = new Vector3(0.9f, 0.5f, 0.9f) },
             Textured("marble", new Color(0.8f, 0.8f, 0.82f), 0.25f), new Vector3(0f, 0.25f, 0f)));
-        post.AddChild(Part(new BoxMesh { Size = new Vector3(PylonHit, 1.7f, ThrustStale) },
+        post.AddChild(Part(new BoxMesh { Size = new Vector3(0.75f, 1.7f, 0.3f) },
             Gloss(skin, 0.15f), new Vector3(0f, 1.35f, 0f)));
         var teeth = Gloss(new Color(0.95f, 0.95f, 0.9f));
         var socket = Gloss(new Color(0.03f, 0.02f, 0.02f));
@@ -443,21 +443,21 @@ public partial class SurvivalScene : Node3D
         }
         post.AddChild(Part(new BoxMesh { Size = new Vector3(0.12f, 0.45f, 0.18f) },
             Gloss(skin.Darkened(0.2f)), new Vector3(0f, 1.45f, -0.22f)));
-        post.AddChild(Part(new SphereMesh { Radius = 0.15f, Height = ThrustStale },
+        post.AddChild(Part(new SphereMesh { Radius = 0.15f, Height = 0.3f },
             Gloss(new Color(0.9f, 0.25f, 0.12f)), new Vector3(0f, 1.05f, -0.17f), "",
-            new Vector3(HookCatch, 0.5f, HeartHit)));
+            new Vector3(1.6f, 0.5f, 0.6f)));
         return post;
     }
 
     // The gallery: checker floor, marble walls, framed pictures, faces on pillars.
     private void BuildGallery(Node3D room, Random rng)
     {
-        room.AddChild(Part(new BoxMesh { Size = new Vector3(SwimAccel, 0.2f, 17f) },
+        room.AddChild(Part(new BoxMesh { Size = new Vector3(10f, 0.2f, 17f) },
             Textured("checker", new Color(0.85f, 0.85f, 0.85f), 0.5f), new Vector3(0, -0.1f, -6)));
         var wall = Textured("marble", new Color(0.55f, 0.56f, 0.6f), 0.25f);
         room.AddChild(Part(new BoxMesh { Size = new Vector3(0.3f, 4.5f, 17f) }, wall, new Vector3(-5.1f, 2.2f, -6)));
         room.AddChild(Part(new BoxMesh { Size = new Vector3(0.3f, 4.5f, 17f) }, wall, new Vector3(5.1f, 2.2f, -6)));
-        room.AddChild(Part(new BoxMesh { Size = new Vector3(SwimAccel, 4.5f, 0.3f) }, wall, new Vector3(0, 2.2f, -14.6f)));
+        room.AddChild(Part(new BoxMesh { Size = new Vector3(10f, 4.5f, 0.3f) }, wall, new Vector3(0, 2.2f, -14.6f)));
         // framed pictures along the side walls
         for (var i = 0; i < 4; i++)
         {

@@ -167,13 +167,13 @@ public partial class SurvivalScene : Node3D
             (_sim.WardActive ? "\nward on" : "");
         _whisperLabel.Text = _whisper;
         _whisperLabel.AddThemeColorOverride("font_color", _whisper.StartsWith("loch")
-            ? new Color(0.7f, 0.85f, 1f) : new Color(1f, PylonHit, 0.88f));
+            ? new Color(0.7f, 0.85f, 1f) : new Color(1f, 0.75f, 0.88f));
         _whisperPanel.Visible = _whisper.Length > 0;
         // The panel fades over its last half second: at 0.25 s left it is half clear.
         _whisperPanel.Modulate = new Color(1, 1, 1, Mathf.Clamp(_whisperClock / 0.5f, 0f, 1f));
         _noteLabel.Text = _noteTime > 0f ? _note : "";
         _notePanel.Visible = _noteLabel.Text.Length > 0;
-        _notePanel.Modulate = new Color(1, 1, 1, Mathf.Clamp(_noteTime / HeartHit, 0f, 1f));
+        _notePanel.Modulate = new Color(1, 1, 1, Mathf.Clamp(_noteTime / 0.6f, 0f, 1f));
         _hint.Text = ToolHint();
         _hintPanel.Visible = _hint.Text.Length > 0;
 
@@ -340,7 +340,7 @@ public partial class SurvivalScene : Node3D
             Tool.Vow => _sim.VowLevel == 2
                 ? "the eternal vow: click to throw. it leaps through 4 shades within 8 m of each other. costs nothing"
                 : "the vow: click to throw the rings. they leap through 3 shades within 6 m of each other and come home. costs nothing",
-            Tool.Cage => $"tesseract cage: {(_cageReady > 0 ? $"folding back    {Mathf.CeilToInt(_cageReady)} s" : "click to throw. it holds every shade within 4 m of where it lands for 3 s")}",
+            Tool.Cage => $"tesseract cage: {(_cageCooldown > 0 ? $"folding back    {Mathf.CeilToInt(_cageCooldown)} s" : "click to throw. it holds every shade within 4 m of where it lands for 3 s")}",
             Tool.Portal => _diving
                 ? PortalHint()
                 : "portal gun: it works inside debris. click a pale panel for each door, then walk through",
@@ -378,7 +378,7 @@ public partial class SurvivalScene : Node3D
                 bool lit = gap < IsleLightFar;
                 foreach (OmniLight3D light in shown.Lights) light.Visible = lit;
                 if (shown.Monument.FindChild("Spin", true, false) is Node3D spin)
-                    spin.Rotation = new Vector3(_time * ThrustStale, _time * 0.45f, _time * 0.2f);
+                    spin.Rotation = new Vector3(_time * 0.3f, _time * 0.45f, _time * 0.2f);
                 // The relic shows on a shrine-less island until it is taken.
                 shown.Relic.Visible = isle.Shrine < 0 && !_saga.RelicTaken(isle.Id);
                 // A landmark with a "Board" turns its sign toward the player.
@@ -456,7 +456,7 @@ public partial class SurvivalScene : Node3D
         shown.Monument = monument;
         Node3D relic = LoadSaga("shrine") ?? new Node3D();
         relic.Name = "Relic";
-        var glow = new OmniLight3D { Name = "Glow", Position = new Vector3(0f, HookCatch, 0f),
+        var glow = new OmniLight3D { Name = "Glow", Position = new Vector3(0f, 1.6f, 0f),
             LightColor = new Color(1f, 0.85f, 0.5f), LightEnergy = 3f, OmniRange = 8f };
         relic.AddChild(glow);
         relic.AddChild(Envelope());
@@ -480,13 +480,13 @@ public partial class SurvivalScene : Node3D
             landmark.AddChild(new Label3D
             {
                 Text = "OPEN 24 HRS", FontSize = 96, PixelSize = 0.006f,
-                Modulate = new Color(1f, 0.45f, PylonHit), OutlineModulate = new Color(0.4f, 0f, 0.2f), OutlineSize = 18,
+                Modulate = new Color(1f, 0.45f, 0.75f), OutlineModulate = new Color(0.4f, 0f, 0.2f), OutlineSize = 18,
                 Position = new Vector3(0f, 5.4f, -0.2f), Rotation = new Vector3(0f, Mathf.Pi, 0f), Shaded = false,
             });
         }
         // The landmark models carry no lights of their own: a pink neon glow is added here.
         var shine = new OmniLight3D { Position = new Vector3(0f, 4f, -1f),
-            LightColor = new Color(1f, HeartHit, 0.85f), LightEnergy = 2f, OmniRange = 12f };
+            LightColor = new Color(1f, 0.6f, 0.85f), LightEnergy = 2f, OmniRange = 12f };
         landmark.AddChild(shine);
         shown.Lights.Add(shine);
         landmark.Position = new Vector3(-radius * 0.4f, top - GroundInset, radius * 0.25f);
@@ -566,9 +566,9 @@ public partial class SurvivalScene : Node3D
         _beachMat = new StandardMaterial3D
         {
             AlbedoColor = new Color(0.92f, 0.78f, 0.82f),     // the dirt's own dreamy cream-rose base
-            Roughness = TearCone,
+            Roughness = 0.55f,
             EmissionEnabled = true,
-            Emission = new Color(TearCone, 0.35f, 0.5f),
+            Emission = new Color(0.55f, 0.35f, 0.5f),
             EmissionEnergyMultiplier = 0.22f,                   // the dream lit from within
             CullMode = BaseMaterial3D.CullModeEnum.Disabled,  // lit from either side, under the water
         };

@@ -146,7 +146,7 @@ public partial class SurvivalScene : Node3D
         if (_saga.Unlocked && !_unlockedSeen && _saga.Boss is { Kind: BossKind.Keyhole })
         {
             FlashAt(_bossNode?.GlobalPosition ?? KeyholeAt());
-            _sound.Play("build", 1.0f, ThrustStale, 0.7f, 0.04f);
+            _sound.Play("build", 1.0f, 0.3f, 0.7f, 0.04f);
         }
         _unlockedSeen = _saga.Unlocked;
 
@@ -291,17 +291,17 @@ public partial class SurvivalScene : Node3D
         _lidOpen = Mathf.MoveToward(_lidOpen, target, _frame * (target < _lidOpen ? 6f : 1.2f));
         float goal = !boss.Dilated ? 1f : boss.Charging ? 1.9f + 0.15f * Mathf.Sin(_time * 14f) : 2.1f;
         _dilate = Mathf.MoveToward(_dilate, goal, _frame * 4f);
-        Vector3 target33 = DeckPoint(boss.BeamX, 0.47f, boss.BeamZ);
+        Vector3 mark = DeckPoint(boss.BeamX, 0.47f, boss.BeamZ);
         // While charging or shining the eye looks at the beam's mark,
         // otherwise at the camera.
         bool lured = boss.Charging || boss.Shining;
-        Pose(_bossNode, _lidOpen, _dilate, boss.Shining, lured ? target33 : _camera.GlobalPosition);
+        Pose(_bossNode, _lidOpen, _dilate, boss.Shining, lured ? mark : _camera.GlobalPosition);
         // The beam pieces are built lazily on the first frame the eye is lured, and only hidden
         // afterwards.
         if (!lured) { HideBeam(); return; }
         if (_watcherFan == null) MakeBeam();
         Vector3 origin = _bossNode.GlobalPosition;
-        Vector3 rel = target33 - origin;
+        Vector3 rel = mark - origin;
         float reach = rel.Length();
         // The Max guards the divide when the mark coincides with the eye.
         Vector3 axis = rel / Mathf.Max(0.01f, reach);
@@ -314,7 +314,7 @@ public partial class SurvivalScene : Node3D
         // A near-vertical beam uses Right instead of Up.
         Vector3 ortho = cover.Cross(Mathf.Abs(cover.Y) < 0.95f ? Vector3.Up : Vector3.Right).Normalized();
         Vector3 normal = ortho.Cross(cover).Normalized();
-        float wire = boss.Shining ? HookCatchDebris : 0.35f;             // beam radius at the mark
+        float wire = boss.Shining ? 2.6f : 0.35f;             // beam radius at the mark
         // The basis columns stretch the unit fan. Its Y column is cover*length, so the rim ring at
         // y=-1 lands at apex + axis*length, which is the mark. With reach 10 the apex sits 1.98
         // from the eye and the rim 8.02 beyond it.
@@ -322,24 +322,24 @@ public partial class SurvivalScene : Node3D
         _watcherFan.Visible = true;
         // This compares horizontal distance only. The beam drops to 0.18 of its energy while the
         // camera stands within wire + 0.6 of the mark.
-        float gate = new Vector2(_camera.GlobalPosition.X - target33.X,
-                                 _camera.GlobalPosition.Z - target33.Z).Length() < wire + 0.6f ? 0.18f : 1f;
-        _watcherMat.SetShaderParameter("energy", (boss.Shining ? BeamHeight : 0.5f + ThrustStale * Mathf.Sin(_time * 12f)) * gate);
-        _watcherMat.SetShaderParameter("tail", boss.Shining ? TearCone : 0.2f);
+        float gate = new Vector2(_camera.GlobalPosition.X - mark.X,
+                                 _camera.GlobalPosition.Z - mark.Z).Length() < wire + 0.6f ? 0.18f : 1f;
+        _watcherMat.SetShaderParameter("energy", (boss.Shining ? 1.3f : 0.5f + 0.3f * Mathf.Sin(_time * 12f)) * gate);
+        _watcherMat.SetShaderParameter("tail", boss.Shining ? 0.55f : 0.2f);
         _watcherRing.Visible = boss.Charging;
-        _watcherRing.GlobalPosition = target33 + Vector3.Up * 0.03f;
-        _watcherRing.Scale = Vector3.One * (1f + 0.06f * Mathf.Sin(_time * SwimAccel));
+        _watcherRing.GlobalPosition = mark + Vector3.Up * 0.03f;
+        _watcherRing.Scale = Vector3.One * (1f + 0.06f * Mathf.Sin(_time * 10f));
         _watcherPool.Visible = boss.Shining;
-        _watcherPool.GlobalPosition = target33 + Vector3.Up * 0.02f;
+        _watcherPool.GlobalPosition = mark + Vector3.Up * 0.02f;
         _watcherSpot.Visible = true;
         _watcherSpot.GlobalPosition = apex;
-        if ((target33 - apex).LengthSquared() > 0.01f)
-            _watcherSpot.LookAt(target33, Mathf.Abs(axis.Y) < 0.95f ? Vector3.Up : Vector3.Right);
+        if ((mark - apex).LengthSquared() > 0.01f)
+            _watcherSpot.LookAt(mark, Mathf.Abs(axis.Y) < 0.95f ? Vector3.Up : Vector3.Right);
         // The range runs 6 past the mark so the light still reaches the deck.
         _watcherSpot.SpotRange = reach + 6f;
         // This is the half-angle that reaches 1.15 times the pool radius at the cone's length. A
         // radius*1.15 equal to the length gives 45 degrees.
-        _watcherSpot.SpotAngle = Mathf.RadToDeg(Mathf.Atan2(HookCatchDebris * 1.15f, length));
+        _watcherSpot.SpotAngle = Mathf.RadToDeg(Mathf.Atan2(2.6f * 1.15f, length));
         _watcherSpot.LightEnergy = boss.Shining ? 5f : 1f;
     }
 
@@ -410,7 +410,7 @@ public partial class SurvivalScene : Node3D
         _watcherPool = new MeshInstance3D
         {
             Name = "WatcherPool",
-            Mesh = new CylinderMesh { TopRadius = HookCatchDebris, BottomRadius = HookCatchDebris, Height = 0.02f, RadialSegments = 40, Rings = 1 },
+            Mesh = new CylinderMesh { TopRadius = 2.6f, BottomRadius = 2.6f, Height = 0.02f, RadialSegments = 40, Rings = 1 },
             MaterialOverride = poolMat, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off, Visible = false,
         };
         _sagaRoot.AddChild(_watcherPool);
@@ -426,7 +426,7 @@ public partial class SurvivalScene : Node3D
         _watcherRing = new MeshInstance3D
         {
             Name = "WatcherRing",
-            Mesh = new TorusMesh { InnerRadius = HookCatchDebris - 0.14f, OuterRadius = HookCatchDebris, Rings = 48, RingSegments = 4 },
+            Mesh = new TorusMesh { InnerRadius = 2.6f - 0.14f, OuterRadius = 2.6f, Rings = 48, RingSegments = 4 },
             MaterialOverride = ringMat, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off, Visible = false,
         };
         _sagaRoot.AddChild(_watcherRing);

@@ -587,10 +587,10 @@ public partial class SurvivalScene : Node3D
         {
             float a = b * Mathf.Tau / 12f;
             room.AddChild(Part(new SphereMesh { Radius = .1f, Height = .2f }, bead,
-                new Vector3(BoxAt.X + Mathf.Cos(a) * DuetWindow, WhisperLine - b % 3 * 0.25f, BoxAt.Y + Mathf.Sin(a) * DuetWindow)));
+                new Vector3(BoxAt.X + Mathf.Cos(a) * 1.2f, 4.2f - b % 3 * 0.25f, BoxAt.Y + Mathf.Sin(a) * 1.2f)));
         }
         room.AddChild(Part(new TorusMesh { InnerRadius = 1.1f, OuterRadius = 1.25f },
-            Gloss(new Color(1f, .78f, ThrustStale), ThrustStale, 0.85f),
+            Gloss(new Color(1f, .78f, 0.3f), 0.3f, 0.85f),
             new Vector3(BoxAt.X, 4.5f, BoxAt.Y)));
         // The dance's floor: tread the tiles in the order the music box plays them and its lid
         // opens. A wrong tile flares red and the music box plays the dance again.
@@ -604,8 +604,8 @@ public partial class SurvivalScene : Node3D
             room.AddChild(Part(new BoxMesh { Size = new Vector3(2.2f, 0.06f, 2.2f) }, mat,
                 new Vector3(DanceTiles[t].X, 0.03f, DanceTiles[t].Y)));
         }
-        var crystal = Gloss(new Color(.85f, ThrustStale, .5f), 0.2f, 0.4f);
-        var lid = Gloss(new Color(1f, .78f, ThrustStale), ThrustStale, 0.85f);
+        var crystal = Gloss(new Color(.85f, 0.3f, .5f), 0.2f, 0.4f);
+        var lid = Gloss(new Color(1f, .78f, 0.3f), 0.3f, 0.85f);
         // The music box sits under the ring of beads.
         room.AddChild(Part(new CylinderMesh { TopRadius = .35f, BottomRadius = .45f, Height = .7f },
             Gloss(new Color(.95f, .93f, .97f), 0f, 0.2f), new Vector3(BoxAt.X, 0.35f, BoxAt.Y)));
@@ -692,10 +692,10 @@ public partial class SurvivalScene : Node3D
             // A tile counts as done when its place in the order comes before the current step.
             bool done = _danceSolved || Array.IndexOf(_dance, t) < _danceStep;
             // A wrong-step flash overrides every tile until it decays.
-            float target = _wrongFlash > 0f ? 0.05f : (done ? HookCatch : t == lit ? 2.5f : 0.15f);
+            float target = _wrongFlash > 0f ? 0.05f : (done ? 1.6f : t == lit ? 2.5f : 0.15f);
             _tileGlow[t].EmissionEnergyMultiplier = target;
             _tileGlow[t].AlbedoColor = _wrongFlash > 0f
-                ? new Color(HeartHit, 0.1f, 0.15f)
+                ? new Color(0.6f, 0.1f, 0.15f)
                 : DanceColours[t] * (done || t == lit ? 1f : 0.18f);
         }
         if (_danceSolved)

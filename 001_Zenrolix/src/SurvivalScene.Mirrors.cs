@@ -31,8 +31,8 @@ public partial class SurvivalScene : Node3D
         var font = ThemeDB.FallbackFont;
         for (int i = 1; i < 6; i++)
         {
-            _mapCanvas.DrawLine(new Vector2(size.X * i / 6, 0), new Vector2(size.X * i / 6, size.Y), new Color(.2f, ThrustStale, .4f, .25f));
-            _mapCanvas.DrawLine(new Vector2(0, size.Y * i / 6), new Vector2(size.X, size.Y * i / 6), new Color(.2f, ThrustStale, .4f, .25f));
+            _mapCanvas.DrawLine(new Vector2(size.X * i / 6, 0), new Vector2(size.X * i / 6, size.Y), new Color(.2f, .3f, .4f, .25f));
+            _mapCanvas.DrawLine(new Vector2(0, size.Y * i / 6), new Vector2(size.X, size.Y * i / 6), new Color(.2f, .3f, .4f, .25f));
         }
         var me = At(vessel.X, vessel.Y);
         // the flow under the vessel, and the wind the hull takes
@@ -43,14 +43,14 @@ public partial class SurvivalScene : Node3D
         // vector has no meaningful direction.
         if (flow.LengthSquared() > 1e-4f) Arrow(me, flow.Normalized() * 70, new Color(.5f, .95f, 1f, .85f));
         if (_sim.HasStation(Station.Sail) && _current.SailSet) // the compass is reading
-            Arrow(me, new Vector2(_current.SailX, _current.SailZ) * 55, new Color(1f, DanceBeat, .35f, .9f));
+            Arrow(me, new Vector2(_current.SailX, _current.SailZ) * 55, new Color(1f, .8f, .35f, .9f));
         foreach (var isle in _isles)
         {
             var at = At(isle.X, isle.Z);
             if (!Shown(at)) continue;
             float r = Mathf.Max(6, isle.Radius * scale);
             bool shrine = isle.Shrine >= 0 && _saga.Taken(isle.Shrine);
-            var colour = shrine ? new Color(1, DanceBeat, ThrustStale, 1) : new Color(PylonHit, .5f, 1, 1);
+            var colour = shrine ? new Color(1, .8f, .3f, 1) : new Color(.75f, .5f, 1, 1);
             _mapCanvas.DrawCircle(at, r, new Color(colour, .25f));
             _mapCanvas.DrawArc(at, r, 0, Mathf.Tau, 32, colour, 2);
             // Unfound isles show no sign. A shrine isle shows ✦, with ✓ once taken, and any other
@@ -67,11 +67,11 @@ public partial class SurvivalScene : Node3D
             _mapCanvas.DrawCircle(at, 6, new Color(1, .45f, .7f, 1));
             // Peer 1 is the host in Godot multiplayer, so the host labels the partner "ness" and
             // the client labels the partner "loch".
-            _mapCanvas.DrawString(font, at + new Vector2(9, -6), _myId == 1 ? "ness" : "loch", HorizontalAlignment.Left, -1, 15, new Color(1, HeartHit, DanceBeat, 1));
+            _mapCanvas.DrawString(font, at + new Vector2(9, -6), _myId == 1 ? "ness" : "loch", HorizontalAlignment.Left, -1, 15, new Color(1, .6f, .8f, 1));
         }
         _mapCanvas.DrawCircle(me, 7, new Color(1, .4f, .7f, 1));
-        _mapCanvas.DrawArc(me, 12, 0, Mathf.Tau, 24, new Color(1, HeartHit, DanceBeat, 1), 2); // you are here
-        _mapCanvas.DrawString(font, me + new Vector2(15, -8), "the vessel", HorizontalAlignment.Left, -1, 15, new Color(1, PylonHit, .88f, 1));
+        _mapCanvas.DrawArc(me, 12, 0, Mathf.Tau, 24, new Color(1, .6f, .8f, 1), 2); // you are here
+        _mapCanvas.DrawString(font, me + new Vector2(15, -8), "the vessel", HorizontalAlignment.Left, -1, 15, new Color(1, .75f, .88f, 1));
     }
 
     private bool InMirrorRoom => _room != null && _roomKind == MirrorRoom;
@@ -82,8 +82,8 @@ public partial class SurvivalScene : Node3D
     private void BuildMirrors(Node3D room, System.Random rng)
     {
         // the floor of the hall, which runs down -Z
-        room.AddChild(Part(new BoxMesh { Size = new Vector3(10.4f, .2f, 16.4f) }, Textured("checker", new Color(PylonHit, .78f, .9f, 1), .5f), new Vector3(0, -.1f, -6.1f)));
-        var brass = new StandardMaterial3D { AlbedoColor = new Color(.35f, .18f, TearCone, 1), Metallic = .9f, Roughness = .04f, ClearcoatEnabled = true, Clearcoat = 1 };
+        room.AddChild(Part(new BoxMesh { Size = new Vector3(10.4f, .2f, 16.4f) }, Textured("checker", new Color(.75f, .78f, .9f, 1), .5f), new Vector3(0, -.1f, -6.1f)));
+        var brass = new StandardMaterial3D { AlbedoColor = new Color(.35f, .18f, .55f, 1), Metallic = .9f, Roughness = .04f, ClearcoatEnabled = true, Clearcoat = 1 };
         var rail = Gloss(new Color(.85f, .88f, .96f, 1), 0, .95f);
         foreach (float wall in new[] { -5.2f, 5.2f })
         {
@@ -92,12 +92,12 @@ public partial class SurvivalScene : Node3D
         }
         room.AddChild(Part(new BoxMesh { Size = new Vector3(10.4f, 5, .2f) }, brass, new Vector3(0, 2.5f, -14.3f)));
         var ivory = Gloss(new Color(.94f, .93f, .97f, 1), 0, .2f);
-        room.AddChild(Part(new CylinderMesh { TopRadius = ThrustStale, BottomRadius = .38f, Height = 1.1f }, ivory, new Vector3(BeamFrom.X, .55f, BeamFrom.Y))); // the plinth
-        room.AddChild(Part(new PrismMesh { Size = new Vector3(.45f, .5f, .45f) }, Gloss(new Color(1, .9f, HeartHit, 1), 3, .2f), new Vector3(BeamFrom.X, BeamHeight, BeamFrom.Y)));
+        room.AddChild(Part(new CylinderMesh { TopRadius = .3f, BottomRadius = .38f, Height = 1.1f }, ivory, new Vector3(BeamFrom.X, .55f, BeamFrom.Y))); // the plinth
+        room.AddChild(Part(new PrismMesh { Size = new Vector3(.45f, .5f, .45f) }, Gloss(new Color(1, .9f, .6f, 1), 3, .2f), new Vector3(BeamFrom.X, BeamHeight, BeamFrom.Y)));
         Lamp(room, new Vector3(BeamFrom.X + .5f, BeamHeight, BeamFrom.Y), new Color(1f, .85f, .5f, 1), 1.5f, 4); // the emitter's glow
         // mirror turrets: any state, any number of turns, find them by hand.
-        var silvered = new StandardMaterial3D { AlbedoColor = new Color(.82f, .85f, .95f, 1), Metallic = .7f, Roughness = .08f, EmissionEnabled = true, Emission = new Color(TearCone, .5f, DanceBeat, 1), EmissionEnergyMultiplier = .35f };
-        var bronze = Gloss(new Color(1, .78f, ThrustStale, 1), ThrustStale, .85f);
+        var silvered = new StandardMaterial3D { AlbedoColor = new Color(.82f, .85f, .95f, 1), Metallic = .7f, Roughness = .08f, EmissionEnabled = true, Emission = new Color(.55f, .5f, .8f, 1), EmissionEnergyMultiplier = .35f };
+        var bronze = Gloss(new Color(1, .78f, .3f, 1), .3f, .85f);
         _mirrorNodes.Clear();
         foreach (var spot in MirrorSpots)
         {
@@ -108,29 +108,29 @@ public partial class SurvivalScene : Node3D
             // with the frame, so the mirror's angle reads straight off the room.
             axis.AddChild(Part(new BoxMesh { Size = new Vector3(1.24f, .08f, .09f) }, bronze, new Vector3(0, .74f, 0)));
             axis.AddChild(Part(new BoxMesh { Size = new Vector3(1.24f, .08f, .09f) }, bronze, new Vector3(0, -.74f, 0)));
-            axis.AddChild(Part(new CylinderMesh { TopRadius = .05f, BottomRadius = .05f, Height = DanceBeat }, bronze, new Vector3(0, -1, 0)));
+            axis.AddChild(Part(new CylinderMesh { TopRadius = .05f, BottomRadius = .05f, Height = .8f }, bronze, new Vector3(0, -1, 0)));
             room.AddChild(axis);
             _mirrorNodes.Add(axis);
         }
         // the heart: two posts, a ring and a crystal
-        var pylon = Gloss(new Color(1, PylonHit, .25f, 1), .2f, .85f);
-        foreach (float post in new[] { -1.1f, 1.1f }) room.AddChild(Part(new CylinderMesh { TopRadius = .12f, BottomRadius = .12f, Height = HookCatchDebris }, pylon, new Vector3(HeartAt.X + post, BeamHeight, HeartAt.Y - .4f)));
-        room.AddChild(Part(new TorusMesh { InnerRadius = 1, OuterRadius = 1.22f }, pylon, new Vector3(HeartAt.X, HookCatchDebris, HeartAt.Y - .4f), "", null, new Vector3(Mathf.Pi / 2, 0, 0)));
+        var pylon = Gloss(new Color(1, .75f, .25f, 1), .2f, .85f);
+        foreach (float post in new[] { -1.1f, 1.1f }) room.AddChild(Part(new CylinderMesh { TopRadius = .12f, BottomRadius = .12f, Height = 2.6f }, pylon, new Vector3(HeartAt.X + post, 1.3f, HeartAt.Y - .4f)));
+        room.AddChild(Part(new TorusMesh { InnerRadius = 1, OuterRadius = 1.22f }, pylon, new Vector3(HeartAt.X, 2.6f, HeartAt.Y - .4f), "", null, new Vector3(Mathf.Pi / 2, 0, 0)));
         _heartLock = new Node3D { Position = new Vector3(HeartAt.X, BeamHeight, HeartAt.Y - .1f) };
-        var glass = new StandardMaterial3D { AlbedoColor = new Color(1, .35f, PanelHalfWidth, .85f), Transparency = BaseMaterial3D.TransparencyEnum.Alpha, Roughness = .05f, EmissionEnabled = true, Emission = new Color(1, ThrustStale, HeartHit, 1), EmissionEnergyMultiplier = HeartHit };
+        var glass = new StandardMaterial3D { AlbedoColor = new Color(1, .35f, .65f, .85f), Transparency = BaseMaterial3D.TransparencyEnum.Alpha, Roughness = .05f, EmissionEnabled = true, Emission = new Color(1, .3f, .6f, 1), EmissionEnergyMultiplier = .6f };
         foreach (float at in new[] { -.28f, .28f }) _heartLock.AddChild(Part(new SphereMesh { Radius = .38f, Height = .76f }, glass, new Vector3(at, .18f, 0)));
-        _heartLock.AddChild(Part(new CylinderMesh { TopRadius = .62f, BottomRadius = 0, Height = DanceBeat, RadialSegments = 16 }, glass, new Vector3(0, -.3f, 0)));
+        _heartLock.AddChild(Part(new CylinderMesh { TopRadius = .62f, BottomRadius = 0, Height = .8f, RadialSegments = 16 }, glass, new Vector3(0, -.3f, 0)));
         _heartLock.SetMeta("glass", glass);
         room.AddChild(_heartLock);
         Lamp(room, new Vector3(0, 4.5f, -3), new Color(.9f, .85f, 1, 1), 2.5f, 12); // one each end of the long hall
-        Lamp(room, new Vector3(0, 4.5f, -10), new Color(1f, DanceBeat, .9f, 1), 2.5f, 12);
+        Lamp(room, new Vector3(0, 4.5f, -10), new Color(1f, .8f, .9f, 1), 2.5f, 12);
         for (int i = 0; i < _mirrorTurn.Length; i++) _mirrorTurn[i] = rng.Next(4);
         _mirrorSolved = false;
         // If the random turns already solve the room, one step on the first mirror breaks that.
         // This holds only if that one turn does not itself land the beam on the heart, which the
         // shown code does not check again.
         if (TraceBeam(out _)) _mirrorTurn[0] = (_mirrorTurn[0] + 1) % 4; // never start solved
-        _beamMat = new StandardMaterial3D { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, AlbedoColor = new Color(1f, .9f, HeartHit, 1), EmissionEnabled = true, Emission = new Color(1f, .85f, .5f, 1), EmissionEnergyMultiplier = 3 };
+        _beamMat = new StandardMaterial3D { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, AlbedoColor = new Color(1f, .9f, .6f, 1), EmissionEnabled = true, Emission = new Color(1f, .85f, .5f, 1), EmissionEnergyMultiplier = 3 };
         _beamRods.Clear();
         PaintMirrors();
     }
@@ -225,7 +225,7 @@ public partial class SurvivalScene : Node3D
         // hint.
         if (nearest < 0) { Note("walk up to a mirror to turn it (E)"); return true; }
         _mirrorTurn[nearest] = (_mirrorTurn[nearest] + 1) % 4;
-        _sound.Play("tether", .5f, .1f, HookCatch, .04f);
+        _sound.Play("tether", .5f, .1f, 1.6f, .04f);
         PaintMirrors();
         if (_mirrorSolved) Note("the light finds the heart. the lock opens");
         return true;
@@ -261,19 +261,19 @@ public partial class SurvivalScene : Node3D
             var off = b - a;
             // A CylinderMesh of height 1 stands along Y. It is scaled on Y by the segment length
             // and tilted from Up onto the segment.
-            float steps = off.Length();
+            float length = off.Length();
             rod.Position = (a + b) / 2;
             rod.Basis = Basis.Identity;
-            if (steps > .001f) // unit Y is the beam; tilt onto it
+            if (length > .001f) // unit Y is the beam; tilt onto it
             {
-                var axis = Vector3.Up.Cross(off / steps);
-                float tilt = Mathf.Acos(Mathf.Clamp(Vector3.Up.Dot(off / steps), -1f, 1f));
+                var axis = Vector3.Up.Cross(off / length);
+                float tilt = Mathf.Acos(Mathf.Clamp(Vector3.Up.Dot(off / length), -1f, 1f));
                 // antiparallel → the cross product is near zero and its direction is
                 // noise. Keep the identity basis in that tiny cone.
                 if (axis.LengthSquared() > 1e-6f) rod.Basis = new Basis(axis.Normalized(), tilt);
             }
             // At least .01, so a zero-length segment does not give a degenerate scale.
-            rod.Scale = new Vector3(1, Mathf.Max(.01f, steps), 1);
+            rod.Scale = new Vector3(1, Mathf.Max(.01f, length), 1);
         }
     }
 

@@ -97,14 +97,14 @@ public partial class SurvivalScene
 	{
 		var heart = LoadSaga("heart") ?? new Node3D();
 		heart.Scale = Vector3.One * 0.22f;
-		var glow = new StandardMaterial3D { AlbedoColor = new Color(1f, 0.4f, PanelHalfWidth), Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
-			EmissionEnabled = true, Emission = new Color(1f, 0.35f, HeartHit), EmissionEnergyMultiplier = DuetWindow };
+		var glow = new StandardMaterial3D { AlbedoColor = new Color(1f, 0.4f, 0.65f), Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
+			EmissionEnabled = true, Emission = new Color(1f, 0.35f, 0.6f), EmissionEnergyMultiplier = 1.2f };
 		foreach (var mesh in heart.FindChildren("*", "MeshInstance3D", true, false)) ((MeshInstance3D)mesh).MaterialOverride = glow;
 
 		AddChild(heart);
 		heart.GlobalPosition = at;
 		var tween = CreateTween().SetParallel();
-		tween.TweenProperty(heart, "global_position", at + Vector3.Up * HookCatch, 2.2f);
+		tween.TweenProperty(heart, "global_position", at + Vector3.Up * 1.6f, 2.2f);
 		tween.TweenProperty(glow, "albedo_color:a", 0f, 2.2f).SetDelay(0.6f);
 		tween.Chain().TweenCallback(Callable.From(heart.QueueFree));
 	}
@@ -405,17 +405,17 @@ public partial class SurvivalScene
 		if (!figure.Visible) return;
 
 		// --- Procedural fallback for a figure without the imported set. ---
-		float pace = Mathf.Clamp(gait.Speed / RunClipSpeed, 0f, HookCatch);
+		float pace = Mathf.Clamp(gait.Speed / RunClipSpeed, 0f, 1.6f);
 		gait.Phase += _frame * (2.2f + 5.5f * pace);
 		float stride = Mathf.Sin(gait.Phase);
-		float reach = TearCone * Mathf.Min(1f, pace);
-		float sway = Mathf.Sin(_time * HookCatch) * 0.03f;
+		float reach = 0.55f * Mathf.Min(1f, pace);
+		float sway = Mathf.Sin(_time * 1.6f) * 0.03f;
 		float armHang = adrift ? 0.2f : 1.05f;
 
 		Turn(rig, "LeftUpLeg", Vector3.Right, -stride * reach);
 		Turn(rig, "RightUpLeg", Vector3.Right, stride * reach);
-		Turn(rig, "LeftLeg", Vector3.Right, Mathf.Max(0f, -stride) * reach * DuetWindow);
-		Turn(rig, "RightLeg", Vector3.Right, Mathf.Max(0f, stride) * reach * DuetWindow);
+		Turn(rig, "LeftLeg", Vector3.Right, Mathf.Max(0f, -stride) * reach * 1.2f);
+		Turn(rig, "RightLeg", Vector3.Right, Mathf.Max(0f, stride) * reach * 1.2f);
 
 		if (adrift) { //Nothing opposite to push: arms up, slow paddling
 			float paddle = Mathf.Sin(_time * 5f) * 0.4f;
@@ -423,8 +423,8 @@ public partial class SurvivalScene
 			Turn(rig, "RightArm", Vector3.Back, armHang - paddle, Vector3.Right, -1.2f);
 		} else {
 			//Arms swing with each stride.
-			Turn(rig, "LeftArm", Vector3.Back, -armHang - sway, Vector3.Right, stride * reach * DanceBeat);
-			Turn(rig, "RightArm", Vector3.Back, armHang + sway, Vector3.Right, -stride * reach * DanceBeat);
+			Turn(rig, "LeftArm", Vector3.Back, -armHang - sway, Vector3.Right, stride * reach * 0.8f);
+			Turn(rig, "RightArm", Vector3.Back, armHang + sway, Vector3.Right, -stride * reach * 0.8f);
 		}
 		Turn(rig, "LeftForeArm", Vector3.Right, -0.25f - 0.2f * pace);
 		Turn(rig, "RightForeArm", Vector3.Right, -0.25f - 0.2f * pace);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using Zenrolix.Rules;
-using Vec = Godot.Vector3;
 
 namespace Zenrolix;
 
@@ -31,16 +30,16 @@ public partial class SurvivalScene : Node3D
     }
 
     // Her thrust as the game counts it, or nothing once she has let go.
-    private Vec RemoteThrust()
+    private Vector3 RemoteThrust()
     {
         // Thrust older than ThrustStale counts as zero, so a client whose stride reports stop does
         // not keep pushing forever.
-        return _remoteThrustAge >= ThrustStale ? Vec.Zero : _remoteThrust;
+        return _remoteThrustAge >= ThrustStale ? Vector3.Zero : _remoteThrust;
     }
 
     // The host streams snapshots to every ready peer; a client reports its
     // stride to the host at a fixed cadence.
-    private void StepNet(Vec thrust, float dt)
+    private void StepNet(Vector3 thrust, float dt)
     {
         // The age grows even when offline, so a stale thrust can never revive after the link
         // drops.
@@ -66,31 +65,31 @@ public partial class SurvivalScene : Node3D
         // While diving the client reports itself off deck and landed with zero thrust, so the host
         // neither places its body on the deck nor pushes it.
         RpcId(1, MethodName.Stride, off || _diving, v, _yaw, _onDock || _diving,
-            _offDeck || _diving ? Vec.Zero : thrust, MyMien());
+            _offDeck || _diving ? Vector3.Zero : thrust, MyMien());
     }
 
-    private void MyPose(out bool off, out Vec v)
+    private void MyPose(out bool off, out Vector3 v)
     {
         off = _offDeck;
         var me = Me;
-        v = off ? _swimWorld : new Vec(me.X, _hop, me.Z);
+        v = off ? _swimWorld : new Vector3(me.X, _hop, me.Z);
     }
 
-    private Vec PoseFeet(bool off, Vec v)
+    private Vector3 PoseFeet(bool off, Vector3 v)
     {
         return off ? v : DeckPoint(v.X, StandHeight(v.X, v.Z) + v.Y, v.Z);
     }
 
     private void PlaceFigures()
     {
-        float bob = Mathf.Sin(_time * BeamHeight) * 0.012f;
-        var feet = Feet() + Vec.Up * (_offDeck ? 0f : bob);
+        float bob = Mathf.Sin(_time * 1.3f) * 0.012f;
+        var feet = Feet() + Vector3.Up * (_offDeck ? 0f : bob);
         // Peer 1 is the host: it draws the partner from her reported pose, and with no partner it
         // animates her locally.
         if (_myId == 1)
         {
             _man.Position = feet;
-            _man.Rotation = new Vec(0f, _yaw, 0f);
+            _man.Rotation = new Vector3(0f, _yaw, 0f);
             _man.Visible = false;
             _woman.Visible = true;
             if (_sim.Bodies.Count > 1)
@@ -101,19 +100,19 @@ public partial class SurvivalScene : Node3D
                 DrawLifeline(_woman, _sim.Bodies[1]);
                 return;
             }
-            float sway = Mathf.Sin(_time * DanceBeat + 1f) * 0.012f;
+            float sway = Mathf.Sin(_time * 0.8f + 1f) * 0.012f;
             if (_demo == "walk" || _demo.StartsWith("moves"))
             {
-                float z = 0.57735026f + Mathf.Sin(_time * 0.9f) * BeamHeight - HeartHit;
+                float z = 0.57735026f + Mathf.Sin(_time * 0.9f) * 1.3f - 0.6f;
                 _woman.Position = DeckPoint(-1f, StandHeight(-1f, z), z);
-                _woman.Rotation = new Vec(0f, Mathf.Cos(_time * 0.9f) >= 0f ? Mathf.Pi : 0f, 0f);
+                _woman.Rotation = new Vector3(0f, Mathf.Cos(_time * 0.9f) >= 0f ? Mathf.Pi : 0f, 0f);
                 return;
             }
             if (PartedSpot(out var parted))
             {
                 _woman.Position = parted;
                 var toHim = _man.Position - parted;
-                _woman.Rotation = new Vec(0f, Mathf.Atan2(-toHim.X, -toHim.Z), 0f);
+                _woman.Rotation = new Vector3(0f, Mathf.Atan2(-toHim.X, -toHim.Z), 0f);
                 return;
             }
             var was = _nessAt;
@@ -121,7 +120,7 @@ public partial class SurvivalScene : Node3D
             _woman.Position = DeckPoint(_nessAt.X, StandHeight(_nessAt.X, _nessAt.Y) + sway, _nessAt.Y);
             var step = _nessAt - was;
             if (step.LengthSquared() > 1e-5f)
-                _woman.Rotation = new Vec(0f,
+                _woman.Rotation = new Vector3(0f,
                     Mathf.LerpAngle(_woman.Rotation.Y, Mathf.Atan2(-step.X, -step.Y), 1f - Mathf.Exp(-6f * _frame)), 0f);
             return;
         }
@@ -138,12 +137,12 @@ public partial class SurvivalScene : Node3D
         // The partner's line is refreshed with a 0.1 second life each frame while adrift, so it
         // fades soon after the body stops drifting.
         if (!body.Adrift) return;
-        _partnerA = figure.Position + Vec.Up * 1.35f;
+        _partnerA = figure.Position + Vector3.Up * 1.35f;
         _partnerB = LifelineAnchor(figure.Position);
         _partnerHookTime = 0.1f;
     }
 
-    private void Follow(Node3D figure, Vec feet, float yaw)
+    private void Follow(Node3D figure, Vector3 feet, float yaw)
     {
         // The exponential blend keeps smoothing the same whatever the frame time; at a frame of
         // 1/60 it covers about 26 percent of the gap.
@@ -153,15 +152,15 @@ public partial class SurvivalScene : Node3D
         bool snap = figure.Position.DistanceSquaredTo(feet) > 9f;
         figure.Position = snap ? feet : figure.Position.Lerp(feet, blend);
         float turned = Mathf.LerpAngle(figure.Rotation.Y, yaw, snap ? 1f : blend);
-        figure.Rotation = new Vec(0f, turned, 0f);
+        figure.Rotation = new Vector3(0f, turned, 0f);
     }
 
-    private void AskHost(Verb verb, Vec origin, Vec dir, bool aimed, float aimX, float aimZ, int arg)
+    private void AskHost(Verb verb, Vector3 origin, Vector3 dir, bool aimed, float aimX, float aimZ, int arg)
     {
         RpcId(1, MethodName.Ask, (int)verb, origin, dir, aimed, aimX, aimZ, arg);
     }
 
-    private void ShowLine(int who, Vec from, Vec to, bool beads, float life)
+    private void ShowLine(int who, Vector3 from, Vector3 to, bool beads, float life)
     {
         DrawLine(who, from, to, beads, life);
         // Only the host passes lines on, so a client drawing a line never echoes it back.
@@ -170,7 +169,7 @@ public partial class SurvivalScene : Node3D
             RpcId(peer, MethodName.Line, who, from, to, beads, life);
     }
 
-    private void DrawLine(int who, Vec from, Vec to, bool beads, float life)
+    private void DrawLine(int who, Vector3 from, Vector3 to, bool beads, float life)
     {
         // A line from this player replaces the own hook; any other id is drawn as the partner's
         // line.
@@ -224,7 +223,7 @@ public partial class SurvivalScene : Node3D
         using var reader = new System.IO.BinaryReader(new System.IO.MemoryStream(data));
         float hostTime = reader.ReadSingle();
         _leadOff = reader.ReadBoolean();
-        _leadV = new Vec(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+        _leadV = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
         _leadYaw = reader.ReadSingle();
         _sim.Read(reader);
         _sea.Read(reader);
@@ -284,7 +283,7 @@ public partial class SurvivalScene : Node3D
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.UnreliableOrdered, TransferChannel = 2)]
-    private void Stride(bool off, Vec v, float yaw, bool landed, Vec thrust, int mien)
+    private void Stride(bool off, Vector3 v, float yaw, bool landed, Vector3 thrust, int mien)
     {
         if (!Multiplayer.IsServer()) return;
         var body = _sim.FindBody(Multiplayer.GetRemoteSenderId());
@@ -302,12 +301,12 @@ public partial class SurvivalScene : Node3D
         _partnerPeakX = Mathf.Max(_partnerPeakX, body.X);
         // Client thrust is clamped to the unit cube on each axis, so a peer cannot ask for more
         // push than local input gives.
-        _remoteThrust = thrust.Clamp(-Vec.One, Vec.One);
+        _remoteThrust = thrust.Clamp(-Vector3.One, Vector3.One);
         _remoteThrustAge = 0f;
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
-    private void Ask(int verb, Vec origin, Vec dir, bool aimed, float aimX, float aimZ, int arg)
+    private void Ask(int verb, Vector3 origin, Vector3 dir, bool aimed, float aimX, float aimZ, int arg)
     {
         // Verbs outside 0 to 24 are dropped before the cast to Verb, and so is any sender without
         // a body.
@@ -330,7 +329,7 @@ public partial class SurvivalScene : Node3D
     }
 
     [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
-    private void Line(int who, Vec from, Vec to, bool beads, float life)
+    private void Line(int who, Vector3 from, Vector3 to, bool beads, float life)
     {
         DrawLine(who, from, to, beads, life);
     }
@@ -409,8 +408,8 @@ public partial class SurvivalScene : Node3D
                 && PartedSpot(out var drifting))
             {
                 _offDeck = true; _onDock = true; _onIsle = true;
-                _swimWorld = (_sim.Bodies.Count > 1 ? HandOf(_sim.Bodies[1]) - Vec.Up * 1.35f
-                    : drifting) + new Vec(1f, 0f, 0f);
+                _swimWorld = (_sim.Bodies.Count > 1 ? HandOf(_sim.Bodies[1]) - Vector3.Up * 1.35f
+                    : drifting) + new Vector3(1f, 0f, 0f);
                 StepParting();
             }
         }

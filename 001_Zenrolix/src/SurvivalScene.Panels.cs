@@ -24,11 +24,11 @@ public partial class SurvivalScene
 
 		// Terminal parts are positioned relative to this node, so moving it moves the whole
 		// machine together.
-		Node3D terminal = new() { Position = new Vector3(HookCatch, 0, -12) };
+		Node3D terminal = new() { Position = new Vector3(1.6f, 0, -12) };
 		StandardMaterial3D pink = M(new Color(1.0f, 0.45f, 0.7f, 1), 0.1f, 0.4f);
 		terminal.AddChild(Part(new BoxMesh { Size = new Vector3(1.7f, 0.5f, 4.0f) }, pink,
 			new Vector3(0, 0.55f, 0), "VendingBase"));
-		terminal.AddChild(Part(new BoxMesh { Size = new Vector3(1.5f, 0.35f, HookCatch) }, pink,
+		terminal.AddChild(Part(new BoxMesh { Size = new Vector3(1.5f, 0.35f, 1.6f) }, pink,
 			new Vector3(0, 0.95f, 0.3f), "Pilaster"));
 		terminal.AddChild(Part(new BoxMesh { Size = new Vector3(1.4f, 0.3f, 0.06f) },
 			M(new Color(0.6f, 0.85f, 1, 1), 0.3f, 0.6f), new Vector3(0, 1.0f, -0.5f), "", null, new Vector3(-0.5f, 0, 0)));
@@ -62,11 +62,11 @@ public partial class SurvivalScene
 			Rotation = new Vector3(0, -Mathf.Pi / 2, 0), Shaded = false, OutlineSize = 0,
 		});
 		room.AddChild(Part(new BoxMesh { Size = new Vector3(2.4f, 0.15f, 3f) },
-			M(new Color(0.7f, 0.7f, PylonHit, 1), 0.0f, 0.7f), new Vector3(4.8f, 2.52f, -10.5f), "SignBeam"));
+			M(new Color(0.7f, 0.7f, 0.75f, 1), 0.0f, 0.7f), new Vector3(4.8f, 2.52f, -10.5f), "SignBeam"));
 		foreach (float dz in new float[] { -9.2f, -11.8f })
 			room.AddChild(Part(new CylinderMesh { TopRadius = 0.07f, BottomRadius = 0.07f, Height = 2.5f },
-				M(new Color(0.7f, 0.7f, PylonHit, 1), 0.0f, 0.7f), new Vector3(3.8f, 1.25f, dz)));
-		room.AddChild(Part(new BoxMesh { Size = new Vector3(0.2f, 2.4f, HookCatch) }, M(new Color(ThrustStale, 0.3f, 0.35f, 1), 0, 0.2f), new Vector3(-3.3f, DuetWindow, -7f)));
+				M(new Color(0.7f, 0.7f, 0.75f, 1), 0.0f, 0.7f), new Vector3(3.8f, 1.25f, dz)));
+		room.AddChild(Part(new BoxMesh { Size = new Vector3(0.2f, 2.4f, 1.6f) }, M(new Color(0.3f, 0.3f, 0.35f, 1), 0, 0.2f), new Vector3(-3.3f, 1.2f, -7f)));
 
 		Lamp(room, new Vector3(0, 5, -16), new Color(0.7f, 0.5f, 1), 3, 16);
 		Lamp(room, new Vector3(4.8f, 5, -10.5f), new Color(1, 0.85f, 0.5f), 2.5f, 8);

@@ -21,10 +21,10 @@ public partial class SurvivalScene : Node3D
         Vector3 cast = Hand();
         // Shade coordinates are relative to the spindle, so the hand's position minus the spindle
         // gives the offsets. Adding 9 along X puts the shade 9 m from the cast point.
-        Vector3 fromWheel = cast - _spindle.Position;
-        fresh.X = fromWheel.X + 9f;
-        fresh.Y = fromWheel.Y;
-        fresh.Z = fromWheel.Z;
+        Vector3 fromSpindle = cast - _spindle.Position;
+        fresh.X = fromSpindle.X + 9f;
+        fresh.Y = fromSpindle.Y;
+        fresh.Z = fromSpindle.Z;
         // DeckPoint turns the relative coordinates back into a world point, so the lance is aimed
         // straight at the shade.
         Vector3 shadeAt = DeckPoint(fresh.X, fresh.Y, fresh.Z);
@@ -33,7 +33,7 @@ public partial class SurvivalScene : Node3D
         _ = Perform(Me, Verb.Lance, cast, (shadeAt - cast).Normalized(), false, 0f, 0f, 0);
         Expect(_sim.Shades.All.Count == 1,
             "the lance reached a shade 9 m off");
-        fresh.X = fromWheel.X + 3f;
+        fresh.X = fromSpindle.X + 3f;
         shadeAt = DeckPoint(fresh.X, fresh.Y, fresh.Z);
         string lanced = Perform(Me, Verb.Lance, cast, (shadeAt - cast).Normalized(), false, 0f, 0f, 0);
         Expect(_sim.Shades.All.Count == 0, $"lance did not put out the shade ({lanced})");

@@ -13,9 +13,9 @@ public partial class SurvivalScene : Node3D
     {
         if (index == PrizeIndex(host))
         {
-            // Room kind 6 puts the prize box at hook-catch height; every other kind sets it just
+            // Room kind 6 puts the prize box at height 1.6; every other kind sets it just
             // in front of the heart, 0.6 further along its Y.
-            if (host.Room % Layouts.Length == BallRoom) return new Vector3(BoxAt.X, HookCatch, BoxAt.Y);
+            if (host.Room % Layouts.Length == BallRoom) return new Vector3(BoxAt.X, 1.6f, BoxAt.Y);
             return new Vector3(HeartAt.X, 1.0f, HeartAt.Y + 0.6f);
         }
         // The ledge spot is used only once the host holds three or more loot items, so rooms with
@@ -150,7 +150,7 @@ public partial class SurvivalScene : Node3D
                 MaterialOverride = face, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
             };
             _room.AddChild(_doorNodes[door]);
-            _doorNodes[door].AddChild(new OmniLight3D { LightColor = DoorColors[door], LightEnergy = DuetWindow, OmniRange = TearNear, Position = new Vector3(0, 0, 0.5f) });
+            _doorNodes[door].AddChild(new OmniLight3D { LightColor = DoorColors[door], LightEnergy = 1.2f, OmniRange = 3.5f, Position = new Vector3(0, 0, 0.5f) });
         }
         var (point, outward, _) = Layout.Panels[_doors[door]];
         var node = _doorNodes[door];
@@ -258,7 +258,7 @@ public partial class SurvivalScene : Node3D
             }
             _bar[4] = Tool.Cage; _slot = 4; PaintBar();
             // fires again only once no shade is caged
-            if (_demoClock > 0.5f && _cageReady <= 0 && _sim.Shades.All.All(s => s.Caged <= 0f)) UseSlot();
+            if (_demoClock > 0.5f && _cageCooldown <= 0 && _sim.Shades.All.All(s => s.Caged <= 0f)) UseSlot();
         }
         if (_demo == "vow")
         {

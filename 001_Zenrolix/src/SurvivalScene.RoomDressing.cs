@@ -36,16 +36,16 @@ namespace Zenrolix
 			// One colour is drawn per build, so the lake keeps a single colour for the whole
 			// visit.
 			var clouded = new[] { new Color(0.15f, 0.7f, 0.45f), new Color(0.65f, 0.25f, 0.85f), new Color(0.95f, 0.45f, 0.15f) };
-			pool.AddChild(Part(new SphereMesh { Radius = 5f, Height = SwimAccel, RadialSegments = 24, Rings = 14 },
+			pool.AddChild(Part(new SphereMesh { Radius = 5f, Height = 10f, RadialSegments = 24, Rings = 14 },
 				Textured("swirl", clouded[rng.Next(clouded.Length)], 0.3f, 0.25f), Vector3.Zero, "", new Vector3(1f, 1.1f, 0.6f)));
 			foreach (float x in new[] { -1.7f, 1.7f })
 			{
-				pool.AddChild(Part(new SphereMesh { Radius = 0.9f, Height = EmbraceReach },
+				pool.AddChild(Part(new SphereMesh { Radius = 0.9f, Height = 1.8f },
 					Gloss(new Color(0.95f, 0.95f, 0.9f), 0f, 0.2f), new Vector3(x, 1.4f, 2.6f)));
 				pool.AddChild(Part(new SphereMesh { Radius = 0.42f, Height = 0.84f },
-					Gloss(new Color(0.15f, 0.9f, 0.4f), DuetWindow, 0.2f), new Vector3(x, 1.4f, 3.35f)));
+					Gloss(new Color(0.15f, 0.9f, 0.4f), 1.2f, 0.2f), new Vector3(x, 1.4f, 3.35f)));
 			}
-			pool.AddChild(Part(new BoxMesh { Size = new Vector3(2.4f, HookCatch, 1.0f) },
+			pool.AddChild(Part(new BoxMesh { Size = new Vector3(2.4f, 1.6f, 1.0f) },
 				new StandardMaterial3D { AlbedoColor = Colors.Black, ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded },
 				new Vector3(0, -2.4f, 2.7f)));
 			// The pool is attached after its children are built, so they all move with its (0,
@@ -84,19 +84,19 @@ namespace Zenrolix
 				approach.AddChild(Part(new BoxMesh { Size = new Vector3(0.7f, 1.9f, 0.05f) }, white,
 					new Vector3(Mathf.Cos(a) * 1.1f, 0.95f + Mathf.Sin(a) * 1.1f, 0f), "", new Vector3(0, 0, a - Mathf.Pi / 2f)));
 			}
-			approach.AddChild(Part(new CylinderMesh { TopRadius = 0.85f, BottomRadius = 0.85f, Height = ThrustStale },
-				Textured("swirl", new Color(0.2f, 0.55f, 0.95f), ThrustStale, 0.4f), new Vector3(0, 0.95f, 0.12f), "", new Vector3(Mathf.Pi / 2f, 0, 0)));
-			foreach (float x in new[] { -0.3f, ThrustStale })
+			approach.AddChild(Part(new CylinderMesh { TopRadius = 0.85f, BottomRadius = 0.85f, Height = 0.3f },
+				Textured("swirl", new Color(0.2f, 0.55f, 0.95f), 0.3f, 0.4f), new Vector3(0, 0.95f, 0.12f), "", new Vector3(Mathf.Pi / 2f, 0, 0)));
+			foreach (float x in new[] { -0.3f, 0.3f })
 				approach.AddChild(Part(new SphereMesh { Radius = 0.14f, Height = 0.28f },
-					Gloss(new Color(1f, TearCone, 0.1f, 1f), 1f, 0.2f), new Vector3(x, 4.75f, ThrustStale)));
+					Gloss(new Color(1f, 0.55f, 0.1f, 1f), 1f, 0.2f), new Vector3(x, 4.75f, 0.3f)));
 			room.AddChild(approach);
 			// The talisman down to knee height: still the one readable thing, and it costs
 			// the camera a third of the room.
 			var gems = new[] { new Color(0.2f, 0.4f, 1f), new Color(1, 0.85f, 0.1f), new Color(0.2f, 0.85f, 0.3f), new Color(1, 0.3f, 0.3f), new Color(0.85f, 0.3f, 1f) };
 			for (int i = 0; i < 6; i++)
 			{
-				// Each gem lands in x [-6, 6), z (-11, 0] and y from TearNear up to 3 above it.
-				var at = new Vector3((float)rng.NextDouble() * 12f - 6f, TearNear + (float)rng.NextDouble() * 3, -(float)rng.NextDouble() * 11);
+				// Each gem lands in x [-6, 6), z (-11, 0] and y from 3.5 up to 3 above it.
+				var at = new Vector3((float)rng.NextDouble() * 12f - 6f, 3.5f + (float)rng.NextDouble() * 3, -(float)rng.NextDouble() * 11);
 				// The shape cycles sphere, cone, torus by i % 3. The colour cycles by i % 5, so
 				// the sixth gem repeats the first colour.
 				Mesh mesh = i % 3 == 0 ? new SphereMesh { Radius = 0.45f, Height = 0.9f }
@@ -111,7 +111,7 @@ namespace Zenrolix
 
 		void BuildMotel(Node3D room, Random rng)
 		{
-			room.AddChild(Part(new BoxMesh { Size = new Vector3(5.4f, 0.2f, 18.5f) }, Textured("checker", new Color(0.9f, 0.45f, PanelHalfWidth), 0.5f), new Vector3(0, -.1f, -7.2f)));
+			room.AddChild(Part(new BoxMesh { Size = new Vector3(5.4f, 0.2f, 18.5f) }, Textured("checker", new Color(0.9f, 0.45f, 0.65f), 0.5f), new Vector3(0, -.1f, -7.2f)));
 			var wall = Gloss(new Color(0.2f, 0.12f, 0.28f), 0f, 0.2f);
 			foreach (float x in new[] { -4.65f, 2.75f })
 				room.AddChild(Part(new BoxMesh { Size = new Vector3(0.2f, 4.8f, 18.5f) }, wall, new Vector3(x, 2.4f, -7.2f)));
@@ -141,7 +141,7 @@ namespace Zenrolix
 			for (int q = 0; q < 3; q++)
 				room.AddChild(Part(new CylinderMesh { TopRadius = 0.06f, BottomRadius = 0.06f, Height = 2.5f }, Gloss(new Color(0.75f, 0.75f, 0.8f), 0, 0.6f), new Vector3(-2.95f, 1.25f, -7.5f - q * 3f)));
 			// The neon band runs the full 7 m of the ledge, along its inner edge at x -2.92.
-			room.AddChild(Part(new BoxMesh { Size = new Vector3(0.06f, 0.06f, 7f) }, Gloss(new Color(1f, 0.4f, 0.7f), DuetWindow, 0.2f), new Vector3(-2.92f, HeartHeight, -10.5f)));
+			room.AddChild(Part(new BoxMesh { Size = new Vector3(0.06f, 0.06f, 7f) }, Gloss(new Color(1f, 0.4f, 0.7f), 1.2f, 0.2f), new Vector3(-2.92f, 3.4f, -10.5f)));
 			room.AddChild(new Label3D { Text = "MOTEL", FontSize = 160, PixelSize = 0.01f, Modulate = new Color(1f, 0.35f, 0.75f), OutlineSize = 0, Position = new Vector3(-0.95f, 3.6f, -16.35f), Shaded = false });
 			room.AddChild(new Label3D { Text = "VACANCY", FontSize = 80, PixelSize = 0.008f, Modulate = new Color(0.4f, 0.85f, 1f), OutlineSize = 0, Position = new Vector3(-0.95f, 2.6f, -16.35f), Shaded = false });
 			Lamp(room, new Vector3(-0.95f, 3.2f, -15), new Color(1f, 0.4f, 0.75f), 4f, 14f);

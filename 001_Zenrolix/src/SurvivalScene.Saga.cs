@@ -110,7 +110,7 @@ public partial class SurvivalScene : Node3D
                 var d = node.GlobalPosition - hand;
                 // Reach is measured flat on the ground, plus a separate 3 m vertical allowance, so
                 // standing on a slope still counts.
-                if (new Vector2(d.X, d.Z).Length() > EmbraceReach || Mathf.Abs(d.Y) > 3f) continue;
+                if (new Vector2(d.X, d.Z).Length() > 1.8f || Mathf.Abs(d.Y) > 3f) continue;
                 // A shrine is skipped once taken, so repeated overlap in later frames does not
                 // take it twice.
                 if (_saga.TakeMemory(_sim, id, out var line)) TellAll(line);
@@ -299,7 +299,7 @@ public partial class SurvivalScene : Node3D
             var (ash, ring, _, mat, lamp) = _pylons[i];
             var lit = _saga.Lit(ash, ring);
             mat.EmissionEnergyMultiplier = lit ? 3f : 0.15f + 0.1f * Mathf.Sin(_time * 2f + i);
-            mat.AlbedoColor = lit ? new Color(HeartHit, 1f, 1f) : new Color(0.4f, 0.45f, HeartHit);
+            mat.AlbedoColor = lit ? new Color(0.6f, 1f, 1f) : new Color(0.4f, 0.45f, 0.6f);
             lamp.LightEnergy = lit ? 2.5f : 0f;
         }
         // shrines: dark until solved, then a pillar of light
@@ -324,7 +324,7 @@ public partial class SurvivalScene : Node3D
         PaintDash();
         StepEmbrace();
         // The cage cooldown counts down here each frame and never goes below zero.
-        _cageReady = Mathf.Max(0f, _cageReady - _frame);
+        _cageCooldown = Mathf.Max(0f, _cageCooldown - _frame);
         PaintStorm();
         PaintWaypoint();
         PaintBackView();
@@ -531,9 +531,9 @@ public partial class SurvivalScene : Node3D
                 // Missing models are skipped, so the sky may hold fewer figures than listed.
                 if (!ResourceLoader.Exists(path)) continue;
                 var figure = GD.Load<PackedScene>(path).Instantiate<Node3D>();
-                // Bearing is in radians around the map edge, and height scales with the figure's
+                // Bearing is in radians around a ring 900 out, and height scales with the figure's
                 // own size.
-                figure.Position = new Vector3(Mathf.Cos(bearing) * MapReach, height * scale, Mathf.Sin(bearing) * MapReach);
+                figure.Position = new Vector3(Mathf.Cos(bearing) * 900f, height * scale, Mathf.Sin(bearing) * 900f);
                 figure.Scale = Vector3.One * scale;
                 // far away floats wear no shadow either, or every one of them draws a second time from the sun
                 foreach (var child in figure.FindChildren("*", "MeshInstance3D", true, false))
@@ -549,7 +549,7 @@ public partial class SurvivalScene : Node3D
             })
             {
                 var ball = new Hypercube { Near = near, Far = far, Speed = speed };
-                ball.Position = new Vector3(Mathf.Cos(bearing) * MapReach, height * scale, Mathf.Sin(bearing) * MapReach);
+                ball.Position = new Vector3(Mathf.Cos(bearing) * 900f, height * scale, Mathf.Sin(bearing) * 900f);
                 ball.Scale = Vector3.One * scale;
                 _sky.AddChild(ball);
             }

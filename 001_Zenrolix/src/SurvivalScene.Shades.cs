@@ -20,7 +20,7 @@ public partial class SurvivalScene : Node3D
 		MeshInstance3D bodyMesh = new() { Mesh = new SphereMesh { Radius = 0.42f, Height = 0.84f, RadialSegments = 10, Rings = 6 } };
 		bodyMesh.Scale = new Vector3(0.82f, 1.05f, 0.42f);
 		bodyMesh.MaterialOverride = new StandardMaterial3D { AlbedoColor = new Color(0.95f, 0.93f, 0.98f, 1f), Roughness = .12f,
-			EmissionEnabled = true, Emission = new Color(HeartHit, .62f, .9f, 1f), EmissionEnergyMultiplier = HeartHit };
+			EmissionEnabled = true, Emission = new Color(0.6f, .62f, .9f, 1f), EmissionEnergyMultiplier = 0.6f };
 		node.AddChild(bodyMesh);
 		StandardMaterial3D eyeMat = new() { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, AlbedoColor = new Color(0.02f, 0f, 0.05f, 1f) };
 		foreach (float eyeX in new[] { -0.13f, +0.13f })
@@ -33,12 +33,12 @@ public partial class SurvivalScene : Node3D
 				MaterialOverride = eyeMat,
 			});
 		}
-		StandardMaterial3D swirlMat = new() { AlbedoColor = new Color(0.05f, 0.02f, 0.12f, PylonHit), Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
-			EmissionEnabled = true, Emission = new Color(0.25f, .08f, 0.45f, 1f), EmissionEnergyMultiplier = DanceBeat };
+		StandardMaterial3D swirlMat = new() { AlbedoColor = new Color(0.05f, 0.02f, 0.12f, 0.75f), Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
+			EmissionEnabled = true, Emission = new Color(0.25f, .08f, 0.45f, 1f), EmissionEnergyMultiplier = 0.8f };
 		for (int swirl = 0; swirl < 3; swirl++)
 		{
 			// Each swirl is 0.08 smaller and sits further back and lower, so the tail tapers away.
-			float r = ThrustStale - swirl * 0.08f;
+			float r = 0.3f - swirl * 0.08f;
 			node.AddChild(new MeshInstance3D { Name = $"Wisp{swirl}",
 				Mesh = new SphereMesh { Radius = r, Height = r * 2f, RadialSegments = 8, Rings = 4 },
 				Position = new Vector3(0f, -0.25f - swirl * 0.12f, 0.35f + swirl * 0.32f),
@@ -65,7 +65,7 @@ public partial class SurvivalScene : Node3D
 			{
 				((MeshInstance3D)child).MaterialOverlay = disguise;
 			}
-			node.AddChild(new OmniLight3D { LightColor = col, LightEnergy = DanceBeat, OmniRange = 3f });
+			node.AddChild(new OmniLight3D { LightColor = col, LightEnergy = 0.8f, OmniRange = 3f });
 			return;
 		}
 		if (kind == ShadeKind.Leech)
@@ -80,8 +80,8 @@ public partial class SurvivalScene : Node3D
 				}
 			}
 			StandardMaterial3D eye = new() { AlbedoColor = new Color(0.16f, .05f, 0.24f, 1f), Roughness = 0.15f, Metallic = 0.3f,
-				ClearcoatEnabled = true, Clearcoat = 1f, RimEnabled = true, Rim = HeartHit, RimTint = DanceBeat };
-			StandardMaterial3D iris = new() { AlbedoColor = new Color(1f, .3f, 0.55f, 1f), EmissionEnabled = true, Emission = new Color(1f, .25f, 0.5f, 1f), EmissionEnergyMultiplier = DuetWindow };
+				ClearcoatEnabled = true, Clearcoat = 1f, RimEnabled = true, Rim = 0.6f, RimTint = 0.8f };
+			StandardMaterial3D iris = new() { AlbedoColor = new Color(1f, .3f, 0.55f, 1f), EmissionEnabled = true, Emission = new Color(1f, .25f, 0.5f, 1f), EmissionEnergyMultiplier = 1.2f };
 			StandardMaterial3D lash = new() { AlbedoColor = new Color(0.95f, 0.93f, 0.85f, 1f), Roughness = .3f };
 			for (int segment = 0; segment < 5; segment++)
 			{
@@ -89,7 +89,7 @@ public partial class SurvivalScene : Node3D
 				node.AddChild(new MeshInstance3D { Name = $"Segment{segment}",
 					Mesh = new SphereMesh { Radius = r, Height = r * 2f, RadialSegments = 12, Rings = 6 },
 					MaterialOverride = eye, Position = new Vector3(0f, 0f, segment * 0.3f),
-					Scale = new Vector3(1f, DanceBeat, BeamHeight) });
+					Scale = new Vector3(1f, 0.8f, 1.3f) });
 			}
 			Node3D mouth = new() { Name = "Mouth", Position = new Vector3(0f, 0f, -0.24f) };
 			mouth.AddChild(new MeshInstance3D { Mesh = new TorusMesh { InnerRadius = 0.12f, OuterRadius = 0.2f, Rings = 16, RingSegments = 8 },
@@ -101,7 +101,7 @@ public partial class SurvivalScene : Node3D
 					Position = new Vector3(Mathf.Cos(angle) * 0.13f, Mathf.Sin(angle) * 0.13f, 0f), Rotation = new Vector3(0f, 0f, angle + Mathf.Pi * .5f) });
 			}
 			node.AddChild(mouth);
-			node.AddChild(new OmniLight3D { LightColor = new Color(1f, .3f, HeartHit, 1f), LightEnergy = HeartHit, OmniRange = 2.5f });
+			node.AddChild(new OmniLight3D { LightColor = new Color(1f, .3f, 0.6f, 1f), LightEnergy = 0.6f, OmniRange = 2.5f });
 			return;
 		}
 		if (kind == ShadeKind.Seraph)
@@ -143,11 +143,11 @@ public partial class SurvivalScene : Node3D
 			{
 				Node3D gazer = GD.Load<PackedScene>("res://Models/saga/gazer.glb").Instantiate<Node3D>();
 				gazer.Name = "Gazer";
-				gazer.Scale = Vector3.One * BeamHeight;
+				gazer.Scale = Vector3.One * 1.3f;
 				gazer.RotationDegrees = new Vector3(0f, 180f, 0f);
 				node.AddChild(gazer);
 			}
-			node.AddChild(new OmniLight3D { LightColor = new Color(.4f, 1f, HeartHit, 1f), LightEnergy = DuetWindow, OmniRange = 4f });
+			node.AddChild(new OmniLight3D { LightColor = new Color(.4f, 1f, 0.6f, 1f), LightEnergy = 1.2f, OmniRange = 4f });
 			return;
 		}
 		Color tint = kind == ShadeKind.Wraith ? new Color(1f, .15f, .45f, 1f) : new Color(.75f, .95f, 1f, 1f);
@@ -168,13 +168,13 @@ public partial class SurvivalScene : Node3D
 		{
 			// Wraiths are drawn 1.6 times larger than other shades.
 			node.Scale = Vector3.One * 1.6f;
-			StandardMaterial3D maw = new() { AlbedoColor = new Color(.08f, .02f, .1f, 1f), Metallic = DanceBeat, Roughness = .1f };
+			StandardMaterial3D maw = new() { AlbedoColor = new Color(.08f, .02f, .1f, 1f), Metallic = 0.8f, Roughness = .1f };
 			foreach (float side in new[] { -0.2f, +0.2f })
 			{
 				node.AddChild(new MeshInstance3D { Mesh = new CylinderMesh { TopRadius = 0f, BottomRadius = 0.07f, Height = 0.45f, RadialSegments = 6 },
-					MaterialOverride = maw, Position = new Vector3(side, 0.45f, 0f), Rotation = new Vector3(0f, 0f, -side * HookCatch) });
+					MaterialOverride = maw, Position = new Vector3(side, 0.45f, 0f), Rotation = new Vector3(0f, 0f, -side * 1.6f) });
 			} // a maw of barbs opening above its head
-			node.AddChild(new OmniLight3D { LightColor = tint, LightEnergy = DuetWindow, OmniRange = 3f });
+			node.AddChild(new OmniLight3D { LightColor = tint, LightEnergy = 1.2f, OmniRange = 3f });
 		}
 		else
 		{
@@ -194,7 +194,7 @@ public partial class SurvivalScene : Node3D
 		{
 			Mesh = SpindleMesh.BuildRod(),
 			MaterialOverride = new StandardMaterial3D { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, AlbedoColor = new Color(1f, .85f, .4f, 1f),
-				EmissionEnabled = true, Emission = new Color(1f, DanceBeat, .35f, 1f), EmissionEnergyMultiplier = 4f },
+				EmissionEnabled = true, Emission = new Color(1f, 0.8f, .35f, 1f), EmissionEnergyMultiplier = 4f },
 		};
 		bolt.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
 		AddChild(bolt);
@@ -210,7 +210,7 @@ public partial class SurvivalScene : Node3D
 			{
 				Mesh = SpindleMesh.BuildRod(),
 				MaterialOverride = new StandardMaterial3D { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, AlbedoColor = new Color(1f, .85f, .4f, 1f),
-					EmissionEnabled = true, Emission = new Color(1f, DanceBeat, .35f, 1f), EmissionEnergyMultiplier = 4f },
+					EmissionEnabled = true, Emission = new Color(1f, 0.8f, .35f, 1f), EmissionEnergyMultiplier = 4f },
 			};
 			bolt.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
 			AddChild(bolt);
@@ -302,8 +302,8 @@ public partial class SurvivalScene : Node3D
 				_beams.Add(new MeshInstance3D
 				{
 					Mesh = SpindleMesh.BuildRod(),
-					MaterialOverride = new StandardMaterial3D { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, AlbedoColor = new Color(.45f, 1f, HeartHit, 1f),
-						EmissionEnabled = true, Emission = new Color(.4f, 1f, TearCone, 1f), EmissionEnergyMultiplier = 4f },
+					MaterialOverride = new StandardMaterial3D { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, AlbedoColor = new Color(.45f, 1f, 0.6f, 1f),
+						EmissionEnabled = true, Emission = new Color(.4f, 1f, 0.55f, 1f), EmissionEnergyMultiplier = 4f },
 					CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
 				});
 				AddChild(_beams[used]);
@@ -369,7 +369,7 @@ public partial class SurvivalScene : Node3D
 		{
 			_boltFlash.GlobalPosition = _shadeNodes[id].GlobalPosition;
 			_boltFlash.Visible = true;
-			_sound.Play("shade", DanceBeat, 0.1f, 1f, 0.04f);
+			_sound.Play("shade", 0.8f, 0.1f, 1f, 0.04f);
 			// The cached wing list is keyed by the node, so it is dropped before the node is
 			// freed.
 			_wings.Remove(_shadeNodes[id]);

@@ -243,7 +243,7 @@ namespace Zenrolix
         private static readonly Godot.Color[] DoorColors =
             {new(0.3f, 0.7f, 1f), new(1f, 0.6f, 0.2f)};
 
-        private static string SavePath { get; set; } = "user://vessel.save";
+        private static string SavePath { get; set; } = RunSave;
 
         // what the two of you say to each other, one strip per chapter
         private static readonly System.ValueTuple<string, string>[][] Whispers =

@@ -2,7 +2,7 @@ using Godot;
 using System.Collections.Generic;
 using Zenrolix.Rules;
 
-using LoochSim = Zenrolix.Rules.Zenrolix;
+using Ness = Zenrolix.Rules.Zenrolix;
 
 namespace Zenrolix;
 
@@ -25,8 +25,8 @@ public partial class SurvivalScene
         // The up-face floor (and so the whole hull) wears the chosen skin.
         DreamFloor(_upMat, "checker", 0.5f);
         // A pearlescent floor: a clearcoat and a rim that halos the hull's silhouette.
-        _upMat.ClearcoatEnabled = true; _upMat.Clearcoat = HeartHit; _upMat.ClearcoatRoughness = 0.15f;
-        _upMat.RimEnabled = true; _upMat.Rim = 0.35f; _upMat.RimTint = HeartHit;
+        _upMat.ClearcoatEnabled = true; _upMat.Clearcoat = 0.6f; _upMat.ClearcoatRoughness = 0.15f;
+        _upMat.RimEnabled = true; _upMat.Rim = 0.35f; _upMat.RimTint = 0.6f;
         _spindle.MaterialOverride = _upMat;
 
         _shardsDown = new MeshInstance3D { Name = "Joints" };
@@ -41,7 +41,7 @@ public partial class SurvivalScene
             Metallic = 0.25f, Roughness = 0.22f,
             EmissionEnabled = true,
             Emission = new Color(0.28f, 0.72f, 0.86f, 1f),
-            EmissionEnergyMultiplier = TearCone,
+            EmissionEnergyMultiplier = 0.55f,
             CullMode = BaseMaterial3D.CullModeEnum.Disabled,
         };
         _boundary.Visible = false;
@@ -53,8 +53,8 @@ public partial class SurvivalScene
             AlbedoColor = new Color(0.78f, 0.84f, 0.88f, 1f),
             Metallic = 0.62f, Roughness = 0.28f,
             EmissionEnabled = true,
-            Emission = new Color(TearCone, 0.7f, 0.78f, 1f),
-            EmissionEnergyMultiplier = TearCone,
+            Emission = new Color(0.55f, 0.7f, 0.78f, 1f),
+            EmissionEnergyMultiplier = 0.55f,
             CullMode = BaseMaterial3D.CullModeEnum.Disabled,
         };
         _spindle.AddChild(_keel);
@@ -62,10 +62,10 @@ public partial class SurvivalScene
         _ghost = new MeshInstance3D { Name = "OpenPoints" };
         _ghost.MaterialOverride = new StandardMaterial3D
         {
-            AlbedoColor = new Color(0.45f, 0.7f, DanceBeat, 0.16f),
+            AlbedoColor = new Color(0.45f, 0.7f, 0.8f, 0.16f),
             Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
             EmissionEnabled = true,
-            Emission = new Color(ThrustStale, 0.62f, 0.78f, 1f),
+            Emission = new Color(0.3f, 0.62f, 0.78f, 1f),
             EmissionEnergyMultiplier = 0.28f,
             Roughness = 0.4f,
             CullMode = BaseMaterial3D.CullModeEnum.Disabled,
@@ -78,7 +78,7 @@ public partial class SurvivalScene
         _spindle.AddChild(_squareGhost);
 
         // The worn hull: triangles and squares share one material.
-        _wornMat = ShardMaterial(new Color(0.45f, 0.4f, TearCone, 1f), 0.08f);
+        _wornMat = ShardMaterial(new Color(0.45f, 0.4f, 0.55f, 1f), 0.08f);
         _wornMat.Emission = new Color(0.28f, 0.1f, 0.2f, 1f);
         DreamFloor(_wornMat, "marble", 0.35f);
         _worn = new MeshInstance3D { Name = "Worn", MaterialOverride = _wornMat };
@@ -101,8 +101,8 @@ public partial class SurvivalScene
             var omni = new OmniLight3D
             {
                 Name = i switch { 6 => "BowLight", 7 => "SternLight", _ => $"Rim{i}" },
-                LightColor = new Color(DanceBeat, 0.95f, 1f, 1f),
-                LightEnergy = bowOrStern ? 3.2f : 2.15f, OmniRange = bowOrStern ? HookFall : 8.5f, ShadowEnabled = false,
+                LightColor = new Color(0.8f, 0.95f, 1f, 1f),
+                LightEnergy = bowOrStern ? 3.2f : 2.15f, OmniRange = bowOrStern ? 14f : 8.5f, ShadowEnabled = false,
             };
             _spindle.AddChild(omni);
             _rim[i] = omni;
@@ -141,9 +141,9 @@ public partial class SurvivalScene
         }
         _filament.MaterialOverride = new StandardMaterial3D
         {
-            AlbedoColor = new Color(TearCone, 0.95f, 0.88f, 1f),
+            AlbedoColor = new Color(0.55f, 0.95f, 0.88f, 1f),
             EmissionEnabled = true,
-            Emission = new Color(ThrustStale, 0.95f, 0.82f, 1f),
+            Emission = new Color(0.3f, 0.95f, 0.82f, 1f),
             EmissionEnergyMultiplier = 1.5f, Roughness = 0.2f,
         };
 
@@ -169,7 +169,7 @@ public partial class SurvivalScene
                 AlbedoColor = new Color(0.95f, 0.62f, 0.78f, 1f),
                 EmissionEnabled = true,
                 Emission = new Color(1f, 0.45f, 0.7f, 1f),
-                EmissionEnergyMultiplier = EmbraceReach, Roughness = 0.2f,
+                EmissionEnergyMultiplier = 1.8f, Roughness = 0.2f,
             };
             AddChild(_beads[i]);
         }
@@ -179,7 +179,7 @@ public partial class SurvivalScene
         AddChild(_isleRoot);
 
         _openMotes = Motes("OpenMotes", new Color(0.45f, 0.92f, 0.78f, 1f), new Color(0.2f, 0.85f, 0.7f, 1f));
-        _shoreMotes = Motes("ShoreMotes", new Color(0.92f, 0.78f, 0.36f, 1f), new Color(0.85f, TearCone, 0.16f, 1f));
+        _shoreMotes = Motes("ShoreMotes", new Color(0.92f, 0.78f, 0.36f, 1f), new Color(0.85f, 0.55f, 0.16f, 1f));
         _ashMotes = Motes("AshMotes", new Color(0.78f, 0.66f, 0.9f, 1f), new Color(0.62f, 0.48f, 0.86f, 1f));
 
         SyncHull();
@@ -230,45 +230,45 @@ public partial class SurvivalScene
         float around = _time * 0.35f;
         float lead = 19f + Mathf.Sin(_time * 0.21f) * 6f;
         Vector3 at = centre + new Vector3(Mathf.Cos(around) * lead, 7f + Mathf.Sin(_time * 0.47f) * 4f, Mathf.Sin(around) * lead);
-        LoochSim sim = _sim.Beast;
+        Ness beast = _sim.Beast;
         // What the creature faces: the figure it is chasing, or the seam it gnaws on.
         // Null means it looks the way it is already heading.
         Vector3? face = null;
         float rate = 2.5f;
 
-        switch (sim.Current)
+        switch (beast.Current)
         {
-            case LoochSim.Mood.Hunting:
+            case Ness.Mood.Hunting:
                 // A TargetId of 1 means the man; any other id falls through to the woman.
-                var quarry = sim.TargetId == 1 ? _man.Position : _woman.Position;
+                var quarry = beast.TargetId == 1 ? _man.Position : _woman.Position;
                 at = quarry + new Vector3(Mathf.Cos(_time * 0.9f) * 5f, 2.2f, Mathf.Sin(_time * 0.9f) * 5f);
                 face = quarry;
                 rate = 3f;
                 break;
-            case LoochSim.Mood.Gnawing:
-                var snap = new Vector3(sim.GnawX, 0f, sim.GnawZ);
+            case Ness.Mood.Gnawing:
+                var snap = new Vector3(beast.GnawX, 0f, beast.GnawZ);
                 // A seam at the deck centre has no outward direction, so a fixed forward stands in
                 // rather than normalising a near-zero vector into NaN.
                 var outward = snap.LengthSquared() > 0.01f ? snap.Normalized() : Vector3.Forward;
-                var seam = DeckPoint(sim.GnawX, 0.2f, sim.GnawZ);
+                var seam = DeckPoint(beast.GnawX, 0.2f, beast.GnawZ);
                 var above = seam + outward * 3.6f + Vector3.Up * 2.4f;
                 face = seam;
                 // Moves from its circling path down to the seam as the next bite nears.
-                float touch = 1f - Mathf.Clamp(sim.NextGnaw / 8f, 0f, 1f);
-                at = at.Lerp(above, Mathf.SmoothStep(0f, 1f, Mathf.Min(1f, touch * HookCatch)));
+                float touch = 1f - Mathf.Clamp(beast.NextGnaw / Ness.GnawWindup, 0f, 1f);
+                at = at.Lerp(above, Mathf.SmoothStep(0f, 1f, Mathf.Min(1f, touch * 1.6f)));
                 rate = 4f;
                 break;
-            case LoochSim.Mood.Recoiling:
+            case Ness.Mood.Recoiling:
                 at = centre + new Vector3(Mathf.Cos(around) * 70f, 30f, Mathf.Sin(around) * 70f);
-                rate = DuetWindow;
+                rate = 1.2f;
                 break;
         }
 
         // Ease toward the target at the mood's own rate; the first placement jumps straight there.
         Vector3 toward = _sharkPlaced ? _sharkAt.Lerp(at, 1f - Mathf.Exp(-rate * _frame)) : at;
 
-        StepCreature(_shark, ref _sharkAt, ref _sharkPrev, ref _sharkPlaced, toward, sim.Present, face);
-        AnimateZenrolix(sim);
+        StepCreature(_shark, ref _sharkAt, ref _sharkPrev, ref _sharkPlaced, toward, beast.Present, face);
+        AnimateZenrolix(beast);
     }
 
     /// <summary>Place one creature and turn it: toward what it faces, easing round, or else
@@ -338,8 +338,8 @@ public partial class SurvivalScene
                 float a = k * Mathf.Tau / 6;
                 _rim[k].Position = new Vector3(Mathf.Cos(a) * rim, 1.25f, Mathf.Sin(a) * rim);
             }
-            _rim[6].Position = new Vector3(0, HookCatch, rim * 0.58f);
-            _rim[7].Position = new Vector3(0, 1.35f, -rim * TearCone);
+            _rim[6].Position = new Vector3(0, 1.6f, rim * 0.58f);
+            _rim[7].Position = new Vector3(0, 1.35f, -rim * 0.55f);
             // The key and fill light ranges grow with the hull so a wider raft stays lit at its
             // edges.
             GetNode<OmniLight3D>("KeyLight").OmniRange = 36f + rim;
@@ -373,11 +373,11 @@ public partial class SurvivalScene
     private void PaintRifts()
     {
         _loosh.Fill(_rifts);
-        while (_portals.Count < _rifts.Count) _portals.Add(MakeDiamond());
-        for (int i = 0; i < _portals.Count; i++)
+        while (_riftNodes.Count < _rifts.Count) _riftNodes.Add(MakeDiamond());
+        for (int i = 0; i < _riftNodes.Count; i++)
         {
             bool live = i < _rifts.Count;
-            var n = _portals[i];
+            var n = _riftNodes[i];
             n.Visible = live;
             if (!live) continue;
             var r = _rifts[i];
@@ -386,7 +386,7 @@ public partial class SurvivalScene
             n.Scale = new Vector3(s, s, s);
             // Adding the index offsets each rift's spin phase so neighbouring rifts do not turn in
             // step.
-            n.Rotation = new Vector3(0.2f, _time * HeartHit + i, 0.4f);
+            n.Rotation = new Vector3(0.2f, _time * 0.6f + i, 0.4f);
         }
     }
 
@@ -405,7 +405,7 @@ public partial class SurvivalScene
             AlbedoColor = new Color(0.9f, 0.36f, 0.58f, 1f),
             EmissionEnabled = true,
             Emission = new Color(1f, 0.42f, 0.68f, 1f),
-            EmissionEnergyMultiplier = HookCatch, Roughness = 0.16f, Metallic = 0.35f,
+            EmissionEnergyMultiplier = 1.6f, Roughness = 0.16f, Metallic = 0.35f,
             CullMode = BaseMaterial3D.CullModeEnum.Disabled,
         };
         _riftRoot.AddChild(n);
@@ -459,8 +459,8 @@ public partial class SurvivalScene
             AlbedoColor = color,
             EmissionEnabled = true,
             Emission = color,
-            EmissionEnergyMultiplier = DanceBeat,
-            Roughness = ThrustStale,
+            EmissionEnergyMultiplier = 0.8f,
+            Roughness = 0.3f,
         };
         AddChild(m);
         return m;
@@ -495,6 +495,6 @@ public partial class SurvivalScene
         Roughness = 0.58f,
         EmissionEnabled = true,
         Emission = new Color(0.18f, 0.24f, 0.28f, 1f),
-        EmissionEnergyMultiplier = ThrustStale,
+        EmissionEnergyMultiplier = 0.3f,
     };
 }

@@ -11,7 +11,7 @@ namespace Zenrolix;
 public partial class SurvivalScene : Node3D
 {
     const float BowRange = 60f;
-    float _cageReady;
+    float _cageCooldown;
     const float DuetWindow = 1.2f;
     const int DuetDamage = 20;
     const byte BallRoom = 6;
