@@ -147,8 +147,8 @@ public partial class SurvivalScene : Node3D
         _goal.Text = "→ " + Objective() + (next.Length > 0 ? "\n" + next : "");
         _healthBar.Value = me.Health;
 
-        string lanceText = _sim.HasTool(Tool.Bow) ? $"   arrows {_sim.LanceCharge}" : "";
-        _bag.Text = $"ether {_sim.Ether}   ash {_sim.Ash}   filament {_sim.FilamentHeld}{(_sim.FilamentPresent ? "+" : "")}   glass {_sim.Glass}   echoes {_sim.Echoes}   way {_sim.WayEchoes}/3{(_sim.Scales > 0 ? $"   scales {_sim.Scales}" : "")}{(_sim.Silk > 0 ? $"   starsilk {_sim.Silk}" : "")}{(_sim.Tonics > 0 ? $"   tonics {_sim.Tonics} (H)" : "")}{lanceText}";
+        string arrowsText = _sim.HasTool(Tool.Bow) ? $"   arrows {_sim.BowCharge}" : "";
+        _bag.Text = $"ether {_sim.Ether}   ash {_sim.Ash}   filament {_sim.FilamentHeld}{(_sim.FilamentPresent ? "+" : "")}   glass {_sim.Glass}   echoes {_sim.Echoes}   way {_sim.WayEchoes}/3{(_sim.Scales > 0 ? $"   scales {_sim.Scales}" : "")}{(_sim.Silk > 0 ? $"   starsilk {_sim.Silk}" : "")}{(_sim.Tonics > 0 ? $"   tonics {_sim.Tonics} (H)" : "")}{arrowsText}";
         _story.Text = _passage.Escaped ? _passage.Beat : (_saga.Current?.Opening ?? _passage.Beat);
 
         // The aftermath is the part that can be won: said before it happens, with the count.
@@ -334,7 +334,7 @@ public partial class SurvivalScene : Node3D
                 (_piece >= 2 ? $": click a grown section    {Crafting.Describe(Crafting.Stations[BuildStations[_piece - 2]])}    right click next"
                 : ": click an open edge (1 filament)    right click next piece"),
             Tool.Lance => "lance: click to thrust. it reaches 5 m: meet them close    free to use",
-            Tool.Bow => $"ether bow: hold click to shoot    {_sim.LanceCharge} arrows charged, 1 loosh per 3",
+            Tool.Bow => $"ether bow: hold click to shoot    {_sim.BowCharge} arrows charged, 1 loosh per 3",
             Tool.Mend => "mend: click a worn section (1 ether), or a whole one to plate it (2 glass, triple life)",
             Tool.Blade => $"ward blade: click to sweep. it cuts every shade within {(_sim.BladeLevel == 2 ? 4f : 3f):0} m in front. costs nothing",
             Tool.Vow => _sim.VowLevel == 2

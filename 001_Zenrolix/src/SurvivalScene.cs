@@ -365,7 +365,7 @@ public partial class SurvivalScene : Node3D
         var h = _woman.GlobalPosition;
         // She searches within 8.5 of her own position. Both the search and the spark lookup can
         // fail when the spark has moved on by _time.
-        if (!_sea.NearestEther(h.X, h.Y, h.Z, 8.5f, _time, out int sparkCell, out float ethGap))
+        if (!_sea.NearestEther(h.X, h.Y, h.Z, EtherSea.GrappleRange, _time, out int sparkCell, out float ethGap))
             return false;
         if (!_sea.SparkAt(sparkCell, _time, out float ex, out float ey, out float ez))
             return false;

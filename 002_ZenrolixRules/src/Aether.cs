@@ -14,7 +14,7 @@ namespace Zenrolix.Rules;
 public static class Aether
 {
     // (angle° from +X, period, amplitude, ω scale)
-    private static readonly (float Angle, float Period, float Steepness, float Amp)[] Swells =
+    private static readonly (float Angle, float Period, float Amp, float Travel)[] Swells =
     {
         (   20f, 46f, 0.32f, 3.1f),
         (   75f, 31f, 0.20f, 2.5f),
@@ -25,18 +25,18 @@ public static class Aether
     // (cos, sin, k, A, k·ω scale) precomputed per swell.
     private static (float Cos, float Sin, float K, float A, float Omega)[] Build()
     {
-        var out_ = new (float, float, float, float, float)[Swells.Length];
+        var waves = new (float, float, float, float, float)[Swells.Length];
         for (int i = 0; i < Swells.Length; i++)
         {
             // Fields are read by position: the third is the amplitude and the fourth scales travel
-            // speed, whatever the tuple names say.
-            var (ang, P, q, s) = Swells[i];
+            // speed.
+            var (ang, P, amp, travel) = Swells[i];
             float θ = ang * (float)(Math.PI / 180.0);
             // Wavenumber from period, e.g. P = 46 gives K ≈ 0.1366 and ω = K · 3.1 ≈ 0.4234.
             float K = 2f * (float)Math.PI / P;
-            out_[i] = (MathF.Cos(θ), MathF.Sin(θ), K, q, K * s);
+            waves[i] = (MathF.Cos(θ), MathF.Sin(θ), K, amp, K * travel);
         }
-        return out_;
+        return waves;
     }
 
     /// <summary>Crest height at (x,z) — <c>Σ A · sin(k · (dir · (x,z)) − ω · time)</c>.</summary>

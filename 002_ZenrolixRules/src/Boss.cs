@@ -113,7 +113,7 @@ public sealed class Boss
             // This is the sideways distance from that line, so a station more than one unit off to
             // the side casts no shade on it.
             var across = MathF.Abs(ex * dz - ez * dx) / dist;
-            if (across > 1.0f) continue;
+            if (across > StationShade) continue;
             // The shadow a station throws from a point above it is a cone, not a column
             var radius = StationTall * along / MathF.Max(0.5f, Y - StationTall);
             // The point is shaded only when it lies within that shadow length past the station,
@@ -280,7 +280,7 @@ public sealed class Boss
     // How hard its orbs, slams and beams hit, as a multiple of their base damage
     public float Might => Kind switch
     {
-        BossKind.Keyhole => MaskRadius,
+        BossKind.Keyhole => 1.4f,
         BossKind.Eclipse => 1.8f,
         BossKind.Divide => 2.4f,
         _ => 1f,
@@ -530,7 +530,7 @@ public sealed class Boss
             for (var p = 0; p < Parts.Length; p++)
             {
                 PartPoint(p, out var x, out var y, out var z);
-                Probe(x, y, z, 1.1f, p, ref best, ref bestPart);
+                Probe(x, y, z, LightRadius, p, ref best, ref bestPart);
             }
             Probe(X, Y, Z, CoreRadius, -1, ref best, ref bestPart);
         }
@@ -813,7 +813,7 @@ public sealed class Boss
             X = MathF.Cos(Angle) * reach;
             Z = MathF.Sin(Angle) * reach;
             Y = KeyholeLow + (KeyholeHeight - KeyholeLow) * blend
-                + MathF.Sin(Clock * 0.6f) * MoonSpeed * t;
+                + MathF.Sin(Clock * 0.6f) * 0.3f * t;
             return;
         }
         // It breaks the water and climbs to its height

@@ -139,11 +139,11 @@ public sealed class DebrisField
     {
         // In the open, close, sealed and with a room inside, so it must
         // be drawn in and dived into.
-        float a = (float)_keyRng.NextDouble() * MathF.PI * 2, s = (float)_keyRng.NextDouble() * MathF.PI * 2;
+        float a = (float)_keyRng.NextDouble() * MathF.PI * 2, drift = (float)_keyRng.NextDouble() * MathF.PI * 2;
         var p = new Piece
         {
             Id = _next++,
-            Shape = DebrisShape.Clock,    // a clock for a key
+            Shape = KeyShape,    // a clock for a key
             Sealed = true,
             Occupied = true,
             Room = (byte)_keyRng.Next(RoomKinds - 2),
@@ -151,8 +151,8 @@ public sealed class DebrisField
             X = vx + MathF.Cos(a) * KeyNear,
             Y = Aether.Height(vx + MathF.Cos(a) * KeyNear, vz + MathF.Sin(a) * KeyNear, time) + FloatLift,
             Z = vz + MathF.Sin(a) * KeyNear,
-            Vx = MathF.Cos(s) * 0.12f,
-            Vz = MathF.Sin(s) * 0.12f,
+            Vx = MathF.Cos(drift) * 0.12f,
+            Vz = MathF.Sin(drift) * 0.12f,
         };
         _pieces.Add(p);
         KeyPiece = p.Id;
@@ -316,14 +316,14 @@ public sealed class DebrisField
         // fill is 18 to 45 away, in any direction.
         float dist = ahead ? NearMax + Rand() * NearMax : NearMin + Rand() * 27;
         float speed = 0.15f + Rand() * 0.35f;
-        float mill = Rand() * MathF.PI * 2;
+        float drift = Rand() * MathF.PI * 2;
 
         float x = vx + MathF.Cos(heading) * dist, z = vz + MathF.Sin(heading) * dist;
         bool isSealed = Rand() < 0.5f;
         var p = new Piece
         {
             Id = _next++,
-            Shape = (DebrisShape)(byte)(int)(Rand() * ShapeKinds % ShapeKinds),
+            Shape = (DebrisShape)(int)(Rand() * ShapeKinds % ShapeKinds),
             Sealed = isSealed,
             Occupied = isSealed && Rand() < 0.5f,
             Room = (byte)(int)(Rand() * RoomKinds % RoomKinds),
@@ -331,8 +331,8 @@ public sealed class DebrisField
             X = x,
             Y = Aether.Height(x, z, time) + FloatLift,
             Z = z,
-            Vx = MathF.Cos(mill) * speed,
-            Vz = MathF.Sin(mill) * speed,
+            Vx = MathF.Cos(drift) * speed,
+            Vz = MathF.Sin(drift) * speed,
         };
         _pieces.Add(p);
     }
@@ -484,10 +484,10 @@ public sealed class DebrisField
 
         // A way echo is certain after 6 dives without one, and otherwise comes with a 12% chance.
         // None is given once the echoes held plus those lying untaken in open rooms reach 3.
-        bool wayday = sim.WayEchoes + CarriedWay() < WayEchoesNeeded
+        bool wayEcho = sim.WayEchoes + CarriedWay() < WayEchoesNeeded
                       && (_divesSinceWay >= 6 || rng.NextDouble() < 0.12);
         if (rng.NextDouble() < 0.75) Add(Supply.Echo, 1);
-        if (wayday) { Add(Supply.WayEcho, 1); _divesSinceWay = 0; } else _divesSinceWay++;
+        if (wayEcho) { Add(Supply.WayEcho, 1); _divesSinceWay = 0; } else _divesSinceWay++;
         if (rng.NextDouble() < 0.5) Add(Supply.Glass, 1);
 
         // The mirror rooms hold prisms, the noise rooms silk.

@@ -133,16 +133,16 @@ public sealed class EtherSea
             // through an isle on a long frame.
             float step = MathF.Min(0.05f, left);
             left -= step;
-            float ease = 0f, setZ = 0f, grip = AnchorGrip;
+            float setX = 0f, setZ = 0f, grip = AnchorGrip;
             if (!anchored)
             {
-                (ease, setZ) = Water(VesselX, VesselZ, time);
+                (setX, setZ) = Water(VesselX, VesselZ, time);
                 grip = WaterGrip;
             }
             // Exponential blend toward the target velocity, so the result does not depend on step
             // size. Example: grip 0.25 over 0.05 s gives k of about 0.0124.
             float k = 1f - MathF.Exp(-grip * step);
-            _vx += (ease - _vx) * k + pushX * step;
+            _vx += (setX - _vx) * k + pushX * step;
             _vz += (setZ - _vz) * k + pushZ * step;
             float speed = MathF.Sqrt(_vx * _vx + _vz * _vz);
             // Caps the speed at VesselMax but keeps the heading.
@@ -176,12 +176,12 @@ public sealed class EtherSea
         foreach (Isle isle in _isles)
         {
             if (!isle.Alive) continue;
-            float dx = MathF.Sqrt((isle.X - x) * (isle.X - x) + (isle.Z - z) * (isle.Z - z));
-            float d = dx - isle.Radius;
+            float toCentre = MathF.Sqrt((isle.X - x) * (isle.X - x) + (isle.Z - z) * (isle.Z - z));
+            float d = toCentre - isle.Radius;
             if (d >= nearDist) continue;
             nearDist = d;
             near = isle;
-            centre = dx;
+            centre = toCentre;
         }
         // With the vessel almost at the centre there is no direction to pull in, and dividing by
         // the distance would blow up.
@@ -243,7 +243,6 @@ public sealed class EtherSea
 
     private static Pose BuildPose(float x, float z, float time)
     {
-        const float RideSpan = 4f;
         float east = Aether.Height(x + RideSpan, z, time);
         float west = Aether.Height(x - RideSpan, z, time);
         float fore = Aether.Height(x, z + RideSpan, time);
@@ -392,7 +391,7 @@ public sealed class EtherSea
         dz *= inv;
 
         float bestAlong = float.MaxValue;
-        const float closest = 2.4f * 2.4f;
+        const float closest = GrabSlack * GrabSlack;
         const float reach = GrabRange * GrabRange;
         for (int i = 0; i < _sparks.Count; i++)
         {
@@ -1012,7 +1011,7 @@ public sealed class EtherSea
         dz *= inv;
 
         float bestAlong = float.MaxValue;
-        const float closest = 2.4f * 2.4f;
+        const float closest = GrabSlack * GrabSlack;
         const float reach = GrabRange * GrabRange;
         for (int i = 0; i < _sparks.Count; i++)
         {

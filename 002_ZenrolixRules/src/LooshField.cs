@@ -20,7 +20,7 @@ public sealed class LooshField
     /// <summary>How wide the sights are.</summary>
     public const float AimSlack = 2.4f;
     /// <summary>No fresh source is added while this many uncaught ones are out.</summary>
-    public const int PortalCap = 3;
+    public const int SourceCap = 3;
     /// <summary>Seconds between fresh sources.</summary>
     public const float SpawnGap = 25f;
 
@@ -108,7 +108,7 @@ public sealed class LooshField
         _spawnClock += seconds;
         // Spawning counts only live sources that still hold Loosh; the clock keeps building past
         // SpawnGap while the cap is met and fires on the first advance with room.
-        if (Passing() < PortalCap && _spawnClock >= SpawnGap)
+        if (Passing() < SourceCap && _spawnClock >= SpawnGap)
         {
             _spawnClock = 0f;
             Spawn(nearX, nearZ);
@@ -186,15 +186,15 @@ public sealed class LooshField
         {
             if (!source.Alive || source.Amount <= 0) continue;
             float px = source.X - ox, py = source.Y - oy, pz = source.Z - oz;
-            float distance = px * px + py * py + pz * pz;
-            if (distance > range) continue;
+            float distSq = px * px + py * py + pz * pz;
+            if (distSq > range) continue;
             float d = px * dx + py * dy + pz * dz;
             // Skips anything behind the origin or less than 0.8 along the ray, so a source at the
             // eye cannot be taken.
             if (d < 0.8f) continue;
             // Squared distance from the ray is the full squared distance less the squared part
             // along it; past AimSlack squared it is outside the sights.
-            if (distance - d * d > margin) continue;
+            if (distSq - d * d > margin) continue;
             // Strictly nearer only: on an exact tie the first in the list wins.
             if (d >= bestAlong) continue;
             bestAlong = d;

@@ -139,7 +139,7 @@ public sealed class ShadeSwarm
             var dist = MathF.Sqrt(dx * dx + dy * dy + dz * dz);
             // Beam is only a visual timer; it decays every tick whether or not the shade fires.
             shade.Beam = MathF.Max(0, shade.Beam - step);
-            if (shade.Kind == ShadeKind.Gazer && pick is not null && dist <= TwinWindow)
+            if (shade.Kind == ShadeKind.Gazer && pick is not null && dist <= 2.5f)
             {
                 shade.BiteClock += step;
                 if (shade.BiteClock >= GazerEvery)
@@ -191,14 +191,14 @@ public sealed class ShadeSwarm
                 var pace = (shade.Kind == ShadeKind.Wraith ? WraithSpeed : Speed) * step;
                 // Movement is clamped to the remaining distance, so a shade never overshoots its
                 // point.
-                var step2 = MathF.Min(pace, dist);
+                var move = MathF.Min(pace, dist);
                 // Below this distance the direction division is skipped to avoid dividing by a
                 // near-zero length.
                 if (dist > 0.001f)
                 {
-                    shade.X += dx / dist * step2;
-                    shade.Y += dy / dist * step2;
-                    shade.Z += dz / dist * step2;
+                    shade.X += dx / dist * move;
+                    shade.Y += dy / dist * move;
+                    shade.Z += dz / dist * move;
                 }
             }
         }
@@ -224,7 +224,7 @@ public sealed class ShadeSwarm
         else
         {
             // the hull has no place left for it, so it idles off the rim
-            var a = shade.Id * Reach + Waves;
+            var a = shade.Id * 1.3f + Waves;
             tx = MathF.Cos(a) * (sim.HullRadius + 2f);
             tz = MathF.Sin(a) * (sim.HullRadius + 2f);
         }
@@ -371,7 +371,7 @@ public sealed class ShadeSwarm
         // Twins always spawn in pairs that point at each other.
         if (kind != ShadeKind.Twin) return;
         // jilted come in pairs, and each aches for the other
-        Add(ShadeKind.Twin, x + LeechOut, y, z);
+        Add(ShadeKind.Twin, x + 1.2f, y, z);
         var a = _shades[^1];
         var b = _shades[^2];
         a.Partner = b.Id;
@@ -456,8 +456,8 @@ public sealed class ShadeSwarm
         }
         if (shade.Kind != ShadeKind.Mirror) return;
         // it shatters: two fly off to either side, weaker and going
-        Add(ShadeKind.Shade, shade.X + HitSlack, shade.Y + 0.3f, shade.Z);
-        Add(ShadeKind.Shade, shade.X - HitSlack, shade.Y - 0.3f, shade.Z);
+        Add(ShadeKind.Shade, shade.X + 0.8f, shade.Y + 0.3f, shade.Z);
+        Add(ShadeKind.Shade, shade.X - 0.8f, shade.Y - 0.3f, shade.Z);
     }
 
     // blade strike: takes the nearest shade in line ahead
@@ -498,13 +498,13 @@ public sealed class ShadeSwarm
 
     private void Wound(Shade shade, int damage)
     {
-        var hit = Warded(shade);
+        var warded = Warded(shade);
         // A ward halves damage, rounding up, so any positive hit still deals at least 1.
-        if (hit) damage = (damage + 1) / 2;
+        if (warded) damage = (damage + 1) / 2;
         shade.Health -= damage;
         var name = Name(shade.Kind);
         LastStrike = shade.Health > 0
-            ? hit ? $"the seraph wards the {name} ({shade.Health}). strike the seraph"
+            ? warded ? $"the seraph wards the {name} ({shade.Health}). strike the seraph"
                    : $"the {name} staggers ({shade.Health})"
             : shade.Kind == ShadeKind.Mirror ? "the mirror shade shatters into two"
                 : "the " + name + " comes apart";

@@ -30,12 +30,12 @@ public static class Tether
 
     // what the beam over the ray took; the nearest catch marks where it
     // landed, and loosh in the field wins a tie
-    public static Haul Pull(VoidSurvival body, EtherSea sea, LooshField field,
+    public static Haul Pull(VoidSurvival sim, EtherSea sea, LooshField field,
         float ox, float oy, float oz, float dx, float dy, float dz, float time,
         VoidSurvival.Body? catcher = null, bool grant = true)
     {
         // With no catcher given, loosh goes to the lead body.
-        catcher ??= body.Lead;
+        catcher ??= sim.Lead;
         var loosh = 0; var ether = 0; var ash = 0;
         var lx = ox; var ly = oy; var lz = oz; var along = float.MaxValue;
         var any = false;
@@ -44,14 +44,14 @@ public static class Tether
                 out var fieldY, out var fieldZ, out var fieldAlong))
         {
             loosh = reaped;
-            if (grant) body.TakeLoosh(reaped, catcher);
+            if (grant) sim.TakeLoosh(reaped, catcher);
             lx = fieldX; ly = fieldY; lz = fieldZ; along = fieldAlong; any = true;
         }
         if (sea.TryCatch(ox, oy, oz, dx, dy, dz, time, EtherSea.MoteKind.Ether,
                 out _, out var moteX, out var moteY, out var moteZ, out var moteAlong))
         {
             ether = 1;
-            if (grant) body.CatchEther(1);
+            if (grant) sim.CatchEther(1);
             // A mote replaces the landing point only when it is strictly nearer along the ray.
             if (!any || moteAlong < along)
             {
@@ -62,7 +62,7 @@ public static class Tether
                 out _, out var ashX, out var ashY, out var ashZ, out var ashAlong))
         {
             ash = 1;
-            if (grant) body.CatchAsh(1);
+            if (grant) sim.CatchAsh(1);
             if (!any || ashAlong < along)
             {
                 lx = ashX; ly = ashY; lz = ashZ; along = ashAlong; any = true;

@@ -46,7 +46,7 @@ public sealed partial class VoidSurvival
     /// <summary>
     /// Tonics are kept between 0 and 3, the same cap the hearth obeys.
     /// </summary>
-    public void SetTonics(int tonics) => Tonics = Math.Clamp(tonics, 0, 3);
+    public void SetTonics(int tonics) => Tonics = Math.Clamp(tonics, 0, Crafting.TonicMax);
 
     /// <summary>Drink one: forty health back for a living, hurt body.</summary>
     public bool TryDrink(Body body, out string why)
@@ -77,7 +77,7 @@ public sealed partial class VoidSurvival
     public int Glass { get; private set; }
     public int Echoes { get; private set; }
     public int WayEchoes { get; private set; }
-    public int LanceCharge { get; private set; }
+    public int BowCharge { get; private set; }
     public int Cores { get; private set; }
     public int Prisms { get; private set; }
 
@@ -88,10 +88,10 @@ public sealed partial class VoidSurvival
 
     public void SetSilk(int silk) => Silk = Math.Max(0, silk);
 
-    /// <summary>The bow's current pull: 0 none, 1 ether, 2 juniper. Held is the whole requirement.</summary>
+    /// <summary>The bow's current pull: 0 none, 1 ether bow, 2 prism bow. Held is the whole requirement.</summary>
     public int BowLevel => _tools.Contains(Tool.BowTwo) ? 2 : _tools.Contains(Tool.Bow) ? 1 : 0;
 
-    /// <summary>The vow's current keeping: 0 none, 1 ashwood, 2 yew. Held is the whole requirement.</summary>
+    /// <summary>The vow's current keeping: 0 none, 1 the vow, 2 the eternal vow. Held is the whole requirement.</summary>
     public int VowLevel => _tools.Contains(Tool.VowTwo) ? 2 : _tools.Contains(Tool.Vow) ? 1 : 0;
 
     public int BladeLevel => _tools.Contains(Tool.BladeTwo) ? 2 : _tools.Contains(Tool.Blade) ? 1 : 0;
@@ -108,7 +108,7 @@ public sealed partial class VoidSurvival
 
         var tempered = BladeLevel == 2;
         // Tempered reach 4 with no 0.5 setting and 35 damage; otherwise reach 3, 0.5 and 20.
-        var struck = Shades.Sweep(body.X, body.Z, lookX, lookZ, tempered ? 4f : 3f, tempered ? 0f : 0.5f, tempered ? 35 : 20);
+        var struck = Shades.Sweep(body.X, body.Z, lookX, lookZ, tempered ? Crafting.BladeTwoReach : Crafting.BladeReach, tempered ? Crafting.BladeTwoArc : Crafting.BladeArc, tempered ? Crafting.BladeTwoDamage : Crafting.BladeDamage);
         // Drops from this sweep are collected at once, so they count before the next Advance.
         GatherDrops();
         note = struck == 0 ? "the blade cuts the air" : Shades.LastStrike;
@@ -124,11 +124,11 @@ public sealed partial class VoidSurvival
         }
     }
 
-    /// <summary>Best lance held: 0 bare, 1 ether, 2 ash, 3 yew.</summary>
+    /// <summary>Best lance held: 0 bare, 1 lance, 2 lance II, 3 lance III.</summary>
     public int LanceLevel => _tools.Contains(Tool.LanceThree) ? 3 : _tools.Contains(Tool.LanceTwo) ? 2 : _tools.Contains(Tool.Lance) ? 1 : 0;
 
     /// <summary>The way down toll: seven with an anchor, twelve without.</summary>
-    public int DiveToll => HasStation(Station.Anchor) ? 7 : 12;
+    public int DiveToll => HasStation(Station.Anchor) ? Crafting.AnchoredDiveToll : Crafting.DiveToll;
 
     /// <summary>How near debris must be to count: twice as far with an anchor.</summary>
     public float DebrisReach => HasStation(Station.Anchor) ? 2f : 1f;
@@ -271,8 +271,8 @@ public sealed partial class VoidSurvival
             Centroid(_tiles[i], out var x, out var z);
             var progress = station switch
             {
-                Station.Loom => _loomClock / 20f,
-                Station.Condenser => _condenserClock / 15f,
+                Station.Loom => _loomClock / Crafting.LoomInterval,
+                Station.Condenser => _condenserClock / Crafting.CondenserInterval,
                 _ => 0f,
             };
             views.Add(new StationView(station, i, x, z, Math.Clamp(progress, 0f, 1f)));
@@ -501,9 +501,9 @@ public sealed partial class VoidSurvival
     /// <summary>One thrust's damage for the best lance held.</summary>
     public int LanceThrust => LanceLevel switch
     {
-        3 => 60,
-        2 => 40,
-        1 => 25,
+        3 => Crafting.LanceThreeDamage,
+        2 => Crafting.LanceTwoDamage,
+        1 => Crafting.LanceDamage,
         _ => 0,
     };
 
@@ -518,8 +518,8 @@ public sealed partial class VoidSurvival
             return false;
         }
 
-        // One loosh loads three shots; the charge persists across saves as LanceCharge.
-        if (LanceCharge <= 0)
+        // One loosh loads three shots; the charge persists across saves as BowCharge.
+        if (BowCharge <= 0)
         {
             if (!SpendLoosh(1))
             {
@@ -527,11 +527,11 @@ public sealed partial class VoidSurvival
                 return false;
             }
 
-            LanceCharge = 3;
+            BowCharge = Crafting.ShotsPerLoosh;
         }
 
-        LanceCharge--;
-        damage = BowLevel == 2 ? 25 : 15;
+        BowCharge--;
+        damage = BowLevel == 2 ? Crafting.BowTwoDamage : Crafting.BowDamage;
         return true;
     }
 
@@ -607,7 +607,7 @@ public sealed partial class VoidSurvival
             Centroid(_tiles[i], out var gx, out var gz);
             var dx = gx - x;
             var dz = gz - z;
-            if ((dx * dx) + (dz * dz) <= 6f * 6f)
+            if ((dx * dx) + (dz * dz) <= Crafting.LanternRange * Crafting.LanternRange)
             {
                 return true;
             }
@@ -624,19 +624,19 @@ public sealed partial class VoidSurvival
             _tonicClock += step;
             // The clock resets each minute even when no tonic could be made, so a missing ash
             // costs a full minute.
-            if (_tonicClock >= 60f)
+            if (_tonicClock >= Crafting.TonicEvery)
             {
                 _tonicClock = 0f;
-                if (Tonics < 3 && Ash >= 2)
+                if (Tonics < Crafting.TonicMax && Ash >= Crafting.TonicAsh)
                 {
-                    Ash -= 2;
+                    Ash -= Crafting.TonicAsh;
                     Tonics++;
                 }
             }
 
             // And warms whoever stands close by.
             _hearthClock += step;
-            if (_hearthClock >= 2f)
+            if (_hearthClock >= Crafting.HearthEvery)
             {
                 _hearthClock = 0f;
                 foreach (var body in _bodies)
@@ -647,9 +647,9 @@ public sealed partial class VoidSurvival
                         continue;
                     }
 
-                    if (NearStation(Station.Hearth, body.X, body.Z, 5f))
+                    if (NearStation(Station.Hearth, body.X, body.Z, Crafting.HearthReach))
                     {
-                        body.Health = Math.Min(MaxHealth, body.Health + 2);
+                        body.Health = Math.Min(MaxHealth, body.Health + Crafting.HearthHeal);
                     }
                 }
             }
@@ -659,7 +659,7 @@ public sealed partial class VoidSurvival
         if (HasStation(Station.Sentinel) && Shades.All.Count > 0)
         {
             _sentinelClock += step;
-            if (_sentinelClock >= 2.5f)
+            if (_sentinelClock >= Crafting.SentinelEvery)
             {
                 _sentinelClock = 0f;
                 for (var i = 0; i < _tiles.Count; i++)
@@ -670,7 +670,7 @@ public sealed partial class VoidSurvival
                     }
 
                     Centroid(_tiles[i], out var gx, out var gz);
-                    var struck = Shades.StrikeNearest(gx, gz, 12f, 15);
+                    var struck = Shades.StrikeNearest(gx, gz, Crafting.SentinelReach, Crafting.SentinelDamage);
                     if (struck != null)
                     {
                         Volleys.Add((gx, gz, struck.X, struck.Y, struck.Z));
@@ -680,16 +680,16 @@ public sealed partial class VoidSurvival
         }
 
         var looms = StationCount(Station.Loom);
-        if (looms > 0 && Ether >= 2)
+        if (looms > 0 && Ether >= Crafting.LoomEther)
         {
             // More looms fill the same clock faster: two looms make one filament every ten seconds
             // from two ether.
             _loomClock += step * looms;
-            if (_loomClock >= 20f)
+            if (_loomClock >= Crafting.LoomInterval)
             {
                 // Subtracting rather than zeroing keeps the overshoot of a large step.
-                _loomClock -= 20f;
-                Ether -= 2;
+                _loomClock -= Crafting.LoomInterval;
+                Ether -= Crafting.LoomEther;
                 FilamentHeld += 1;
             }
         }
@@ -699,11 +699,11 @@ public sealed partial class VoidSurvival
         if (condensers > 0 && Ash >= 1)
         {
             _condenserClock += step * condensers;
-            if (_condenserClock >= 15f)
+            if (_condenserClock >= Crafting.CondenserInterval)
             {
-                _condenserClock -= 15f;
+                _condenserClock -= Crafting.CondenserInterval;
                 Ash -= 1;
-                Loosh += 4;
+                Loosh += Crafting.CondenserYield;
             }
         }
     }
@@ -713,7 +713,7 @@ public sealed partial class VoidSurvival
         w.Write(Glass);
         w.Write(Echoes);
         w.Write(WayEchoes);
-        w.Write(LanceCharge);
+        w.Write(BowCharge);
         w.Write(_loomClock);
         w.Write(_condenserClock);
         // Tools are written as single bytes, so Tool values must stay below 256.
@@ -732,7 +732,7 @@ public sealed partial class VoidSurvival
         Glass = r.ReadInt32();
         Echoes = r.ReadInt32();
         WayEchoes = r.ReadInt32();
-        LanceCharge = r.ReadInt32();
+        BowCharge = r.ReadInt32();
         _loomClock = r.ReadSingle();
         _condenserClock = r.ReadSingle();
         // The starting tool set from the constructor is cleared here; only the saved tools and the

@@ -115,7 +115,7 @@ public sealed partial class VoidSurvival
     public VoidSurvival()
     {
         _bodies.Add(new Body(LeadId, StartX, StartZ));
-        PlatformIntegrity = 100;
+        PlatformIntegrity = MaxIntegrity;
         FilamentPresent = true;
         FilamentHeld = 0;
         WardActive = false;
@@ -271,7 +271,7 @@ public sealed partial class VoidSurvival
     }
 
     /// <summary>Voluntary motion: only movement spends loosh.</summary>
-    public void NoteMoving() => Lead.Course = true;
+    public void NoteMoving() => Lead.Moved = true;
 
     public void Move(float dx, float dz) => Move(Lead, dx, dz);
 
@@ -281,7 +281,7 @@ public sealed partial class VoidSurvival
         body.Z += dz;
         if ((dx * dx) + (dz * dz) > 1e-8f)
         {
-            body.Course = true;
+            body.Moved = true;
         }
     }
 
@@ -350,7 +350,7 @@ public sealed partial class VoidSurvival
                 Debris.Surface(body);
             }
 
-            body.Course = false;
+            body.Moved = false;
             body.WasRaised = false;
             // A raising in progress stops the fade timer; if it lapses, StepRaise clears it and
             // the fade continues from where it stood.
@@ -380,7 +380,7 @@ public sealed partial class VoidSurvival
 
         // Only bodies that moved since the last advance drain loosh; the debt carries fractions
         // between calls.
-        if (body.Course)
+        if (body.Moved)
         {
             body.MoveDebt += MoveDrainPerSecond * seconds;
             // The small epsilon lets float accumulation reach a whole unit: five steps of 0.2
@@ -393,7 +393,7 @@ public sealed partial class VoidSurvival
             }
         }
 
-        body.Course = false;
+        body.Moved = false;
         // Hunger ticks every four seconds: one health back while any loosh is held, three lost
         // when it is empty. Loosh is shared, so one body's movement can starve all.
         body.HungerClock += seconds;
@@ -552,9 +552,9 @@ public sealed partial class VoidSurvival
         FilamentHeld -= CraftCost;
         // Any placement lights the ward and restores 30 integrity, capped at 100.
         WardActive = true;
-        if (PlatformIntegrity < 100)
+        if (PlatformIntegrity < MaxIntegrity)
         {
-            PlatformIntegrity = Math.Min(100, PlatformIntegrity + IntegrityRestore);
+            PlatformIntegrity = Math.Min(MaxIntegrity, PlatformIntegrity + IntegrityRestore);
         }
 
         return true;
@@ -584,7 +584,7 @@ public sealed partial class VoidSurvival
                 var lo = Math.Min(from, to);
                 var hi = Math.Max(from, to);
                 // Only edges used by exactly one tile are open; a shared edge has count 2.
-                if (lo == skipLo && hi == skipHi || EdgeUse(lo, hi) != 1 || !Candidate(owner, from, to, square, out var found1, out var c1, out var e1))
+                if (lo == skipLo && hi == skipHi || EdgeUse(lo, hi) != 1 || !Candidate(owner, from, to, square, out var candidate, out var c1, out var e1))
                 {
                     continue;
                 }
@@ -610,7 +610,7 @@ public sealed partial class VoidSurvival
                     bestReach = distance;
                     bestLo = lo;
                     bestHi = hi;
-                    shape = found1;
+                    shape = candidate;
                     corner = c1;
                     extra = e1;
                 }
@@ -632,7 +632,7 @@ public sealed partial class VoidSurvival
         // The edge's midpoint must be within FitRange of the builder and within AimReach of the
         // aim point; among those, the one nearest the aim wins.
         const float playerReach = FitRange * FitRange;
-        const float cameraThrow = AimReach * AimReach;
+        const float aimReach = AimReach * AimReach;
 
         foreach (var owner in _tiles)
         {
@@ -647,7 +647,7 @@ public sealed partial class VoidSurvival
                     continue;
                 }
 
-                if (!Candidate(owner, from, to, square, out var found1, out var c1, out var e1))
+                if (!Candidate(owner, from, to, square, out var candidate, out var c1, out var e1))
                 {
                     continue;
                 }
@@ -663,7 +663,7 @@ public sealed partial class VoidSurvival
                 }
 
                 var pointerDistance = ((midX - aimX) * (midX - aimX)) + ((midZ - aimZ) * (midZ - aimZ));
-                if (pointerDistance > cameraThrow)
+                if (pointerDistance > aimReach)
                 {
                     continue;
                 }
@@ -677,7 +677,7 @@ public sealed partial class VoidSurvival
                     bestPointer = pointerDistance;
                     bestLo = lo;
                     bestHi = hi;
-                    shape = found1;
+                    shape = candidate;
                     corner = c1;
                     extra = e1;
                 }

@@ -34,8 +34,8 @@ public sealed class Zenrolix
     /// <summary>How much it takes, riding you out, before the thing opens.  Most, not all - a player
     /// who does nothing still loses ground, just not everything.</summary>
     public const int EncounterWound = 210;
-    /// <summary>How much Loosh it gives back when it is put down.  A good night out, no more: killing
-    /// it cannot be worth doing just for the Loosh.</summary>
+    /// <summary>How many scales it gives up when it is put down.  A good night out, no more: killing
+    /// it cannot be worth doing just for the scales.</summary>
     public const int HarvestYield = 4;
 
     public Zenrolix()

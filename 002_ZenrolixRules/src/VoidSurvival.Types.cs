@@ -70,7 +70,7 @@ public sealed partial class VoidSurvival
     /// </summary>
     public sealed class Body
     {
-        internal bool Course;
+        internal bool Moved;
         internal float MoveDebt;
         internal float HungerClock;
 
@@ -79,7 +79,7 @@ public sealed partial class VoidSurvival
             Id = id;
             X = x;
             Z = z;
-            Health = 100;
+            Health = MaxHealth;
         }
 
         public int Id { get; }

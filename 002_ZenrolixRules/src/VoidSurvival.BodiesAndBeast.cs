@@ -130,7 +130,7 @@ public sealed partial class VoidSurvival
 
         Ether -= 1;
         _tileHp[pick] = TileMax(pick);
-        if (PlatformIntegrity < 100)
+        if (PlatformIntegrity < MaxIntegrity)
         {
             PlatformIntegrity = Math.Min(MaxIntegrity, PlatformIntegrity + IntegrityRestore);
         }
@@ -483,7 +483,7 @@ public sealed partial class VoidSurvival
         {
             // Each 210 damage that does not kill drives the beast off, gives one scale and resets
             // the counter in Recoil.
-            if (Beast.Wound >= 210)
+            if (Beast.Wound >= Zenrolix.EncounterWound)
             {
                 var gnawing = Beast.Current == Zenrolix.Mood.Gnawing;
                 Beast.DrivenOff++;
@@ -501,17 +501,17 @@ public sealed partial class VoidSurvival
         }
 
         Beast.Current = Zenrolix.Mood.Dissolved;
-        Beast.Clock = 600f;
+        Beast.Clock = Zenrolix.ReturnTime;
         Beast.TargetId = 0;
         Beast.Defeats++;
-        Scales += 4;
-        return 4;
+        Scales += Zenrolix.HarvestYield;
+        return Zenrolix.HarvestYield;
     }
 
     private void Recoil()
     {
         Beast.Current = Zenrolix.Mood.Recoiling;
-        Beast.Clock = 40f;
+        Beast.Clock = Zenrolix.RecoilTime;
         Beast.TargetId = 0;
         Beast.BiteClock = 0f;
         Beast.Wound = 0;
@@ -537,7 +537,7 @@ public sealed partial class VoidSurvival
                 return;
             }
 
-            c.Health = 600;
+            c.Health = Zenrolix.MaxHealth;
             c.Wound = 0;
             c.Current = Zenrolix.Mood.Circling;
             c.NextGnaw = c.RollGnaw();
@@ -548,7 +548,7 @@ public sealed partial class VoidSurvival
         {
             // While recoiling, the gnaw timer still runs down but not below 8, so the beast
             // returns to circling before it can gnaw.
-            c.NextGnaw = MathF.Max(8f, c.NextGnaw - step);
+            c.NextGnaw = MathF.Max(Zenrolix.GnawWindup, c.NextGnaw - step);
             c.Clock -= step;
             if (c.Clock <= 0f)
             {
@@ -563,7 +563,7 @@ public sealed partial class VoidSurvival
         {
             // Three seconds in the water draws the beast; the most exposed body is bitten, the
             // first found on a tie.
-            if (body.Exposure >= 3f && (target == null || body.Exposure > target.Exposure))
+            if (body.Exposure >= Zenrolix.ArriveDelay && (target == null || body.Exposure > target.Exposure))
             {
                 target = body;
             }
@@ -574,12 +574,12 @@ public sealed partial class VoidSurvival
             c.TargetId = target.Id;
             c.BiteClock += step;
             // One bite per full second of hunting; the ward takes a 16 bite down to 7.
-            while (c.BiteClock >= 1f)
+            while (c.BiteClock >= Zenrolix.BiteInterval)
             {
-                c.BiteClock -= 1f;
+                c.BiteClock -= Zenrolix.BiteInterval;
 
                 // The ward softens its bite on bodies too.
-                Bite(target, WardActive ? 7 : 16);
+                Bite(target, WardActive ? Zenrolix.WardedBiteDamage : Zenrolix.BiteDamage);
             }
 
             return;
@@ -590,7 +590,7 @@ public sealed partial class VoidSurvival
         c.NextGnaw -= step;
         // The last eight seconds before a gnaw are the visible gnawing warning, aimed once at its
         // start.
-        if (c.NextGnaw > 8f)
+        if (c.NextGnaw > Zenrolix.GnawWindup)
         {
             c.Current = Zenrolix.Mood.Circling;
             return;
