@@ -68,8 +68,8 @@ public sealed partial class VoidSurvival
         }
 
         Tonics--;
-        // A tonic restores ReformHealth, 40, capped at MaxHealth.
-        body.Health = Math.Min(MaxHealth, body.Health + ReformHealth);
+        // A tonic restores TonicHeal, 40, capped at MaxHealth.
+        body.Health = Math.Min(MaxHealth, body.Health + Crafting.TonicHeal);
         why = $"a tonic: warm, and sweet ({Tonics} left)";
         return true;
     }
